@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ShadowBoardDesigner
+{
+    public partial class MainWindow : Window
+    {
+    }
+}

@@ -1,0 +1,469 @@
+using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using System.Windows.Media.Media3D;
+using System.Windows.Shapes;
+using System.Windows.Threading;
+using Microsoft.Win32;
+using system = System;
+using ShadowBoardDesigner.Services;
+using ShadowBoardDesigner.ViewModels;
+using NetPath = System.IO.Path;
+using WpfAlign = System.Windows.HorizontalAlignment;
+using WpfColor = System.Windows.Media.Color;
+using WpfPanel = System.Windows.Controls.StackPanel;
+using WpfPoint = System.Windows.Point;
+using WpfShapes = System.Windows.Shapes;
+using WpfVector = System.Windows.Vector;
+using WpfVAlign = System.Windows.VerticalAlignment;
+
+namespace ShadowBoardDesigner;
+
+public partial class MainWindow : Window
+{
+    private (string Label, ParametricFigureDefinition Figure, ClosedPolyline Contour) DrawBoardShape(GeometrySession session, WpfPoint first, WpfPoint second)
+    {
+        Rect drag = new(first, second);
+        WpfVector direction = second - first;
+        double span = direction.Length;
+        WpfPoint origin = drag.TopLeft;
+        double rotation = 0;
+        ParametricFigureDefinition figure;
+        string label;
+        switch (session.Tool)
+        {
+            case GeometryTool.Circle:
+                label = "Kreis";
+                // The circle's diameter is the drag length, centred on the middle of the drag.
+                // Dragging from (0,0) to (30,40) gives span 50, centre (15,20) and origin
+                // (-10,-5).
+                origin = first + direction / 2 - new WpfVector(span / 2, span / 2);
+                figure = new(ParametricFigureKind.Circle, span, span);
+                break;
+            case GeometryTool.Polygon:
+                label = "Mehreck";
+                // The first point is the centre and the drag length is the radius, so the figure
+                // is 2·span wide. The drag direction sets the rotation: dragging straight right
+                // gives 0°.
+                origin = first - new WpfVector(span, span);
+                rotation = Math.Atan2(direction.Y, direction.X) * 180 / Math.PI;
+                // If no side count is selected, six sides are used.
+                figure = new(ParametricFigureKind.RegularPolygon, 2 * span, 2 * span, CornerRadius: 2, Sides: (int)(BoardPolygonSides.SelectedItem ?? 6));
+                break;
+            default:
+                label = "Rechteck";
+                figure = new(ParametricFigureKind.Rectangle, drag.Width, drag.Height, CornerRadius: 2);
+                break;
+        }
+        return (label, figure, BoardGeometryEdit.Draw(figure, origin, rotation));
+    }
+
+    /// <summary>
+    /// While the orthogonal modifier is held, the end point snaps to the axis that the drag is
+    /// closer to.
+    /// </summary>
+    private static WpfPoint CutEnd(WpfPoint first, WpfPoint end) => OrthogonalInput.IsHeld
+        ? OrthogonalInput.Constrain(end, first, OrthogonalInput.IsHorizontal(end - first))
+        : end;
+
+    public bool IsGuideToolActive => (bool)GetValue(IsGuideToolActiveProperty);
+
+    private void CommitInsertName(object sender, RoutedEventArgs e)
+    {
+        // Pushes the pending text into the binding first, so the commit sees the typed name even
+        // before the box loses focus.
+        BoardName.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
+        if (DataContext is MainWindowViewModel { SelectedBoard: { } board } model)
+        {
+            model.CommitBoardName(board);
+        }
+    }
+
+    private void InsertNameKeyDown(object sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.Enter)
+        {
+            return;
+        }
+
+        CommitInsertName(sender, e);
+        // Marks Enter as handled so it does not trigger anything else, such as a default button.
+        e.Handled = true;
+    }
+
+    private async void ArrangeIntelligently(object sender, RoutedEventArgs e)
+    {
+        if (_intelligentArrangementRunning
+            || sender is not Button button
+            || DataContext is not MainWindowViewModel model
+            || model.SelectedBoard is not { } board)
+        {
+            return;
+        }
+
+        ObjectViewModel[][] groups = PlacementGroups(
+                board,
+                board.Objekte.ToHashSet(),
+                true)
+            .Where(g => g.All(o => o.IstBeweglich && o.CanAcceptIntelligentArrangement))
+            .ToArray();
+        if (groups.Length == 0)
+        {
+            model.Status = "Keine beweglichen Objekte für die KI-Anordnung vorhanden.";
+            return;
+        }
+
+        // The handler is async void, so this flag together with the disabled button blocks a
+        // second run while the first is still awaiting.
+        _intelligentArrangementRunning = true;
+        button.IsEnabled = false;
+        bool layoutApplied = false;
+        using System.IDisposable? activity = OperationActivity.Current.Begin(
+            "KI-Anordnung · Packungen und geordnete Varianten vergleichen …");
+        try
+        {
+            model.Status = "KI-Anordnung läuft: vorhandene Positionen, Ausrichtung und Konturabstände werden geprüft …";
+            // Yield at ContextIdle so the status text is rendered before the heavy preparation
+            // starts.
+            await Dispatcher.Yield(DispatcherPriority.ContextIdle);
+            // Without a captured layout nothing is changed. The finally block still clears the
+            // running flag and re-enables the button.
+            if (model.CaptureLayout() is null)
+            {
+                return;
+            }
+
+            double scale = board.VorschauSkalierung;
+            if (!double.IsFinite(scale) || scale <= 0)
+            {
+                throw new ArgumentException("Für die KI-Anordnung fehlt ein gültiger Boardmaßstab.");
+            }
+            (double Length, double Width) boardSize = (board.Laenge, board.Breite);
+            var boardCorners = board.Corners;
+            var boardContours = board.BoardContours.ToArray();
+            var saved = board.Objekte.Select(o => (Object: o, o.X, o.Y, o.Council, o.Drehung, o.Hoehe, Outline: o.Outline)).ToArray();
+            Rect[] labelBounds = board.Labels.Select(l => l.Bounds).ToArray();
+            Rect area = new(0, 0, board.VorschauBreite, board.VorschauHoehe);
+            Geometry material = board.BoardPreviewClip?.CloneCurrentValue() ?? new RectangleGeometry(area);
+            // Freezing makes the geometry immutable, which WPF requires before a Geometry may be
+            // read from another thread.
+            material.Freeze();
+            HashSet<ObjectViewModel> members = groups.SelectMany(g => g).ToHashSet();
+            Rect[] originals = groups.Select(ObjectBounds).ToArray();
+            bool[] circles = groups.Select(g => g.Any(o => o.IsViewSectionCircle)).ToArray();
+            bool preferOriginal = IntelligentKeepPlacement.IsChecked == true;
+            ClosedPolyline[] conflicts = new BoardClearanceCheck().Check(board).Conflicts;
+            (ObjectViewModel Item, WpfPoint Point, double Rotation)[][] choices = groups.Select(g =>
+            {
+                ViewSectionViewModel? viewSection = g.Select(item =>
+                        item.IsViewSectionCircle
+                            ? BoardDesignerStudio.ViewSectionOf(item.Name)
+                            : null)
+                    .FirstOrDefault(section => section is not null);
+                if (viewSection is not null)
+                {
+                    // View-section circles keep their current position and rotation as their only
+                    // option, so their assignment to rows and columns stays unchanged.
+                    return g.Select(item => (item, item.Position, item.Drehung)).ToArray();
+                }
+
+                return g.First() is { IsView: true } view
+                    ? new (ObjectViewModel Item, WpfPoint Point, double Rotation)[]
+                    {
+                        (view, view.Position, (view.Drehung % 360 + 360) % 360)
+                    }
+                    : g.Select(item => (item, item.Position, item.IsPunkt && g.Count() == 1
+                        ? new[] { item.Drehung + 45, item.Drehung + 90 }
+                            .Concat(item.IsRectangle ? [item.Drehung + 180] : [])
+                        : new[] { item.Drehung }
+                        .Concat(item.IsOrientationFixed
+                            ? Array.Empty<double>()
+                            : item.IsRectangle
+                                ? [item.Drehung + 90, item.Drehung + 180, item.Drehung + 270]
+                                : item.IsCircle
+                                    ? Array.Empty<double>()
+                                    : [item.Drehung + 60, item.Drehung + 120, item.Drehung + 180, item.Drehung + 240, item.Drehung + 300])
+                        .Select(angle => ((angle % 360) + 360) % 360)
+                        .Distinct())).ToArray();
+            })
+            .ToArray();
+            var fixedShapes = board.Objekte
+                .Where(o => o.IsImported && !members.Contains(o))
+                .Select(o => (o.Outline, o.Drehung))
+                .ToArray();
+
+            (PreparedChoice[][] Prepared, IntelligentBoardArrangement.Result Result) calculated =
+                await Task.Run(() =>
+            {
+                // Runs on a thread-pool thread, so it reads only the values copied out beforehand
+                // (scale, board size, corners, contours, fixed shapes), not live view-model state.
+                PreparedChoice[][] prepared = choices
+                    .Select(choice => choice.Select(option => Prepare(option, scale)).ToArray())
+                    .ToArray();
+                IntelligentBoardArrangement.Result result = new IntelligentBoardArrangement().Arrange(
+                    prepared,
+                    new(boardSize.Length, boardSize.Width, boardCorners),
+                    boardContours,
+                    fixedShapes,
+                    preferOriginal);
+                return (prepared, result);
+            });
+
+            // The board may have been edited or switched while the arrangement ran in the
+            // background. Compare every snapshot taken before the await, and discard the result if
+            // anything differs, so positions computed for a stale layout are never written back.
+            if (model.SelectedBoard != board
+                || boardSize != (board.Laenge, board.Breite)
+                || boardCorners != board.Corners
+                || !boardContours.SequenceEqual(board.BoardContours)
+                || saved.Length != board.Objekte.Count
+                || saved.Any(saved => saved.Object.X != saved.X || saved.Object.Y != saved.Y || saved.Object.Council != saved.Council
+                    || saved.Object.Drehung != saved.Drehung || saved.Object.Hoehe != saved.Hoehe
+                    || saved.Object.Outline != saved.Outline)
+                || !labelBounds.SequenceEqual(board.Labels.Select(l => l.Bounds)))
+            {
+                model.Status = "Das Layout wurde während der KI-Anordnung verändert. Bitte erneut starten.";
+                return;
+            }
+
+            IntelligentBoardArrangement.Result result = calculated.Result;
+            var positions = result.Positions.ToDictionary(position => position.Item);
+            var planned = choices.SelectMany((choice, group) => choice.Select(item =>
+            {
+                var position = positions[item.Item];
+                // A view in the first group that contains a circle is centred in the slot the
+                // arranger reserved. Half the spare width and height is added, converted from
+                // preview units by dividing by scale. For example, a slot width of 120 with Breite
+                // 100 at scale 2 shifts X by 5.
+                WpfPoint anchor = group == 0 && item.Item.IsView && circles[group]
+                    ? new WpfPoint(position.Position.X + Math.Max(0, (position.Size.Width - item.Item.Breite) / 2) / scale,
+                        position.Position.Y + Math.Max(0, (position.Size.Height - item.Item.Laenge) / 2) / scale)
+                    : calculated.Prepared[group][position.Orientation].Pose.Transform(position.Position) / scale;
+                return (item.Item, anchor, position.Angle,
+                    new Rect(anchor.X * scale, anchor.Y * scale,
+                        item.Item.Breite * scale, item.Item.Laenge * scale));
+            })).ToArray();
+            RunBoardAlignment(() =>
+            {
+                foreach (var (item, anchor, angle, drawn) in planned)
+                {
+                    item.GeometrieDrehung = angle;
+                    item.IdealBounds = drawn;
+                    item.Position = anchor;
+                    item.Council = 0;
+                    // Set only when at least one planned item was applied. The catch block uses it
+                    // to report whether the layout was already taken over.
+                    layoutApplied = true;
+                }
+                foreach (Border border in layoutSelectionOverlay.Children)
+                {
+                    ApplyIdealPosition(border);
+                }
+            });
+
+            if (!layoutApplied)
+            {
+                model.Status = "KI-Anordnung nicht übernommen: Es konnte keine aktuelle Objektplatzierung angewandt werden. Die bisherige Anordnung bleibt erhalten.";
+                return;
+            }
+            // Read before SelectLayoutItems and the clearance refresh run, because the status may
+            // change afterwards and this text is appended to the final summary.
+            string placementSummary = model.Status;
+            model.SelectLayoutItems(members, members.First());
+            foreach (ObjectViewModel item in members)
+            {
+                item.HideIdealFrame();
+            }
+            model.RefreshArrangementClearance(board);
+            model.PersistPhotoArrangement();
+            int adjusted = saved.Count(saved => saved.Object.X != saved.X || saved.Object.Y != saved.Y
+                || saved.Object.Council != saved.Council || saved.Object.Drehung != saved.Drehung
+                || saved.Object.Hoehe != saved.Hoehe || saved.Object.Outline != saved.Outline);
+            model.Status = $"KI-Anordnung: {members.Count} vorhandene Objekte geprüft · {adjusted} angepasst · " +
+                (preferOriginal ? "vorhandene Platzierung bevorzugt · " : "") +
+                "Kopf/Schaft-Versatz mit bevorzugt zwei bündigen Wechselreihen · " +
+                "passende Paare bündig/mittig ausgerichtet, soweit konfliktfrei möglich · " +
+                "Ausrichtung beibehalten, Feindrehungen nur bei Bedarf · " +
+                (circles.Any(circle => circle) ? "Kreise in vorgegebenen Reihen/Spalten mit unveränderter Zuordnung · " : "") +
+                (result.RelaxedCirclePatterns > 0 ? $"Bei {result.RelaxedCirclePatterns} Kreismuster(n) reicht der Platz nicht für die Mindestabstände; Abstandsüberwachung für deren Platzierung ausgesetzt, Konflikte bitte prüfen · " : "") +
+                (result.Unresolved > 0 ? $"{result.Unresolved} Gruppe(n) mit verbleibendem Konflikt; Zeitlimit/Platz prüfen · " : "") +
+                (result.UnalignedRows > 0 ? $"{result.UnalignedRows} obere Reihe(n) noch nicht bündig; Platz/Abstände prüfen · " : "") +
+                $"{placementSummary} Rückgängig möglich.";
+
+            if (IntelligentAddRecesses.IsChecked == true)
+            {
+                // Kept so the placement summary survives the status messages written during recess
+                // planning.
+                string placementNotice = model.Status;
+                try
+                {
+                    await PlanAutomaticRecesses(model, board);
+                }
+                catch (system::Exception ex)
+                    when (ex is ArgumentException or InvalidOperationException or COMException)
+                {
+                    model.Status = $"KI-Objektanordnung übernommen. Automatische Griffmulden konnten nicht abgeschlossen werden: {ex.Message} {placementNotice}";
+                    return;
+                }
+                string recessSummary = model.Status;
+                // Incompleteness is detected by this exact marker text in the status. Changing the
+                // wording where the status is produced breaks this check.
+                bool recessPlanningIncomplete = recessSummary.Contains("Nicht vollständig:", StringComparison.Ordinal);
+                int clearanceConflicts = model.RefreshArrangementClearance(board);
+                model.Status = $"{(recessPlanningIncomplete || clearanceConflicts > 0 || result.UnalignedRows > 0 ? "KI-Anordnung noch nicht vollständig" : "KI-Anordnung abgeschlossen")} · {clearanceConflicts} Abstandskonflikt(e) · {recessSummary} {placementNotice}";
+            }
+            BoardSurface.Focus();
+        }
+        catch (system::Exception ex)
+            when (ex is ArgumentException or InvalidOperationException or COMException)
+        {
+            model.Status = (layoutApplied
+                ? "KI-Anordnung übernommen; Abschluss prüfen: "
+                : "KI-Anordnung nicht übernommen: ") + ex.Message;
+        }
+        finally
+        {
+            _intelligentArrangementRunning = false;
+            button.IsEnabled = true;
+        }
+    }
+
+    private static PreparedChoice Prepare(IntelligentChoice choice, double scale)
+    {
+        Geometry[] frames = choice.Bodies
+            .Select((body, index) => BoardDesignerStudio.ApplyStep(
+                ObjectViewModel.IntelligentClearanceContour(body),
+                choice.Steps[index].Angle,
+                choice.Steps[index].Mirror,
+                scale))
+            .ToArray();
+        // Every pair of bodies that are not connected must not overlap. The tolerance of .005
+        // controls curve flattening, and areas up to .0001 count as mere touching rather than a
+        // conflict.
+        for (int a = 0; a < frames.Length; a++)
+        {
+            for (int b = a + 1; b < frames.Length; b++)
+            {
+                if (!choice.Connected[a, b]
+                    && frames[a].Bounds.IntersectsWith(frames[b].Bounds)
+                    && Geometry.Combine(frames[a], frames[b], GeometryCombineMode.Intersect, null, .005, ToleranceType.Absolute).GetArea() > .0001)
+                {
+                    throw new ArgumentException("Eine gebundene Gruppe enthält einen Abstandskonflikt. Bindung lösen oder den Abstand innerhalb der Gruppe korrigieren.");
+                }
+            }
+        }
+        // Aggregate throws InvalidOperationException when there are no bodies, so a choice needs
+        // at least one body. The same holds for Margins.Max below.
+        Rect bounds = frames.Select(frame => frame.Bounds).Aggregate(Rect.Union);
+        // The pose moves the group so its combined bounds start at (0, 0). The arrangement works
+        // in that normalized frame.
+        Vector pose = -(WpfVector)bounds.TopLeft;
+        var shapes = choice.Bodies.Select((body, index) => new IntelligentBoardArrangement.Shape(
+            ObjectViewModel.IntelligentContour(body),
+            ObjectViewModel.IntelligentSpacingContour(body),
+            choice.Steps[index].Mirror,
+            index > 0 && false,
+            Convert(choice.Steps[index]))).ToArray();
+        double margin = choice.Margins.Max();
+        return new(new(bounds.Size, margin, shapes, bounds.TopLeft), pose);
+    }
+
+    private async void SaveBoardInterimClick(object sender, RoutedEventArgs args)
+    {
+        if (DataContext is not MainWindowViewModel model || sender is not Button button)
+        {
+            return;
+        }
+
+        // SetCurrentValue leaves the IsEnabled binding in place. UpdateTarget in the finally block
+        // restores the bound value even if saving throws.
+        button.SetCurrentValue(UIElement.IsEnabledProperty, false);
+        try
+        {
+            await model.SaveBoardInterim();
+        }
+        finally
+        {
+            button.GetBindingExpression(UIElement.IsEnabledProperty)?.UpdateTarget();
+        }
+    }
+
+    private void ToggleLabelPlacement(object sender, RoutedEventArgs e)
+    {
+        // A second click cancels both an active placement and an open text entry, instead of
+        // starting a new placement.
+        if (_labelBoard is not null || _labelEntry is not null)
+        {
+            FinishLabelPlacement();
+            CloseLabelEntry();
+            return;
+        }
+        if (DataContext is not MainWindowViewModel { SelectedBoard: { } board } model)
+        {
+            return;
+        }
+        // Other board tools and any recess placement are ended first, so only one tool reacts to
+        // clicks on the surface.
+        PrepareExclusiveBoardTool(LabelButton);
+        StopGeometryTool();
+        if (_recessBoard is not null) FinishRecessPlacement();
+        BoardSurface.ClearMeasurement();
+        ClearLayoutDepth();
+        _labelBoard = board;
+        LabelPlacementOptions.Visibility = Visibility.Visible;
+        LabelButton.Content = "Beschriftung abbrechen";
+        LastUsedButton.SetIsLastUsed(LabelButton, true);
+        BoardSurface.Cursor = System.Windows.Input.Cursors.Cross;
+        BoardSurface.Focusable = true;
+        BoardSurface.Focus();
+        model.Status = "Position der Beschriftung auf der Einlage anklicken · Esc bricht ab.";
+    }
+
+    private void FinishLabelPlacement(bool resetCursor = true)
+    {
+        _labelBoard = null;
+        LabelPlacementOptions.Visibility = Visibility.Collapsed;
+        LabelButton.Content = "Beschriftung";
+        LastUsedButton.SetIsLastUsed(LabelButton, false);
+        // Pass false when another tool is about to set its own cursor.
+        if (resetCursor) BoardSurface.Cursor = null;
+    }
+
+    private void LabelKeyDown(object sender, KeyEventArgs e)
+    {
+        // Escape closes the innermost state first: the open text entry, then a running drag, then
+        // placement mode itself.
+        if (e.Key == Key.Escape && _labelEntry is not null)
+        {
+            CloseLabelEntry();
+            if (DataContext is MainWindowViewModel entryModel)
+            {
+                entryModel.Status = "Beschriftung abgebrochen.";
+            }
+            e.Handled = true;
+            return;
+        }
+        if (e.Key == Key.Escape && _labelDrag is { } drag)
+        {
+            ClearLabelDrag();
+            // The drag state is cleared before releasing capture, so any handler that fires on
+            // lost capture no longer sees an active drag.
+            drag.Element.ReleaseMouseCapture();
+            e.Handled = true;
+            return;
+        }
+        if (e.Key != Key.Escape || _labelBoard is null)
+        {
+            return;
+        }
+
+        FinishLabelPlacement();
+        if (DataContext is MainWindowViewModel model)
+        {
+            model.Status = "Beschriftung abgebrochen.";
+        }
+        e.Handled = true;
+    }
+}

@@ -1,0 +1,157 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media;
+using ShadowBoardDesigner.Services;
+using ShadowBoardDesigner.ViewModels;
+using ComboBox = System.Windows.Controls.ComboBox;
+
+namespace ShadowBoardDesigner;
+
+public partial class MainWindow
+{
+    private void InitializeGeometryTools()
+    {
+        BoardPolygonSides.ItemsSource = Enumerable.Range(5, 28);
+        BoardPolygonSides.SelectedItem = 6;
+        BoardSurface.PreviewMouseLeftButtonDown += GeometryPointDown;
+        BoardSurface.PreviewMouseLeftButtonUp += CompleteBoardWave;
+        BoardSurface.PreviewMouseLeftButtonUp += CompleteObjectLine;
+        PreviewMouseDown += ObjectLineRightDown;
+        PreviewMouseUp += ObjectLineRightUp;
+        BoardSurface.LostMouseCapture += (_, _) => ResetObjectLine();
+        BoardSurface.MouseMove += (_, _) => { if (ObjectLinePoints.Count > 0) CanvasHover.Text = ToMm(DateCollector.Resolve(ToCanvasPoint(ToLogical(Mouse.GetPosition(BoardSurface)), (ObjectViewModel?)null))).ToString("0.0"); };
+        BoardSurface.MouseLeave += (_, _) => { if (ObjectLinePoints.Count > 0) CanvasHover.Text = "—"; };
+        PreviewKeyDown += (_, e) => { if (e.Key == Key.Escape) ResetObjectLine(); };
+    }
+
+    /// <summary>
+    /// Tries to put the bottom set in one row centred along the lower edge and pack all other
+    /// automatic items above it; returns false and leaves proposed untouched when any step fails,
+    /// since results go to trial and are copied back only at the end.
+    /// </summary>
+    private bool TryPlaceAboveBottomCore(BoardViewModel board, Dictionary<ObjectViewModel, Rect> proposed,
+        IReadOnlyDictionary<ObjectViewModel, double> angles, IReadOnlySet<ObjectViewModel> bottom)
+    {
+        if (bottom.Count == 0) return false;
+        var scale = board.VorschauSkalierung;
+        var area = new Rect(0, 0, board.VorschauBreite, board.VorschauHoehe);
+        var material = board.BoardPreviewClip ?? new System.Windows.Media.RectangleGeometry(area);
+        var trial = new Dictionary<ObjectViewModel, Rect>(proposed);
+        var lower = PlacementGroups(board, bottom).ToArray();
+        // The bottom row only accepts automatic, unrotated items without baseplate, through cut,
+        // finger recess or interior cutouts; one unsuitable item aborts the whole layout.
+        if (lower.Length == 0 || lower.Any(group => group.Any(item => !IsAutomaticObject(board, item) || item.Baseplate is not null || Math.Abs(angles[item] % 360) > 0.01 || item.IsThroughCut || item.IsFingerRecess || item.InteriorCutouts.Count > 0))) return false;
+        var choices = lower.Select(group => ClosedFootprintPacking.BestRotation(group, ClosedFootprintPacking.DefaultRotationStepDegrees)).ToArray();
+        var prepared = choices.Select(choice => new PreparedChoice(choice, IntelligentBoardArrangement.ClosedHull(choice.Shapes, ClosedFootprintPacking.TouchClearanceMm * 2))).ToArray();
+        var baseline = board.VorschauHoehe - 10 * scale;
+        var inset = prepared.Max(value => value.Model.EdgeInset);
+        var rawWidth = prepared.Sum(value => value.Model.Size.Width);
+        // The tiny tolerance keeps a row that fits exactly, up to floating point error, from being
+        // rejected.
+        if (rawWidth > area.Width - 2 * inset + 0.000001) return false;
+        var order = Enumerable.Range(0, lower.Length).OrderBy(index => prepared[index].Shift.X).ToArray();
+        var extraLeft = prepared.Min(value => -value.Shift.X);
+        var extraRight = prepared.Max(value => -value.Shift.X + value.Model.Size.Width);
+        // Spacing spreads the extra width of the shifted hulls over the gaps, capped so the row
+        // stays inside both insets. Example: inset 5, area 200, rawWidth 170, three groups give at
+        // most (200-10-170)/2 = 10 per gap.
+        var spacing = order.Length < 2 ? 0 : Math.Clamp((extraRight - extraLeft - rawWidth) / (order.Length - 1), 0, Math.Max(0, (area.Width - 2 * inset - rawWidth) / (order.Length - 1)));
+        var width = rawWidth + spacing * (order.Length - 1);
+
+        // Centring uses the real body bounds of the first and last group, not the hull sizes, so
+        // the visible row sits in the middle.
+        var left = prepared[order[0]].Model.Shapes.Min(shape => shape.Body.Bounds.Left);
+        var right = width - prepared[order[^1]].Model.Size.Width + prepared[order[^1]].Model.Shapes.Max(shape => shape.Body.Bounds.Right);
+        var centered = area.Left + (area.Width - (right - left)) / 2 - left;
+        foreach (var index in order)
+        {
+            var choice = prepared[index];
+            // Each group is lifted so its lowest body edge lands on the baseline, 10 mm above the
+            // board edge at preview scale.
+            var top = choice.Model.Shapes.Max(shape => shape.Body.Bounds.Bottom);
+            var origin = new Point(centered, baseline - top);
+            var move = new Matrix(1, 0, 0, 1, origin.X, origin.Y);
+            // Every shape must lie inside the board outline, within 0.005 absolute tolerance; for
+            // a shaped board this can fail even when the width check passed.
+            if (choice.Model.Shapes.Any(shape => !material.FillContains(shape.Body, 0.005, System.Windows.Media.ToleranceType.Absolute))) return false;
+            AssignPlacement(choices[index], choice, origin);
+            centered += choice.Model.Size.Width + spacing;
+        }
+
+        var upperItems = proposed.Keys.Where(item => IsAutomaticObject(board, item) && !bottom.Contains(item)).ToHashSet();
+        // With nothing left to place above, this path reports failure.
+        if (upperItems.Count == 0) return false;
+        var overlaps = new ArrangementContourCollision(scale, ContourGeometry, item => angles[item],
+            item => item.Shapes.Max(shape => shape.ExtraFramePartWidthMm ?? 0));
+        foreach (var item in bottom)
+        {
+            if (board.Labels.Any(label => RotatedArea(item, proposed[item]).IntersectsWith(new Rect(label.Left, label.Top, label.Width, label.Height))))
+                return false;
+            foreach (var other in board.Objekte.Where(value => value != item))
+            {
+                // Items in the same touch group or cut group may overlap, so those pairs are not
+                // checked.
+                if (item.TouchGroup is { } group && other.TouchGroup == group) continue;
+                if (item.CutGroup is { } cutGroup && other.CutGroup == cutGroup) continue;
+                if (!item.IgnoreObjectConflicts && !other.IgnoreObjectConflicts && overlaps.Overlaps(item, other)) return false;
+            }
+        }
+
+        var upper = PlacementGroups(board, upperItems).ToArray();
+        // Upper items may be rotated, unlike the bottom row, but still exclude through cuts,
+        // finger recesses and interior cutouts.
+        if (upper.Any(group => group.Any(item => item.IsThroughCut || item.IsFingerRecess || item.InteriorCutouts.Count > 0))) return false;
+        var upperChoices = upper.Select(group => ClosedFootprintPacking.BestRotation(group, ClosedFootprintPacking.DefaultRotationStepDegrees)).ToArray();
+        var upperPrepared = upperChoices.Select(choice => new PreparedChoice(choice, IntelligentBoardArrangement.ClosedHull(choice.Shapes, ClosedFootprintPacking.TouchClearanceMm * 2))).ToArray();
+        // Everything not being packed, including the bottom row just placed, plus every label,
+        // counts as an obstacle.
+        var obstacles = board.Objekte.Where(item => !upperItems.Contains(item)).Select(item => (Geometry)MainWindow.RotatedArea(item, proposed[item]))
+            .Concat(board.Labels.Select(label => new RectangleGeometry(new Rect(label.Left, label.Top, label.Width, label.Height)))).ToArray();
+        var blocks = upperPrepared.Select((choice, index) => new IntelligentBoardArrangement.Block($"upper-{index}", choice.Shift, choice.Model.Size, [.. choice.Model.Shapes], choice.Model.EdgeInset)).ToArray();
+        var layout = IntelligentBoardArrangement.Arrange(area, material, blocks, obstacles, 750, true);
+        // Partial packing counts as failure; every block must be placed.
+        if (layout.Placed != layout.Total) return false;
+        foreach (var placement in layout.Positions)
+            AssignPlacement(upperChoices[placement.Block], upperPrepared[placement.Block], placement.Origin);
+        var upperBounds = upper.Select(ContourGeometry).ToArray();
+        // Each detected row of upper items is shifted horizontally as a unit so it sits centred on
+        // the board.
+        foreach (var row in ExistingSelectionGrid.Detect(upperBounds, scale).Rows)
+        {
+            var rowBounds = row.Select(index => upperBounds[index]).Aggregate(Rect.Union);
+            var direction = area.Left + (area.Width - rowBounds.Width) / 2 - rowBounds.Left;
+            foreach (var index in row)
+                foreach (var item in upper[index])
+                {
+                    var shifted = ContourGeometry(item);
+                    shifted.Offset(direction, 0);
+                    trial[item] = shifted;
+                }
+        }
+        // The stationary check has no extra frame width and applies even to items that ignore
+        // object conflicts; the active check adds frame parts and honours that flag.
+        var stationaryGrid = new ArrangementContourCollision(scale, ContourGeometry, item => angles[item], null);
+        var activeGrid = new ArrangementContourCollision(scale, ContourGeometry, item => angles[item],
+            item => item.Shapes.Max(shape => shape.ExtraFramePartWidthMm ?? 0));
+        foreach (var item in upperItems)
+        {
+            // Clearance to the board edge is at least 10 mm, or 5 mm more than the item frame when
+            // that is larger, converted by the preview scale.
+            var clearance = Math.Max(10, 5 + BoardClearanceCheck.ObjectFrameMm(item)) * scale;
+            if (!material.FillContains(BoardClearanceCheck.Expand(stationaryGrid.GeometryOf(item), clearance, scale), 0.005, System.Windows.Media.ToleranceType.Absolute)
+                || board.Labels.Any(label => MainWindow.ContoursOverlap(item, trial[item], new Rect(label.Left, label.Top, label.Width, label.Height)))) return false;
+            foreach (var other in board.Objekte)
+                if (other != item && !other.IsFingerRecess && !other.IsThroughCut
+                    && (item.TouchGroup is not { } group || other.TouchGroup != group)
+                    && (item.CutGroup is not { } cutGroup || other.CutGroup != cutGroup)
+                    && (stationaryGrid.Overlaps(item, other) || !item.IgnoreObjectConflicts && !other.IgnoreObjectConflicts && activeGrid.Overlaps(item, other))) return false;
+        }
+        foreach (var (item, rect) in trial)
+            proposed[item] = rect;
+        return true;
+    }
+}
