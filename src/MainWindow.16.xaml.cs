@@ -10,7 +10,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using System.Text.Json;
-using ShadowBoardDesigner.Models;
 using ShadowBoardDesigner.Services;
 using ShadowBoardDesigner.ViewModels;
 using Point = System.Windows.Point;

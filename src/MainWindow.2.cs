@@ -14,7 +14,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using ShadowBoardDesigner.Models;
 using ShadowBoardDesigner.Services;
 using ShadowBoardDesigner.ViewModels;
 using LayoutState = ShadowBoardDesigner.ViewModels.MainWindowViewModel.LayoutState;

@@ -2,8 +2,6 @@ using Microsoft.Win32;
 using PdfSharp.Drawing;
 using PdfSharp.Fonts;
 using PdfSharp.Pdf;
-using ShadowBoardDesigner.Constructors;
-using ShadowBoardDesigner.Models;
 using ShadowBoardDesigner.Services;
 using ShadowBoardDesigner.ViewModels;
 using System.Globalization;

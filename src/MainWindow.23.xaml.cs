@@ -58,25 +58,4 @@ public partial class MainWindow : Window
     /// editor so the label can be created from it later.
     /// </summary>
     private sealed record LabelEntry(BoardViewModel Board, Point Position, TextBox Editor, BoardLabelKind Kind, bool Filled, int DepthMm);
-
-    private sealed partial record MeasureLabelDrag(
-        BoardViewModel Board,
-        BoardDepthLabel Label,
-        DepthLabelBadge Badge,
-        FrameworkElement Presenter,
-        Canvas Canvas,
-        Point Start,
-        Point ScreenStart,
-        TranslateTransform Preview,
-        bool Editable,
-        bool Resizing,
-        ScaleTransform Scale)
-    {
-        /// <summary>
-        /// Moved and Length change while the drag is in progress, so they are settable rather than
-        /// fixed by the constructor.
-        /// </summary>
-        public bool Moved { get; set; }
-        public double Length { get; set; }
-    }
 }

@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
-using ShadowBoardDesigner.Models;
 using ShadowBoardDesigner.Services;
 using ShadowBoardDesigner.ViewModels;
 using System.IO;

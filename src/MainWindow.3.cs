@@ -6,9 +6,9 @@ using PdfSharp.Pdf.Annotations;
 using PdfSharp.Pdf.Content;
 using PdfSharp.Pdf.Content.Objects;
 using PdfSharp.Drawing;
-using ShadowBoardDesigner.Models;
 using ShadowBoardDesigner.Services;
 using ShadowBoardDesigner.ViewModels;
+using System.Windows;
 using System.Text; using WpfBrushes = System.Windows.Media.Brushes;
 using Point = System.Windows.Point;
 

@@ -308,8 +308,6 @@ public partial class MainWindow : Window
 
     }
 
-    private sealed record FloatingCommand(string Id, double X, double Y);
-
     private sealed partial record GeometrySession(
         BoardViewModel Board,
         GeometryTool Tool,

@@ -12,10 +12,8 @@ using System.Windows.Shapes;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Threading.Tasks;
-using ShadowBoardDesigner.Models;
 using ShadowBoardDesigner.Services;
 using ShadowBoardDesigner.ViewModels;
-using PageSize=ShadowBoardDesigner.Models.PageSize;
 using ControlTemplate=System.Windows.Controls.ControlTemplate;
 
 namespace ShadowBoardDesigner;

@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
-using ShadowBoardDesigner.Controls;
 using ShadowBoardDesigner.Services;
 using ShadowBoardDesigner.ViewModels;
 

@@ -1,8 +1,4 @@
 using Microsoft.Win32;
-using ShadowBoardDesigner.Exports;
-using ShadowBoardDesigner.CuttingMat;
-using ShadowBoardDesigner.Localization;
-using ShadowBoardDesigner.Presentation;
 using ShadowBoardDesigner.Services;
 using ShadowBoardDesigner.ViewModels;
 using System.IO;

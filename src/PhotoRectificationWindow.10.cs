@@ -1,11 +1,7 @@
 using Microsoft.Win32;
 using PdfSharp.Pdf;
 using ShadowBoardDesigner.Services;
-using ShadowBoardDesigner.Services.BinaryPolygonRecognition;
-using ShadowBoardDesigner.Services.Geometry;
-using ShadowBoardDesigner.Services.Geometry.Prelay;
-using ShadowBoardDesigner.Services.Migration;
-using ShadowBoardDesigner.Services.PhotoPreprocessing;
+using static ShadowBoardDesigner.Services.BinaryPolygonRecognition;
 using ShadowBoardDesigner.ViewModels;
 using System.Buffers;
 using System.Collections.Immutable;

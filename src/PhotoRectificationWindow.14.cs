@@ -10,34 +10,6 @@ using static ShadowBoardDesigner.Services.BinaryPolygonRecognition;
 namespace ShadowBoardDesigner;
 
 internal sealed partial class PhotoRectificationWindow : Window {
-    private readonly Canvas _canvas;
-    private readonly TextBlock _status;
-    private RectifiedPhoto _corrected;
-    private readonly HashSet<int> _frameSelection;
-    private bool[] _hiddenObjectFills;
-    private bool[] _useMatColor;
-    private bool _busy { get; set; }
-    private double CutOverlapMm { get; }
-    private int SelectedObject { get; set; }
-    private Vector[] _objectOffsets;
-    private int _nextPhotoObjectId;
-    private int[] _objectIds;
-    private double[] _cornerRadii;
-    private (int Index, Point? First)? _cut;
-    private readonly CutPlacementPreview _cutPlacement;
-    private readonly List<CopiedObject> _copiedObjects;
-    private int[] _objectDepths;
-    private bool[] _depthWasEdited;
-    private int _maximumDepth;
-    private int _framedObject;
-    private IReadOnlyList<RecognizedObject> _recognizedObjects;
-    private double[] _objectScales;
-    private double[] _heightRatios;
-    private bool _showCorrected = true;
-    private CutTargetSelection<int>? _photoCutTargets;
-    private readonly List<Point> _photoCutPoints = [];
-    private readonly PastePointerPosition _pastePointer;
-
     private void CutAt(Point point, bool finish = false) {
         if (_cut is not { } cutState) {
             return;

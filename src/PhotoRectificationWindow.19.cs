@@ -24,7 +24,6 @@ using System.Windows.Threading;
 using System.Windows.Media.Animation;
 using PdfSharp.Drawing;
 using PdfSharp.Pdf;
-using ShadowBoardDesigner.Models;
 using ShadowBoardDesigner.Services;
 using static ShadowBoardDesigner.Services.BinaryPolygonRecognition;
 

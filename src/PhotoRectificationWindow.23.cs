@@ -93,7 +93,7 @@ internal sealed partial class PhotoRectificationWindow : Window
         if (!snap.HasMatch || snap.Owner is not int target) { _status.Text = "Kreis über eine Polygonkontur führen und zum Starten links klicken."; return; }
         try
         {
-            var plan = new DirectionalContourBrush(ObjectOutline(target), ObjectTransform(target).Value, point,
+            var plan = new TaubinContourBrush(ObjectOutline(target), ObjectTransform(target).Value, point,
                 _smoothWidth.Value, _smoothAmount.Value, photo.MmPerPixel, new Rect(0, 0, _canvas.Width, _canvas.Height));
             _smoothStroke = new SmoothingStroke(target, _recognizedObjects[target], photo, plan, ObjectTransform(target).Value);
         }

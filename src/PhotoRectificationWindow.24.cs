@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using ShadowBoardDesigner.Domain;
 using ShadowBoardDesigner.Services;
 using Timer = System.Windows.Threading.DispatcherTimer;
 

@@ -18,7 +18,6 @@ using Windows.Storage.Streams;
 using PdfSharp.Drawing;
 using PdfSharp.Fonts;
 using PdfSharp.Pdf;
-using ShadowBoardDesigner.Domain;
 using ShadowBoardDesigner.Services;
 using Colors = System.Windows.Media.Colors;
 using Image = System.Windows.Controls.Image;

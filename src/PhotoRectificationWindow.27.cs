@@ -310,7 +310,7 @@ internal sealed partial class PhotoRectificationWindow : Window
         Color.FromArgb(255, 107, 143, 172),
         Color.FromArgb(255, 157, 121, 93));
 
-    private void LeavePhotoSession()
+    private void FinishLeavingPhotoSession()
     {
         try
         {

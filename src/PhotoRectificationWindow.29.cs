@@ -7,7 +7,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using ShadowBoardDesigner.Services;
-using ShadowBoardDesigner.Services.BinaryPolygonRecognition;
+using static ShadowBoardDesigner.Services.BinaryPolygonRecognition;
 
 namespace ShadowBoardDesigner;
 

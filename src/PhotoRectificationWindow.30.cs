@@ -4,8 +4,7 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Microsoft.Win32;
 using ShadowBoardDesigner.Services;
-using ShadowBoardDesigner.Services.BinaryPolygonRecognition;
-using ShadowBoardDesigner.Views;
+using static ShadowBoardDesigner.Services.BinaryPolygonRecognition;
 using Size = System.Windows.Size;
 using Windows = System.Windows;
 using Color = System.Windows.Media.Color;
@@ -48,23 +47,6 @@ namespace ShadowBoardDesigner
         }
         private sealed partial record PhotoMeasureLabelDrag;
 
-        /// <summary>
-        /// Captures everything needed to restore one object on undo, including per-badge font sizes
-        /// and anchor points.
-        /// </summary>
-        private sealed record ItemSnapshot(
-            int Id,
-            RecognizedObject Shape,
-            ReferenceCorner Offset,
-            double Scale,
-            double HeightRatio,
-            bool Hidden,
-            bool MatColor,
-            int Depth,
-            bool DepthEdited,
-            double Radius,
-            IReadOnlyDictionary<string, double> BadgeFonts,
-            IReadOnlyDictionary<string, StoredBoardPoint> BadgeAnchors);
         /// <summary>
         /// Pauses object redraws while it is alive; intended for a using block so the pause is
         /// always released.
@@ -137,7 +119,7 @@ namespace ShadowBoardDesigner
             int Index,
             RecognizedObject Shape,
             RectifiedPhoto Photo,
-            DirectionalContourBrush Plan,
+            TaubinContourBrush Plan,
             Matrix Pose)
         {
             /// <summary>
@@ -173,12 +155,5 @@ namespace ShadowBoardDesigner
             internal double? TargetLength { get; set; }
             internal System.Windows.Media.PathGeometry? ReferenceCenterline { get; set; }
         }
-
-        private sealed partial record StampMove(
-            int ObjectId,
-            RecognizedObject Shape,
-            System.Windows.Point Start,
-            System.Windows.Vector Offset,
-            System.Windows.Vector Delta);
     }
 }

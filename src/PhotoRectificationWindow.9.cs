@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using ShadowBoardDesigner.Models;
 using ShadowBoardDesigner.Services;
 using UserControl = System.Windows.Controls.UserControl;
 

@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using ShadowBoardDesigner.Services;
-using ShadowBoardDesigner.Services.BinaryPolygonRecognition;
+using static ShadowBoardDesigner.Services.BinaryPolygonRecognition;
 
 namespace ShadowBoardDesigner;
 

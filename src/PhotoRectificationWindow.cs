@@ -8,9 +8,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using ShadowBoardDesigner.Components;
-using ShadowBoardDesigner.Dialogs;
-using ShadowBoardDesigner.Plugins;
 using ShadowBoardDesigner.Services;
 using ShadowBoardDesigner.ViewModels;
 
@@ -174,7 +171,7 @@ internal sealed partial class PhotoRectificationWindow : Window
     private readonly Button _undoObjectEdit, _redoObjectEdit, _copyObject, _pasteObject, _confirmSelectedDepths, _cutObject, _fillNarrowContour, _subtractShape, _mergeShape;
     private readonly ToggleButton _trimSegment;
     private readonly Slider _cutOverlap;
-    private (int targetId, Point? start)? _cut;
+    private (int Index, Point? First)? _cut;
     private readonly CutPlacementPreview _cutPlacement;
     private readonly List<CopiedObject> _copiedObjects = new();
     private int[] _objectDepths;
@@ -248,7 +245,7 @@ internal sealed partial class PhotoRectificationWindow : Window
     private Expander _contourCorrectionFolder;
     private bool _leavingPhotoSession;
     private bool _correctionNodeLimitReached;
-    private CutTargetSelection<int> _photoCutTargets;
+    private CutTargetSelection<int>? _photoCutTargets;
     private readonly List<Point> _photoCutPoints = new();
     private Button _resetErasure;
     private readonly CheckBox _alignFloatingButtons;

@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
-using ShadowBoardDesigner.Models;
 using ShadowBoardDesigner.ViewModels;
 
 namespace ShadowBoardDesigner.Services;

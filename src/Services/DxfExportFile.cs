@@ -1,7 +1,6 @@
 using System.IO.Compression;
 using System.Text.Json;
 using System.Windows;
-using ShadowBoardDesigner.Models;
 
 namespace ShadowBoardDesigner.Services;
 

@@ -1,4 +1,3 @@
-using ShadowBoardDesigner.Views;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Windows;

@@ -1,5 +1,4 @@
 using System.Windows;
-using ShadowBoardDesigner.Design;
 
 namespace ShadowBoardDesigner.Services;
 

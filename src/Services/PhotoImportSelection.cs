@@ -1,4 +1,3 @@
-using ShadowBoardDesigner.Geometry;
 
 namespace ShadowBoardDesigner.Services;
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Text.Json;
-using ShadowBoardDesigner.Models;
 
 namespace ShadowBoardDesigner.Services;
 

@@ -1,5 +1,4 @@
 using System.Windows;
-using ShadowBoardDesigner.Models;
 
 namespace ShadowBoardDesigner.Services;
 

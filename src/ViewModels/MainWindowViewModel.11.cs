@@ -1,7 +1,6 @@
 using Microsoft.Win32;
 using PdfSharp.Pdf;
 using ShadowBoardDesigner.Services;
-using ShadowBoardDesigner.Services.BoardScan;
 using System.IO;
 using System.Text.Json;
 using System.Windows;

@@ -404,11 +404,4 @@ public sealed partial class MainWindowViewModel : ObservableObject
         StoredBoardLine[] Lines);
 
     private sealed record ExportConflict(int[] Objects, bool BoardCollision, Geometry[] Locations);
-
-    private sealed partial record ExportPreparation(
-        Services.ProjectState State,
-        System.Collections.Generic.IReadOnlyList<Services.DxfExportFile> Files,
-        Services.ApprovalBoardImage.Snapshot[] ApprovalImages,
-        ExportConflict[] Conflicts,
-        System.Collections.Generic.IReadOnlyList<string> Labels);
 }

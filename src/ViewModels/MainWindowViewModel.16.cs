@@ -1,10 +1,7 @@
 using PdfSharp.Pdf;
 using PdfSharp.Drawing;
 using ShadowBoardDesigner.Services;
-using ShadowBoardDesigner.Services.Contour;
-using ShadowBoardDesigner.Services.Parametric;
 using ShadowBoardDesigner.ViewModels;
-using ShadowBoardDesigner.Views;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;

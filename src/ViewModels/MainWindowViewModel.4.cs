@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using ShadowBoardDesigner.Commands;
 using ShadowBoardDesigner.Services;
 using WPoint = System.Windows.Point;
 using WpfBrush = System.Windows.Media.Brush;

@@ -10,7 +10,6 @@ using Microsoft.Win32;
 using PdfSharp.Drawing;
 using PdfSharp.Fonts;
 using PdfSharp.Pdf;
-using ShadowBoardDesigner.Fonts;
 using ShadowBoardDesigner.Services;
 using WMedia = System.Windows.Media;
 

@@ -2,7 +2,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using ShadowBoardDesigner.Services;
-using ShadowBoardDesigner.Views;
 using System.Windows;
 using System.Windows.Threading;
 
