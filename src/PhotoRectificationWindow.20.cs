@@ -128,7 +128,7 @@ internal sealed partial class PhotoRectificationWindow : Window
         if(_closed||_original is null||_photoReference is null)return null;
         // The directory may not exist yet; CreateDirectory does nothing when it does.
         Directory.CreateDirectory(directory);
-        var file=Path.Combine(directory,"Objektbearbeitung.torsalorfoto");
+        var file=Path.Combine(directory,"Objektbearbeitung.boarditfoto");
         var (state,items)=CapturePhotoEdit(_photoReference);
         // An already stored photo image is reused only when no save is running and both the
         // original and the corrected bitmap are the same instances that were last saved; otherwise
@@ -147,7 +147,7 @@ internal sealed partial class PhotoRectificationWindow : Window
         // reuse check below then sees the finished save's recorded paths.
         if(_photoSaveTask is { IsCompleted: false }task)await task;
         if(_closed||_original is null||_photoReference is null)return null;
-        var path=Path.Combine(directory,"Objektbearbeitung.torsalorfoto");
+        var path=Path.Combine(directory,"Objektbearbeitung.boarditfoto");
         var (state,items) =CapturePhotoEdit(_photoReference);
         var source=FrozenBitmap(_original);
         var corrected=_corrected?.Image is {} correctedImage ? FrozenBitmap(correctedImage) : null;

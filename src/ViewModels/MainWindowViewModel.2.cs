@@ -47,7 +47,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             var directory = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 AppDistribution.ProfileDirectoryName, "project-cache", Guid.NewGuid().ToString("N"));
-            var path = Path.Combine(directory, "Objektbearbeitung.torsalorfoto");
+            var path = Path.Combine(directory, "Objektbearbeitung.boarditfoto");
             await Task.Run(() =>
             {
                 Directory.CreateDirectory(directory);
@@ -152,7 +152,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 {
                     BoardProjectData.DirectoryPath(folder), folder
                 }).Distinct(StringComparer.OrdinalIgnoreCase))
-                foreach (var name in new[] { "Objektbearbeitung.torsalorfoto", "Bearbeitung.torsalorfoto" })
+                foreach (var name in new[] { "Objektbearbeitung.boarditfoto", "Bearbeitung.boarditfoto" })
                 {
                     var candidate = Path.Combine(folder, name);
                     if (!File.Exists(candidate)) continue;
