@@ -46,7 +46,7 @@ public class CustomerRulesTests
     [Fact]
     public void ManufacturingStaysRefusedInTheCustomerTestBuild()
     {
-        Assert.ThrowsAny<Exception>(AppDistribution.RequireManufacturing);
+        Assert.Throws<InvalidOperationException>(AppDistribution.RequireManufacturing);
         Assert.Equal("TorsaLor-Kundentest", AppDistribution.ProfileDirectoryName);
     }
 
