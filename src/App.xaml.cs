@@ -83,7 +83,7 @@ public partial class App : Application
         // required VAT ID.
         if (cached is null || mainModel.CustomerDetails is { MissingRequiredVatId: true })
         {
-            var welcome = new CustomerWelcomeWindow(mainModel, showRecentCustomers: true) { WindowStartupLocation = WindowStartupLocation.CenterScreen };
+            var welcome = new CustomerWelcomeWindow(mainModel, atStartup: true) { WindowStartupLocation = WindowStartupLocation.CenterScreen };
             MainWindow = welcome;
             if (welcome.ShowDialog() != true) { Shutdown(); return; }
         }

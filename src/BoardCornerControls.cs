@@ -31,7 +31,7 @@ public sealed class BoardCornerControls : StackPanel
             }
         };
         corners.SetBinding(Selector.SelectedValueProperty,
-            new Binding(nameof(Services.BoardEditingOperations.BoardCornerChamfer)) { Mode = BindingMode.TwoWay });
+            new Binding(nameof(ViewModels.BoardViewModel.BoardCornerChamfer)) { Mode = BindingMode.TwoWay });
         Children.Add(corners);
         var size = new TextBox
         {
@@ -39,7 +39,7 @@ public sealed class BoardCornerControls : StackPanel
             Margin = new Thickness(4, 0, 0, 0),
             VerticalContentAlignment = VerticalAlignment.Center
         };
-        size.SetBinding(TextBox.TextProperty, new Binding(nameof(Services.BoardEditingOperations.BoardCornerSizeMm))
+        size.SetBinding(TextBox.TextProperty, new Binding(nameof(ViewModels.BoardViewModel.BoardCornerSizeMm))
         { Mode = BindingMode.TwoWay, UpdateSourceTrigger = UpdateSourceTrigger.LostFocus, ValidatesOnExceptions = true,
           StringFormat = "0.###" });
         // Do not let the enclosing dialog consume Enter before the explicit source update runs.

@@ -421,6 +421,42 @@ public partial class MainWindow : Window
             }
         }
         dialog.Loaded += CenterOnce;
+        const string BoldInputMessage = "Fettschrift ein- oder ausschalten.";
+        // A three-state box left undecided gives no bold value.
+        static bool TryReadBoldInput(bool? isChecked, out bool value)
+        {
+            value = isChecked == true;
+            return isChecked.HasValue;
+        }
+        // The entered text, height and rotation replace those of the initial label; position,
+        // kind and vector outline carry over. Numbers are read in the culture they are shown in.
+        bool TryReadStoredLabel(string textValue, string heightValue, string rotationValue,
+            out StoredBoardLabel label, out string validationError)
+        {
+            label = initial;
+            var trimmed = textValue.Trim();
+            if (trimmed.Length == 0)
+            {
+                validationError = "Gib einen Beschriftungstext ein.";
+                return false;
+            }
+            if (!double.TryParse(heightValue, System.Globalization.NumberStyles.Float,
+                    System.Globalization.CultureInfo.CurrentCulture, out var heightMm)
+                || !double.IsFinite(heightMm) || heightMm <= 0)
+            {
+                validationError = "Gib eine Höhe größer als 0 mm ein.";
+                return false;
+            }
+            if (!double.TryParse(rotationValue, System.Globalization.NumberStyles.Float,
+                    System.Globalization.CultureInfo.CurrentCulture, out var degrees) || !double.IsFinite(degrees))
+            {
+                validationError = "Gib einen Drehwinkel in Grad ein.";
+                return false;
+            }
+            label = initial with { Text = trimmed, Height = heightMm, Rotation = degrees };
+            validationError = "";
+            return true;
+        }
         confirm.Click += (_, _) =>
         {
             bool parsedBold = initial.Bold;
@@ -443,8 +479,7 @@ public partial class MainWindow : Window
                 Bold = parsedBold,
                 Kind = kind.SelectedIndex == 1 ? BoardLabelKind.Auxiliary : BoardLabelKind.Laser,
                 Filled = fill.SelectedIndex == 1,
-                VectorPath = initial.VectorPath,
-                VectorBounds = initial.VectorBounds
+                VectorPath = initial.VectorPath
             };
             try
             {

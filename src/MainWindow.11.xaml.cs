@@ -81,13 +81,12 @@ public partial class MainWindow : Window
             var localEnd = transform.Transform(trimmedEnd);
             var path = new LineGeometry(localStart, localEnd);
             var polygons = item.Polygone.ToArray();
-            // The first polygon whose material holds the trimmed segment with at least 2 mm of
-            // contour depth receives the line; array order decides between overlapping polygons.
-            int index = Array.FindIndex(polygons, polygon => DrawingPath.MaterialContainsModelPoint(
-                polygon.Profilkontur.IsEmpty ? polygon.Kontur : path, polygon.Profilkontur,
-                polygon.Kontur, new Point(path.StartPoint.X + path.EndPoint.X,
-                                          path.StartPoint.Y + path.EndPoint.Y))
-                && ArrangementMath.LocalSegmentFitsContour(localStart, localEnd, polygon.Kontur, 2));
+            // The first polygon whose contour holds the whole trimmed segment and which is milled
+            // at least 2 mm deep receives the line; array order decides between overlapping
+            // polygons. The segment is widened to a thin strip so containment is tested as an area.
+            var strip = path.GetWidenedPathGeometry(new Pen(Brushes.Black, 0.01));
+            int index = Array.FindIndex(polygons, polygon => item.WithEffectiveDepth(polygon).DepthMm >= 2
+                && polygon.Contour.Geometry().FillContains(strip, 0.005, ToleranceType.Absolute));
             if (index < 0)
             {
                 model.Status = "Die gekürzte Linie muss vollständig in einer Objektkontur mit mindestens 2 mm Tiefe liegen.";
@@ -118,9 +117,7 @@ public partial class MainWindow : Window
         // topmost object whose profile contour or outline contains the point.
         var target = session.Object ?? HitGeometryObject(session.Board, point, null) ??
                      session.Board.Objekte.Reverse().FirstOrDefault(item =>
-                         (item.Polygone.Length > 0 ? item.Polygone.Select(polygon => polygon.Profilkontur.IsEmpty ? polygon.Kontur : polygon.Profilkontur)
-                             : [item.Kontur]).Any(contour => DrawingPath.MaterialContainsModelPoint(
-                                 contour, Geometry.Empty, Geometry.Empty, point)));
+                         BoardRecessProfile.InBoardMm(item, session.Board.VorschauSkalierung).FillContains(point));
         if (target is null) { model.Status = "Die Spanbrechlinie innerhalb eines Objekts beginnen."; return; }
         // The screen position is kept so a click-release on the start point is not taken as the
         // end point by the 4-pixel check below.
@@ -179,6 +176,83 @@ public partial class MainWindow : Window
             item => item.Rotation, frameMargin);
         var originalOverlaps = new Dictionary<(ObjectViewModel, ObjectViewModel, bool), double>();
         var originalOutside = new Dictionary<ObjectViewModel, double>();
+        // The current contour rectangle of an object, in preview units.
+        Rect ContourBounds(ObjectViewModel item) => new(item.DisplayX, item.DisplayY, item.DisplayWidth, item.DisplayHeight);
+        // The object frame less 0.15 mm, never negative, in preview units; objects that ignore
+        // conflicts keep no frame.
+        double frameMargin(ObjectViewModel item) =>
+            item.IgnoreObjectConflicts ? 0 : Math.Max(0, BoardClearanceCheck.ObjectFrameMm(item) - 0.15) * scale;
+        // Only placements that move an object by more than 0.001 mm or turn it by more than
+        // 0.001° are applied.
+        bool keepsPlacement(KeyValuePair<ObjectViewModel, (Point Position, double Rotation, Rect Contour)> entry) =>
+            (entry.Value.Position - new Point(entry.Key.X, entry.Key.Y)).Length > 0.001 * scale
+            || Math.Abs(entry.Value.Rotation - entry.Key.Rotation) > 0.001;
+        double OverlapArea(Geometry first, Geometry second) =>
+            Geometry.Combine(first, second, GeometryCombineMode.Intersect, null, 0.001 * scale, ToleranceType.Absolute)
+                .GetArea(0.001 * scale, ToleranceType.Absolute);
+        // The area of a shape that lies outside the material.
+        double OutsideArea(Geometry shape) =>
+            Geometry.Combine(shape, material, GeometryCombineMode.Exclude, null, 0.001 * scale, ToleranceType.Absolute)
+                .GetArea(0.001 * scale, ToleranceType.Absolute);
+        // An overlap counts as a conflict; when conflicts may be reduced or translations are
+        // coordinated, it only counts when it grows by more than 0.001 mm² compared with the start.
+        bool Overlaps(ArrangementContourCollision current, ArrangementContourCollision original,
+            ObjectViewModel first, ObjectViewModel second, bool frame)
+        {
+            if (!current.Overlaps(first, second)) return false;
+            if (!coordinateTranslations && !allowReducingConflicts) return true;
+            var key = (first, second, frame);
+            if (!originalOverlaps.TryGetValue(key, out double overlap))
+                originalOverlaps[key] = overlap = OverlapArea(original.GeometryOf(first), original.GeometryOf(second));
+            return OverlapArea(current.GeometryOf(first), current.GeometryOf(second)) > overlap + 0.001 * scale * scale;
+        }
+        // Tests the poses together with everything accepted so far; the first object that breaks
+        // a rule (board edge clearance, labels, other contours or frames) rejects the whole trial.
+        bool placementFits((ObjectViewModel Object, (Point Position, double Rotation, Rect Contour) Pose)[] trialPoses)
+        {
+            var trial = new Dictionary<ObjectViewModel, (Point Position, double Rotation, Rect Contour)>(accepted);
+            foreach (var (hit, pose) in trialPoses) trial[hit] = pose;
+            Rect TrialBounds(ObjectViewModel item) => trial.TryGetValue(item, out var pose)
+                ? new Rect(pose.Position + (Vector)pose.Contour.TopLeft, pose.Contour.Size) : ContourBounds(item);
+            double TrialAngle(ObjectViewModel item) => trial.TryGetValue(item, out var pose) ? pose.Rotation : item.Rotation;
+            var contours = new ArrangementContourCollision(scale, TrialBounds, TrialAngle);
+            var frames = new ArrangementContourCollision(scale, TrialBounds, TrialAngle, frameMargin);
+            foreach (var item in trial.Keys)
+            {
+                // With coordinated translations, objects that did not move are not checked again.
+                if (coordinateTranslations && (trial[item].Position - new Point(item.X, item.Y)).Length < 1e-6 * scale) continue;
+                // Finger recesses need no margin; edge recesses and boards that allow going
+                // outside skip the material check.
+                double margin = item.IsFingerRecess ? 0 : Math.Max(10, 5 + BoardClearanceCheck.ObjectFrameMm(item)) * scale;
+                Geometry? clearance = allowOutsideBoard || item.IsFingerRecess && item.IsEdgeRecess ? null
+                    : BoardClearanceCheck.Expand(contours.GeometryOf(item), margin, scale);
+                if (clearance is not null && !material.FillContains(clearance, 0.005 * scale, ToleranceType.Absolute))
+                {
+                    if (!coordinateTranslations && !allowReducingConflicts) return false;
+                    if (!originalOutside.TryGetValue(item, out double outside))
+                        originalOutside[item] = outside = OutsideArea(
+                            BoardClearanceCheck.Expand(initialContours.GeometryOf(item), margin, scale));
+                    if (OutsideArea(clearance) > outside + 0.001 * scale * scale) return false;
+                }
+                var bounds = TrialBounds(item);
+                if (board.Labels.Any(label => bounds.IntersectsWith(new Rect(label.Left, label.Top, label.Width, label.Height))))
+                    return false;
+                foreach (var other in board.Objekte)
+                {
+                    // Objects moving together, finger recesses, through cuts and members of the
+                    // same touch or cut group never collide.
+                    if (ReferenceEquals(other, item) || moveTogether && trial.ContainsKey(other)
+                        || other.IsFingerRecess || other.IsThroughCut
+                        || item.TouchGroup is { } touch && touch == other.TouchGroup
+                        || item.CutGroup is { } cut && cut == other.CutGroup) continue;
+                    if (Overlaps(contours, initialContours, item, other, false)
+                        || RespectArrangementFrames && !item.IgnoreObjectConflicts && !other.IgnoreObjectConflicts
+                            && Overlaps(frames, initialFrames, item, other, true))
+                        return false;
+                }
+            }
+            return true;
+        }
         try
         {
             // Each placement group is placed on its own unless everything moves together; the
@@ -199,8 +273,30 @@ public partial class MainWindow : Window
                 // members keep their relative layout.
                 double turn = requested[group[0]].Rotation - group[0].Rotation;
                 var rotatedPose = RotatedPlacements(start, center, turn)
-                    .ToDictionary(pose => pose.Object);
-                var shift = requested[group[0]].Position - rotatedPose[group[0]].Position;
+                    .ToDictionary(pose => pose.Item);
+                var shift = requested[group[0]].Position - rotatedPose[group[0]].Origin;
+                // A member whose requested turn differs from the group's common turn cannot be
+                // placed by it.
+                bool rotationDeviates(ObjectViewModel item) =>
+                    Math.Abs(requested[item].Rotation - (item.Rotation + turn)) > .001;
+                // The poses after a fraction of the move: coordinated translations move each
+                // object a fraction of the way to its own target, otherwise the group turns by the
+                // fraction of the common turn and shifts by the fraction of the common offset.
+                (ObjectViewModel Object, (Point Position, double Rotation, Rect Contour) Pose)[] poses(double fraction) =>
+                    coordinateTranslations
+                        ? [.. group.Select(item => (item, (new Point(item.X, item.Y) + (requested[item].Position - new Point(item.X, item.Y)) * fraction,
+                            item.Rotation + (requested[item].Rotation - item.Rotation) * fraction,
+                            item.BoundsAtRotation(item.Rotation + (requested[item].Rotation - item.Rotation) * fraction))))]
+                        : [.. RotatedPlacements(start, center, turn * fraction)
+                            .Select(pose => (pose.Item, (pose.Origin + shift * fraction, pose.Angle, pose.Bounds)))];
+                // The full move counts only when every member reaches its requested pose.
+                bool matchesAccepted() => poses(1).All(entry =>
+                    (entry.Pose.Position - requested[entry.Object].Position).Length <= .001 * scale
+                    && Math.Abs(entry.Pose.Rotation - requested[entry.Object].Rotation) <= .001);
+                // One scan step per millimetre of the longest move or degree of turn, at least one
+                // and at most 100 steps.
+                int stepCount() => (int)Math.Clamp(Math.Ceiling(Math.Max(Math.Abs(turn),
+                    poses(1).Max(entry => (entry.Pose.Position - new Point(entry.Object.X, entry.Object.Y)).Length) / scale)), 1, 100);
                 if (!coordinateTranslations && group.Any(rotationDeviates)) { stopped = true; break; }
                 if (coordinateTranslations && group.Any(item => double.Abs(item.X - requested[item].Position.X) > .0001 ||
                         double.Abs(item.Y - requested[item].Position.Y) > .0001))
@@ -251,7 +347,7 @@ public partial class MainWindow : Window
             hit.X = position.X; hit.Y = position.Y; hit.Rotation = rotation; hit.HideIdealFrame();
         }
         model.CommitLayoutEdit(layout);
-        ClearanceOverlay.ShowPlacement(board, applied.Select(entry => entry.Key), show: _rotationDrag is null);
+        ClearanceOverlay.ShowPlacement(board, applied.Select(entry => entry.Key), _rotationDrag is null);
         model.Status = $"{applied.Length} Objekt(e) {(coordinateTranslations ? "gemeinsam verteilt · " : "konfliktfrei angeordnet · ")}{(stopped ? "vor dem nächsten Konflikt bzw. am Suchlimit gestoppt · " : "")}Rückgängig möglich.";
         if (_rotationDrag is null) { BoardSurface.Focusable = true; BoardSurface.Focus(); }
         return true;

@@ -42,7 +42,7 @@ public partial class MainWindow : Window
             }
             else if (_recessFreehand && _recessPoints.Count > 0)
             {
-                var point = SnapRecessPlacement(BoardSurface.UnboundedBoardPoint(e.GetPosition(BoardSurface)), out _);
+                var point = SnapRecessPlacement(BoardSurface.UnboundedBoardPoint(e.GetPosition(BoardSurface)), out var _);
                 // Freehand points are only added 2 mm apart, up to 1024 points. This keeps mouse
                 // jitter and long strokes from flooding the point list. The preview is still
                 // queued on every move.
@@ -400,6 +400,11 @@ public partial class MainWindow : Window
         reticle.Children.Add(new System.Windows.Media.LineGeometry(screen + new System.Windows.Vector(0, size - 2), screen + new System.Windows.Vector(0, size + 4)));
         reticle.Freeze(); DrawRecessOverlay(reticle, null, Brushes.Black, 4); DrawRecessOverlay(reticle, null, Brushes.Yellow, 2);
     }
+
+    /// <summary>Adds one shape in screen coordinates to the recess overlay.</summary>
+    private void DrawRecessOverlay(System.Windows.Media.Geometry geometry, Brush? fill, Brush stroke, double thickness) =>
+        RecessOverlay.Children.Add(new System.Windows.Shapes.Path
+        { Data = geometry, Fill = fill, Stroke = stroke, StrokeThickness = thickness, IsHitTestVisible = false });
 
     /// <summary>
     /// Preview redraws are coalesced to at most one about every 33 ms, at Background priority, so

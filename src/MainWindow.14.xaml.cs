@@ -174,7 +174,7 @@ public partial class MainWindow : Window
                 // Finger and edge recesses are excluded from the movement limit, so they follow
                 // the clamped move without constraining it. If every object is a recess, the
                 // pivots stay unclamped.
-                var requiredMove = new BoardPhotoMovementLimit(board, movable, hardFrames: true).Clamp(requested);
+                var requiredMove = new BoardPhotoMovementLimit(board, movable, true).Clamp(requested, default);
                 changes = changes.Select(change => (change.Object, change.Pivot + requiredMove - requested,
                     change.Angle, change.ClearanceAnchor)).ToArray();
             }
@@ -193,7 +193,7 @@ public partial class MainWindow : Window
         }
         model.CommitLayoutEdit(rotationStart);
         model.Status = status;
-        ClearanceOverlay.ShowPlacement(board, changes.Select(change => change.Object), hardFrames: false);
+        ClearanceOverlay.ShowPlacement(board, changes.Select(change => change.Object), false);
         // During a drag the full clearance refresh is skipped; it is left until the drag ends.
         if (_rotationDrag is null) model.RefreshArrangementClearance(board);
     }

@@ -19,7 +19,7 @@ public partial class MainWindow : Window
     BoardLabelViewModel[] _cadLabels = Array.Empty<BoardLabelViewModel>();
     StoredBoardLine[] _cadLines = Array.Empty<StoredBoardLine>();
     readonly CancellationTokenSource _updateClosing = new();
-    readonly Dictionary<string, (Border, FloatingCommand)> _floatingCommands = new();
+    readonly Dictionary<string, (Border frame, FloatingCommand state)> _floatingCommands = new();
     readonly Dictionary<string, PersonalAction> _personalActions = new();
     (ObjectViewModel, Point)[] _dragGroup = Array.Empty<(ObjectViewModel, Point)>();
     readonly List<Point> _recessPoints = new();

@@ -222,26 +222,27 @@ namespace ShadowBoardDesigner
                 ShowInTaskbar = false };
             ok.Click += (_, _) => {
                 try {
-                    // The dimensions are rebuilt only for parametric figures. Otherwise the item
-                    // is edited where it is. Any parse error is shown in the dialog, and the
-                    // dialog stays open.
-                    var updated = item.Figure != null || double.Parse(length.Text) < 0 ||
-                        double.Parse(width.Text) < 0
-                        ? model.UpdateRecessDimensions(item, double.Parse(length.Text),
-                            double.Parse(width.Text), double.Parse(radius.Text)) : item;
-                    var selectedFallback = selectedDepth;
-                    updated.AutomaticRecessDepth = automaticDepth;
-                    var selectedAutomatic = updated.AutomaticRecessDepth;
-                    var setting = asBoardObject.IsChecked == true
-                        ? DepthSetting.BoardMaterial : DepthSetting.RecessBottom;
-                    updated.Polygone[0].DepthSetting = setting;
-                    updated.Polygone[0].LabelFontMaximumPt = int.Parse(labelFont.Text.Replace(',', '.'));
-                    // Board-colour objects are cut through the full board thickness. Otherwise the
-                    // automatic depth is used when there is one, and the chosen depth when there
-                    // is not.
-                    updated.Polygone[0].DepthMm = setting == DepthSetting.BoardMaterial ? board.Dicke
-                        : selectedAutomatic ?? selectedFallback;
-                    conflictMonitor(updated);
+                    // The contour is rebuilt only when a dimension was changed; otherwise only
+                    // depth, conflict monitoring and font size are replaced. A round recess keeps
+                    // width and radius from its diameter. Any parse or validation error is shown
+                    // in the dialog, and the dialog stays open.
+                    var rebuild = (length.Text, width.Text, radius.Text) != originalDimensions;
+                    var lengthMm = double.Parse(length.Text);
+                    var edited = definition with {
+                        LengthMm = lengthMm,
+                        WidthMm = circular ? lengthMm : double.Parse(width.Text),
+                        CornerRadiusMm = circular ? lengthMm / 2 : double.Parse(radius.Text),
+                        // The automatic depth is used when there is one, and the chosen depth
+                        // when there is not.
+                        DepthMm = automaticDepth ?? depth.SelectedItem as int? ?? selectedDepth };
+                    var monitor = conflictMonitor.IsChecked == true;
+                    var fontSize = double.Parse(labelFont.Text);
+                    // A board-colour object is cut as deep as the board allows.
+                    var done = asBoardObject.IsChecked == true
+                        ? model.ConvertRecessToObject(item, edited with { DepthMm = board.MaximumDepth },
+                            rebuild, monitor, fontSize)
+                        : model.EditRecess(item, edited, rebuild, monitor, fontSize);
+                    if (!done) throw new ArgumentException("Die Auswahl hat sich geändert. Eigenschaften erneut öffnen.");
                     dialog.DialogResult = true;
                 } catch (Exception caught) { error.Text = caught.Message; }
             };

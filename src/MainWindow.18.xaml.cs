@@ -231,8 +231,7 @@ public partial class MainWindow : Window
                     [PlacementGroup(selectedBoard, item)],
                     item,
                     _ => angle - item.Rotation,
-                    "Gebundene Objekte gemeinsam gedreht.",
-                    scaleRecess: false
+                    "Gebundene Objekte gemeinsam gedreht."
                 );
                 return;
             }
@@ -257,7 +256,7 @@ public partial class MainWindow : Window
             && DataContext is MainWindowViewModel rotatedModel
             && rotatedModel.SelectedBoard is { } rotatedBoard)
         {
-            ClearanceOverlay.ShowPlacement(rotatedBoard, [item], preview: true);
+            ClearanceOverlay.ShowPlacement(rotatedBoard, [item], true);
         }
         model?.CommitLayoutEdit(before);
     }
@@ -282,13 +281,13 @@ public partial class MainWindow : Window
         var menu = new ContextMenu();
         Add(
             "Kopieren",
-            () => CopyAlignment(),
+            () => RunLayoutAction("Copy"),
             model.SelectedBoardObjects.Count > 0
         );
-        Add("Einfügen", () => PasteAlignment(), model.HasLayoutClipboard);
+        Add("Einfügen", () => RunLayoutAction("Paste"), model.HasLayoutClipboard);
         Add(
             "Löschen",
-            () => DeleteAlignmentOrRectangle(),
+            () => RunLayoutAction("Delete"),
             model.SelectedBoardObjects.Count > 0
         );
         Add(
@@ -313,7 +312,7 @@ public partial class MainWindow : Window
         {
             Add(
                 "Aus Objektbearbeitung wiederherstellen",
-                () => model.RestorePhotoObject(item),
+                () => model.RestorePhotoObject(board, item),
                 model.CanRestorePhotoObject(item)
             );
         }
@@ -322,7 +321,7 @@ public partial class MainWindow : Window
         Add("Boardmessung ausblenden", HideMeasurements, true);
         if (model.SelectedBoardObjects.Count == 1 && !item.IsFingerRecess)
         {
-            Add("Als Boardaußenkontur definieren", DefineBoardOutline, true);
+            Add("Als Boardaußenkontur definieren", () => model.DefineBoardContour(item), true);
         }
         // With several objects selected, only the shared and arrangement commands are shown. The
         // single-object commands below are skipped.
@@ -353,7 +352,7 @@ public partial class MainWindow : Window
             };
             menuItem.Click += (_, _) =>
             {
-                item.DeleteEntirePolygon(index);
+                if (!model.RemoveBoardInterior(board, item, index)) return;
                 model.Status =
                     "Insel gelöscht.";
             };
@@ -366,7 +365,7 @@ public partial class MainWindow : Window
 
         if (item.CanDetachCutPart)
         {
-            Add("Schnittteil lösen", () => DetachCutPart(item), true);
+            Add("Schnittteil lösen", () => model.DetachBoardCutPart(board, item), true);
         }
         Add("+45° drehen", () => Rotate(item, item.Rotation + 45), true);
         Add("−45° drehen", () => Rotate(item, item.Rotation - 45), true);
@@ -380,7 +379,7 @@ public partial class MainWindow : Window
         );
         menu.Items.Add(new Separator());
         var edgeLabel = edge is { } alignmentEdge
-            ? $" (P{alignmentEdge.PolygonIndex}, K{alignmentEdge.SegmentIndex})"
+            ? $" (P{alignmentEdge.Polygon}, K{alignmentEdge.Vertex})"
             : " (nahe einer geraden Kante klicken)";
         Add(
             "Kante an X ausrichten" + edgeLabel,
@@ -447,13 +446,13 @@ public partial class MainWindow : Window
             (_, _) =>
             {
                 AlignmentReferenceSwitch.Content = "Ausrichten: Board";
-                ApplyResponsiveLayout();
+                RefreshCascadingSelection();
             };
         AlignmentReferenceSwitch.Unchecked +=
             (_, _) =>
             {
                 AlignmentReferenceSwitch.Content = "Ausrichten: Objekte";
-                ApplyResponsiveLayout();
+                RefreshCascadingSelection();
             };
         foreach (var command in ArrangementCommands)
         {
@@ -504,7 +503,7 @@ public partial class MainWindow : Window
             {
                 newModel.PropertyChanged += ArrangementSelectionChanged;
             }
-            ApplyResponsiveLayout();
+            RefreshCascadingSelection();
         };
         Closed += (_, _) =>
         {
@@ -519,7 +518,14 @@ public partial class MainWindow : Window
         {
             initialModel.PropertyChanged += ArrangementSelectionChanged;
         }
-        ApplyResponsiveLayout();
+        RefreshCascadingSelection();
+    }
+
+    /// <summary>The arrangement buttons follow every change of the board or object selection.</summary>
+    private void ArrangementSelectionChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName is null or nameof(MainWindowViewModel.SelectedBoard) or nameof(MainWindowViewModel.SelectedBoardObject) or nameof(MainWindowViewModel.SelectedBoardObjects))
+            RefreshCascadingSelection();
     }
     private void AddArrangementCommands(
         ContextMenu menu,
@@ -601,7 +607,7 @@ public partial class MainWindow : Window
                 return group.Select(item => (Item: item, Point: new Point(item.X, item.Y) + delta, Rotation: item.Rotation, Bounds: item.RotatedBounds));
             });
             // Positions are applied until a conflict occurs rather than all at once.
-            ApplyArrangementUntilConflict(model, board, pairs.ToArray(), closePosition: false);
+            ApplyArrangementUntilConflict(model, board, pairs.ToArray());
         }
         switch (command.Action)
         {
@@ -642,5 +648,40 @@ public partial class MainWindow : Window
                 RotateTogether(model, board, groups.SelectMany(group => group).ToArray(), 45);
                 break;
         }
+
+        // The outermost groups along the axis stay where they are; the groups between them are
+        // spaced so every gap between neighbouring bounds is the same. Example: anchors ending at
+        // 100 and starting at 300 with two groups of 40 between them give three gaps of 40.
+        void DistributeBetweenAnchors(bool horizontal)
+        {
+            double Start(Rect bounds) => horizontal ? bounds.Left : bounds.Top;
+            double Size(Rect bounds) => horizontal ? bounds.Width : bounds.Height;
+            var ordered = groups.Select(group => (Group: group, Bounds: ObjectBounds(group)))
+                .OrderBy(entry => Start(entry.Bounds) + Size(entry.Bounds) / 2).ToArray();
+            var first = ordered[0].Bounds;
+            var last = ordered[^1].Bounds;
+            var inner = ordered.Skip(1).Take(ordered.Length - 2).ToArray();
+            var gap = (Start(last) - (Start(first) + Size(first)) - inner.Sum(entry => Size(entry.Bounds))) / (ordered.Length - 1);
+            var position = Start(first) + Size(first) + gap;
+            var placements = new List<(ObjectViewModel Item, Point Point, double Rotation, Rect Bounds)>();
+            foreach (var (group, bounds) in inner)
+            {
+                var shift = position - Start(bounds);
+                var delta = horizontal ? new Vector(shift, 0) : new Vector(0, shift);
+                placements.AddRange(group.Select(item => (item, new Point(item.X, item.Y) + delta, item.Rotation, item.RotatedBounds)));
+                position += Size(bounds) + gap;
+            }
+            ApplyArrangementUntilConflict(model, board, placements.ToArray(), false, true);
+        }
+
+        // The whole selection moves as one block, so its members keep their spacing.
+        void Place(Func<Rect, Vector> offset) =>
+            TranslatePlacement(model, board, groups.SelectMany(group => group).Distinct().ToArray(), offset,
+                "Auswahl in die Boardecke platziert.");
+
+        // Each group is turned parallel to the board edges; circles stay as they are.
+        void AlignSelectedToBoardEdges() => RotateSelection(model, board, groups, referenceItem,
+            item => item.CircleDiameterMm() > 0 ? 0 : ParallelAdjustment(item),
+            "Auswahl parallel zu den Boardkanten ausgerichtet.", true, true, 0, false, null);
     }
 }

@@ -172,7 +172,7 @@ public partial class MainWindow : Window
             // Rotation runs around the anchor, so the anchor stays fixed and the translation
             // computed before rotating still puts it on the guide.
             return RotatedPlacements(group.Select(CaptureRotation), anchor, delta)
-                .Select(placement => (placement.Item, placement.InitialPoint + offset, placement.Rotation, placement.Bounds));
+                .Select(placement => (placement.Item, placement.Origin + offset, placement.Angle, placement.Bounds));
         });
 
         ApplyArrangedPlacements(
@@ -221,16 +221,21 @@ public partial class MainWindow : Window
         var original = groups.Select(ObjectBounds).ToArray();
         var alignmentGuard = new ShadowBoardDesigner.Services.AutomaticAlignmentGuard(board);
 
+        // Each group is first turned parallel to the board edges about its own centre, as far as
+        // the guard finds no overlap with the other objects; otherwise it keeps its angle. Circles
+        // never serve as the reference, so a group of circles stays as it is.
         var aligned = groups
-            .Select(group => alignmentGuard.AlignCandidates(group.Select(item => new
+            .Select(group =>
             {
-                Item = item,
-                InitialPoint = new Point(item.X, item.Y),
-                item.Rotation,
-                Bounds = BoardAutomaticArrangement.RelativeBounds(item)
-            }), change => change.Bounds)
-            .Select(change => (change.Item, change.InitialPoint, change.Rotation, change.Bounds))
-            .ToArray())
+                var anchor = group.Where(item => item.CircleDiameterMm() <= 0)
+                    .MaxBy(item => Math.Max(item.DisplayWidth, item.DisplayHeight));
+                var turn = anchor is null ? 0 : ParallelAdjustment(anchor);
+                var center = RotationCenter(group);
+                if (!alignmentGuard.CanRotate(group, center, turn)) turn = 0;
+                return RotatedPlacements(group.Select(CaptureRotation), center, turn)
+                    .Select(change => (change.Item, InitialPoint: change.Origin, Rotation: change.Angle, change.Bounds))
+                    .ToArray();
+            })
             .ToArray();
         var alignedBounds = aligned
             .Select(group => group.Select(change =>
@@ -249,21 +254,11 @@ public partial class MainWindow : Window
         // dropped because they cannot block anything.
         var obstacles = board.Objekte
             .Where(item => !moving.Contains(item))
-            .Select(item => BoardAutomaticArrangement.CreateObstacle(
-                RemovalBoundsFactory.TouchAndStaggeredGeometry(item),
-                item.Shape,
-                item.Width,
-                item.Height,
-                item.XScaled,
-                item.YScaled))
-            .Concat(board.Labels.Select(label => BoardAutomaticArrangement.CreateObstacle(
-                label.TextLineMaterialBounds(),
-                ObjectShapeKind.Rectangle,
-                label.TextWidthMm,
-                label.TextHeightMm,
-                label.XScaled,
-                label.YScaled,
-                label.StampRotation)))
+            .Select(item => new BoardAutomaticArrangement.Obstacle(
+                new Rect(item.DisplayX, item.DisplayY, item.DisplayWidth, item.DisplayHeight),
+                item.IgnoreObjectConflicts ? 0 : BoardClearanceCheck.ObjectFrameMm(item) * scale))
+            .Concat(board.Labels.Select(label => new BoardAutomaticArrangement.Obstacle(
+                new Rect(label.Left, label.Top, label.Width, label.Height), 0)))
             .Where(obstacle => !obstacle.Bounds.IsEmpty)
             .ToArray();
         var area = new Rect(0, 0, board.VorschauBreite, board.VorschauHoehe);
@@ -272,48 +267,16 @@ public partial class MainWindow : Window
         Geometry? material = board.BoardContours.Count > 0
             ? board.BoardPreviewClip
             : null;
-        var boardInsets = new Dictionary<double, Geometry>();
-        var rotatedShapes = new Dictionary<ObjectViewModel, Geometry>();
+        // Each group is placed as its aligned rectangle; its half of the clearance is its widest
+        // object frame, and a spot counts only when the rectangle lies in the material.
         var entries = groups.Select((group, index) => new BoardAutomaticArrangement.Entry(
-            index,
-            aligned[index].Select(change =>
-            {
-                // Each item carries the outside segments of every part of its group, moved to
-                // board coordinates, so the packer checks the group's whole outline.
-                var skeleton = new List<RectangleF>();
-
-                foreach (var part in aligned[index])
-                {
-                    var cursor = new Point(part.InitialPoint.X + part.Bounds.X, part.InitialPoint.Y + part.Bounds.Y);
-                    var relative = new Point(part.Bounds.X, part.Bounds.Y);
-                    skeleton.AddRange(part.Item.IdealFrame.OutsideSegments
-                        .Select(segment => new RectangleF(
-                            (float)(cursor.X + segment.X - relative.X),
-                            (float)(cursor.Y + segment.Y - relative.Y),
-                            (float)segment.Width,
-                            (float)segment.Height)));
-                }
-
-                // The rotated geometry is cached per item, so it is built once even when an item
-                // is visited again.
-                return new BoardAutomaticArrangement.RotatedItem(
-                    change.Item,
-                    rotatedShapes.TryGetValue(change.Item, out var geometry)
-                        ? geometry
-                        : rotatedShapes[change.Item] = change.Item.RotatedPlacementGeometry(
-                            new Point(change.Item.LocalBounds.X, change.Item.LocalBounds.Y),
-                            new Point(change.InitialPoint.X, change.InitialPoint.Y),
-                            change.Rotation),
-                    change.Item.EffectiveDisplayGeometry,
-                    skeleton,
-                    change.Bounds.X + change.InitialPoint.X,
-                    change.Bounds.Y + change.InitialPoint.Y,
-                    change.Bounds.Width,
-                    change.Bounds.Height,
-                    change.Item.ArrangementRemovalGeometry(),
-                    change.Item.ArrangementRemovalGeometry(includeLabels: false));
-            })
-            .ToArray()))
+                original[index],
+                alignedBounds[index].Size,
+                group.All(item => item.CircleDiameterMm() > 0),
+                group.Max(BoardClearanceCheck.ObjectFrameMm) * scale,
+                area,
+                point => material is null || material.FillContains(
+                    new RectangleGeometry(new Rect(point, alignedBounds[index].Size)), 0.005 * scale, ToleranceType.Absolute)))
             .ToArray();
         // The packing strategy is chosen by the Tag of the button that was clicked; any other
         // sender falls back to the default method.
@@ -336,7 +299,7 @@ public partial class MainWindow : Window
         // The returned point is the group's new origin, and each member keeps its offset inside
         // the group.
         var placements = aligned.SelectMany((items, index) => points[index] is { } point
-            ? items.Select(item => (item.Item, new Point(point.X + item.InitialPoint.X, point.Y + item.InitialPoint.Y), item.Rotation, item.Bounds))
+            ? items.Select(item => (item.Item, item.InitialPoint + (point - alignedBounds[index].TopLeft), item.Rotation, item.Bounds))
             : Array.Empty<(ObjectViewModel, Point, double, Rect)>());
         var method = rectpack
             ? "2D-Packung nach dem rectpack-/MaxRects-Prinzip abgeschlossen. Objektgruppen flächensparend angeordnet."

@@ -49,15 +49,22 @@ public partial class MainWindow
         var obstacles = board.Objekte.Where(item => !members.Contains(item)
                 && !item.IsFingerRecess && !item.IsEdgeRecess
                 && !item.IgnoreObjectConflicts)
-            .Select(item => new BoardAutomaticArrangement.Obstacle(item.VorschauRahmen(scale), item.EdgeMinimumGapMm))
+            .Select(item => new BoardAutomaticArrangement.Obstacle(
+                new Rect(item.DisplayX, item.DisplayY, item.DisplayWidth, item.DisplayHeight),
+                BoardClearanceCheck.ObjectFrameMm(item) * scale))
             .Concat(board.Labels.Select(label => new BoardAutomaticArrangement.Obstacle(
-                new Rect(label.Left, label.Top, label.Width, label.Height))))
+                new Rect(label.Left, label.Top, label.Width, label.Height), 0)))
             .ToArray();
         // Placement is limited to the material clip only when the board has contours. Otherwise
         // only the preview area applies.
-        Rect? material = board.BoardContours.Count > 0 ? board.BoardPreviewClip : null;
-        var entries = eligible.Select((_, index) => new BoardAutomaticArrangement.Entry(
-                aligned[index], minimumGapMm, material)).ToArray();
+        Geometry? material = board.BoardContours.Count > 0 ? board.BoardPreviewClip : null;
+        // Each group keeps its size; its half of the clearance is half the minimum gap or its
+        // widest object frame, whichever is larger, in preview units.
+        var entries = eligible.Select((group, index) => new BoardAutomaticArrangement.Entry(
+                aligned[index], aligned[index].Size, group.All(item => item.CircleDiameterMm() > 0),
+                Math.Max(minimumGapMm * scale / 2, group.Max(BoardClearanceCheck.ObjectFrameMm) * scale), area,
+                point => material is null || material.FillContains(new RectangleGeometry(new Rect(point, aligned[index].Size)),
+                    0.005 * scale, ToleranceType.Absolute))).ToArray();
         var positions = BoardAutomaticArrangement.Arrange(area, entries, obstacles, boardPadding, scale, false, false, true);
         var shifts = new Dictionary<ObjectViewModel, Vector>();
         for (int index = 0; index < eligible.Length; index++)
@@ -68,6 +75,19 @@ public partial class MainWindow
         return changes.Select(change => (change.Item, shifts.TryGetValue(change.Item, out var shift)
             ? change.Left + shift : change.Left, change.Rotation,
             new Rect(change.Left + shift, change.Bounds.Size))).ToArray();
+    }
+
+    /// <summary>
+    /// The union of the group's rectangles, each taken from its pending change where it has one
+    /// and from its current display rectangle otherwise, then moved by offset.
+    /// </summary>
+    static Rect BoundsFor(ObjectViewModel[] group, Vector offset,
+        IReadOnlyDictionary<ObjectViewModel, (ObjectViewModel Item, Point Left, double Rotation, Rect Bounds)> byItem)
+    {
+        var bounds = group.Select(item => byItem.TryGetValue(item, out var change) ? change.Bounds
+            : new Rect(item.DisplayX, item.DisplayY, item.DisplayWidth, item.DisplayHeight)).Aggregate(Rect.Union);
+        bounds.Offset(offset);
+        return bounds;
     }
 
     void ArrangeCopies(object sender, RoutedEventArgs e)
@@ -97,6 +117,8 @@ public partial class MainWindow
             Text = "Die Vorlage bleibt als erste Position erhalten. X verläuft nach rechts, Y nach unten.",
             TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 10),
         });
+        // Adds a label bound to its text box, so the access key focuses the box.
+        TextBox NumberBox(string label, string value) => PropertyField(panel, label, value);
         var columns = NumberBox("Spalten (X)", "2"); var rows = NumberBox("Zeilen (Y)", "1");
         var gapX = NumberBox("Freier Abstand in X (mm)", "10"); var gapY = NumberBox("Freier Abstand in Y (mm)", "10");
         var error = new TextBlock { TextWrapping = TextWrapping.Wrap, Foreground = Brushes.DarkRed };
@@ -121,19 +143,19 @@ public partial class MainWindow
             { error.Text = "Spalten und Zeilen müssen ganze Zahlen ab 1 sein."; return; }
             if (!DimensionValidation.IsMillimeters(gapX.Text, 0, 500) || !DimensionValidation.IsMillimeters(gapY.Text, 0, 500))
             { error.Text = "Die Abstände müssen zwischen 0 und 500 mm liegen."; return; }
-            // The layout is captured before any change so that CommitLayoutEdit can record the
-            // edit as one undoable step.
-            var layout = model.CaptureLayout();
+            // DuplicateLayoutGrid captures the layout before any change and records the copies
+            // as one undoable step; a grid that does not fit leaves the board unchanged.
             packing = true;
             try
             {
                 // A comma is accepted as the decimal separator by turning it into a point before
                 // parsing with the invariant culture.
-                model.ArrangeCopies(double.Parse(gapX.Text.Replace(",", "."), CultureInfo.InvariantCulture),
-                                    double.Parse(gapY.Text.Replace(",", "."), CultureInfo.InvariantCulture),
-                                    int.Parse(columns.Text), int.Parse(rows.Text));
-                model.CommitLayoutEdit(layout);
+                var created = model.DuplicateLayoutGrid(selection, int.Parse(columns.Text), int.Parse(rows.Text),
+                                    double.Parse(gapX.Text.Replace(",", "."), CultureInfo.InvariantCulture),
+                                    double.Parse(gapY.Text.Replace(",", "."), CultureInfo.InvariantCulture));
+                ClearanceOverlay.ShowPlacement(board, created, true);
             }
+            catch (ArgumentException exception) { error.Text = exception.Message; return; }
             finally { packing = false; }
             dialog.DialogResult = true;
         };
@@ -208,6 +230,7 @@ public partial class MainWindow
             ? ExistingSelectionGrid.Detect(groups.Select(ObjectBounds).ToArray(), board.VorschauSkalierung).Rows.Max(row => row.Length)
             : (int)Math.Ceiling(Math.Sqrt(groups.Length * board.Laenge / board.Breite));
         // Clamped so the suggestion lies between 1 and the number of groups.
+        TextBox NumberBox(string label, string value) => PropertyField(panel, label, value);
         var columns = NumberBox("Spalten pro Reihe", Math.Clamp(suggestedColumns, 1, groups.Length).ToString());
         var gapX = NumberBox("Mindestabstand X (mm)", "10"); var gapY = NumberBox("Mindestabstand Y (mm)", "10");
         var summary = new TextBlock { Margin = new Thickness(0, 5, 0, 5), TextWrapping = TextWrapping.Wrap };
@@ -235,7 +258,7 @@ public partial class MainWindow
             app.UserPreferences?.Track(dialog, "ArrangeExistingLocalReflowOptions");
         bool busy = false;
         dialog.Closing += delegate(object? _, System.ComponentModel.CancelEventArgs closing) { closing.Cancel = busy; };
-        accept.Click += delegate
+        accept.Click += async delegate
         {
             error.Text = "";
             if (!DimensionValidation.IsWholeNumber(columns.Text, 1) || !DimensionValidation.IsWholeNumber(columns.Text, 1, groups.Length)) { error.Text = "Spalten müssen zwischen 1 und der Objektzahl liegen."; return; }
@@ -257,15 +280,17 @@ public partial class MainWindow
                 error.Text = $"Die bestehende Gruppe verwendet maximal {grid.Rows.Max(row => row.Length)} Spalten. Die Gruppenstruktur muss dabei erhalten bleiben.";
                 return;
             }
-            var layout = model.CaptureLayout();
-            // Same as above: while the groups are being rearranged, the dialog cannot be closed.
+            // Same as above: while the groups are being rearranged, the dialog cannot be closed;
+            // the arrangement records itself as one undoable step.
             busy = true;
+            accept.IsEnabled = false;
             try
             {
-                ArrangeExistingGroups(model, board, groups, count, gap, grid);
-                model.CommitLayoutEdit(layout);
+                await ArrangeExistingGroups(model, board, groups, count, gap);
             }
-            finally { busy = false; }
+            catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or COMException)
+            { error.Text = exception.Message; return; }
+            finally { busy = false; accept.IsEnabled = true; }
             dialog.DialogResult = true;
         };
         dialog.Loaded += delegate { columns.Focus(); columns.SelectAll(); };

@@ -53,7 +53,7 @@ public partial class MainWindow
             placements,
             status,
             keepPhotoMargin,
-            resolveOverlaps: true,
+            true,
             spaceObjects,
             arrangementGapMm,
             centerOut,

@@ -33,7 +33,7 @@ public partial class MainWindow : Window
     /// appear to be indexed in the same order as Poses, and Connected as a part-by-part matrix.
     /// </summary>
     private sealed record IntelligentChoice(
-        (ObjectViewModel Part, Point Pose, double Rotation, Rect Area)[] Poses,
+        (ObjectViewModel Item, Point Origin, double Rotation, Rect Bounds)[] Poses,
         Geometry[] Bodies,
         double[] Frames,
         double[] Margins,

@@ -105,6 +105,23 @@ public partial class MainWindow
     }
   }
 
+  private sealed partial class cp
+  {
+    public System.Windows.Controls.TextBox columns;
+    public System.Windows.Controls.TextBox rows;
+    public System.Windows.Controls.TextBox gapX;
+    public System.Windows.Controls.TextBox gapY;
+    public System.Windows.Controls.TextBlock error;
+    public bool packing;
+    public System.Windows.Controls.Button accept;
+    public ShadowBoardDesigner.ViewModels.MainWindowViewModel model;
+    public ShadowBoardDesigner.ViewModels.ObjectViewModel[] selection;
+    public MainWindow dkd;
+    public ShadowBoardDesigner.ViewModels.BoardViewModel board;
+    public System.Windows.Window dialog;
+    public System.Windows.Controls.StackPanel panel;
+  }
+
   private sealed class LayerArrangementScope
   {
     public System.Collections.Generic.Dictionary<ShadowBoardDesigner.ViewModels.ObjectViewModel, System.Windows.Rect> trial;

@@ -45,7 +45,7 @@ public partial class MainWindow
                 var poses = RotatedPlacements(starts, RotationCenter(group), turn).ToArray();
                 var shapes = poses.Select(pose =>
                 {
-                    var geometry = BoardRecessProfile.Transform(pose.Item.CreateRotatedGeometry(pose.Rotation),
+                    var geometry = BoardRecessProfile.Transform(pose.Item.CreateRotatedGeometry(pose.Angle),
                         new(1, 0, 0, 1, pose.Origin.X, pose.Origin.Y));
                     geometry.Freeze();
                     return geometry;
@@ -95,7 +95,7 @@ public partial class MainWindow
         {
             PreparedChoice[][] prepared = [.. choices.Select(PrepareVariants)];
             IntelligentBoardArrangement.Block[] blocks = [.. prepared.Select(CreateBlock)];
-            Geometry[] obstacles = [.. fixedShapes.Select(ExpandFixed).Concat(labelBounds.Select(co.cwr.dgb))];
+            Geometry[] obstacles = [.. fixedShapes.Select(ExpandFixed).Concat(labelBounds.Select(bounds => (Geometry)new RectangleGeometry(bounds)))];
             return (prepared, IntelligentBoardArrangement.Arrange(area, material, blocks, obstacles, 2500, preferOriginal, scale));
         }
 
@@ -128,7 +128,7 @@ public partial class MainWindow
 
         internal void ApplyPlanned()
         {
-            dnz.layoutApplied = dnz.dnx.ApplyArrangedPlacements(dnz.model, dnz.board, planned,
+            dnz.layoutApplied = dnz.owner.ApplyArrangedPlacements(dnz.model, dnz.board, planned,
                 "KI-Anordnung nahe der vorhandenen Platzierung ausgeführt.", false, true, false, 0, false, null, null, false);
         }
 
@@ -391,6 +391,11 @@ public partial class MainWindow
         internal double FrameMargin(ObjectViewModel item) =>
             item.IgnoreObjectConflicts ? 0 : Math.Max(0, BoardClearanceCheck.ObjectFrameMm(item) - 0.15) * scale;
 
+        /// <summary>The shared area of two shapes, measured with a tolerance of 0.001 mm scaled.</summary>
+        internal double dqb(Geometry first, Geometry second) =>
+            Geometry.Combine(first, second, GeometryCombineMode.Intersect, null, 0.001 * scale, ToleranceType.Absolute)
+                .GetArea(0.001 * scale, ToleranceType.Absolute);
+
         internal bool Overlaps(ArrangementContourCollision current, ArrangementContourCollision original,
             ObjectViewModel first, ObjectViewModel second, bool frame)
         {
@@ -421,5 +426,35 @@ public partial class MainWindow
         internal double OutsideArea(Geometry shape) =>
             Geometry.Combine(shape, material, GeometryCombineMode.Exclude, null, 0.001 * scale, ToleranceType.Absolute)
                 .GetArea(0.001 * scale, ToleranceType.Absolute);
+    }
+    /// <summary>One trial of the arrangement: the poses tried so far, over the current objects.</summary>
+    private sealed class en
+    {
+        public ej dql;
+        public Dictionary<ObjectViewModel, (Point Origin, double Rotation, Rect Bounds)> trial;
+
+        /// <summary>The trial pose of an object, or its current one when it is not in the trial.</summary>
+        internal (Point Origin, double Rotation, Rect Bounds) dqm(ObjectViewModel item) =>
+            trial.TryGetValue(item, out var pose) ? pose : (new Point(item.X, item.Y), item.Rotation, item.RotatedBounds);
+
+        /// <summary>The contour rectangle of an object in the trial, in preview units.</summary>
+        internal Rect dqn(ObjectViewModel item) => trial.TryGetValue(item, out var pose)
+            ? new Rect(pose.Origin + (Vector)pose.Bounds.TopLeft, pose.Bounds.Size)
+            : new Rect(item.DisplayX, item.DisplayY, item.DisplayWidth, item.DisplayHeight);
+
+        internal double dqo(ObjectViewModel item) => trial.TryGetValue(item, out var pose) ? pose.Rotation : item.Rotation;
+
+        internal double dqp(ObjectViewModel item) => dqo(item);
+    }
+
+    /// <summary>One object checked within a trial.</summary>
+    private sealed class eo
+    {
+        public en dqq;
+        public ObjectViewModel item;
+
+        /// <summary>Whether the object's trial rectangle meets a board label.</summary>
+        internal bool dqr(BoardLabelViewModel label) =>
+            dqq.dqn(item).IntersectsWith(new Rect(label.Left, label.Top, label.Width, label.Height));
     }
 }

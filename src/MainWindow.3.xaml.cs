@@ -19,10 +19,11 @@ namespace ShadowBoardDesigner
         {
             using var activity = OperationActivity.Current.Begin("Passende Griffmulden nach Werkzeugform und Freiraum suchen …");
             model.Status = "Automatische Griffmuldensuche läuft. Die Objektpositionierung ist ein eigener Schritt; vorhandene Griffmulden bleiben bis zur geprüften Übernahme erhalten.";
-            var scale = board.VorschauSkalierung;
-            // Snapshot positions and bounds now so the post-planning check can detect any move
-            // made while the search runs.
-            var original = board.Objekte.Select(item => (item, item.X, item.Y, item.Rotation, item.GrossX, item.GrossY, item.RotatedBounds)).ToArray();
+            var state = new RecessPlanState { scale = board.VorschauSkalierung, board = board };
+            // Snapshot positions, sizes, outlines and effective depths now so the post-planning
+            // check can detect any change made while the search runs.
+            var original = board.Objekte.Select(item => (item, item.X, item.Y, item.Rotation, item.BreiteMm, item.HoeheMm, item.Kontur,
+                item.Polygone.Select(polygon => item.WithEffectiveDepth(polygon).DepthMm).ToArray())).ToArray();
             var contours = board.BoardContours;
             var size = (board.Laenge, board.Breite, board.MattenHoehe, board.Corners);
             // Falls back to 24 when the field is empty, not a finite number, or outside 10 to 100.
@@ -30,31 +31,28 @@ namespace ShadowBoardDesigner
             var labels = board.Labels.ToArray();
             // Label state is copied by value here because the label instances themselves may stay
             // the same while their text, position or size changes.
-            var labelStates = labels.Select(label => new StoredBoardLabel(null, null, label.Text, label.FontSize, label.X, label.Y, label.ContentUnit, label.VectorSymbolId, [.. label.SelectedSections], label.Rotation, label.ObjectUnit, label.Outline, label.Foreground, label.Background, label.Width, label.Height)).ToArray();
-            var exclusions = labels.Select(label => label.ExclusionGeometry).ToArray();
+            var labelStates = labels.Select(label => label.Label).ToArray();
+            // Label outlines are placed at their position on the board, in millimetres.
+            var exclusions = labels.Select(label => BoardRecessProfile.Transform(label.Outline,
+                new Matrix(1, 0, 0, 1, label.Label.X, label.Label.Y))).ToArray();
             // Contours are cloned so the background planner never shares mutable geometry with the
             // UI thread.
-            var input = new AutomaticRecessPlanner.Input(
+            state.input = new AutomaticRecessPlanner.Input(
                 board.Laenge,
                 board.Breite,
                 board.MattenHoehe,
                 board.Corners,
                 [.. contours.Select(contour => contour.Clone())],
-                original.Select(item => new AutomaticRecessPlanner.Source(
-                    item.Item1,
-                    new Point(item.X, item.Y),
-                    item.Rotation,
-                    BoardRecessProfile.GeometryPlusSafety(item.Rotation < 45 || Math.Abs(item.Rotation - 90) < 0.35 || (item.Rotation >= 135 && item.Rotation < 225) || item.Rotation > 315 ? new Size(item.GrossX, item.GrossY) : new Size(item.GrossY, item.GrossX), item.Item1.Type, item.Item1.Inhalt)
-                )).ToArray(),
+                original.Select(state.CreateSource).ToArray(),
                 exclusions,
                 width);
-            var result = await Task.Run(() => AutomaticRecessPlanner.Plan(input));
+            var result = await Task.Run(state.Plan);
             // The planner ran off the UI thread against snapshots, so before committing, every
             // input is compared with the live board: same selected board, same contour instance,
             // same size and corners, same object count, same label instances and label contents,
-            // and each object's position, rotation and rotated bounds. Any difference discards the
-            // whole result rather than merging it.
-            if (model.SelectedBoard != board || !ReferenceEquals(contours, board.BoardContours) || size != (board.Laenge, board.Breite, board.MattenHoehe, board.Corners) || original.Length != board.Objekte.Count || !labels.SequenceEqual(board.Labels) || !labelStates.SequenceEqual(board.Labels.Select(label => new StoredBoardLabel(null, null, label.Text, label.FontSize, label.X, label.Y, label.ContentUnit, label.VectorSymbolId, [.. label.SelectedSections], label.Rotation, label.ObjectUnit, label.Outline, label.Foreground, label.Background, label.Width, label.Height))) || original.Any(source => source.Item1.X != source.X || source.Item1.Y != source.Y || source.Item1.Rotation != source.Rotation || source.Item1.RotatedBounds != source.RotatedBounds))
+            // and each object's position, rotation, size, outline and depths. Any difference
+            // discards the whole result rather than merging it.
+            if (model.SelectedBoard != board || !ReferenceEquals(contours, board.BoardContours) || size != (board.Laenge, board.Breite, board.MattenHoehe, board.Corners) || original.Length != board.Objekte.Count || !labels.SequenceEqual(board.Labels) || !labelStates.SequenceEqual(board.Labels.Select(label => label.Label)) || original.Any(state.HasChanged))
             {
                 model.Status = "Das Board wurde während der Griffmuldensuche verändert. Bitte erneut starten; keine automatische Mulde übernommen.";
                 return;
@@ -118,7 +116,7 @@ namespace ShadowBoardDesigner
 
             // Board edge touching is disallowed here, so an arrangement that would reach the edge
             // stops at the first conflict.
-            if (ApplyArrangementUntilConflict(model, board, placements, showFingerEdgeWarning: true, allowBoardEdgeTouch: false))
+            if (ApplyArrangementUntilConflict(model, board, placements, moveTogether: true, allowOutsideBoard: false))
                 model.Status += " Ausrichtung am Board · relative Anordnung erhalten.";
         }
 
@@ -275,7 +273,7 @@ namespace ShadowBoardDesigner
                 }
                 // When switching off, saved drawings are imported first; only if something was
                 // imported is the session closed through the completion path.
-                if (await ImportSavedCadDrawing(discardUninitializedBoard: true))
+                if (await ImportSavedCadDrawing())
                 {
                     await CompleteSavedCadSession();
                     return;

@@ -373,8 +373,11 @@ public partial class MainWindow
             _cadSaveDetected = false;
             // The session is only completed after a successful import; otherwise LibreCAD stays
             // open for another save.
-            if (await ImportSavedCadDrawing(fileSaved) && await CompleteSavedCadSession())
+            if (await ImportSavedCadDrawing(fileSaved))
+            {
+                await CompleteSavedCadSession();
                 return;
+            }
         }
         catch (Exception exc) when (exc is InvalidDataException or IOException or UnauthorizedAccessException or InvalidOperationException
                                               or ArgumentException or COMException)
@@ -457,7 +460,7 @@ public partial class MainWindow
         void item(string header, string command, bool enabled)
         {
             var entry = new MenuItem { Header = header, IsEnabled = enabled };
-            entry.Click += (_, _) => viewModel.AppCommand(command);
+            entry.Click += (_, _) => RunLayoutAction(command);
             menu.Items.Add(entry);
         }
         item("Kopieren", "Copy", viewModel.SelectedBoardObjects.Count > 0);
@@ -502,6 +505,13 @@ public partial class MainWindow
         var tolerance = Math.Max(1e-6, 0.001 * scale);
         var areaTolerance = 0.001 * scale * scale;
 
+        // Bounds and frames of the objects at the current drag offset.
+        Rect bounds(ObjectViewModel item) => snapshot.Bounds(item, current);
+        double settling(ObjectViewModel item) => snapshot.Frame(item) + tolerance;
+        // Overlap of the moving geometry, shifted by the given offset from where the snapshot
+        // placed it, with a standing geometry.
+        double overlapArea(Geometry moving, Geometry standing, Vector offset) =>
+            snapshot.IntersectionArea(moving, standing, offset, tolerance);
         var pairs = new List<(Geometry MovingFrame, Geometry OtherFrame, Geometry? MovingBody, Geometry? OtherBody,
             double PreviousArea, double PreviousMaterialArea)>();
         foreach (var item in moving.Where(item => !item.IsFingerRecess && !item.IsThroughCut
@@ -540,6 +550,20 @@ public partial class MainWindow
             }
         }
         if (pairs.Count == 0) return desired;
+        // A fraction of the travel is allowed when no frame overlap grows by more than the area
+        // tolerance, and where frames already overlapped at the start the bodies do not overlap
+        // more either.
+        bool allows(double fraction)
+        {
+            var offset = current + travel * fraction - snapshot.Displacement;
+            foreach (var pair in pairs)
+            {
+                if (overlapArea(pair.MovingFrame, pair.OtherFrame, offset) > pair.PreviousArea + areaTolerance) return false;
+                if (pair.MovingBody is not null && pair.OtherBody is not null
+                    && overlapArea(pair.MovingBody, pair.OtherBody, offset) > pair.PreviousMaterialArea + areaTolerance) return false;
+            }
+            return true;
+        }
         var stopwatch = Stopwatch.StartNew();
         // About one sample per preview-scale unit of travel, clamped to 1..64; e.g. travel 25 at
         // scale 2 gives 13 steps, and travel 1000 at scale 1 is capped at 64.

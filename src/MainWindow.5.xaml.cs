@@ -134,7 +134,7 @@ public partial class MainWindow : Window
                 return (item, BoardGeometryEdit.Placement(board, item.Name, transformed, item));
             })];
 
-            ObjectViewModel[] changed = [.. changes.Where(pair => pair.Original != pair.Replacement)];
+            (ObjectViewModel Original, ObjectViewModel Replacement)[] changed = [.. changes.Where(pair => pair.Original != pair.Replacement)];
             if (changed.Length == 0)
             {
                 viewModel.Status = "Keine Verkleinerung: Schmale Querschnitte bis 2,7 mm bleiben unverändert.";

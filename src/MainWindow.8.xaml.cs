@@ -88,7 +88,7 @@ public partial class MainWindow : Window
             session.Board.AlignmentGuide = new StoredBoardGuide(first.X, first.Y, end.X, end.Y);
             model.CommitLayoutEdit(before);
             StopGeometryTool(true);
-            RefreshFolderContext(markDirty: false);
+            RefreshFolderContext(false);
             model.Status = "Ausrichtlinie gesetzt. Objekte daran ausrichten oder verschieben; anschließend „Ausrichtlinie löschen“ wählen.";
         }
     }
@@ -301,7 +301,7 @@ public partial class MainWindow : Window
             // Object edges are searched from the current best point, so an axis-constrained or
             // already snapped position is projected onto the recess outline.
             if (session.Tool == GeometryTool.ObjectLine
-                && BoardEdgeRecessProfile.SnapLineEnd(BoardRecessProfile.InBoardMm(existing, units, applyScale: false), best, threshold, horizontal)
+                && BoardEdgeRecessProfile.SnapLineEnd(BoardRecessProfile.InBoardMm(existing, units), best, threshold, horizontal)
                     is { } recessEdge)
                 Consider(recessEdge);
         }
@@ -317,7 +317,7 @@ public partial class MainWindow : Window
         MainWindowViewModel.LayoutState before = model.CaptureLayout();
         board.AlignmentGuide = null;
         model.CommitLayoutEdit(before);
-        RefreshFolderContext(markDirty: false);
+        RefreshFolderContext(false);
         model.Status = "Ausrichtlinie entfernt. Objektpositionen bleiben erhalten.";
     }
 

@@ -40,7 +40,7 @@ public partial class MainWindow : Window
                 // Dragging from (0,0) to (30,40) gives span 50, centre (15,20) and origin
                 // (-10,-5).
                 origin = first + direction / 2 - new WpfVector(span / 2, span / 2);
-                figure = new(ParametricFigureKind.Circle, span, span);
+                figure = new(ParametricFigureKind.Circle, span, span, 0);
                 break;
             case GeometryTool.Polygon:
                 label = "Mehreck";
@@ -50,11 +50,11 @@ public partial class MainWindow : Window
                 origin = first - new WpfVector(span, span);
                 rotation = Math.Atan2(direction.Y, direction.X) * 180 / Math.PI;
                 // If no side count is selected, six sides are used.
-                figure = new(ParametricFigureKind.RegularPolygon, 2 * span, 2 * span, CornerRadius: 2, Sides: (int)(BoardPolygonSides.SelectedItem ?? 6));
+                figure = new(ParametricFigureKind.RegularPolygon, 2 * span, 2 * span, 0, CornerRadiusMm: 2, Sides: (int)(BoardPolygonSides.SelectedItem ?? 6));
                 break;
             default:
                 label = "Rechteck";
-                figure = new(ParametricFigureKind.Rectangle, drag.Width, drag.Height, CornerRadius: 2);
+                figure = new(ParametricFigureKind.Rectangle, drag.Width, drag.Height, 0, CornerRadiusMm: 2);
                 break;
         }
         return (label, figure, BoardGeometryEdit.Draw(figure, origin, rotation));
@@ -103,11 +103,13 @@ public partial class MainWindow : Window
             return;
         }
 
+        // Finger recesses follow the object they belong to, so only fixed placement groups are
+        // arranged.
         ObjectViewModel[][] groups = PlacementGroups(
                 board,
                 board.Objekte.ToHashSet(),
-                true)
-            .Where(g => g.All(o => o.IstBeweglich && o.CanAcceptIntelligentArrangement))
+                true,
+                fixedOnly: true)
             .ToArray();
         if (groups.Length == 0)
         {
@@ -119,7 +121,7 @@ public partial class MainWindow : Window
         // second run while the first is still awaiting.
         _intelligentArrangementRunning = true;
         button.IsEnabled = false;
-        bool layoutApplied = false;
+        var applied = new LayoutApplyState { board = board, owner = this, model = model };
         using System.IDisposable? activity = OperationActivity.Current.Begin(
             "KI-Anordnung · Packungen und geordnete Varianten vergleichen …");
         try
@@ -141,129 +143,56 @@ public partial class MainWindow : Window
                 throw new ArgumentException("Für die KI-Anordnung fehlt ein gültiger Boardmaßstab.");
             }
             (double Length, double Width) boardSize = (board.Laenge, board.Breite);
-            var boardCorners = board.Corners;
             var boardContours = board.BoardContours.ToArray();
-            var saved = board.Objekte.Select(o => (Object: o, o.X, o.Y, o.Council, o.Drehung, o.Hoehe, Outline: o.Outline)).ToArray();
-            Rect[] labelBounds = board.Labels.Select(l => l.Bounds).ToArray();
+            var saved = board.Objekte.Select(o => (o, o.X, o.Y, o.Rotation, o.VorschauBreite, o.VorschauHoehe, o.Kontur)).ToArray();
             Rect area = new(0, 0, board.VorschauBreite, board.VorschauHoehe);
             Geometry material = board.BoardPreviewClip?.CloneCurrentValue() ?? new RectangleGeometry(area);
             // Freezing makes the geometry immutable, which WPF requires before a Geometry may be
             // read from another thread.
             material.Freeze();
-            HashSet<ObjectViewModel> members = groups.SelectMany(g => g).ToHashSet();
-            Rect[] originals = groups.Select(ObjectBounds).ToArray();
-            bool[] circles = groups.Select(g => g.Any(o => o.IsViewSectionCircle)).ToArray();
-            bool preferOriginal = IntelligentKeepPlacement.IsChecked == true;
-            ClosedPolyline[] conflicts = new BoardClearanceCheck().Check(board).Conflicts;
-            (ObjectViewModel Item, WpfPoint Point, double Rotation)[][] choices = groups.Select(g =>
+            // Everything the background arrangement reads is copied into the state first: the
+            // variants of each group, the fixed obstacles and the label areas.
+            var state = new dz
             {
-                ViewSectionViewModel? viewSection = g.Select(item =>
-                        item.IsViewSectionCircle
-                            ? BoardDesignerStudio.ViewSectionOf(item.Name)
-                            : null)
-                    .FirstOrDefault(section => section is not null);
-                if (viewSection is not null)
-                {
-                    // View-section circles keep their current position and rotation as their only
-                    // option, so their assignment to rows and columns stays unchanged.
-                    return g.Select(item => (item, item.Position, item.Drehung)).ToArray();
-                }
+                scale = scale,
+                members = groups.SelectMany(g => g).ToHashSet(),
+                conflicts = new BoardClearanceCheck().Check(board).Conflicts,
+                originals = groups.Select(ObjectBounds).ToArray(),
+                circles = groups.Select(g => g.All(item => item.CircleDiameterMm() > 0)).ToArray(),
+                labelBounds = board.Labels.Select(label => new Rect(label.Left, label.Top, label.Width, label.Height)).ToArray(),
+                area = area,
+                material = material,
+                preferOriginal = IntelligentKeepPlacement.IsChecked == true,
+                dnz = applied,
+            };
+            state.choices = groups.Select(state.IntelligentChoices).ToArray();
+            state.fixedShapes = board.Objekte.Where(state.IsFixedObstacle).Select(state.FixedShape).ToArray();
+            HashSet<ObjectViewModel> members = state.members;
+            bool[] circles = state.circles;
+            bool preferOriginal = state.preferOriginal;
 
-                return g.First() is { IsView: true } view
-                    ? new (ObjectViewModel Item, WpfPoint Point, double Rotation)[]
-                    {
-                        (view, view.Position, (view.Drehung % 360 + 360) % 360)
-                    }
-                    : g.Select(item => (item, item.Position, item.IsPunkt && g.Count() == 1
-                        ? new[] { item.Drehung + 45, item.Drehung + 90 }
-                            .Concat(item.IsRectangle ? [item.Drehung + 180] : [])
-                        : new[] { item.Drehung }
-                        .Concat(item.IsOrientationFixed
-                            ? Array.Empty<double>()
-                            : item.IsRectangle
-                                ? [item.Drehung + 90, item.Drehung + 180, item.Drehung + 270]
-                                : item.IsCircle
-                                    ? Array.Empty<double>()
-                                    : [item.Drehung + 60, item.Drehung + 120, item.Drehung + 180, item.Drehung + 240, item.Drehung + 300])
-                        .Select(angle => ((angle % 360) + 360) % 360)
-                        .Distinct())).ToArray();
-            })
-            .ToArray();
-            var fixedShapes = board.Objekte
-                .Where(o => o.IsImported && !members.Contains(o))
-                .Select(o => (o.Outline, o.Drehung))
-                .ToArray();
-
-            (PreparedChoice[][] Prepared, IntelligentBoardArrangement.Result Result) calculated =
-                await Task.Run(() =>
-            {
-                // Runs on a thread-pool thread, so it reads only the values copied out beforehand
-                // (scale, board size, corners, contours, fixed shapes), not live view-model state.
-                PreparedChoice[][] prepared = choices
-                    .Select(choice => choice.Select(option => Prepare(option, scale)).ToArray())
-                    .ToArray();
-                IntelligentBoardArrangement.Result result = new IntelligentBoardArrangement().Arrange(
-                    prepared,
-                    new(boardSize.Length, boardSize.Width, boardCorners),
-                    boardContours,
-                    fixedShapes,
-                    preferOriginal);
-                return (prepared, result);
-            });
+            state.calculated = await Task.Run(state.ArrangeChoices);
 
             // The board may have been edited or switched while the arrangement ran in the
             // background. Compare every snapshot taken before the await, and discard the result if
             // anything differs, so positions computed for a stale layout are never written back.
             if (model.SelectedBoard != board
                 || boardSize != (board.Laenge, board.Breite)
-                || boardCorners != board.Corners
                 || !boardContours.SequenceEqual(board.BoardContours)
                 || saved.Length != board.Objekte.Count
-                || saved.Any(saved => saved.Object.X != saved.X || saved.Object.Y != saved.Y || saved.Object.Council != saved.Council
-                    || saved.Object.Drehung != saved.Drehung || saved.Object.Hoehe != saved.Hoehe
-                    || saved.Object.Outline != saved.Outline)
-                || !labelBounds.SequenceEqual(board.Labels.Select(l => l.Bounds)))
+                || saved.Any(applied.HasChanged)
+                || !state.labelBounds.SequenceEqual(board.Labels.Select(label => new Rect(label.Left, label.Top, label.Width, label.Height))))
             {
                 model.Status = "Das Layout wurde während der KI-Anordnung verändert. Bitte erneut starten.";
                 return;
             }
 
-            IntelligentBoardArrangement.Result result = calculated.Result;
-            var positions = result.Positions.ToDictionary(position => position.Item);
-            var planned = choices.SelectMany((choice, group) => choice.Select(item =>
-            {
-                var position = positions[item.Item];
-                // A view in the first group that contains a circle is centred in the slot the
-                // arranger reserved. Half the spare width and height is added, converted from
-                // preview units by dividing by scale. For example, a slot width of 120 with Breite
-                // 100 at scale 2 shifts X by 5.
-                WpfPoint anchor = group == 0 && item.Item.IsView && circles[group]
-                    ? new WpfPoint(position.Position.X + Math.Max(0, (position.Size.Width - item.Item.Breite) / 2) / scale,
-                        position.Position.Y + Math.Max(0, (position.Size.Height - item.Item.Laenge) / 2) / scale)
-                    : calculated.Prepared[group][position.Orientation].Pose.Transform(position.Position) / scale;
-                return (item.Item, anchor, position.Angle,
-                    new Rect(anchor.X * scale, anchor.Y * scale,
-                        item.Item.Breite * scale, item.Item.Laenge * scale));
-            })).ToArray();
-            RunBoardAlignment(() =>
-            {
-                foreach (var (item, anchor, angle, drawn) in planned)
-                {
-                    item.GeometrieDrehung = angle;
-                    item.IdealBounds = drawn;
-                    item.Position = anchor;
-                    item.Council = 0;
-                    // Set only when at least one planned item was applied. The catch block uses it
-                    // to report whether the layout was already taken over.
-                    layoutApplied = true;
-                }
-                foreach (Border border in layoutSelectionOverlay.Children)
-                {
-                    ApplyIdealPosition(border);
-                }
-            });
+            IntelligentBoardArrangement.Result result = state.calculated.Item2;
+            state.positions = result.Positions.ToDictionary(position => position.Block);
+            state.planned = state.choices.SelectMany(state.PlannedPoses).ToArray();
+            RunBoardAlignment(state.ApplyPlanned);
 
-            if (!layoutApplied)
+            if (!applied.layoutApplied)
             {
                 model.Status = "KI-Anordnung nicht übernommen: Es konnte keine aktuelle Objektplatzierung angewandt werden. Die bisherige Anordnung bleibt erhalten.";
                 return;
@@ -278,9 +207,7 @@ public partial class MainWindow : Window
             }
             model.RefreshArrangementClearance(board);
             model.PersistPhotoArrangement();
-            int adjusted = saved.Count(saved => saved.Object.X != saved.X || saved.Object.Y != saved.Y
-                || saved.Object.Council != saved.Council || saved.Object.Drehung != saved.Drehung
-                || saved.Object.Hoehe != saved.Hoehe || saved.Object.Outline != saved.Outline);
+            int adjusted = saved.Count(state.HasMoved);
             model.Status = $"KI-Anordnung: {members.Count} vorhandene Objekte geprüft · {adjusted} angepasst · " +
                 (preferOriginal ? "vorhandene Platzierung bevorzugt · " : "") +
                 "Kopf/Schaft-Versatz mit bevorzugt zwei bündigen Wechselreihen · " +
@@ -319,7 +246,7 @@ public partial class MainWindow : Window
         catch (system::Exception ex)
             when (ex is ArgumentException or InvalidOperationException or COMException)
         {
-            model.Status = (layoutApplied
+            model.Status = (applied.layoutApplied
                 ? "KI-Anordnung übernommen; Abschluss prüfen: "
                 : "KI-Anordnung nicht übernommen: ") + ex.Message;
         }
@@ -332,13 +259,8 @@ public partial class MainWindow : Window
 
     private static PreparedChoice Prepare(IntelligentChoice choice, double scale)
     {
-        Geometry[] frames = choice.Bodies
-            .Select((body, index) => BoardDesignerStudio.ApplyStep(
-                ObjectViewModel.IntelligentClearanceContour(body),
-                choice.Steps[index].Angle,
-                choice.Steps[index].Mirror,
-                scale))
-            .ToArray();
+        var scope = new PreparationScope { choice = choice, scale = scale };
+        Geometry[] frames = choice.Bodies.Select(scope.FrameOf).ToArray();
         // Every pair of bodies that are not connected must not overlap. The tolerance of .005
         // controls curve flattening, and areas up to .0001 count as mere touching rather than a
         // conflict.
@@ -360,13 +282,10 @@ public partial class MainWindow : Window
         // The pose moves the group so its combined bounds start at (0, 0). The arrangement works
         // in that normalized frame.
         Vector pose = -(WpfVector)bounds.TopLeft;
-        var shapes = choice.Bodies.Select((body, index) => new IntelligentBoardArrangement.Shape(
-            ObjectViewModel.IntelligentContour(body),
-            ObjectViewModel.IntelligentSpacingContour(body),
-            choice.Steps[index].Mirror,
-            index > 0 && false,
-            Convert(choice.Steps[index]))).ToArray();
-        double margin = choice.Margins.Max();
+        scope.pose = new Matrix(1, 0, 0, 1, pose.X, pose.Y);
+        scope.frames = frames;
+        var shapes = choice.Bodies.Select(scope.ShapeOf).ToArray();
+        double margin = choice.Margins.Select(scope.LabelMargin).Max();
         return new(new(bounds.Size, margin, shapes, bounds.TopLeft), pose);
     }
 

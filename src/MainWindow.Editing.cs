@@ -274,7 +274,7 @@ public partial class MainWindow
         // tools start without one.
         _geometryTool = new GeometrySession(board, tool, button,
             tool is GeometryTool.WaveStretch or GeometryTool.Subtract or GeometryTool.Island ? objSel : null,
-            PlacementPreset: currentPreset, WaveStretch: waveStretch);
+            Figure: currentPreset, Stretch: waveStretch);
         SetValue(IsGuideToolActiveProperty, tool == GeometryTool.Guide);
 
         // Split works on any object or empty board area: clear the object selection.

@@ -37,16 +37,26 @@ public partial class MainWindow
         IReadOnlyDictionary<ObjectViewModel, double> angles, IReadOnlySet<ObjectViewModel> bottom)
     {
         if (bottom.Count == 0) return false;
-        var scale = board.VorschauSkalierung;
         var area = new Rect(0, 0, board.VorschauBreite, board.VorschauHoehe);
-        var material = board.BoardPreviewClip ?? new System.Windows.Media.RectangleGeometry(area);
-        var trial = new Dictionary<ObjectViewModel, Rect>(proposed);
-        var lower = PlacementGroups(board, bottom).ToArray();
-        // The bottom row only accepts automatic, unrotated items without baseplate, through cut,
-        // finger recess or interior cutouts; one unsuitable item aborts the whole layout.
-        if (lower.Length == 0 || lower.Any(group => group.Any(item => !IsAutomaticObject(board, item) || item.Baseplate is not null || Math.Abs(angles[item] % 360) > 0.01 || item.IsThroughCut || item.IsFingerRecess || item.InteriorCutouts.Count > 0))) return false;
-        var choices = lower.Select(group => ClosedFootprintPacking.BestRotation(group, ClosedFootprintPacking.DefaultRotationStepDegrees)).ToArray();
-        var prepared = choices.Select(choice => new PreparedChoice(choice, IntelligentBoardArrangement.ClosedHull(choice.Shapes, ClosedFootprintPacking.TouchClearanceMm * 2))).ToArray();
+        var scope = new LayerArrangementScope
+        {
+            trial = new Dictionary<ObjectViewModel, Rect>(proposed),
+            bottom = bottom,
+            scale = board.VorschauSkalierung,
+            area = area,
+            material = board.BoardPreviewClip ?? new System.Windows.Media.RectangleGeometry(area),
+            angles = angles
+        };
+        var scale = scope.scale;
+        var material = scope.material;
+        var trial = scope.trial;
+        scope.lower = PlacementGroups(board, bottom).ToArray();
+        var lower = scope.lower;
+        // The bottom row only accepts unrotated board objects without through cut, finger or edge
+        // recess or interior cutouts; one unsuitable item aborts the whole layout.
+        if (lower.Length == 0 || lower.Any(group => group.Any(item => !board.Objekte.Contains(item) || item.IsEdgeRecess || Math.Abs(scope.AngleOf(item) % 360) > 0.01 || item.IsThroughCut || item.IsFingerRecess || item.Polygone.Any(polygon => polygon.IsInterior)))) return false;
+        var choices = lower.Select(scope.CreateChoice).ToArray();
+        var prepared = choices.Select(scope.PrepareChoice).ToArray();
         var baseline = board.VorschauHoehe - 10 * scale;
         var inset = prepared.Max(value => value.Model.EdgeInset);
         var rawWidth = prepared.Sum(value => value.Model.Size.Width);
@@ -75,21 +85,23 @@ public partial class MainWindow
             var top = choice.Model.Shapes.Max(shape => shape.Body.Bounds.Bottom);
             var origin = new Point(centered, baseline - top);
             var move = new Matrix(1, 0, 0, 1, origin.X, origin.Y);
-            // Every shape must lie inside the board outline, within 0.005 absolute tolerance; for
-            // a shaped board this can fail even when the width check passed.
-            if (choice.Model.Shapes.Any(shape => !material.FillContains(shape.Body, 0.005, System.Windows.Media.ToleranceType.Absolute))) return false;
-            AssignPlacement(choices[index], choice, origin);
+            // Every moved clearance must lie inside the board area and outline, within 0.005
+            // absolute tolerance; for a shaped board this can fail even when the width check passed.
+            var test = new ClearanceTest { move = move, scope = scope };
+            if (choice.Model.Shapes.Any(test.IsOutsideMaterial)) return false;
+            scope.ApplyTrial(choices[index], choice, origin);
             centered += choice.Model.Size.Width + spacing;
         }
 
-        var upperItems = proposed.Keys.Where(item => IsAutomaticObject(board, item) && !bottom.Contains(item)).ToHashSet();
+        scope.upperItems = proposed.Keys.Where(scope.IsMovableUpperItem).ToHashSet();
+        var upperItems = scope.upperItems;
         // With nothing left to place above, this path reports failure.
         if (upperItems.Count == 0) return false;
-        var overlaps = new ArrangementContourCollision(scale, ContourGeometry, item => angles[item],
-            item => item.Shapes.Max(shape => shape.ExtraFramePartWidthMm ?? 0));
+        var overlaps = new ArrangementContourCollision(scale, scope.TrialBounds, scope.AngleOf, scope.GapOf);
         foreach (var item in bottom)
         {
-            if (board.Labels.Any(label => RotatedArea(item, proposed[item]).IntersectsWith(new Rect(label.Left, label.Top, label.Width, label.Height))))
+            var labelCheck = new UpperLabelCheck { item = item, scope = scope };
+            if (board.Labels.Any(labelCheck.OverlapsLabel))
                 return false;
             foreach (var other in board.Objekte.Where(value => value != item))
             {
@@ -101,49 +113,51 @@ public partial class MainWindow
             }
         }
 
-        var upper = PlacementGroups(board, upperItems).ToArray();
+        scope.upper = PlacementGroups(board, upperItems).ToArray();
+        var upper = scope.upper;
         // Upper items may be rotated, unlike the bottom row, but still exclude through cuts,
         // finger recesses and interior cutouts.
-        if (upper.Any(group => group.Any(item => item.IsThroughCut || item.IsFingerRecess || item.InteriorCutouts.Count > 0))) return false;
-        var upperChoices = upper.Select(group => ClosedFootprintPacking.BestRotation(group, ClosedFootprintPacking.DefaultRotationStepDegrees)).ToArray();
-        var upperPrepared = upperChoices.Select(choice => new PreparedChoice(choice, IntelligentBoardArrangement.ClosedHull(choice.Shapes, ClosedFootprintPacking.TouchClearanceMm * 2))).ToArray();
+        if (upper.Any(group => group.Any(item => item.IsThroughCut || item.IsFingerRecess || item.Polygone.Any(polygon => polygon.IsInterior)))) return false;
+        var upperChoices = upper.Select(scope.CreateChoice).ToArray();
+        var upperPrepared = upperChoices.Select(scope.PrepareUpperChoice).ToArray();
         // Everything not being packed, including the bottom row just placed, plus every label,
         // counts as an obstacle.
-        var obstacles = board.Objekte.Where(item => !upperItems.Contains(item)).Select(item => (Geometry)MainWindow.RotatedArea(item, proposed[item]))
+        var obstacles = board.Objekte.Where(scope.IsOutsideUpper).Select(scope.ClearanceGeometry)
             .Concat(board.Labels.Select(label => new RectangleGeometry(new Rect(label.Left, label.Top, label.Width, label.Height)))).ToArray();
-        var blocks = upperPrepared.Select((choice, index) => new IntelligentBoardArrangement.Block($"upper-{index}", choice.Shift, choice.Model.Size, [.. choice.Model.Shapes], choice.Model.EdgeInset)).ToArray();
-        var layout = IntelligentBoardArrangement.Arrange(area, material, blocks, obstacles, 750, true);
+        var blocks = upperPrepared.Select(scope.CreateBlock).ToArray();
+        var layout = IntelligentBoardArrangement.Arrange(area, material, blocks, obstacles, 750, true, scale);
         // Partial packing counts as failure; every block must be placed.
         if (layout.Placed != layout.Total) return false;
         foreach (var placement in layout.Positions)
-            AssignPlacement(upperChoices[placement.Block], upperPrepared[placement.Block], placement.Origin);
-        var upperBounds = upper.Select(ContourGeometry).ToArray();
+            scope.ApplyTrial(upperChoices[placement.Block], upperPrepared[placement.Block], placement.Origin);
+        scope.upperBounds = upper.Select(scope.GroupBounds).ToArray();
+        var upperBounds = scope.upperBounds;
         // Each detected row of upper items is shifted horizontally as a unit so it sits centred on
         // the board.
         foreach (var row in ExistingSelectionGrid.Detect(upperBounds, scale).Rows)
         {
-            var rowBounds = row.Select(index => upperBounds[index]).Aggregate(Rect.Union);
+            var rowBounds = row.Select(scope.UpperBoundsAt).Aggregate(Rect.Union);
             var direction = area.Left + (area.Width - rowBounds.Width) / 2 - rowBounds.Left;
             foreach (var index in row)
                 foreach (var item in upper[index])
                 {
-                    var shifted = ContourGeometry(item);
+                    var shifted = scope.TrialBounds(item);
                     shifted.Offset(direction, 0);
                     trial[item] = shifted;
                 }
         }
-        // The stationary check has no extra frame width and applies even to items that ignore
-        // object conflicts; the active check adds frame parts and honours that flag.
-        var stationaryGrid = new ArrangementContourCollision(scale, ContourGeometry, item => angles[item], null);
-        var activeGrid = new ArrangementContourCollision(scale, ContourGeometry, item => angles[item],
-            item => item.Shapes.Max(shape => shape.ExtraFramePartWidthMm ?? 0));
+        // The stationary check has no frame and applies even to items that ignore object
+        // conflicts; the active check adds the frames and honours that flag.
+        var stationaryGrid = new ArrangementContourCollision(scale, scope.TrialBounds, scope.AngleOf, null);
+        var activeGrid = new ArrangementContourCollision(scale, scope.TrialBounds, scope.AngleOf, scope.FrameGapOf);
         foreach (var item in upperItems)
         {
             // Clearance to the board edge is at least 10 mm, or 5 mm more than the item frame when
             // that is larger, converted by the preview scale.
             var clearance = Math.Max(10, 5 + BoardClearanceCheck.ObjectFrameMm(item)) * scale;
+            var labelCheck = new UpperLabelCheck { item = item, scope = scope };
             if (!material.FillContains(BoardClearanceCheck.Expand(stationaryGrid.GeometryOf(item), clearance, scale), 0.005, System.Windows.Media.ToleranceType.Absolute)
-                || board.Labels.Any(label => MainWindow.ContoursOverlap(item, trial[item], new Rect(label.Left, label.Top, label.Width, label.Height)))) return false;
+                || board.Labels.Any(labelCheck.OverlapsLabel)) return false;
             foreach (var other in board.Objekte)
                 if (other != item && !other.IsFingerRecess && !other.IsThroughCut
                     && (item.TouchGroup is not { } group || other.TouchGroup != group)

@@ -58,7 +58,7 @@ public partial class MainWindow
                         // click counts are ignored, and so is a double click before any point
                         // exists.
                         if (e.ClickCount == 2 && tool.SplinePoints is { Length: > 0 })
-                            FinishDrawingSpline(model, tool, closed: false);
+                            FinishDrawingSpline(model, tool);
                     }
                     else
                     {
@@ -71,14 +71,13 @@ public partial class MainWindow
                             if ((point - spline[0]).Length <= closeTolerance)
                             {
                                 // Clicking near the first point appends a copy of it so the point
-                                // list ends where it started, yet it is still passed as not
-                                // closed.
-                                FinishDrawingSpline(model, tool with { SplinePoints = [.. spline, spline[0]] }, closed: false);
+                                // list ends where it started.
+                                FinishDrawingSpline(model, tool with { SplinePoints = [.. spline, spline[0]] });
                                 break;
                             }
                             if ((point - spline[^1]).Length <= closeTolerance)
                             {
-                                FinishDrawingSpline(model, tool, closed: false);
+                                FinishDrawingSpline(model, tool);
                                 break;
                             }
                         }
@@ -100,7 +99,7 @@ public partial class MainWindow
                                 drawn[1..^1].Select(p => new StoredBoardPoint(p.X, p.Y)).ToArray());
                             if (BoardSplineRecess.CanClose(tool.Board, closing))
                             {
-                                FinishDrawingSpline(model, _geometryTool, closed: false);
+                                FinishDrawingSpline(model, _geometryTool);
                                 break;
                             }
                         }
@@ -194,7 +193,7 @@ public partial class MainWindow
             && definition.CornerRadiusMm is > 0)
             contour = ParametricFigureService.RoundCreatedShape(contour, definition.CornerRadiusMm.Value);
         // The figure is stored with depth 0; the user enters the milling depth afterwards.
-        var item = BoardGeometryEdit.Placement(board, name, [new ObjectPolygon(contour)], null, definition with { DepthMm = 0 }, angle, true, true);
+        var item = BoardGeometryEdit.Placement(board, name, [new ObjectPolygon(contour, 0)], null, definition with { DepthMm = 0 }, angle, true, true);
         // The layout is captured before the object is added, so a single undo step removes the new
         // shape.
         var history = model.CaptureLayout();
@@ -203,7 +202,7 @@ public partial class MainWindow
         model.CommitLayoutEdit(history);
         // The tool stops after the history entry is committed, and focus returns to the board so
         // Enter and typed depth input reach it.
-        StopGeometryTool(keepDraft: true);
+        StopGeometryTool(true);
         BoardSurface.Focusable = true;
         BoardSurface.Focus();
         model.Status = definition.Kind == ParametricFigureKind.Wave
@@ -249,7 +248,7 @@ public partial class MainWindow
             // When the punch returns the cutter object itself, nothing is replaced; a replacement
             // that fails to commit leaves the draft untouched.
             if (!ReferenceEquals(punched, cutter)
-                && !model.CommitBoardObjectReplacement(board, cutter, punched, showError: false))
+                && !model.CommitBoardObjectReplacement(board, cutter, punched, false))
                 return;
             CompleteGeometryDraft();
             model.Status = $"Durchbruch mit {board.MattenHoehe} mm Tiefe · Doppelklick öffnet die Eigenschaften, Ziehen verschiebt ihn.";
@@ -306,7 +305,7 @@ public partial class MainWindow
         }
         // A point inside the target keeps the cut open; a point outside the target, or a finish
         // request, performs the split.
-        if (!finish && BoardRecessProfile.InBoardMm(target, session.Board.VorschauSkalierung, includeJoists: true).FillContains(point))
+        if (!finish && BoardRecessProfile.InBoardMm(target, session.Board.VorschauSkalierung, true).FillContains(point))
         {
             UpdateGeometryPreview((Point)((Vector)point * session.Board.VorschauSkalierung));
             model.Status = "Schnittpunkt gesetzt · weitere Punkte, Enter oder linker Doppelklick beendet den Schnitt.";
@@ -316,7 +315,7 @@ public partial class MainWindow
         var overlap = CutOverlap.Value;
         var parts = BoardGeometryEdit.Split(session.Board, target, points, overlap);
         CommitCut(model, session.Board, target, parts);
-        StopGeometryTool(keepDraft: true);
+        StopGeometryTool(true);
         model.Status = overlap > 0
             ? $"Zwei verbundene Schnittteile mit {overlap:0.#} mm Überlappung erstellt."
             : "Zwei verbundene Schnittteile ohne Überlappung erstellt.";
@@ -393,7 +392,7 @@ public partial class MainWindow
         // Layout order is the z-order; the topmost selected object wins when objects overlap.
         return board.Objekte.Reverse().OrderByDescending(item => item.IsSelected)
             .FirstOrDefault(item => !ReferenceEquals(item, except)
-                && BoardRecessProfile.InBoardMm(item, board.VorschauSkalierung, includeJoists: true).FillContains(point));
+                && BoardRecessProfile.InBoardMm(item, board.VorschauSkalierung, true).FillContains(point));
     }
 
     private void PickBoardWaveStretch(MainWindowViewModel model, GeometrySession session, Point point)
@@ -401,7 +400,7 @@ public partial class MainWindow
         if (session.Stretch is not { } mode || session.Object is not { Figure: { } wave } item
             || !session.Board.Objekte.Contains(item))
         {
-            StopGeometryTool(keepDraft: true);
+            StopGeometryTool(true);
             return;
         }
         var scale = session.Board.VorschauSkalierung;
@@ -427,14 +426,14 @@ public partial class MainWindow
                 var waveDefinition = WaveProfile.WithStretch(wave, section);
                 var replacement = MainWindowViewModel.CreateWaveReplacement(
                     session.Board, item, waveDefinition, item.Polygone[0].DepthMm, false);
-                if (model.CommitBoardObjectReplacement(session.Board, item, replacement, showError: false))
+                if (model.CommitBoardObjectReplacement(session.Board, item, replacement, false))
                     model.Status = "Gelben Griff quer zur Welle ziehen, um die Breite beidseitig zu ändern.";
             });
         }
         finally
         {
             // The tool stops even when the length edit throws.
-            StopGeometryTool(keepDraft: true);
+            StopGeometryTool(true);
         }
     }
 }

@@ -25,8 +25,8 @@ public partial class MainWindow : Window
     private bool _cadRequestedState;
     private LibreCadDocumentMonitor _cadDocumentMonitor;
     private DispatcherTimer? _cadDocumentTimer;
-    private (int, string, bool)? _cadDocumentHint;
-    private (int, bool)? _previousCadDocumentTitle;
+    private (int ProcessId, string Title, bool Saved)? _cadDocumentHint;
+    private (int ProcessId, bool Modified)? _previousCadDocumentTitle;
     private CancellationTokenSource? _cadExitCancellation;
     private ExternalCadSession _closedCadSession;
     private FileSystemWatcher? _cadWatcher;
@@ -56,7 +56,7 @@ public partial class MainWindow : Window
     private LabelDrag _labelDrag;
     private LabelEntry _labelEntry;
     private MeasureLabelDrag _measureLabelDrag;
-    private (GeometrySession, Point)? _objectLinePreview;
+    private (GeometrySession Session, Point Point)? _objectLinePreview;
     private bool _objectLineRightHandled;
     private const string ObjectMovementLockedHint = "Zum Verschieben den Ordner „Objekte anordnen“ öffnen.";
     private PersonalToolbarReordering _personalToolbarDragging;
@@ -67,7 +67,7 @@ public partial class MainWindow : Window
     private bool _personalSurfaceMenuInitialized;
     private bool _generatingMeasureBadges;
     private const double PhotoAlignmentMarginMm = 10;
-    private readonly Services.PastePointerPosition _pastePointer = new(30, 30);
+    private readonly Services.PastePointerPosition _pastePointer;
 
     private (BoardViewModel Board, Point Start, Point End, bool FullBoard)? _boardSelection;
     private bool _importingCadBoard;

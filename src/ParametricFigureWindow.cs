@@ -91,9 +91,9 @@ public sealed class ParametricFigureWindow : Window
         if (!double.TryParse(_length.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out var length) || Kind is not (ParametricFigureKind.Circle or ParametricFigureKind.Hexagon) && !double.TryParse(_width.Text, NumberStyles.Float, CultureInfo.CurrentCulture, out width) || !int.TryParse(_depth.Text, NumberStyles.None, CultureInfo.CurrentCulture, out var depth) || depth < 1 || depth > _maxDepth)
             throw new ArgumentException($"Bitte gültige mm-Maße und eine ganzzahlige Tiefe von 1 bis {_maxDepth} mm eingeben.");
         // Circle and hexagon pass the length again as width, so one value drives both axes.
-        // Rectangle, triangle and hexagon get a spacing of 2 mm; circle and finger recess pass
-        // null.
-        return new(Kind, length, Kind is ParametricFigureKind.Circle or ParametricFigureKind.Hexagon ? length : width, depth, spacingMm: Kind is ParametricFigureKind.Rectangle or ParametricFigureKind.Triangle or ParametricFigureKind.Hexagon ? 2 : null);
+        // Rectangle, triangle and hexagon get the default corner radius of 2 mm; circle and finger
+        // recess pass null.
+        return new(Kind, length, Kind is ParametricFigureKind.Circle or ParametricFigureKind.Hexagon ? length : width, depth, CornerRadiusMm: Kind is ParametricFigureKind.Rectangle or ParametricFigureKind.Triangle or ParametricFigureKind.Hexagon ? ParametricFigureService.DefaultShapeCornerRadiusMm : null);
     }
     private void UpdatePreview()
     {

@@ -35,15 +35,15 @@ public partial class PhotoImportOptionsWindow : Window
         ReferenceType.Loaded -= LoadLightStandard;
         // Without a customer the profile stays null and the light table falls back to 600 × 400 mm
         // below.
-        var profile = Customer is { } customer ? await PhotoReferenceProfileStore.TryGetAsync(customer) : null;
+        var profile = Customer is { } customer && Application.Current is App app ? await app.PhotoReferences.Read(PhotoReferenceProfileStore.Key(customer)) : null;
         _profileLoaded = true;
         // The user may change the reference type while the store is awaited. The fields are filled
         // only if the light table is still selected.
         var selectedType = (ReferenceType.SelectedItem as ComboBoxItem)?.Tag as string == "Leuchttisch";
         if (!selectedType)
             return;
-        PaperWidth.Text = profile is null ? "600" : profile.WidthMillimetres.ToString(CultureInfo.InvariantCulture);
-        PaperHeight.Text = profile is null ? "400" : profile.HeightMillimetres.ToString(CultureInfo.InvariantCulture);
+        PaperWidth.Text = profile is null ? "600" : profile.LengthMm.ToString(CultureInfo.InvariantCulture);
+        PaperHeight.Text = profile is null ? "400" : profile.DepthMm.ToString(CultureInfo.InvariantCulture);
         // The cache gets the loaded values too, so switching away and back keeps them.
         _lightWidth = PaperWidth.Text;
         _lightHeight = PaperHeight.Text;
@@ -52,14 +52,14 @@ public partial class PhotoImportOptionsWindow : Window
     {
         // The width and height are checked with the same rule as in Continue_Click before anything
         // is stored.
-        if (Customer is not { } customer
+        if (Customer is not { } customer || Application.Current is not App app
             || !MassLesen(PaperWidth.Text, out var width)
             || !MassLesen(PaperHeight.Text, out var height))
         {
             ReferenceHint.Text = "Um das eigene Maß zu speichern, bitte zuerst einen gültigen Kunden und zulässige Längen- und Tiefenwerte angeben.";
             return;
         }
-        await PhotoReferenceProfileStore.SaveAsync(customer, width, height);
+        await app.PhotoReferences.Save(PhotoReferenceProfileStore.Key(customer), new(width, height));
         // The just-saved text becomes the cached light-table value, so a later type switch
         // restores it.
         _lightWidth = PaperWidth.Text;
@@ -192,7 +192,7 @@ public partial class PhotoImportOptionsWindow : Window
                     ReferenceHint.Text = "Bitte einen positiven Rasterabstand in Millimetern eingeben.";
                     return;
                 }
-                Auswahl = new(type, GridPitchMillimetres: pitch);
+                Auswahl = new(type, RasterabstandMm: pitch);
                 break;
         }
         // With a callback the window stays open and hands over the choice. Without one, setting

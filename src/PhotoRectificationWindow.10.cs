@@ -237,8 +237,8 @@ internal sealed partial class PhotoRectificationWindow : Window
                         {
                             // A depth badge that cannot be placed outside the main contour is
                             // omitted rather than drawn overlapping it.
-                            if (!PlaceOutsideMainContourIntersection(
-                                intersectedLabel, drawnContour, index, out labelCenter, $"inner:{key - 1}"))
+                            if (!PlaceMaterialBadge(
+                                intersectedLabel, drawnContour, index, unit, out labelCenter, $"inner:{key - 1}"))
                             {
                                 continue;
                             }
@@ -274,7 +274,7 @@ internal sealed partial class PhotoRectificationWindow : Window
                             ManualContourAllowance.Annotation(item.ContourAllowanceMm);
                     var badge = new DepthLabelBadge { Visibility = _dimensionVisibility.IsChecked == true ? Visibility.Visible : Visibility.Hidden,
                         Text = depthText ?? "", Dimensions = dimensions ?? "", IsAutomaticDiameter = automaticDiameter, IsHitTestVisible = false };
-                    if (PlaceOutsideMainContourIntersection(badge, path, index, out center, "main"))
+                    if (PlaceMaterialBadge(badge, path, index, unit, out center, "main"))
                     {
                         var size = new Size(double.PositiveInfinity, double.PositiveInfinity);
                         badge.Measure(size);
@@ -308,7 +308,7 @@ internal sealed partial class PhotoRectificationWindow : Window
             rectangle.Segments.Add(new PolyLineSegment([corners[1], corners[3], corners[2]], true));
             frame.Children.Add(new PathGeometry([rectangle]));
             var handles = FrameHandles(_framedObject, corners);
-            int gripIndex = _objectDrag?.Handle ?? -1;
+            int gripIndex = _objectDrag?.ResizeMode ?? -1;
             for (int index = 0; index < handles.Length; index++)
             {
                 // Wave objects show only handles 5, 7 and 8, where 8 is their rotation grip.

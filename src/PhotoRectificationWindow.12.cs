@@ -125,8 +125,8 @@ internal sealed partial class PhotoRectificationWindow : Window
             Label = item.Label with { CircleRadius = 0 },
             Interior = interior,
             InteriorDepths = interiorDepths,
-            InteriorOffsets = new()
-        }, remember: true);
+            InteriorOffsets = new Dictionary<int, double>()
+        }, true);
         _useMatColor[target] = selected.Any(i => _useMatColor[i]);
         _hiddenObjectFills[target] = false;
         // If no source depth was edited, the target ends up unedited with the default depth of 0.
@@ -170,7 +170,7 @@ internal sealed partial class PhotoRectificationWindow : Window
             // The previous shape and offset are remembered before the replacement, so the edit can
             // be undone.
             RememberShapeEdit(index, original, _objectOffsets[index]);
-            SetRecognizedObject(index, replacement with { CutGroupId = original.CutGroupId }, remember: true);
+            SetRecognizedObject(index, replacement with { CutGroupId = original.CutGroupId }, true);
             // The fill was computed with the object's transform already applied. Offset, scale,
             // height ratio and corner radius are reset so that transform is not applied twice.
             _objectOffsets[index] = new(0, 0);
@@ -200,12 +200,8 @@ internal sealed partial class PhotoRectificationWindow : Window
             return true;
         int wave = waves[0];
         double tolerance = 0.025 / _corrected.MmPerPixel;
-        // When an original outline and scale are stored, the scale is applied after the object
-        // transform; WPF matrices multiply with row vectors. Otherwise the board profile transform
-        // is used.
-        Geometry Tool(int index) => _recognizedObjects[index].OriginalOutline is Geometry exact && _recognizedObjects[index].OriginalScale is { } scale
-            ? ObjectOutline(index).Clone().Transform(ObjectTransform(index).Value * new Matrix(scale.X, 0, 0, scale.Y, 0, 0))
-            : BoardRecessProfile.Transform(ObjectOutline(index), ObjectTransform(index).Value);
+        // Each object takes part with its outline placed by the object transform.
+        Geometry Tool(int index) => BoardRecessProfile.Transform(ObjectOutline(index), ObjectTransform(index).Value);
         try
         {
             Geometry waveTool = Tool(wave);
@@ -215,10 +211,10 @@ internal sealed partial class PhotoRectificationWindow : Window
             var candidates = (selected.Length == 2 ? selected : Enumerable.Range(0, _recognizedObjects.Count))
                 .Where(index => index != wave && (ObjectOutline(index) is Geometry outline
                     ? ObjectFrame(index).IntersectsWith(waveTool.Bounds)
-                    : ObjectTransform(index).Value.Transform(_recognizedObjects[index].Label.Center).X >= waveTool.Bounds.Left &&
-                      ObjectTransform(index).Value.Transform(_recognizedObjects[index].Label.Center).X <= waveTool.Bounds.Right &&
-                      ObjectTransform(index).Value.Transform(_recognizedObjects[index].Label.Center).Y >= waveTool.Bounds.Top &&
-                      ObjectTransform(index).Value.Transform(_recognizedObjects[index].Label.Center).Y <= waveTool.Bounds.Bottom))
+                    : ObjectTransform(index).Value.Transform(_recognizedObjects[index].Label.Position).X >= waveTool.Bounds.Left &&
+                      ObjectTransform(index).Value.Transform(_recognizedObjects[index].Label.Position).X <= waveTool.Bounds.Right &&
+                      ObjectTransform(index).Value.Transform(_recognizedObjects[index].Label.Position).Y >= waveTool.Bounds.Top &&
+                      ObjectTransform(index).Value.Transform(_recognizedObjects[index].Label.Position).Y <= waveTool.Bounds.Bottom))
                 .Select(index => (Index: index, Tool: Tool(index)))
                 .Take(2)
                 .ToArray();
@@ -332,8 +328,8 @@ internal sealed partial class PhotoRectificationWindow : Window
                 Outline = Target(outerGeometry), Rectangle = null, RectangleMergePending = false,
                 DiameterAxis = null, Wave = null, OriginalOutline = original.OriginalOutline ?? original.Outline,
                 Label = original.Label with { CircleRadius = 0 }, Interior = replacement,
-                InteriorDepths = replacementDepths, InteriorOffsets = new()
-            }, remember: true);
+                InteriorDepths = replacementDepths, InteriorOffsets = new Dictionary<int, double>()
+            }, true);
             // The removed shape shifts the target down by one when it lies below it. For example,
             // shape 2 and target 5 give a new target index of 4.
             RemoveObjectSlots([selectedIndex], targetIndex - (selectedIndex < targetIndex ? 1 : 0));
@@ -430,7 +426,7 @@ internal sealed partial class PhotoRectificationWindow : Window
             Wave = null, HasBuiltShape = true, IsGeometricShape = false, DiameterAxis = null,
             OriginalOutline = item.OriginalOutline ?? item.Outline,
             Label = item.Label with { CircleRadius = 0 }
-        }, remember: true);
+        }, true);
         // The shape's slot is removed, and the target's index is corrected the same way as in the
         // subtraction.
         RemoveObjectSlots([shapeIndex], targetIndex - (shapeIndex < targetIndex ? 1 : 0));

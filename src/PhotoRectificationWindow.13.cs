@@ -452,7 +452,7 @@ internal sealed partial class PhotoRectificationWindow : Window
         if (IsOpenArc(_selectedArc))
         {
             var arc = _openArcs[_selectedArc];
-            if (!ReplaceDockedBoundary(arc.Start, arc.End, (start, end, _) => CreateOpenArc(start, arc.Interior, end), _selectedArc))
+            if (!ReplaceDockedBoundary(arc.Start, arc.End, (start, end, _) => CreateOpenArc(start, arc.Middle, end), _selectedArc))
                 _status.Text = "Die Kurve muss das Polygon von Rand zu Rand innerhalb der Fläche teilen.";
             return;
         }

@@ -166,7 +166,8 @@ internal sealed partial class PhotoRectificationWindow : Window {
             try {
                 double millimetersPerPixel = _corrected.MmPerPixel;
                 var matrix = new ScaleTransform(millimetersPerPixel, millimetersPerPixel).Value;
-                var groupParts = parts.Select(PartOutlineMm).ToArray();
+                var transfer = new CutGroupTransfer { matrix = matrix };
+                var groupParts = parts.Select(transfer.TransformedOutline).ToArray();
                 Guid groupId = source.CutGroupId.GetValueOrDefault();
                 // Siblings are computed only when the source already belongs to a depth-offset
                 // group, so the new parts are balanced against the other parts of that group.
@@ -176,7 +177,13 @@ internal sealed partial class PhotoRectificationWindow : Window {
                 var siblingOutlines = siblingIndexes?.Select(PhotoCutOutlineMm).ToArray();
                 var depths = CutSegmentDepths.Calculate(groupParts, -1, _objectDepths[index], _maximumDepth,
                     null, source.CutDepthOffsetMm, siblingOutlines is null ? null : [.. groupParts, .. siblingOutlines], siblingOutlines, siblingIndexes?.Select(candidate => _recognizedObjects[candidate].CutDepthOffsetMm).ToArray());
-                parts = parts.Select((part, number) => part with { CutDepthOverride = depths[number] }).ToArray();
+                // Without shared depths (a part too wide to balance) the parts keep the source depth.
+                if (depths is not null)
+                    parts = parts.Select((part, number) => part with
+                    {
+                        Depth = depths[number].Depth, DepthEdited = true,
+                        Shape = part.Shape with { CutDepthOffsetMm = depths[number].DepthOffsetMm }
+                    }).ToArray();
             } catch (ArgumentException exception) {
                 _status.Text = exception.Message;
                 return;

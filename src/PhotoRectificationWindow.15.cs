@@ -263,7 +263,7 @@ internal sealed partial class PhotoRectificationWindow : Window
         {
             if (_cut is not { } cut || _corrected is null) return;
             // Am zweiten Klick geschnittene Ziele folgen dem Mauszeiger nicht mehr.
-            if (_photoCutPoints.Count > 1 && cut.Target >= 0) return;
+            if (_photoCutPoints.Count > 1 && cut.Index >= 0) return;
             // The hit-test set is built lazily once, from the transformed object outlines; the
             // tolerance is 0.025 mm in canvas pixels.
             _photoCutTargets ??= new CutTargetSelection<int>(Enumerable.Range(0, _recognizedObjects.Count)
@@ -271,7 +271,7 @@ internal sealed partial class PhotoRectificationWindow : Window
                 0.025 / _corrected.MmPerPixel);
             int target = _photoCutTargets.TryFind(first, end, out int selected) ? selected : -1;
             // Nothing to redraw when the hovered target has not changed.
-            if (cut.Target == target) return;
+            if (cut.Index == target) return;
             _cut = (target, cut.First);
             // Array.IndexOf gives -1 when there is no target, which clears the selection.
             SelectedObject = _framedObject = Array.IndexOf(_objectIds, target);
@@ -280,12 +280,12 @@ internal sealed partial class PhotoRectificationWindow : Window
             _status.Text = target >= 0 ? "Schnittziel aktiv · Zweiten Punkt zum Schneiden anklicken." : "Schnittlinie über das gewünschte Objekt führen.";
         }
         /// <summary>
-        /// Only non-horizontal samples can be reset; horizontal ones are drawn lines that must
+        /// Only erased samples can be reset; black (ink) samples are drawn lines that must
         /// stay.
         /// </summary>
         private bool HasResettableErasures =>
             (_localRecognition is null ? _erasures : _localErasures)
-                .Any(stroke => stroke.Any(sample => !sample.Horizontal));
+                .Any(stroke => stroke.Any(sample => !sample.Black));
         private void RestoreErasedPhotoArea()
         {
             if (_busy || !HasResettableErasures) return;
@@ -296,7 +296,7 @@ internal sealed partial class PhotoRectificationWindow : Window
             // The stack enumerates newest first; reversing it and pushing again keeps the original
             // stroke order. Strokes left empty after filtering are dropped.
             var keep = stack.Reverse()
-                .Select(stroke => stroke.Where(sample => sample.Horizontal).ToList())
+                .Select(stroke => stroke.Where(sample => sample.Black).ToList())
                 .Where(stroke => stroke.Count > 0).ToArray();
             stack.Clear();
             var overlay = local ? _localEraserOverlay : _eraserOverlay;
@@ -304,7 +304,7 @@ internal sealed partial class PhotoRectificationWindow : Window
             foreach (var stroke in keep)
             {
                 stack.Push(stroke);
-                foreach (var sample in stroke) DrawErasure(sample.Position, sample.Radius, sample.Horizontal, overlay);
+                foreach (var sample in stroke) DrawErasure(sample.Position, sample.Radius, sample.Black, overlay);
             }
             UpdateCorrectedPreview();
             if (local)
@@ -327,17 +327,17 @@ internal sealed partial class PhotoRectificationWindow : Window
         /// </summary>
         private bool CanUndoPhotoFloatingCommand =>
             _objectHistory.Count > 0
-            && _photoFloatingHistoryProfiles.TryGetValue(_objectHistory[^1].Remove, out string? profile)
+            && _photoFloatingHistoryProfiles.TryGetValue(_objectHistory[^1].Undo, out string? profile)
             && profile == _photoFloatingProfile;
         private bool CanRedoPhotoFloatingCommand =>
             _objectRedo.TryPeek(out var item)
-            && _photoFloatingHistoryProfiles.TryGetValue(item.Remove, out string? profile)
+            && _photoFloatingHistoryProfiles.TryGetValue(item.Undo, out string? profile)
             && profile == _photoFloatingProfile;
         private bool TraversePhotoFloatingHistory(bool redo)
         {
             Func<Action>? identifier = redo
-                ? (_objectRedo.TryPeek(out var item) ? item.Remove : null)
-                : (_objectHistory.Count > 0 ? _objectHistory[^1].Remove : null);
+                ? (_objectRedo.TryPeek(out var item) ? item.Undo : null)
+                : (_objectHistory.Count > 0 ? _objectHistory[^1].Undo : null);
             // False means the entry is not a floating-button change, so the caller can deal with
             // it; true means it was handled, even when blocked by busy or a profile mismatch.
             if (identifier is null

@@ -180,7 +180,7 @@ internal sealed partial class PhotoRectificationWindow : Window
             _photoFloatingCommands.Remove(id);
             // The undo entry re-places the removed frame at its saved fractions and returns the
             // action that removes it again.
-            Func<Action?> redo = () =>
+            Func<Action> redo = () =>
             {
                 if (_photoFloatingProfile == profile)
                 {
@@ -330,7 +330,7 @@ internal sealed partial class PhotoRectificationWindow : Window
     {
         // A move is undone only if the point count is the one recorded with it. Otherwise its
         // vertex index could point at a different point.
-        if (!FormPointToolActive || !_shapeMoves.TryPeek(out var move) || move.Index != _tracePoints.Count) return false;
+        if (!FormPointToolActive || !_shapeMoves.TryPeek(out var move) || move.Point != _tracePoints.Count) return false;
         _shapeMoves.Pop();
         var moved = _tracePoints[move.Vertex];
         _tracePoints[move.Vertex] = move.Previous;

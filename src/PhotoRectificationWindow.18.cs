@@ -107,7 +107,7 @@ internal sealed partial class PhotoRectificationWindow : Window
             RestoreLocalRecognitionFrame();
             return;
         }
-        _ = StartLocalRecognition(index, target);
+        StartLocalRecognition(index, target);
     }
 
     /// <summary>
@@ -257,7 +257,7 @@ internal sealed partial class PhotoRectificationWindow : Window
         using var previewActivity = OperationActivity.Current.Begin("Bereichsvorschau berechnen …");
         try
         {
-            var mask = await Task.Run(() => MonochromePhotoService.Binarize(work.Photo, work.Gray, threshold, cancellation: cancellation), cancellation);
+            var mask = await Task.Run(() => MonochromePhotoService.Binarize(work.Photo, work.Gray, threshold, 0, cancellation), cancellation);
             // Any change during the background work (other area, threshold, mode, drag, busy
             // state, closing) makes the result stale, so it is discarded.
             if (cancellation.IsCancellationRequested || !IsVisible || _closed || !ReferenceEquals(work, _localRecognition) ||
@@ -265,7 +265,7 @@ internal sealed partial class PhotoRectificationWindow : Window
                 _localRecognitionDrag is not null || _localRecognitionResize is not null)
                 return;
             _localPreviewPending = false;
-            ShowLocalRecognitionFrame(Bounds(work.Area), ApplyErasures(mask, new Vector(work.Area.X, work.Area.Y), ignoreAutomaticInk: true));
+            ShowLocalRecognitionFrame(Bounds(work.Area), ApplyErasures(mask, new Vector(work.Area.X, work.Area.Y), includeLocal: true));
         }
         catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
         {
@@ -355,13 +355,13 @@ internal sealed partial class PhotoRectificationWindow : Window
                 // are still seen.
                 Rect editedArea = Rect.Union(InitialLocalRecognitionArea(index), Bounds(work.Area));
                 LocalRecognition localWork = CropLocalRecognition(index, editedArea) ?? work;
-                var cropped = await Task.Run(() => MonochromePhotoService.Binarize(localWork.Photo, localWork.Gray, threshold));
+                var cropped = await Task.Run(() => MonochromePhotoService.Binarize(localWork.Photo, localWork.Gray, threshold, 0));
                 // Closing the window or starting another area makes this result obsolete.
                 if (_closed || !ReferenceEquals(work, _localRecognition))
                     return;
-                byte[] localInk = CreateInkMask(cropped);
+                byte[] localInk = CreateInkMask(cropped, includeLocal: true);
                 var mask = ApplyErasures(cropped, new Vector(localWork.Area.X, localWork.Area.Y),
-                    localInk);
+                    localInk, includeLocal: true);
                 mask.Freeze();
                 shape = await Task.Run(() => LocalContourRecognition.Replace(outline, mask, localWork.Gray,
                     localWork.Area, work.Area, mmPerPixel, interiors, neighbors, localInk,

@@ -80,23 +80,23 @@ internal sealed partial class PhotoRectificationWindow : Window
             // The pixel work runs off the UI thread; afterwards the window may have closed or a
             // newer region may have replaced this one, so each await is followed by a staleness
             // check.
-            var pixels = await Task.Run(() => SurfaceWithBlackTransparent(workItem.Bitmap));
+            var pixels = await Task.Run(() => MonochromePhotoService.Binarize(workItem.Photo, workItem.Gray, threshold, 0));
             // Results for a superseded or closed region are dropped silently so they never land on
             // the current layer.
             if (_closed || !ReferenceEquals(workItem, _localRecognition))
             {
                 return;
             }
-            var removal = CreateInkMask(pixels, erase: true, transparentSelection: false);
+            var removal = CreateInkMask(pixels, includeLocal: true);
             var remaining = ApplyErasures(pixels, new Vector(workItem.Area.X, workItem.Area.Y),
-                removal, erase: true, transparentSelection: false);
+                removal, includeLocal: true);
             // Frozen for the same reason: the mask is handed to Task.Run.
             remaining.Freeze();
             // A snapshot of the rejected contours, so later UI-thread changes cannot alter the
             // collection while the pipeline reads it.
             var rejectedFigures = _rejectedFigureContours.ToArray();
             var (recognized, warning, alternativeContours) = await Task.Run(() => PhotoObjectRecognitionPipelines.Area(
-                workItem.Bitmap, workItem.Area, mmPerPixel, threshold, existing, rejectedFigures, CircleMask,
+                workItem.Gray, workItem.Area, mmPerPixel, existing, rejectedFigures, removal,
                 remaining, nearbyCircles));
             if (_closed || !ReferenceEquals(workItem, _localRecognition))
             {

@@ -204,9 +204,9 @@ internal sealed partial class PhotoRectificationWindow : Window
             reference with { Perspective=null },[.. _corners.Select(StorePoint)],_width,_height,calibration,
             _showCorrected,(int)_threshold.Value,_eraserSize.Value,_zoom,_measuredPhotoSlot,
             [.. _erasures.Reverse().Select(stroke=>stroke.Select(mark=>new PhotoEditStorage.Erasure(
-                StorePoint(mark.Pixels),mark.Diameter,mark.Erase)).ToArray())],[],
+                StorePoint(mark.Position),mark.Radius,mark.Black)).ToArray())],[],
             _nextPhotoObjectId,new Dictionary<string,int>(_recognitionIds),
-            [.. _openArcs.Select(arc=>new PhotoEditStorage.Arc(StorePoint(arc.Start),StorePoint(arc.End),StorePoint(arc.Bulge)))],
+            [.. _openArcs.Select(arc=>new PhotoEditStorage.Arc(StorePoint(arc.Start),StorePoint(arc.Middle),StorePoint(arc.End)))],
             [.. _mergedArcs],[.. _deletedArcs],
             _templateLoaded ? new PhotoEditStorage.ArticleTemplate(_articleIsInsert,_articleSize?.Length,
                 _articleSize?.Width) : null,

@@ -434,14 +434,14 @@ internal sealed partial class PhotoRectificationWindow : Window
             if (sourceBounds.Height > 680 || sourceBounds.Width > 1000)
                 if (sourceBounds.Width <= 680 && sourceBounds.Height <= 1000)
                 {
-                    outline = new ClosedPolyline(outline.Vertices.Select(v => v with { X = v.X + 20, Y = v.Y + 20 }));
+                    outline = new ClosedPolyline(outline.Vertices.Select(v => v with { Position = v.Position + new Vector(20, 20) }));
                     sourceBounds = outline.Geometry().Bounds;
                 }
             var transform = Matrix.Identity;
             var scaled = new ClosedPolyline(outline.Vertices.Select(vertex =>
             {
-                var point = transform.Transform(new Point(vertex.X, vertex.Y));
-                return vertex with { X = point.X, Y = point.Y };
+                var point = transform.Transform(vertex.Position);
+                return vertex with { Position = point };
             }));
             ImportInsertOutline(System.IO.Path.GetFileNameWithoutExtension(_sourceName), scaled);
             _exportedInVisit = true;

@@ -12,14 +12,14 @@ namespace ShadowBoardDesigner;
 internal sealed partial class PhotoRectificationWindow : Window
 {
     // Only a current, fully undoable automatic shape scan can be removed here.
-    bool HasScanUndo => _objectHistory.Any(edit => _scanEdits.TryGetValue(edit.Restore, out _));
+    bool HasScanUndo => _objectHistory.Any(edit => _scanEdits.TryGetValue(edit.Undo, out _));
 
     // Undoes the latest automatic scan together with every later edit.
     void UndoRecognitionScan()
     {
         if (_busy || _localRecognition is not null) return;
         // The last matching index is the most recent scan, so older scans stay in the history.
-        int firstLater = _objectHistory.FindLastIndex(edit => _scanEdits.TryGetValue(edit.Restore, out _));
+        int firstLater = _objectHistory.FindLastIndex(edit => _scanEdits.TryGetValue(edit.Undo, out _));
         if (firstLater >= 0)
         {
             // Counts the scan entry and every later edit; each is popped from the end, so newer
@@ -30,7 +30,7 @@ internal sealed partial class PhotoRectificationWindow : Window
                 _objectHistory.RemoveAt(_objectHistory.Count - 1);
                 // Each undo returns its own restore action, and pushing it onto the redo stack
                 // lets the same edit be reapplied in reverse order.
-                _objectRedo.Push((edit.ObjectId, edit.Restore, edit.Restore()));
+                _objectRedo.Push((edit.ObjectId, edit.Undo, edit.Undo()));
             }
             UpdateCorrectedPreview(); UpdateButtons(); RequestPhotoAutosave();
             _status.Text = "Letzter Scan rückgängig · vorherige Objekte und Bearbeitung wiederhergestellt."; return;

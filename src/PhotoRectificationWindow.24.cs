@@ -395,11 +395,10 @@ internal sealed partial class PhotoRectificationWindow : Window
         outline.Freeze();
         // Rectangle and Wave metadata are cleared so the new outline is not rebuilt from stale
         // parameters.
-        BinaryPolygonRecognition.RecognizedObject stamp = previous with { Outline = outline, Rectangle = null, Wave = null };
         // Circle radius zero marks a rectangle stamp; other code reads it to tell the two kinds
         // apart.
-        stamp.Label = new BinaryPolygonRecognition.ObjectLabel(centre, circle ? width / 2 : 0);
-        stamp.DiameterAxis = circle ? new Vector(1, 0) : null;
+        BinaryPolygonRecognition.RecognizedObject stamp = previous with { Outline = outline, Rectangle = null, Wave = null,
+            Label = new BinaryPolygonRecognition.ObjectLabel(centre, circle ? width / 2 : 0), DiameterAxis = circle ? new Vector(1, 0) : null };
         return stamp;
     }
 

@@ -123,7 +123,7 @@ internal sealed partial class PhotoRectificationWindow : Window
                 Label = previous.Label with { CircleRadius = 0 },
                 DetectedDiameterMm = null,
                 DiameterAxis = null
-            }, recutWhenMoved: true);
+            }, preserveOriginal: true);
             SelectedObject = target;
             DrawRecognizedObjects();
             _status.Text = "Äußere Knoten auf der passenden Objektseite gerade verbunden · Tal gefüllt · Rückgängig möglich.";
@@ -365,7 +365,7 @@ internal sealed partial class PhotoRectificationWindow : Window
                 Label = stroke.Shape.Label with { CircleRadius = 0 },
                 DetectedDiameterMm = null,
                 DiameterAxis = null
-            }, recutWhenMoved: true);
+            }, preserveOriginal: true);
             SelectedObject = stroke.Target;
             DrawRecognizedObjects();
             _status.Text = "Brücke an vorhandener Außenkontur angedockt · bei Bedarf Anschlussknoten auf dem Konturbogen gebildet · Rückgängig möglich.";

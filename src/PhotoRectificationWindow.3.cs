@@ -144,13 +144,14 @@ sealed partial class PhotoRectificationWindow : Window
             _frameSelection.Clear(); SelectedObject = _framedObject = index; DrawRecognizedObjects(); UpdateButtons();
         }
         var menu = new ContextMenu { PlacementTarget = _canvas, Placement = PlacementMode.MousePoint };
-        ContextMenuEntry("Kopieren", CopySelectedObjects, _copyObject.IsEnabled, "Strg+C");
-        ContextMenuEntry("Einfügen", PasteCopiedObjects, _pasteObject.IsEnabled, "Strg+V");
+        var entries = new ObjectContextMenu { owner = this, index = index, menu = menu };
+        entries.AddItem("Kopieren", CopySelectedObjects, _copyObject.IsEnabled, "Strg+C");
+        entries.AddItem("Einfügen", PasteCopiedObjects, _pasteObject.IsEnabled, "Strg+V");
         if (index >= 0)
         {
             menu.Items.Add(new Separator());
-            ContextMenuEntry("Bereich erneut erkennen", RedoSelectedAreaRecognition, true);
-            ContextMenuEntry("Als Pixelrest vormerken", RedoSelectedAreaFiner, true);
+            entries.AddItem("Bereich erneut erkennen", entries.BeginRegionCorrection, true);
+            entries.AddItem("Als Pixelrest vormerken", entries.ReviewRecognition, true);
             var menuObject = _recognizedObjects[index];
             // The handle-gap option only affects freehand tool contours, matching the filter used
             // when cleaning.
@@ -158,9 +159,9 @@ sealed partial class PhotoRectificationWindow : Window
             {
                 var keepOpen = new MenuItem { Header = "Kehle öffnen", IsCheckable = true, IsChecked = menuObject.KeepHandleGapOpen,
                     HeaderTemplate = (DataTemplate)FindResource("ActionContentTemplate") };
-                // The index is captured when the menu opens; the click assumes the list was not
-                // reordered while the menu was open.
-                keepOpen.Click += (_, _) => { _recognizedObjects[index] = _recognizedObjects[index] with { KeepHandleGapOpen = keepOpen.IsChecked }; CommitDepthInput(); DrawRecognizedObjects(); };
+                // The object stays selected while the menu is open, so the option is applied to it
+                // by recognising it again with the handle gap kept open or closed.
+                keepOpen.Click += new KeepOpenToggle { keepOpen = keepOpen, menu = entries }.OnClick;
                 menu.Items.Add(keepOpen);
             }
         }

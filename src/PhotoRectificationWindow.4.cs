@@ -103,7 +103,7 @@ internal sealed partial class PhotoRectificationWindow : Window
                     OriginalOutline = job.Object.OriginalOutline ?? job.Object.Outline,
                     Wave = null,
                     RectangleMergePending = false
-                }, repeatSearch: true);
+                }, true);
                 changed++;
             }
             if (changed > 0)
@@ -266,7 +266,7 @@ internal sealed partial class PhotoRectificationWindow : Window
             // becomes 30 px and the 0.025 mm tolerance becomes 0.25 px.
             var result = await CornerRadiusProcess.Calculate(
                 outline, pose, knot, radius / photo.MmPerPixel, 0.025 / photo.MmPerPixel,
-                insertKnot, reach, failIfInfeasible: false, previousCursor: point).ConfigureAwait(true);
+                insertKnot, reach, fixedCircle: false, selectionPointer: point).ConfigureAwait(true);
             // After the await, the edit is only applied if the window is open, the photo is the
             // same and the slot still holds the same object record.
             if (_closed || !ReferenceEquals(photo, _corrected) || index >= _recognizedObjects.Count
@@ -277,17 +277,17 @@ internal sealed partial class PhotoRectificationWindow : Window
             RememberShapeEdit(index, previous, _objectOffsets[index]);
             SetRecognizedObject(index, previous with
             {
-                Outline = result.Geometry,
+                Outline = result.Path,
                 Rectangle = null,
                 RectangleMergePending = false,
                 Wave = null,
                 OriginalOutline = previous.OriginalOutline ?? previous.Outline
-            }, repeatSearch: true);
+            }, true);
             DrawRecognizedObjects();
-            // Realized comes back in pixels and is shown here in millimetres.
-            _status.Text = (result.UsedFallback
-                ? $"Gewünschtes R{radius:0.###} nicht ausführbar · automatisch R{result.Realized * photo.MmPerPixel:0.###} mm verwendet · Rückgängig möglich."
-                : $"Innenecke konkav mit Radius R {result.Realized * photo.MmPerPixel:0.###} mm gerundet · Rückgängig möglich.");
+            // The radius comes back in pixels and is shown here in millimetres.
+            _status.Text = (result.Reduced
+                ? $"Gewünschtes R{radius:0.###} nicht ausführbar · automatisch R{result.Radius * photo.MmPerPixel:0.###} mm verwendet · Rückgängig möglich."
+                : $"Innenecke konkav mit Radius R {result.Radius * photo.MmPerPixel:0.###} mm gerundet · Rückgängig möglich.");
                         _status.Text += " Zwischenknoten im Rundungsbereich ersetzt.";
         }
         catch (Exception exception) when (exception is ArgumentException or InvalidOperationException
@@ -413,7 +413,7 @@ internal sealed partial class PhotoRectificationWindow : Window
         _leavingPhotoSession = true;
         // Leaving is deferred to the dispatcher, so the current input handler finishes first. The
         // flag blocks a second request in the meantime.
-        _ = Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() => _ = FinishLeavingPhotoSession()));
+        _ = Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(FinishLeavingPhotoSession));
     }
     protected override void OnClosing(CancelEventArgs e)
     {

@@ -296,18 +296,20 @@ internal sealed partial class PhotoRectificationWindow : Window
         _status.Text = "Objekte werden erkannt …";
         try
         {
-            var ink = CreateInkMask(_monochrome.Image, includeBorderArtifacts: false, relateToFullPhoto: true);
-            var image = ApplyErasures(_monochrome.Image, default, ink, treatErasuresAsDecided: false, restrictToInk: true);
+            var ink = CreateInkMask(_monochrome.Image);
+            var image = ApplyErasures(_monochrome.Image, default, ink);
             image.Freeze();
             var mmPerPixel = _corrected.MmPerPixel;
             var boardTemplate = IsBoardTemplateMode;
             var rejectedFigures = _rejectedFigureContours.ToArray();
-            var (result, message) = await Task.Run(() =>
-                BinaryPolygonRecognition.FindObjects(
-                    image,
-                    mmPerPixel,
-                    boardTemplate,
-                    rejectedFigures));
+            // The run recognises the objects and applies the rejected figures to each of them.
+            var scan = new RecognitionScan { window = this, monochrome = _monochrome, scanRestore = scanRestore };
+            var run = new RecognitionRun
+            {
+                image = image, mmPerPixel = mmPerPixel, boardTemplate = boardTemplate, ink = ink,
+                rejectedFigures = rejectedFigures, scan = scan
+            };
+            var (result, message) = await Task.Run(run.Recognize);
             if (!IsLoaded)
                 return;
             SelectedObject = -1;
@@ -349,7 +351,7 @@ internal sealed partial class PhotoRectificationWindow : Window
             DrawRecognizedObjects();
             UpdateCorrectedPreview();
             _eraser.IsChecked = false;
-            RecordScanEdit(() => scanRestore);
+            RecordScanEdit(scan.Undo);
             _status.Text = objectCount == 0
                 ? "Keine schwarzen Flächen erkannt."
                 : $"{objectCount} Objekt(e) markiert · Entzerrtes Originalfoto";
@@ -545,6 +547,7 @@ internal sealed partial class PhotoRectificationWindow : Window
         var mmPerPixel = _corrected!.MmPerPixel;
         var sourceObjects = new List<DetectedObjectViewModel>(
             _recognizedObjects.Count);
+        var scope = new kv { fcz = this, mmPerPixel = mmPerPixel };
         foreach (var i in WithPhotoScanAlternatives(indices))
         {
             var item = _recognizedObjects[i];
@@ -552,31 +555,27 @@ internal sealed partial class PhotoRectificationWindow : Window
             // Depths that were never edited are passed as 0.
             var depth = _depthWasEdited[i] ? _objectDepths[i] : 0;
             var polygons = new List<ObjectPolygon>();
+            // The builder reads each contour in layout space and carries the object's cut data,
+            // contour allowance and manual badge placement over to its polygons.
+            var builder = new PolygonBuilder { transform = transform, item = item, polygons = polygons, depth = depth };
+            var loop = new kw { i = i };
             void AddOutside(Geometry geometry, int? polygonDepth,
                 string diagnosticsPrefix)
             {
-                AddWasteProcessedPhotoOutside(polygons, geometry, mmPerPixel,
-                    polygonDepth, isCornerCutOff: item.IsCornerCutOff,
-                    diagnosticsPrefix: diagnosticsPrefix,
-                    dominantNormal: item.Rectangle is { } rectangle
-                        ? transform.Transform(rectangle.MinorAxis)
-                        : null);
+                builder.Add(geometry, polygonDepth, diagnosticsPrefix, ref scope, ref loop);
             }
             if (item.Label.CircleRadius > 0)
             {
                 var circle = ClosedPolyline.CreateCircle(transform.Transform(item.Label.Position),
                     item.Label.CircleRadius * _objectScales[i]);
-                polygons.Add(RefinedPhotoDepth(
+                polygons.Add(builder.ApplyBadge(
                     new ObjectPolygon(circle, depth)
                     { DetectedDiameterMm = item.DetectedDiameterMm },
-                    "main"));
+                    "main", ref scope, ref loop));
             }
             else if (RoundedRectangle(i) is { } outline)
             {
-                polygons.Add(RefinedPhotoDepth(
-                    new ObjectPolygon(new(outline.Vertices.Select(vertex => vertex with
-                        { ControlHandle1 = default, ControlHandle2 = default })), depth),
-                    "main"));
+                polygons.Add(builder.ApplyBadge(new ObjectPolygon(outline, depth), "main", ref scope, ref loop));
             }
             else
             {
@@ -604,7 +603,7 @@ internal sealed partial class PhotoRectificationWindow : Window
                         var geometry = OffsetInterior(i, cutout,
                             item.InteriorOffsets.GetValueOrDefault(cutoutIndex));
                         var throughLoops = PhotoLayoutContours.Read(geometry,
-                            refineTolerance / mmPerPixel, disposeGeometry: true);
+                            refineTolerance / mmPerPixel);
                         if (throughLoops.Count != 1
                             || !throughLoops[0].Validate(out var throughMessage))
                             throw new ArgumentException(

@@ -164,19 +164,17 @@ internal sealed partial class PhotoRectificationWindow : Window
             if (ring != removed) kept.Children.Add(contours[ring]);
         kept.Freeze();
         RememberShapeEdit(index, item, _objectOffsets[index]);
+        // Per-ring depths and offsets drop the same ring and shift the later rings down, staying
+        // aligned with the remaining contours.
+        var removal = new IndexRemoval { removed = removed };
         SetRecognizedObject(index, item with
         {
             Interior = kept.Children.Count == 0 ? null : kept,
-            InteriorDepths = KeepRings(item.InteriorDepths),
-            InteriorOffsets = KeepRings(item.InteriorOffsets)
+            InteriorDepths = removal.Shift(item.InteriorDepths),
+            InteriorOffsets = removal.Shift(item.InteriorOffsets)
         }, true);
         DrawRecognizedObjects();
         _status.Text = "Innenkontur entfernt.";
-
-        // Per-ring depths and offsets drop the same position, staying aligned with the remaining
-        // contours.
-        T[]? KeepRings<T>(IReadOnlyList<T>? values) =>
-            values?.Where((_, ring) => ring != removed).ToArray();
     }
     private double ObjectWidthMm(int index) =>
         (_recognizedObjects[index].Rectangle?.Width
@@ -357,7 +355,7 @@ internal sealed partial class PhotoRectificationWindow : Window
         // When the corner fills half a side, neighbouring vertices coincide. Zero-length edges are
         // dropped so the polyline has no duplicate points.
         return new(vertices.Where((vertex, point) =>
-            vertex.Point != vertices[(point + 1) % vertices.Length].Point));
+            vertex.Position != vertices[(point + 1) % vertices.Length].Position));
     }
     private Geometry ObjectOutline(int index) => RoundedRectangle(index)?.Geometry()
         ?? _recognizedObjects[index].Outline;
@@ -378,7 +376,7 @@ internal sealed partial class PhotoRectificationWindow : Window
         var arc = _openArcs[arcIndex];
         // A new form must join both curve ends to its own boundary.
         if (!ReplaceDockedBoundary(arc.Start, arc.End,
-                (start, end, _) => CreateOpenArc(start, arc.Control, end),
+                (start, end, _) => CreateOpenArc(start, arc.Middle, end),
                 arcIndex))
             _status.Text = CorrectionJoinError("Beide Kurvenenden müssen am selben Polygon liegen und einen gültigen Umriss ergeben.");
     }

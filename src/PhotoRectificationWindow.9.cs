@@ -123,7 +123,7 @@ internal sealed partial class PhotoRectificationWindow : Window
             sideHandles[2] = PointBetween(sideHandles[2], sideHandles[0], gap);
             // The stretch grip, when present, is appended last, after the four corners and four
             // side handles.
-            return item.Wave.StretchWidthGrip(item.Outline) is { } extraGrip
+            return WaveProfile.StretchWidthGrip(item.Wave, item.Outline) is { } extraGrip
                 ? [.. corners, .. sideHandles, ObjectTransform(index).Transform(extraGrip)]
                 : [.. corners, .. sideHandles];
         }

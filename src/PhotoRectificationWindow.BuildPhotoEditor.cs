@@ -19,6 +19,9 @@ internal sealed partial class PhotoRectificationWindow
         // Called before any controls are created, so the canvas drawing text is preserved across
         // the rebuild.
         InterfaceLanguage.PreserveDrawingText(_canvas);
+        // The source page sized the window to its content; the editor takes the full window.
+        SizeToContent = SizeToContent.Manual;
+        var toolbar = new PhotoToolbar { owner = this };
         (System.Windows.Application.Current as App)?.UserPreferences?.PrepareToolLayoutRebuild(this);
         var root = new DockPanel { Margin = new Thickness(10) };
         var tools = new WrapPanel();
@@ -37,7 +40,7 @@ internal sealed partial class PhotoRectificationWindow
             ToolTip = "Anleitung öffnen"
         };
         AutomationProperties.SetName(guide, "Anleitung öffnen");
-        guide.Click += (_, _) => UserGuideDialog.Open(this);
+        guide.Click += toolbar.OnHelpClick;
         tools.Children.Add(new LanguageSelector());
         tools.Children.Add(guide);
         tools.Children.Add(_rectify);
@@ -83,7 +86,8 @@ internal sealed partial class PhotoRectificationWindow
         _rectify.VerticalAlignment = VerticalAlignment.Top;
         // Placement is applied on Loaded because it depends on the folder already being part of
         // the visual tree.
-        manualFolder.Loaded += (_, _) => ApplyManualRectificationFolderPlacement();
+        toolbar.manualFolder = manualFolder;
+        manualFolder.Loaded += toolbar.OnManualFolderLoaded;
         TrackManualRectificationFolder(manualFolder, manualTools);
         // Index 2 is counted after the language selector and the guide button. This places the
         // manual folder directly before the rectify button added earlier.
@@ -183,6 +187,7 @@ internal sealed partial class PhotoRectificationWindow
             Margin = new Thickness(3)
         };
         DockPanel.SetDock(folderBar, Dock.Top);
+        (toolbar.folderHost, toolbar.folderBar, toolbar.folderTitle) = (folderHost, folderBar, folderTitle);
         root.Children.Add(folderBar);
         AddSavedTemplateActions(root);
         // The bottom area docks after the folder bar and saved-template actions, so it is placed
@@ -192,17 +197,20 @@ internal sealed partial class PhotoRectificationWindow
         var tabs = new StackPanel { Name = "PhotoToolSidebar" };
         ToolFolderColors.Enable(tabs);
         _showDimensions.ContentTemplate = (DataTemplate)FindResource("ActionContentTemplate");
-        _showDimensions.Checked += (_, _) => ApplyDimensionVisibility();
-        _showDimensions.Unchecked += (_, _) => ApplyDimensionVisibility();
+        _showDimensions.Checked += toolbar.OnCorrectionDisplayChecked;
+        _showDimensions.Unchecked += toolbar.OnCorrectionDisplayUnchecked;
         // Hidden here. UpdateShowPhotoDimensionsButton, driven by the dimension-visibility toggle,
         // controls whether this button is shown.
         _showDimensions.Visibility = Visibility.Collapsed;
         tabs.Children.Add(_showDimensions);
+        _dimensionVisibility.Checked += toolbar.OnDimensionVisibilityChanged;
+        _dimensionVisibility.Unchecked += toolbar.OnDimensionVisibilityChanged;
         _dimensionVisibility.Checked += (_, _) => UpdateShowPhotoDimensionsButton();
         _dimensionVisibility.Unchecked += (_, _) => UpdateShowPhotoDimensionsButton();
+        UpdateShowPhotoDimensionsButton();
         _wasteReview.DeleteRemaining = DeleteRemainingWaste;
-        _wasteReview.Checked += (_, _) => ApplyWasteMaterialReview();
-        _wasteReview.Unchecked += (_, _) => ApplyWasteMaterialReview();
+        _wasteReview.Checked += toolbar.OnWasteReviewChecked;
+        _wasteReview.Unchecked += toolbar.OnWasteReviewUnchecked;
         tabs.Children.Add(_standardEditActions);
         InitializeLocalRecognitionOptions(tabs);
         tabs.Children.Add(_measure);
@@ -260,6 +268,7 @@ internal sealed partial class PhotoRectificationWindow
         shapeTools.Children.Add(_convexClose);
         shapeTools.Children.Add(_closeOpening);
         shapeTools.Children.Add(_keepHandleGapOpen);
+        shapeTools.Children.Add(ValleyFillControls());
         var shapeSettings = new StackPanel { Visibility = Visibility.Collapsed, Margin = new Thickness(3) };
         var radiusPanel = new StackPanel();
         radiusPanel.Children.Add(new TextBlock { Text = "Eckenradius (mm)", Margin = new Thickness(0, 0, 0, 5) });
@@ -267,13 +276,17 @@ internal sealed partial class PhotoRectificationWindow
         Popup? radiusPopup = null;
         // The popup variable is captured before it is assigned. The button can only be clicked
         // after CreateToolSettingsPopup has filled it, so the null-forgiving access holds.
-        var radiusButton = ActionButton("Eckenradien …", () => ToolPanel.ToggleSettingsPopup(radiusPopup!));
+        var radiusButton = ActionButton("Eckenradien …", () => toolbar.OpenRadiusPopup());
         radiusButton.ToolTip = "Radien der einzelnen Ecken im aufklappbaren Einstellfenster bearbeiten.";
         radiusPopup = CreateToolSettingsPopup(radiusButton, radiusPanel);
         shapeSettings.Children.Add(radiusButton);
         shapeSettings.Children.Add(radiusPopup);
-        _buildShape.Checked += (_, _) => ToggleBuildShapeControls(true);
-        _buildShape.Unchecked += (_, _) => ToggleBuildShapeControls(false);
+        toolbar.radiusPopup = radiusPopup;
+        toolbar.shapeSettings = shapeSettings;
+        // The corner radii belong to the shape being built: its settings show while the tool is
+        // on, and the radius popup opens with it.
+        _buildShape.Checked += (_, _) => { shapeSettings.Visibility = Visibility.Visible; toolbar.OpenRadiusPopup(); };
+        _buildShape.Unchecked += toolbar.OnRadiusPopupClosed;
         var birthSpecials = new StackPanel();
         birthSpecials.Children.Add(_buildCircle);
         birthSpecials.Children.Add(_buildRectangle);
@@ -318,9 +331,10 @@ internal sealed partial class PhotoRectificationWindow
         Popup? lineReplacementPopup = null;
         // Same capture-then-assign pattern as the radius popup. Here the popup holds the spline
         // replacement controls so the command bar stays compact.
-        var lineReplacementButton = ActionButton("Als Linie ersetzen", () => ToolPanel.ToggleSettingsPopup(lineReplacementPopup!));
+        var lineReplacementButton = ActionButton("Als Linie ersetzen", () => toolbar.OpenLineReplacementPopup());
         lineReplacementButton.ToolTip = "Ersatzkurve und Breitenmessung öffnen, ohne die Befehlsleiste zu vergrößern.";
         lineReplacementPopup = CreateToolSettingsPopup(lineReplacementButton, specialActions);
+        toolbar.lineReplacementPopup = lineReplacementPopup;
         lineReplacementButton.SetBinding(VisibilityProperty, new System.Windows.Data.Binding(nameof(Visibility))
         {
             Source = _traceContour
@@ -381,6 +395,7 @@ internal sealed partial class PhotoRectificationWindow
         // _photoToolbarDragging is null, the folders are simply not registered for dragging.
         foreach (var folder in _toolFolders)
             _photoToolbarDragging?.AddFolder(folder);
+        toolbar.CreateFolderCommands();
         InitializePhotoFloatingCommands();
         LoadPhotoFloatingCommands();
         // Centering sets the restore bounds, with 1300×900 preferred and 850×620 as the minimum.
@@ -399,6 +414,6 @@ internal sealed partial class PhotoRectificationWindow
         // Deferred to Loaded priority so the guide prompt appears only once the window has been
         // laid out and shown, not while the tree is still being built.
         Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Loaded, () =>
-            UserGuideDialog.ShowAfterLanguageChangeOnce(this));
+            UserGuideWindow.ShowAfterLanguageChangeOnce(this));
     }
 }

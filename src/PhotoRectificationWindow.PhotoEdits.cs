@@ -200,7 +200,7 @@ internal sealed partial class PhotoRectificationWindow
 
         Focus();
         _arcDrag = index;
-        _arcDragStart = _openArcs[index].through;
+        _arcDragStart = _openArcs[index].Middle;
         _arcPointerStart = point;
         var (start, through, finish) = _openArcs[index];
         Vector direction = finish - start;

@@ -70,7 +70,7 @@ internal sealed partial class PhotoRectificationWindow : Window
     private bool _crossSectionCanConfirm;
     private (BinaryPolygonRecognition.RecognizedObject objectData, double left, double right, double unitDistance, double unitLeft)? _selectedCrossSectionState;
     private readonly List<Point> _corners = new();
-    private (Point[] corners, double width, double height)? _appliedReference;
+    private (Point[] Corners, double Width, double Height)? _appliedReference;
     private readonly Button _rectify, _save, _frame, _clear, _swap, _referenceSize, _backToLayout;
     private readonly StackPanel _layoutActions;
     private BitmapSource _original;
@@ -95,7 +95,7 @@ internal sealed partial class PhotoRectificationWindow : Window
     /// Each entry is one undoable erase or ink stroke, so undo pops a whole stroke rather than
     /// single points. The erase flag tells erasing from drawing within the same history.
     /// </summary>
-    private readonly Stack<List<(Point point, double size, bool erase)>> _erasures = new();
+    private readonly Stack<List<(Point Position, double Radius, bool Black)>> _erasures = new();
     private readonly Canvas _eraserOverlay;
     private readonly Ellipse _eraserOutline, _eraserContrastOutline;
     private Point? _erasePosition;
@@ -122,8 +122,8 @@ internal sealed partial class PhotoRectificationWindow : Window
     private readonly List<Point> _tracePoints = new();
     private readonly Dictionary<int, Vector> _traceBends = new();
     private bool _traceSelected;
-    private (int point, Point start, Vector offset, double unit)? _traceDrag;
-    private readonly Stack<(int point, int previous, Vector offset)> _traceMoves = new();
+    private (int Group, Point Start, Vector Original, double ScreenScale)? _traceDrag;
+    private readonly Stack<(int Point, int Bend, Vector Previous)> _traceMoves = new();
     private readonly ToggleButton _buildShape;
     private readonly ListBox _shapeCorners; private readonly ToggleButton _roundCorner; private readonly Canvas _shapeCornerLabels;
     private readonly List<double> _shapeRadii = new();
@@ -138,8 +138,8 @@ internal sealed partial class PhotoRectificationWindow : Window
     private double? _measuredPhotoSlot;
     private (Point start, Point end)? _waveDrag;
     private (int part, Point start, Point grab)? _shapeDrag;
-    private readonly Stack<(int part, int previous, Point start)> _shapeMoves = new();
-    private readonly List<(Point start, Point control, Point end)> _openArcs = new();
+    private readonly Stack<(int Point, int Vertex, Point Previous)> _shapeMoves = new();
+    private readonly List<(Point Start, Point Middle, Point End)> _openArcs = new();
     private readonly HashSet<int> _mergedArcs = new(), _deletedArcs = new();
     /// <summary>
     /// -1 means no arc is selected. Any valid value must be an index into _openArcs.
@@ -165,8 +165,8 @@ internal sealed partial class PhotoRectificationWindow : Window
     /// performs the inverse and returns the action that reapplies it. The optional object id ties
     /// the step to one object, and null marks a step that is not bound to an object.
     /// </summary>
-    private readonly List<(int? objectId, Func<Action> invert)> _objectHistory = new();
-    private readonly Stack<(int? objectId, Func<Action> inverse, Action forward)> _objectRedo = new();
+    private readonly List<(int? ObjectId, Func<Action> Undo)> _objectHistory = new();
+    private readonly Stack<(int? ObjectId, Func<Action> Undo, Action Restore)> _objectRedo = new();
     private readonly Stack<Action> _draftRedo = new();
     private readonly Button _undoObjectEdit, _redoObjectEdit, _copyObject, _pasteObject, _confirmSelectedDepths, _cutObject, _fillNarrowContour, _subtractShape, _mergeShape;
     private readonly ToggleButton _trimSegment;
@@ -177,11 +177,11 @@ internal sealed partial class PhotoRectificationWindow : Window
     private int[] _objectDepths;
     private bool[] _depthWasEdited;
     private int _maximumDepth, _framedObject;
-    private (int index, Point originalPointer, Vector offset, double unit, Vector originalOffset, int deltaDepth)? _objectDrag;
+    private (int Target, Point GrabPointer, Vector Original, double OriginalScale, Vector ResizeAxis, int ResizeMode)? _objectDrag;
     private Point _objectDragStartInViewport;
     private bool _objectDragStarted;
     private BinaryPolygonRecognition.RecognizedObject _rectangleDragStart;
-    private RotationPointer _rotationPointer; private Vector[] _cutGroupDragOffsets; private (Point start, Vector previous)? _shapeSideDrag;
+    private RotationPointer _rotationPointer; private Vector[] _cutGroupDragOffsets; private (Point Center, Vector Normal)? _shapeSideDrag;
     /// <summary>
     /// The fill alpha of 36 out of 255 is about 14 % opacity, so the photo stays visible under the
     /// frame. With hit testing off, the frame never takes pointer input from the canvas beneath it.
@@ -278,7 +278,7 @@ internal sealed partial class PhotoRectificationWindow : Window
     private (Rect original, Rect current, Point grab, Vector crop, BitmapSource source)? _localRecognitionResize;
     private bool _restoreLocalThreshold;
     private readonly Canvas _localRecognitionOverlay;
-    private readonly Stack<List<(Point point, double size, bool erase)>> _localErasures = new();
+    private readonly Stack<List<(Point Position, double Radius, bool Black)>> _localErasures = new();
     private readonly Canvas _localEraserOverlay;
     private readonly Image _localMaskPreview;
     private readonly Rectangle _localRecognitionFrame;

@@ -38,6 +38,21 @@ sealed class UserGuideWindow : Window
         window.Show(); // non-modal: the user can compare the guide with the open board
     }
 
+    /// <summary>The interface language seen at the previous call of ShowAfterLanguageChangeOnce.</summary>
+    private static string? _offeredLanguage;
+
+    /// <summary>
+    /// Opens the guide once after the interface language has changed, so the user meets it in the
+    /// newly chosen language; the first call only records the current language.
+    /// </summary>
+    internal static void ShowAfterLanguageChangeOnce(Window owner)
+    {
+        var previous = _offeredLanguage;
+        _offeredLanguage = InterfaceLanguage.Current.Code;
+        if (previous is null || previous == _offeredLanguage || !owner.IsVisible) return;
+        Open(owner);
+    }
+
     private UserGuideWindow()
     {
         Title = "Board IT – Anleitung";

@@ -140,7 +140,7 @@ internal static class AutomaticRecessPlanner
                         DepthStepMm = 5,
                         HasRecessContourCut = includesInnerCorner
                     };
-                    var part = BoardGeometryEdit.Placement(board, "KI-Griffmulde", new(recessPolygon), null, definition);
+                    var part = BoardGeometryEdit.Placement(board, "KI-Griffmulde", [recessPolygon], null, definition);
                     // A recess leaving the board material is only kept as a proper edge notch.
                     if (!boardRegion.FillContains(finalShape, .005, ToleranceType.Absolute) &&
                         BoardEdgeRecessProfile.Create(board, part) == null) continue;
@@ -152,7 +152,7 @@ internal static class AutomaticRecessPlanner
                     // A recess crossing at least 35 mm of the tool is split at the tool so the
                     // tool outline is not cut away; smaller overlaps stay one piece.
                     if (covered != null && RecessOverlapWidth.Measure(shape, covered) >= 35)
-                        pieces = BoardGeometryEdit.SplitRecessAtObject(board, part, tool).parts.ToList();
+                        pieces = BoardGeometryEdit.SplitRecessAtObject(board, part, tool).Parts.ToList();
                     if (pieces.Count == 0) continue;
                     RecessExternalAccess.Validate(board, pieces, candidate.Points, finalShape);
                     // After splitting, at least one piece must still reach into the tool, or the
@@ -461,12 +461,12 @@ internal static class AutomaticRecessPlanner
                             Geometry.Combine(shape, pair.Value, GeometryCombineMode.Intersect, null, .025, ToleranceType.Absolute).GetArea() > .001) ||
                         labels.Any(obstacle => shape.Bounds.IntersectsWith(obstacle.Bounds) &&
                             Geometry.Combine(shape, obstacle, GeometryCombineMode.Intersect, null, .025, ToleranceType.Absolute).GetArea() > .001)) continue;
-                    var part = BoardGeometryEdit.Placement(board, "KI-Griffmulde", new(new ObjectPolygon(pocket,
+                    var part = BoardGeometryEdit.Placement(board, "KI-Griffmulde", [new ObjectPolygon(pocket,
                         definition.DepthMm)
                     {
                         DepthStepMm = 5,
                         HasRecessContourCut = fullWidth
-                    }), null, definition);
+                    }], null, definition);
                     var parts = new List<ObjectViewModel> { part };
                     // Shared-only rows are never split, so the recess stays continuous across
                     // every shaft.
@@ -477,7 +477,7 @@ internal static class AutomaticRecessPlanner
                         {
                             var covered = BoardRecessProfile.CoveredArea(BoardRecessProfile.InBoardMm(piece, board.VorschauSkalierung), shapes[member]);
                             if (covered != null && RecessOverlapWidth.Measure(shapes[member], covered) >= 35)
-                                next.AddRange(BoardGeometryEdit.SplitRecessAtObject(board, piece, member).parts);
+                                next.AddRange(BoardGeometryEdit.SplitRecessAtObject(board, piece, member).Parts);
                             else next.Add(piece);
                         }
                         parts = next;

@@ -14,7 +14,7 @@ static class BoardBackupStorage
     internal const string ProjectFileName = "Sicherung.boardit";
     static string Root => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        ShadowBoardDesigner.AppDistribution.ProfileDirectoryName);
+        AppDistribution.ProfileDirectoryName);
     static string Pointer => Path.Combine(Root, "recovery-path.json");
     internal static string LegacyPath => Path.Combine(Root, "recovery.boardit");
 

@@ -205,7 +205,7 @@ internal sealed class BoardClearanceCheck
                     // Parts of the overlap lying inside finger recesses are removed. If what
                     // remains has no more than the area threshold, the pair is not reported. The
                     // recess shapes are built only once per check.
-                    common = recessAllowances.Outside(common);
+                    common = recessAllowances.Outside(common, new Vector());
                     if (common.GetArea(Math.Max(0.000001, 0.001 * _scale), ToleranceType.Absolute) <= 0.001 * _scale * _scale)
                         continue;
                 }

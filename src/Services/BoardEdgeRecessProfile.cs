@@ -181,7 +181,7 @@ internal static class BoardEdgeRecessProfile
             }
             if (board.BoardContours.Count > 0 || second is not null)
             {
-                insetMaterial ??= BoardClearanceCheck.Inset(material, clearance);
+                insetMaterial ??= BoardClearanceCheck.Inset(material, clearance, 1);
                 // For a corner, the first edge's band is lengthened past its end by the overhang
                 // plus how far the second edge begins outside the first edge's line. This lets the
                 // overhang wrap around the corner.

@@ -129,7 +129,7 @@ internal static class BoardGeometryEdit
         for (var i = 0; i < holes.Length; i++)
         {
             // Holes are only compared with earlier holes, so each pair is tested once.
-            if (outer.FillContainsWithDetail(holes[i], CutToleranceMm)
+            if (outer.FillContainsWithDetail(holes[i], CutToleranceMm, ToleranceType.Absolute)
                     is not IntersectionDetail.FullyContains
                 || holes.Take(i).Any(other =>
                     BoardRecessProfile.CoveredArea(other, holes[i]) is not null))
@@ -496,7 +496,7 @@ internal static class BoardGeometryEdit
         var newVertexBudget = items.Sum(item => Exterior(item).Contour.Vertices.Count) +
             2 * roundedJunctions;
         var outer = MergedContourBudget.ToContour(merged,
-            newVertexBudget) ?? throw new System.ArgumentException(
+            newVertexBudget, 1) ?? throw new System.ArgumentException(
                 "Die Verschmelzung würde zusätzliche Stützpunkte erfordern. Die Ausgangsobjekte bleiben erhalten.");
         var inner = items.SelectMany(item =>
         {
@@ -556,7 +556,7 @@ internal static class BoardGeometryEdit
         if (BoardRecessProfile.CoveredArea(shape, red) is null)
             throw new System.ArgumentException("Die gezeichnete Form muss das Zielobjekt überlappen.");
         // A cutter fully inside would make a hole; islands are the tool for that.
-        if (shape.FillContainsWithDetail(red, CutToleranceMm) is IntersectionDetail.FullyContains)
+        if (shape.FillContainsWithDetail(red, CutToleranceMm, ToleranceType.Absolute) is IntersectionDetail.FullyContains)
             throw new System.ArgumentException("Die Form liegt vollständig innen. Für eine stehenbleibende Fläche verwende „Insel bilden“.");
         var result = BoardRecessProfile.Combine(shape, red, GeometryCombineMode.Exclude);
         var result2 = RoundCut(result, red.GetOutlinedPathGeometry(CutToleranceMm, ToleranceType.Absolute), cutRadius);
@@ -569,7 +569,7 @@ internal static class BoardGeometryEdit
         var outerShape = outerContour.Geometry();
         var holes = contours.Where(contour => contour != outerContour)
             .ToArray();
-        if (holes.Any(contour => !outerShape.FillContains(contour.Geometry(), CutToleranceMm)))
+        if (holes.Any(contour => !outerShape.FillContains(contour.Geometry(), CutToleranceMm, ToleranceType.Absolute)))
             throw new System.ArgumentException("Der Ausschnitt muss einen zusammenhängenden Außenumriss ergeben.");
         var outer = polygon with { Contour = outerContour };
         if (holes.Length != 0)
@@ -594,7 +594,7 @@ internal static class BoardGeometryEdit
             shape, CutToleranceMm, 1);
         var holes = Interiors(item, scale).ToArray();
         if (BoardRecessProfile.InBoardMm(item, scale, false).FillContainsWithDetail(
-                clearance, CutToleranceMm) is not IntersectionDetail.FullyContains
+                clearance, CutToleranceMm, ToleranceType.Absolute) is not IntersectionDetail.FullyContains
             || holes.Any(entry => BoardRecessProfile.CoveredArea(
                 clearance, entry.Geometry) is not null))
             throw new System.ArgumentException("Die Inselform muss vollständig im Zielobjekt liegen und Abstand zu seinen Innenkonturen halten.");

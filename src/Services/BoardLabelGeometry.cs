@@ -71,9 +71,9 @@ internal static class BoardLabelGeometry
                 throw new ArgumentException("Die importierte Laserbeschriftung ist leer.");
             // Uniform scale to the requested height, e.g. an outline 50 units tall at Height 8
             // gives 0.16.
-            var scale = label.Height / importedBounds.Height;
+            var heightScale = label.Height / importedBounds.Height;
             var placed = BoardRecessProfile.Transform(imported, new Matrix(
-                scale, 0, 0, scale, -importedBounds.Left * scale, -importedBounds.Top * scale));
+                heightScale, 0, 0, heightScale, -importedBounds.Left * heightScale, -importedBounds.Top * heightScale));
             placed.Freeze();
             if (label.Kind == BoardLabelKind.Milling
                 && label.MillingCharacterWidthMm is { } importedWidth)

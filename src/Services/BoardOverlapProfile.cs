@@ -244,7 +244,7 @@ internal sealed class BoardOverlapProfile(BoardViewModel board,
     {
         if (!_clearances.TryGetValue(deeper, out var result))
         {
-            _clearances[deeper] = result = _check.Check(board, [deeper], true);
+            _clearances[deeper] = result = _check.Check(board, new HashSet<ObjectViewModel> { deeper }, true);
         }
         // A board collision, or a conflict with anything but these two objects that is not a plain
         // deeper item, blocks the transition.

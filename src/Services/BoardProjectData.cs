@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace ShadowBoardDesigner.Services;
 
 /// <summary>Central board working directory; existing output remains the fallback.</summary>

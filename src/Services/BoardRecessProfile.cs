@@ -36,7 +36,7 @@ internal static class BoardRecessProfile
     internal static int DepthFromObject(int objectDepth, int maximum) =>
         RoundDepthUp((long)objectDepth + DepthStepMm, maximum);
     internal static int? AutomaticDepthForContour(BoardViewModel board, Geometry basis,
-        IReadOnlyList<ObjectViewModel> objects, bool includeContact)
+        IReadOnlyList<ObjectViewModel> objects, bool includeContact = false)
     {
         double scale = board.VorschauSkalierung;
         int deepest = 0;

@@ -118,6 +118,23 @@ internal static class BoardSplineRecess
         return BoardGeometryEdit.Placement(board, "Spline-Griffmulde", [polygon], null, null, 0, !isClosed, true, default);
     }
 
+    /// <summary>
+    /// Whether the spline already encloses an area that Create accepts: a closed curve inside the
+    /// board, or open ends on the outer contour that cut off one valid edge region.
+    /// </summary>
+    internal static bool CanClose(BoardViewModel board, StoredBoardLine line)
+    {
+        try
+        {
+            Create(board, line);
+            return true;
+        }
+        catch (Exception exception) when (exception is ArgumentException or System.Runtime.InteropServices.COMException)
+        {
+            return false;
+        }
+    }
+
     internal static bool IsStrictlyInside(BoardViewModel board, ObjectViewModel item)
     {
         Geometry shape = BoardRecessProfile.InBoardMm(item, board.VorschauSkalierung, false);

@@ -35,12 +35,11 @@ internal static class CenteredBoardResize
             };
         board.DrawingLines = [.. board.DrawingLines.Select(line =>
         {
-            StoredBoardLine shifted = line with { X1 = line.X1 + shift.X, X2 = line.X2 + shift.X, Y1 = line.Y1 + shift.Y, Y2 = line.Y2 + shift.Y };
             // The control points are copied into a new array, so the original line's points are
             // left unchanged.
-            shifted.SplineControls = line.SplineControls?.Select(point => point with { X = point.X + shift.X, Y = point.Y + shift.Y })
-                .ToArray();
-            return shifted;
+            return line with { X1 = line.X1 + shift.X, X2 = line.X2 + shift.X, Y1 = line.Y1 + shift.Y, Y2 = line.Y2 + shift.Y,
+                SplineControls = line.SplineControls?.Select(point => point with { X = point.X + shift.X, Y = point.Y + shift.Y })
+                .ToArray() };
         })];
         board.Dimensions = [.. board.Dimensions.Select(dimension => dimension with
         {

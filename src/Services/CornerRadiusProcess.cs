@@ -62,7 +62,7 @@ internal static class CornerRadiusProcess
                     throw new ArgumentException("Der Konturfangbereich ist ungültig.");
                 }
                 var inserted = PhotoContourNodes.Edit(outline, pose, knot, request.Reach,
-                    request.Tolerance, rejectNew: false, out var insertError);
+                    request.Tolerance, remove: false, out var insertError);
                 if (inserted != null) outline = inserted;
                 // Snap to the nearest existing knot in posed coordinates. If insertion failed, a
                 // knot within tolerance is still accepted; otherwise the insertion error is
@@ -89,7 +89,7 @@ internal static class CornerRadiusProcess
                 else
                 {
                     result = ContourCornerRadius.Apply(outline, pose, knot, request.Radius,
-                        request.Tolerance, out actual, reduceRadius: true, maximumAttempts: 2000);
+                        request.Tolerance, out actual, removeBlockingKnots: true, searchBudgetMilliseconds: 2000);
                 }
                 reduced = false;
             }
@@ -160,7 +160,7 @@ internal static class CornerRadiusProcess
             // 4800 ms it is 200; past 4999 ms it is 1.
             var attempts = Math.Clamp(5000 - (int)state.search.ElapsedMilliseconds, 1, 350);
             return ContourCornerRadius.Apply(state.source, state.pose, state.knot, radius,
-                state.tolerance, out actual, reduceRadius: true, maximumAttempts: attempts);
+                state.tolerance, out actual, removeBlockingKnots: true, searchBudgetMilliseconds: attempts);
         }
         // Every radius at or above this value is treated as not fitting; the search starts from
         // the requested radius.

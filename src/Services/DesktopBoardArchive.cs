@@ -435,10 +435,9 @@ internal sealed class DesktopBoardArchive
             "Abweichende Lieferadresse: " + customer.ShippingAddress,
             "Abweichende Rechnungsadresse: " + customer.BillingAddress,
             "USt-IdNr.: " + customer.VatId,
-            "Rechnungsart: " + string.Join(", ", invoiceTypes)]
-            .Concat([""]).Concat(["Einlagen / Auftragsnummern:"])
-            .Concat(state.Boards.Select(board => board.Name + ": " + BoardOrderNumber.Format(customer.OrderNumber, board.OrderSequence)))
-            .ToArray();
+            "Rechnungsart: " + string.Join(", ", invoiceTypes),
+            "", "Einlagen / Auftragsnummern:",
+            .. state.Boards.Select(board => board.Name + ": " + BoardOrderNumber.Format(customer.OrderNumber, board.OrderSequence))];
         // The text file is replaced through a uniquely named temporary file, so a failed write
         // never leaves a half-written details file in place.
         var temporary = path + "." + Guid.NewGuid().ToString("N") + ".tmp";

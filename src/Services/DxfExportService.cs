@@ -100,7 +100,7 @@ public static class DxfExportService
     internal static string SafeFileStem(
         string name,
         string fallback,
-        int maximumLength,
+        int maximumLength = 80,
         string? extension = null)
     {
         char[] invalid = Path.GetInvalidFileNameChars();
@@ -303,7 +303,7 @@ public static class DxfExportService
                 var matrix_before_transform = new System.Windows.Media.Matrix(
                     scale_x, 0, 0, scale_y,
                     -bounds.X * scale_x, -bounds.Y * scale_y);
-                ClosedPolyline drawn_edge = BoardRecessProfile.Transform(
+                System.Windows.Media.Geometry drawn_edge = BoardRecessProfile.Transform(
                     new ClosedPolyline([.. outer_cut.Vertices.Select(vertex =>
                         new ContourVertex(new Point(vertex.X, vertex.Y),
                             vertex.Bulge))]).Geometry(),
@@ -380,7 +380,7 @@ public static class DxfExportService
         IReadOnlyList<ClosedPolyline> board_contours = ProjectStorage.RestoreBoardContours(board);
         // Without stored contours, the default rectangle comes from the board size and corners.
         if (board_contours.Count == 0)
-            board_contours = [.. BoardGeometryEdit.DefaultBoardOutline(
+            board_contours = [BoardGeometryEdit.DefaultBoardOutline(
                 new Rect(0, 0, board.Length, board.Width), board.Corners)];
         if (!forEditing)
             shapes.AddRange(board_contours.Select((contour, index) => (

@@ -25,7 +25,7 @@ internal static class LocalContourRecognition
         Matrix translation = new(1, 0, 0, 1, crop.X, crop.Y);
         Geometry? smoothBlackArea = null;
         var cornerSources = new List<Geometry>();
-        var objects = BinaryPolygonRecognition.Recognize(bitmap, mmPerPixel, gray, out string scanNotice, false, ink, null, false, false, traced => smoothBlackArea = LocalBlackPixelArea.FromTrace(traced, crop, area), cornerRetentionSource: source => cornerSources.Add(BoardRecessProfile.Transform(source, translation)));
+        var objects = BinaryPolygonRecognition.Recognize(bitmap, mmPerPixel, gray, out string scanNotice, false, ink, null, false, false, traced => smoothBlackArea = LocalBlackPixelArea.FromTrace(traced, crop, area), cornerSourceAvailable: source => cornerSources.Add(BoardRecessProfile.Transform(source, translation)));
         Geometry localBlackArea = smoothBlackArea ?? LocalBlackPixelArea.Read(bitmap, crop, area);
         if (exteriorOnly) objects = ExteriorObjects(objects, mmPerPixel);
         // Part of the existing outline inside area; in the default mode neighbours are trimmed
@@ -91,7 +91,7 @@ internal static class LocalContourRecognition
             // refined and given back their traced corners.
             Geometry singleOutline = shape.Rectangle is not null || shape.Label.CircleRadius > 0
                 ? replacement.Children[0]
-                : RecognizedContourRefinement.Apply(replacement.Children[0], mmPerPixel, new Rect(crop.X, crop.Y, crop.Width, crop.Height), PreserveRejectedDamageNode: !RejectedFigureRecognition.Matches(replacement.Children[0], rejectedFigures ?? Array.Empty<Geometry>(), mmPerPixel), KeepHandleGapOpen: keepHandleGapOpen);
+                : RecognizedContourRefinement.Apply(replacement.Children[0], mmPerPixel, new Rect(crop.X, crop.Y, crop.Width, crop.Height), includePartialRectangles: !RejectedFigureRecognition.Matches(replacement.Children[0], rejectedFigures ?? Array.Empty<Geometry>(), mmPerPixel), keepHandleGapOpen: keepHandleGapOpen);
             if (exteriorOnly) singleOutline = Exterior(singleOutline, tolerance);
             singleOutline = LocalContourNodeReduction.Apply(singleOutline, mmPerPixel);
             if (shape.Rectangle is null && shape.Label.CircleRadius <= 0) singleOutline = RetainCornerSources(singleOutline);
@@ -111,7 +111,7 @@ internal static class LocalContourRecognition
         PathGeometry activeReplacement = Geometry.Combine(originalOutline, replacement, GeometryCombineMode.Union, null, tolerance, ToleranceType.Absolute);
         var contourAwareReplacement = new GeometryGroup { FillRule = FillRule.Nonzero };
         foreach (var component in SplitComponents(activeReplacement, tolerance))
-            contourAwareReplacement.Children.Add(RecognizedContourRefinement.Apply(component, mmPerPixel, new Rect(crop.X, crop.Y, crop.Width, crop.Height), PreserveRejectedDamageNode: !RejectedFigureRecognition.Matches(component, rejectedFigures ?? Array.Empty<Geometry>(), mmPerPixel), KeepHandleGapOpen: keepHandleGapOpen));
+            contourAwareReplacement.Children.Add(RecognizedContourRefinement.Apply(component, mmPerPixel, new Rect(crop.X, crop.Y, crop.Width, crop.Height), includePartialRectangles: !RejectedFigureRecognition.Matches(component, rejectedFigures ?? Array.Empty<Geometry>(), mmPerPixel), keepHandleGapOpen: keepHandleGapOpen));
         // Refinement may spread a component past the area, so it is clipped back before neighbours
         // are removed and the outside part is joined back in.
         activeReplacement = Geometry.Combine(contourAwareReplacement, region, GeometryCombineMode.Intersect, null, tolerance, ToleranceType.Absolute);
@@ -168,7 +168,7 @@ internal static class LocalContourRecognition
     internal static IReadOnlyList<BinaryPolygonRecognition.RecognizedObject> RecognizeFreeArea(BitmapSource bitmap, byte[] gray, Int32Rect area, double mmPerPixel, out string scanNotice, IReadOnlyList<Geometry> existing, IReadOnlyList<BinaryPolygonRecognition.ObjectLabel>? nearbyCircles, byte[] ink, IReadOnlyList<Geometry>? rejectedFigures = null)
     {
         var matrix = new Matrix(1, 0, 0, 1, area.X, area.Y);
-        var objects = BinaryPolygonRecognition.Recognize(bitmap, mmPerPixel, gray, out scanNotice, false, ink, nearbyCircles, true, false, null, requireAreaExclusiveCircleNumber: true).Select(item => TranslateShape(item, matrix));
+        var objects = BinaryPolygonRecognition.Recognize(bitmap, mmPerPixel, gray, out scanNotice, false, ink, nearbyCircles, true, false, null).Select(item => TranslateShape(item, matrix));
         return ExteriorObjects(objects.Select(item =>
         {
             var recognized = RejectedFigureRecognition.Apply(item, rejectedFigures ?? Array.Empty<Geometry>(), mmPerPixel, Matrix.Identity);
@@ -177,7 +177,7 @@ internal static class LocalContourRecognition
             // trace keeps its instance.
             Geometry outline = ReferenceEquals(recognized.Outline, item.Outline)
                 ? recognized.Outline
-                : RecognizedContourRefinement.Apply(recognized.Outline, mmPerPixel, new Rect(area.X, area.Y, area.Width, area.Height), PreserveRejectedDamageNode: false, KeepHandleGapOpen: false);
+                : RecognizedContourRefinement.Apply(recognized.Outline, mmPerPixel, new Rect(area.X, area.Y, area.Width, area.Height), includePartialRectangles: false, keepHandleGapOpen: false);
             return ReferenceEquals(outline, recognized.Outline) ? recognized : recognized with { Outline = outline };
         }).Where(item => !item.Outline.IsEmpty()).Where(item => !Covered(item.Outline)).ToArray(), mmPerPixel);
         // A candidate counts as covered when one existing outline overlaps at least 90% of its
@@ -240,18 +240,18 @@ internal static class LocalContourRecognition
         Geometry? originalOutline = item.OriginalOutline is { } original ? BoardRecessProfile.Transform(original, translation) : null;
         var rectangle = item.Rectangle is { } it ? it with { Outline = BoardRecessProfile.Transform(it.Outline, translation) } : null;
         outline.Freeze(); originalOutline?.Freeze(); rectangle?.Outline.Freeze();
+        // The with expression copies the label, scale centre, interiors and anchor unchanged, so
+        // they are moved explicitly here.
         var shape = item with
         {
             Outline = outline,
             OriginalOutline = originalOutline,
-            Rectangle = rectangle
+            Rectangle = rectangle,
+            Label = item.Label with { Position = translation.Transform(item.Label.Position) },
+            ScaleCenter = translation.Transform(item.ScaleCenter),
+            Interior = TransformInteriors(item.Interior, translation),
+            PartialCoreAnchor = item.PartialCoreAnchor is { } p ? translation.Transform(p) : null
         };
-        // Label, scale centre, interiors and anchor are set after the with expression, so they are
-        // moved separately here.
-        shape.Label = item.Label with { Position = translation.Transform(item.Label.Position) };
-        shape.ScaleCenter = translation.Transform(item.ScaleCenter);
-        shape.Interior = TransformInteriors(item.Interior, translation);
-        shape.PartialCoreAnchor = item.PartialCoreAnchor is { } p ? translation.Transform(p) : null;
         return shape;
     }
 

@@ -46,7 +46,7 @@ namespace ShadowBoardDesigner.Services
             // If the symmetric difference has almost no area (4·tolerance² or less), the change is
             // below the flattening tolerance and the source is kept as is.
             if (Geometry.Combine(source, changed, GeometryCombineMode.Xor, null, tolerance, ToleranceType.Absolute).GetArea(tolerance, ToleranceType.Absolute) <= 4 * tolerance * tolerance) return source;
-            var contours = PhotoLayoutContours.Read(changed, tolerance, requireMany: true);
+            var contours = PhotoLayoutContours.Read(changed, tolerance, exterior: true);
             // The result must stay exactly one valid closed contour. A shrink that erases or
             // splits the part is rejected.
             if (changed.IsEmpty() || contours.Count != 1 || !contours[0].Validate(out _))
@@ -87,7 +87,7 @@ namespace ShadowBoardDesigner.Services
         {
             if (!double.IsFinite(mmPerUnit) || mmPerUnit <= 0) throw new ArgumentException("Ein gültiger Bildmaßstab ist erforderlich.");
             var started = System.Diagnostics.Stopwatch.StartNew();
-            var contours = PhotoLayoutContours.Read(source, tolerance, requireMany: true);
+            var contours = PhotoLayoutContours.Read(source, tolerance, exterior: true);
             if (contours.Count != 1) throw new ArgumentException("Eine Öffnung desselben zusammenhängenden Objekts wählen.");
             var points = contours[0].Vertices.Select(vertex => vertex.Position).ToArray();
             // Every candidate attempt checks this 8-second budget, so a complex contour fails with
@@ -205,7 +205,7 @@ namespace ShadowBoardDesigner.Services
                     }
                     // As a fallback, the part is joined with the slightly expanded arc region.
                     var restoredInnerGeometry = ((Geometry)Geometry.Combine(source, BoardClearanceCheck.Expand(createdGeometry, tolerance * 2, 1), GeometryCombineMode.Union, null, tolerance / 4, ToleranceType.Absolute)).GetOutlinedPathGeometry(tolerance / 4, ToleranceType.Absolute);
-                    var restoredContours = PhotoLayoutContours.Read(restoredInnerGeometry, tolerance, requireMany: false);
+                    var restoredContours = PhotoLayoutContours.Read(restoredInnerGeometry, tolerance, exterior: false);
                     if (restoredContours.Count == 1 && restoredContours[0].Validate(out _))
                     {
                         var alternative = ContourNodeReduction.Reduce(restoredInnerGeometry, mmPerUnit);
@@ -234,7 +234,7 @@ namespace ShadowBoardDesigner.Services
             // Height must be positive and the index must not be negative.
             if (board.Height <= 0 || index < 0) throw new ArgumentOutOfRangeException(nameof(index));
             if (extension is not (".dxf" or ".job" or ".nc")) throw new ArgumentException("Ungültiger Fertigungsdateityp.", nameof(extension));
-            string name = DxfExportService.SafeFileStem(board.Name);
+            string name = DxfExportService.SafeFileStem(board.Name, "Einlage");
             // ESD takes precedence over the colour value. An unmapped colour throws instead of
             // producing an ambiguous name.
             string color = board.IsEsd || board.Color.Equals("Schwarz-ESD", StringComparison.OrdinalIgnoreCase) ? "ESD"

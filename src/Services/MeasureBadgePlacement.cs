@@ -12,7 +12,7 @@ namespace ShadowBoardDesigner.Services;
 /// </summary>
 internal static class MeasureBadgePlacement
 {
-    internal static (Point badgeCenter, double typeSize)? FindPlainText(
+    internal static (Point Center, double FontSize)? FindPlainText(
         Geometry outline,
         Size ink,
         double maximumFont,

@@ -248,10 +248,10 @@ internal static class NarrowContourFill
             segment is BezierSegment or PolyBezierSegment or QuadraticBezierSegment or PolyQuadraticBezierSegment or ArcSegment);
         if (hasCurves)
         {
-            Geometry reduced = ContourNodeReduction.Reduce(outline, 1.0);
-            if (Combine(source, reduced, GeometryCombineMode.Exclude).GetArea(ToleranceMm, ToleranceType.Absolute) <= .025 * .025)
+            Geometry smoothed = ContourNodeReduction.Reduce(outline, 1.0);
+            if (Combine(source, smoothed, GeometryCombineMode.Exclude).GetArea(ToleranceMm, ToleranceType.Absolute) <= .025 * .025)
             {
-                PathGeometry simplified = PathGeometry.CreateFromGeometry(reduced);
+                PathGeometry simplified = PathGeometry.CreateFromGeometry(smoothed);
                 simplified.Freeze();
                 return simplified;
             }

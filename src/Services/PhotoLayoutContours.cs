@@ -98,7 +98,7 @@ internal static class PhotoLayoutContours
     }
 
     /// <summary>Liest geschlossene Konturen; sind nicht alle gültig, werden sie aus dem Umriss neu gebildet und von größeren Konturen umschlossene entfernt.</summary>
-    internal static IReadOnlyList<ClosedPolyline> Read(Geometry outline, double tolerance, bool exterior)
+    internal static IReadOnlyList<ClosedPolyline> Read(Geometry outline, double tolerance, bool exterior = false)
     {
         var contours = ReadRings(outline.GetFlattenedPathGeometry(tolerance, ToleranceType.Absolute)).ToArray();
         if (contours.Length == 0 || contours.All(contour => contour.Validate(out _)))

@@ -31,6 +31,6 @@ internal static class PhotoWasteContext
                 item.Area < 0.10 * typicalArea && item.Length < 0.40 * typicalLength &&
                 main.Any(body => body.Boundary.Bounds.IntersectsWith(item.Boundary.Bounds) &&
                     body.Boundary.FillContainsWithDetail(item.Boundary) != IntersectionDetail.Empty) &&
-                PhotoWasteSuggestion.IsCandidate(item.Boundary, mmPerPixel, strictOutline: true)) yield return item.OriginalIndex;
+                PhotoWasteSuggestion.IsCandidate(item.Boundary, mmPerPixel, relativeFragment: true)) yield return item.OriginalIndex;
     }
 }

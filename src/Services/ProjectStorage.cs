@@ -93,7 +93,7 @@ public static class ProjectStorage
                         true, false, null, null, false)
                 }, "", null, 1, null);
             // The placement sits at the top-left of the hole's bounds and takes the bounds' size.
-            objects.Add(new StoredPlacement(stored, bounds.Left, bounds.Top, bounds.Width, bounds.Height));
+            objects.Add(new StoredPlacement(stored, bounds.Left, bounds.Top, bounds.Width, bounds.Height, 0));
         }
         // A plain rectangular outer boundary matching the board size is dropped.
         var outer = raw[0];
@@ -104,13 +104,12 @@ public static class ProjectStorage
         bool axisBoundary = outer.Vertices.Count == 4
             && corners.All(corner => outer.Vertices.Any(vertex => vertex.Bulge == 0
                 && (vertex.Position - corner).Length < .001));
-        var repaired = board with { Objects = objects };
         // The outer boundary is always kept when preserveBoardContour is set. Otherwise it is kept
         // only when it differs from the board rectangle.
-        repaired.BoardContours = axisBoundary && !preserveBoardContour
+        var repaired = board with { Objects = objects, BoardContours = axisBoundary && !preserveBoardContour
             ? null
             : new List<List<StoredVertex>> { outer.Vertices.Select(vertex =>
-                new StoredVertex(vertex.Position.X, vertex.Position.Y, vertex.Bulge)).ToList() };
+                new StoredVertex(vertex.Position.X, vertex.Position.Y, vertex.Bulge)).ToList() } };
         return repaired;
     }
 
@@ -214,9 +213,8 @@ public static class ProjectStorage
                         var board = b with { Objects = b.Objects.Select(o => o with
                         {
                             Object = StorePhotoates(o.Object)
-                        }).ToList() };
-                        board.PhotoEditPath = !string.IsNullOrEmpty(b.PhotoEditPath)
-                            ? StoreSource(b.PhotoEditPath) : null;
+                        }).ToList(), PhotoEditPath = !string.IsNullOrEmpty(b.PhotoEditPath)
+                            ? StoreSource(b.PhotoEditPath) : null };
                         return board;
                     }).ToList(),
                     PhotoObjects = state.PhotoObjects?.Select(item =>
@@ -360,9 +358,8 @@ public static class ProjectStorage
             if (!string.IsNullOrEmpty(b.PhotoEditPath)
                 && !string.Equals(Path.GetExtension(b.PhotoEditPath), ".boarditfoto", StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("Ungültiger Fotobearbeitungsstand im Board.");
-            var restored = b with { Objects = validatedObjects, Labels = labels };
-            restored.PhotoEditPath = !string.IsNullOrEmpty(b.PhotoEditPath)
-                ? Source(b.PhotoEditPath) : null;
+            var restored = b with { Objects = validatedObjects, Labels = labels, PhotoEditPath = !string.IsNullOrEmpty(b.PhotoEditPath)
+                ? Source(b.PhotoEditPath) : null };
             // Extra board contours are turned back into editable through-cut objects after every
             // other check has passed.
             return RestoreEditableHoles(restored);

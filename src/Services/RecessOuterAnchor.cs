@@ -27,7 +27,7 @@ internal static class RecessOuterAnchor
             // Objects with a board profile are always examined, since their outline may reach past
             // the display box.
             if (!box.Contains(point) && item.BoardProfile is null) continue;
-            var profile = BoardRecessProfile.InBoardMm(item, scale, includeShape: true).GetFlattenedPathGeometry(0.002, ToleranceType.Absolute);
+            var profile = BoardRecessProfile.InBoardMm(item, scale, effective: true).GetFlattenedPathGeometry(0.002, ToleranceType.Absolute);
             var pose = profile.Transform?.Value ?? Matrix.Identity;
             var edges = profile.Figures.Where(figure => figure.IsClosed && figure.IsFilled).SelectMany(PhotoContourNodes.ReadEdges).Select(edge => (Start: pose.Transform(edge.Start), End: pose.Transform(edge.End))).ToArray();
             foreach (var edge in edges)

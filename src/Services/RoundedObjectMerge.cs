@@ -142,7 +142,7 @@ internal static class RoundedObjectMerge
         // validation.
         bool Contour(Geometry shape) =>
             PhotoLayoutContours.Read(shape, tolerance,
-                includeInternal: false) is [var ring]
+                exterior: true) is [var ring]
             && PathGeometry.CreateFromGeometry(shape).Figures.Count == 1
             && ring.Validate(out _);
 
@@ -156,8 +156,8 @@ internal static class RoundedObjectMerge
             PathGeometry Attempt(double requested, out double used)
             {
                 PathGeometry rounded = ContourCornerRadius.Apply(outline, Matrix.Identity, knot,
-                    requested, tolerance, out used, outside: false, minimumGap: tolerance,
-                    maximumKnots: 2000, preferLocalConcave: false);
+                    requested, tolerance, out used, allowConvex: false, boundaryTolerance: tolerance,
+                    searchBudgetMilliseconds: 2000, cutJunction: false);
                 Point[] remaining = PhotoContourNodes.Knots(rounded).ToArray();
                 if (protectedJunctions.Any(point => !remaining.Any(other =>
                     (other - point).Length <= 4 * tolerance)))

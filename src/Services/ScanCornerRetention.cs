@@ -98,13 +98,13 @@ internal static class ScanCornerRetention
                 {
                     new LineSegment(corner, true),
                     new LineSegment(last.point, true),
-                    PhotoContourNodes.Split(current[last.edgeIndex], last.fraction, last.point).outgoing
+                    PhotoContourNodes.Split(current[last.edgeIndex], last.fraction, last.point).Second
                 };
                 // Edges strictly between the last and first anchor edges are copied unchanged,
                 // moving forward around the ring.
                 for (var index = (last.edgeIndex + 1) % current.Count; index != first.edgeIndex; index = (index + 1) % current.Count)
                     newSegments.Add((PathSegment)current[index].Segment.CloneCurrentValue());
-                newSegments.Add(PhotoContourNodes.Split(current[first.edgeIndex], first.fraction, first.point).incoming);
+                newSegments.Add(PhotoContourNodes.Split(current[first.edgeIndex], first.fraction, first.point).First);
                 var combined = new PathGeometry(new[] { new PathFigure(first.point, newSegments, true) }, tracedFigures.FillRule, null);
                 bool OnTrace(Point start, Point end)
                 {

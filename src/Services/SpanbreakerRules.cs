@@ -18,7 +18,7 @@ internal static class SpanbreakerRules
         IReadOnlyList<(string Layer, Point Start, Point End)> existing)
     {
         SheetCamDrawing reading = new(contours.Select(contour =>
-            new SheetCamDrawing.Shape(contour.Source, contour.Contour, closed: true)));
+            new SheetCamDrawing.Shape(contour.Source, contour.Contour, Closed: true)));
         // Only pockets at least 20 deep get chipbreaker lines. With none, the settings and
         // template are never read.
         var applicable = reading.Groups.Where(group => group.IsPocket && group.Depth >= 20).ToArray();

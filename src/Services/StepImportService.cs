@@ -89,9 +89,7 @@ internal static class StepImportService
                     vertex => new ContourVertex(new System.Windows.Point(vertex[0], vertex[1]), vertex[2]))), null));
             }
             var separated = StepContourSeparation.Apply(outlines);
-            var imported = DxfImportService.CreateBoard(Path.GetFileNameWithoutExtension(path), separated.Outlines, 0,
-                materializeCoveredRecesses: true, importAsStep: true,
-                unifyFromStepLayers: false);
+            var imported = DxfImportService.CreateBoard(Path.GetFileNameWithoutExtension(path), separated.Outlines, 0);
             // Any skipped contour rejects the whole insert instead of importing it partially.
             if (imported.Skipped > 0)
                 throw new InvalidDataException("Mindestens eine Fräskontur ist ungültig. Die Einlage wurde nicht importiert.");

@@ -78,9 +78,9 @@ internal static class ThinCutSpline
         // Half the cut width along the perpendicular of the end-to-end axis, giving a 2.7 mm wide
         // rectangle.
         var sectionAxis = new Vector(-axis.Y, axis.X) * (WidthMm / (2 * axis.Length));
-        var shape = new ClosedPolyline(new ai<ContourVertex>([
+        var shape = new ClosedPolyline([
             new(first - sectionAxis, 0), new(last - sectionAxis, 1),
-            new(last + sectionAxis, 0), new(first + sectionAxis, 1)]));
+            new(last + sectionAxis, 0), new(first + sectionAxis, 1)]);
         // The final containment test keeps the cut only when the straight rectangle lies fully
         // inside the outline.
         return outline.FillContains(shape.Geometry(), ToleranceMm, ToleranceType.Absolute) ? shape : null;

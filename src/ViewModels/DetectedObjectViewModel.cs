@@ -5,7 +5,7 @@ namespace ShadowBoardDesigner.ViewModels;
 
 public sealed class DetectedObjectViewModel
 {
-    internal (Guid AssetID, int ObjectIndex)? PhotoOrigin { get; init; }
+    internal (Guid SessionId, int ObjectId)? PhotoOrigin { get; init; }
     internal double WaveRotation { get; init; }
 
     public DetectedObjectViewModel(string name, ClosedPolyline polylinie)

@@ -252,20 +252,26 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private static ObjectViewModel[] CloneLayoutItems(BoardViewModel board, IReadOnlyList<LayoutItem> source)
     {
         var scale = board.VorschauSkalierung;
-        // Recess, pressure touch and arrangement groups get fresh ids per clone batch. Copies stay
+        // Cut, touch and arrangement groups get fresh ids per clone batch. Copies stay
         // grouped with each other but never join the groups of their source.
-        var groups = source.SelectMany(state => state.Item.Polygone).Where(polygon => polygon.RecessGroup.HasValue).Select(polygon => polygon.RecessGroup!.Value).Distinct().ToDictionary(id => id, _ => Guid.NewGuid());
-        var touchGroups = source.Select(state => state.PressureTouchGroup).OfType<Guid>().Distinct().ToDictionary(id => id, _ => Guid.NewGuid());
+        var groups = source.SelectMany(state => state.Item.Polygone).Where(polygon => polygon.CutGroupId.HasValue).Select(polygon => polygon.CutGroupId!.Value).Distinct().ToDictionary(id => id, _ => Guid.NewGuid());
+        var touchGroups = source.Select(state => state.Item.TouchGroup).OfType<Guid>().Distinct().ToDictionary(id => id, _ => Guid.NewGuid());
         var arrangementGroups = source.Select(state => state.ArrangementGroup).OfType<Guid>().Distinct().ToDictionary(id => id, _ => Guid.NewGuid());
-        return [.. source.Select(state => state.Item.Clone(
-            board.CopyContentToFurtherBoard(state.Item.Quelldatei),
-            state.PositionMm.X * scale,
-            state.PositionMm.Y * scale,
-            state.Item.Name,
-            state.Item.Polygone.Select(polygon => polygon with { RecessGroup = polygon.RecessGroup.HasValue ? groups[polygon.RecessGroup.Value] : null }).ToList(),
-            state.Rotation,
-            state.PressureTouchGroup.HasValue ? touchGroups[state.PressureTouchGroup.Value] : null,
-            state.ArrangementGroup.HasValue ? arrangementGroups[state.ArrangementGroup.Value] : null))];
+        return [.. source.Select(state =>
+        {
+            var item = state.Item;
+            var clone = new ObjectViewModel(item.Name, item.Kontur, state.PositionMm.X * scale, state.PositionMm.Y * scale,
+                item.BreiteMm * scale, item.HoeheMm * scale, item.BreiteMm, item.HoeheMm,
+                item.Polygone.Select(polygon => polygon with { CutGroupId = polygon.CutGroupId.HasValue ? groups[polygon.CutGroupId.Value] : null }).ToList(),
+                item.Quelldatei, item.Referenz, item.MmPerPixel, item.Figure)
+            {
+                Rotation = state.Rotation,
+                TouchGroup = item.TouchGroup.HasValue ? touchGroups[item.TouchGroup.Value] : null,
+                ArrangementGroup = state.ArrangementGroup.HasValue ? arrangementGroups[state.ArrangementGroup.Value] : null
+            };
+            clone.SetAutomaticRecessDepth(item.AutomaticRecessDepth);
+            return clone;
+        })];
     }
 
     /// <summary>

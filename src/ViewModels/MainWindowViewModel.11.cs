@@ -26,12 +26,23 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // The lowest edge comes from regular objects only; with none it is 0, so only finger
         // recesses can pass the height test.
         var lowest = board.Objekte.Where(item => !item.IsFingerRecess && !item.IsThroughCut)
-            .Select(item => item.Y + item.Height).DefaultIfEmpty(0).Max();
+            .Select(item => item.DisplayY + item.DisplayHeight).DefaultIfEmpty(0).Max();
         // Candidates are uncut photo objects lying fully above the lowest regular object edge
-        // (finger recesses are exempt) and at least as large as their stored source minimum.
-        return items.Where(item => item.Name != PhotoRectificationWindow.BoardEdgeOutlineName && !item.IsCut && !item.IsThroughCut
-            && (item.IsFingerRecess || item.Y + item.Height <= lowest) && item.PhotoOrigin is { } origin && sources.TryGetValue(origin, out var source)
-            && item.Width >= source.MinimumObjectWidthMm && item.Height >= source.MinimumObjectHeightMm).ToHashSet();
+        // (finger recesses are exempt) and at least as large as their stored source, whose
+        // outer photo contour in pixels times MmPerPixel gives its size; 0.001 mm absorbs
+        // rounding.
+        static Size SourceSizeMm(StoredObject source)
+        {
+            var outer = source.Polygons.Where(polygon => !polygon.IsInterior).SelectMany(polygon => polygon.Vertices).ToArray();
+            if (outer.Length == 0) return new(0, 0);
+            var mmPerPixel = source.MmPerPixel ?? 1;
+            return new((outer.Max(vertex => vertex.X) - outer.Min(vertex => vertex.X)) * mmPerPixel,
+                (outer.Max(vertex => vertex.Y) - outer.Min(vertex => vertex.Y)) * mmPerPixel);
+        }
+        return items.Where(item => !item.Polygone.Any(polygon => polygon.IsCutPart) && !item.IsThroughCut
+            && (item.IsFingerRecess || item.DisplayY + item.DisplayHeight <= lowest) && item.PhotoOrigin is { } origin && sources.TryGetValue(origin, out var source)
+            && SourceSizeMm(source.Source) is var minimum
+            && item.BreiteMm >= minimum.Width - 0.001 && item.HoeheMm >= minimum.Height - 0.001).ToHashSet();
     }
     private void ArrangeSuccessfulPhotoExport(MainWindow window, PhotoRectificationWindow session, bool exported)
     {
@@ -116,12 +127,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
             // The null-check of _suspend applies only to the archive; MarkDirty checks it itself.
             if (!_suspend && e.PropertyName is nameof(ProjectName) or nameof(CustomerDetails)) QueueDesktopArchive();
         };
-        foreach (var board in Boards) Track(board);
+        foreach (var board in Boards) ObservePlanParts(board);
         Boards.CollectionChanged += (_, e) =>
         {
             if (e.NewItems is not null) foreach (BoardViewModel board in e.NewItems)
                 {
-                    Track(board);
+                    ObservePlanParts(board);
                     if (board.Objekte.Count > 0) ScheduleBoardGeometryUpdate(board);
                 }
             // Removing the board that holds the last photo session also ends that session.
@@ -159,6 +170,37 @@ public sealed partial class MainWindowViewModel : ObservableObject
         if (!_recoveryTimer.IsEnabled) _recoveryTimer.Start();
     }
     public bool SaveProject() => SaveProject(WpfApplication.Current.MainWindow);
+    bool SaveProject(Window? owner)
+    {
+        if (_exporting) return false;
+        // A project without a file of its own asks where to save it; later saves reuse the path.
+        var path = _projectPath;
+        if (path is null)
+        {
+            var dialog = new SaveFileDialog { Title = "Projekt speichern", Filter = "Board IT-Projekt|*.boardit", DefaultExt = ".boardit",
+                AddExtension = true, InitialDirectory = PreferredProjectDirectory,
+                FileName = DxfExportService.SafeFileStem(ProjectName, "Projekt", 80, null) + ".boardit" };
+            if (dialog.ShowDialog(owner) != true) return false;
+            path = dialog.FileName;
+        }
+        try
+        {
+            using var busy = OperationActivity.Current.Begin("Projekt speichern …");
+            ProjectStorage.Save(path, ProjectStorage.Capture(this, false));
+            _projectPath = path;
+            _dirty = _recoveryPending = false;
+            // The saved file holds the work now, so the recovery snapshot is no longer offered.
+            DeleteRecovery();
+            Status = "Projekt gespeichert: " + path;
+            return true;
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException or ArgumentException or InvalidOperationException or NotSupportedException or System.Runtime.InteropServices.COMException)
+        {
+            Status = "Speichern fehlgeschlagen: " + ex.Message;
+            WpfMessageBox.Show(owner ?? WpfApplication.Current.MainWindow, Status, "Projekt speichern", MessageBoxButton.OK, MessageBoxImage.Error);
+            return false;
+        }
+    }
     bool ConfirmDiscard(Window? dialogOwner = null)
     {
         if (!_dirty) return true;

@@ -83,7 +83,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 Contour = ParametricFigureService.Create(source.Figure)
             };
             geometry = new DetectedObjectViewModel(source.Name, polygons, "",
-                Scale: 1, Figure: null).ObjektKontur;
+                mmPerPixel: 1, figure: null).ObjektKontur;
             widthMm = geometry.Bounds.Width;
             heightMm = geometry.Bounds.Height;
             scale = 1;
@@ -190,7 +190,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     Contour = ParametricFigureService.Create(source.Figure)
                 };
                 geometry = new DetectedObjectViewModel(source.Name, polygons, "",
-                    Scale: 1, Figure: null).ObjektKontur;
+                    mmPerPixel: 1, figure: null).ObjektKontur;
                 var parametricBounds = geometry.Bounds;
                 widthMm = parametricBounds.Width;
                 heightMm = parametricBounds.Height;
@@ -259,7 +259,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             {
                 cancellation.ThrowIfCancellationRequested();
                 var boardCopy = RestoreBoard(saved, saved.Name, false);
-                CalculateBoardProfiles(boardCopy, suppressFailures: true);
+                CalculateBoardProfiles(boardCopy, forExport: false);
                 completion.TrySetResult(
                     Board3DGeometry.Create(boardCopy, cancellation));
             }

@@ -56,7 +56,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 }
             }
             var archive = EnsureDesktopArchive();
-            var state = ProjectStorage.Capture(this, includeUnnamed: false);
+            var state = ProjectStorage.Capture(this, false);
             var sentIds = sentBoards.Select(board => board.WorkspaceId).ToHashSet();
             // Other work is any board not just sent, not yet completed, and holding objects,
             // labels, lines, contours or a photo edit path. Only when none exists are the legacy
@@ -171,7 +171,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 dialog.Owner = owner;
                 dialog.RestorePhotoEdit(loaded, path);
                 ConfigurePhotoExport(dialog, board,
-                    replaceExisting: board.Objekte.Count == 0, saveDesktopArchive: false);
+                    restoreBoardSettings: board.Objekte.Count == 0);
                 _photoToRecover = null;
                 Status = "Letzte gesicherte Objektbearbeitung wiederhergestellt.";
             }
@@ -377,6 +377,45 @@ public sealed partial class MainWindowViewModel : ObservableObject
             }
         };
         board.Labels.CollectionChanged += (_, _) => RefreshPreviewGroup(board);
+    }
+
+    /// <summary>
+    /// A stored property of a board or of one of its objects changed: the project becomes dirty,
+    /// and a change of geometry or pose schedules the board's profile update. Display-only and
+    /// derived properties (selection, grips, conflict markers, profiles) are ignored.
+    /// </summary>
+    private void ObjectTransformChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (sender is ObjectViewModel item)
+        {
+            // The automatic recess depth is derived by the profile update itself and is no edit.
+            if (e.PropertyName is not (nameof(ObjectViewModel.X) or nameof(ObjectViewModel.Y) or nameof(ObjectViewModel.Rotation)
+                or nameof(ObjectViewModel.Polygone))) return;
+            if (Boards.FirstOrDefault(board => board.Objekte.Contains(item)) is not { } owner) return;
+            MarkDirty();
+            ScheduleBoardGeometryUpdate(owner);
+            return;
+        }
+        if (sender is not BoardViewModel changed) return;
+        switch (e.PropertyName)
+        {
+            case nameof(BoardViewModel.Laenge) or nameof(BoardViewModel.Breite) or nameof(BoardViewModel.MattenHoehe)
+                or nameof(BoardViewModel.BoardContours) or nameof(BoardViewModel.Corners) or nameof(BoardViewModel.CrossEdge):
+                MarkDirty();
+                ScheduleBoardGeometryUpdate(changed);
+                break;
+            case nameof(BoardViewModel.Name) or nameof(BoardViewModel.Quantity) or nameof(BoardViewModel.Materialauswahl)
+                or nameof(BoardViewModel.DrawingLines) or nameof(BoardViewModel.Dimensions) or nameof(BoardViewModel.AlignmentGuide):
+                MarkDirty();
+                break;
+        }
+    }
+
+    /// <summary>Labels are milled or lasered into the board, so adding or removing one changes its geometry.</summary>
+    private void RefreshPreviewGroup(BoardViewModel board)
+    {
+        MarkDirty();
+        ScheduleBoardGeometryUpdate(board);
     }
 
     /// <summary>

@@ -12,6 +12,68 @@ namespace ShadowBoardDesigner.ViewModels;
 
 public sealed partial class MainWindowViewModel : ObservableObject
 {
+    /// <summary>
+    /// Sends the selected board: a snapshot of it is prepared for export, depth problems stop the
+    /// send, clearance conflicts must be confirmed, the customer's access is checked, and then the
+    /// board files, the PDF and the encrypted order are written and handed over.
+    /// </summary>
+    internal async Task ExportBoards()
+    {
+        if (_exporting || SelectedBoard is not { } board) return;
+        // IsBoardReadyToSend is the one gate for sending: customer details, content, depths,
+        // accepted conflicts, and no pending edit or running operation.
+        if (!IsBoardReadyToSend)
+        {
+            Status = "Board noch nicht bereit zum Senden: Kundendaten, Frästiefen und Abstandskonflikte prüfen.";
+            return;
+        }
+        var owner = System.Windows.Application.Current.MainWindow;
+        _exporting = true;
+        OnPropertyChanged(nameof(IsEditorAvailable));
+        OnPropertyChanged(nameof(IsBoardReadyToSend));
+        try
+        {
+            BoardViewModel[] boards = [board];
+            var snapshot = ProjectStorage.Capture(this, false);
+            snapshot = snapshot with { Boards = snapshot.Boards.Where(stored => stored.WorkspaceId == board.WorkspaceId).ToList() };
+            ExportPreparation prepared;
+            using (OperationActivity.Current.Begin("Board für den Versand prüfen …"))
+            {
+                Status = "Board wird für den Versand geprüft …";
+                // Manufacturing files (DXF) are only built where manufacturing is allowed.
+                prepared = await PrepareExport(snapshot, includeManufacturing: !AppDistribution.IsCustomer);
+            }
+            if (prepared.DepthProblems.Count > 0)
+            {
+                Status = "Board nicht gesendet: Frästiefen prüfen.";
+                MessageBox.Show(owner, string.Join("\n", prepared.DepthProblems), "Frästiefen prüfen",
+                    MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+            if (!await ConfirmExportClearance(owner, boards, prepared) || !await AuthorizeCustomerSending()) return;
+            // The activation may have added the order number to the customer details after the
+            // snapshot was taken.
+            prepared = prepared with { State = prepared.State with { CustomerDetails = CustomerDetails } };
+            using (OperationActivity.Current.Begin("Board senden …"))
+                await ExportApprovalWorkbooksCoreAsync(prepared, boards);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or InvalidDataException or InvalidOperationException
+                                   or ArgumentException or System.Text.Json.JsonException or System.Net.Http.HttpRequestException or TaskCanceledException
+                                   or System.Security.Cryptography.CryptographicException or COMException)
+        {
+            Status = "Board nicht gesendet: " + ex.Message;
+            MessageBox.Show(owner, Status, "Board senden", MessageBoxButton.OK, MessageBoxImage.Error);
+        }
+        finally
+        {
+            _exporting = false;
+            OnPropertyChanged(nameof(IsEditorAvailable));
+            OnPropertyChanged(nameof(IsBoardReadyToSend));
+            // Geometry updates skipped during the export run now.
+            if (_geometryUpdates.Count > 0) _boardGeometryTimer.Start();
+        }
+    }
+
     private async Task ExportApprovalWorkbooksCoreAsync(ExportPreparation prepared, BoardViewModel[] boards)
     {
         if (System.Windows.Application.Current is App activeApp)
@@ -37,12 +99,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
             DxfExportService.SafeFileStem(
                 prepared.State.CustomerDetails?.OrderNumber ?? prepared.State.Name,
                 "Projekt"));
-        ApprovalDrawingArchive drawings = await Task.Run(() => ApprovalDrawingArchive.Prepare(
+        ApprovalDrawingArchive drawings = await Task.Run(() => new ApprovalDrawingArchive(
+            privateRoot,
             prepared.State,
-            baseNames,
             workbookNames,
-            conflicts,
-            privateRoot));
+            conflicts));
 
         try
         {
@@ -79,7 +140,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                         prepared.Images[boardIndex],
                         conflicts[boardIndex],
                         drawings.Drawings[boardIndex].Index,
-                        takeProviderEvidence: true);
+                        customerReceipt: true);
                     // The PDF is rendered to a uniquely named temp file and only moved over the
                     // final name once complete, so a failed render never leaves a partial PDF
                     // under the real name.
@@ -117,7 +178,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
             if (!File.Exists(customerOrder))
             {
                 Status = "Auftrag wird für Board IT verschlüsselt …";
-                string[] builderReceipts = directories.Select((directory, index) => Path.Combine(directory, workbookNames[index])).ToArray();
+                // The receipts are the PDFs "Dein Shadowboard" written above for each board.
+                string[] builderReceipts = directories.Select((directory, index) => Path.Combine(directory, baseNames[index] + "_Dein Shadowboard.pdf")).ToArray();
                 await Task.Run(() => CustomerOrderForm.CreateMessage(prepared.State, customerOrder, builderReceipts));
             }
 

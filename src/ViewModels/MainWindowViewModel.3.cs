@@ -105,7 +105,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // 4 quarter turns, or 8 in 45° steps when diagonals are allowed.
         var orientationCount = source.Length == 1 && source[0].Item.CircleDiameterMm() > 0 ? 1 : allowDiagonal ? 8 : 4;
         var variants = new (LayoutItem[] Items, Rect Bounds)[orientationCount];
-        var orientations = new List<BoardCopyPacking.Orientation>();
+        // The outline of an item in preview units on the board.
+        static Geometry Outline(ObjectViewModel item) =>
+            BoardRecessProfile.Transform(item.DisplayGeometry.Clone(), new Matrix(1, 0, 0, 1, item.DisplayX, item.DisplayY));
+        // Centres are read once, before the variants below move the live items.
+        var centers = source.ToDictionary(state => state, state => new Point(state.Item.DisplayX + state.Item.DisplayWidth / 2, state.Item.DisplayY + state.Item.DisplayHeight / 2));
         var shapes = new List<BoardContourPacking.Shape>();
         for (var variant = 0; variant < orientationCount; variant++)
         {
@@ -115,7 +119,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             var items = source.Select(state =>
             {
                 var rotation = state.Rotation + delta;
-                var center = turn.Transform(state.Center);
+                var center = turn.Transform(centers[state]);
                 var item = state.Item;
                 // This mutates the live source items for every variant; their final pose is set
                 // again from the reference placement after packing, so the last variant's pose
@@ -123,14 +127,15 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 item.Rotation = rotation;
                 item.X = center.X - item.DisplayWidth / 2;
                 item.Y = center.Y - item.DisplayHeight / 2;
-                group.Children.Add(item.Outline().Clone());
-                return new LayoutItem(item, item.X, item.Y, rotation, center);
+                group.Children.Add(Outline(item));
+                return new LayoutItem(item, new(item.X / scale, item.Y / scale), rotation, state.ArrangementGroup);
             }).ToArray();
             var padded = BoardContourPacking.Pad(group, horizontalClearance, verticalClearance, scale);
+            // Frozen so the shape can be read from the background packing task.
+            padded.Freeze();
             var bounds = padded.Bounds;
             shapes.Add(new(bounds, padded, variant));
             variants[variant] = (items, bounds);
-            orientations.Add(new(bounds.Size, variant));
         }
         const double packingMarginMm = 5;
         var margin = packingMarginMm * scale;
@@ -141,7 +146,12 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // with a contour, its clip is inset by the same margin.
         var material = board.BoardContours.Count == 0 ? null : board.BoardPreviewClip is { } boardShape ? BoardClearanceCheck.Inset(boardShape, margin, scale) : null;
         var sourceItems = source.Select(state => state.Item).ToHashSet();
-        var obstacles = board.Objekte.Where(existing => !sourceItems.Contains(existing)).Select(existing => existing.Outline())
+        var obstacles = board.Objekte.Where(existing => !sourceItems.Contains(existing)).Select(existing =>
+            {
+                var outline = Outline(existing);
+                outline.Freeze();
+                return outline;
+            })
             .Concat(board.Labels.Select(label =>
             {
                 var labelShape = new RectangleGeometry(new(label.Left, label.Top, label.Width, label.Height));
@@ -152,7 +162,10 @@ public sealed partial class MainWindowViewModel : ObservableObject
             .ToArray();
         // Frozen so the geometry can be read from the background packing task.
         material?.Freeze();
-        var packing = await Task.Run(() => BoardCopyPacking.FillRepeated(usable, orientations, shapes, gapX * scale, gapY * scale, material, obstacles));
+        // The gaps are part of the padded shapes; the packed copies are then shifted toward the
+        // centre of the usable area.
+        var packing = await Task.Run(() => BoardContourPacking.Center(
+            BoardContourPacking.Pack(usable, shapes, obstacles, material, scale), usable, shapes, obstacles, material, scale));
         // The fill runs off the UI thread; if the user switched boards meanwhile, the result is
         // dropped rather than applied to a board no longer shown.
         if (!ReferenceEquals(SelectedBoard, board)) return [];
@@ -163,7 +176,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var boardCenter = usable.TopLeft + new Vector(usable.Width / 2, usable.Height / 2);
         // Placements are ordered by squared distance from the usable area's centre, so the
         // originals move to the most central slot and copies spread outward.
-        var placements = packing.OrderBy(entry => (entry.Center - boardCenter).LengthSquared).ToArray();
+        var placements = packing.OrderBy(entry => (entry.Bounds.TopLeft + new Vector(entry.Bounds.Width / 2, entry.Bounds.Height / 2) - boardCenter).LengthSquared).ToArray();
         var reference = placements[0];
         var referenceVariant = variants[reference.Variant];
         // Variants were padded at the selection's own position, so the packed bounds minus the

@@ -33,7 +33,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     public ObservableCollection<DetectedObjectViewModel> ErkannteObjekte { get; } = [];
     private bool _distanceMonitoringEnabled = true;
     private readonly Dictionary<BoardViewModel,
-        (BoardClearanceCheck Check, HashSet<ObjectViewModel> Selection, bool SizeChanged)>
+        (BoardClearanceCheck Check, HashSet<ObjectViewModel> Conflicts, bool Dimming)>
         _clearanceConflicts = [];
     private readonly HashSet<BoardViewModel> _geometryUpdates = [];
     private readonly HashSet<BoardViewModel> _sizeChangedBoards = [];
@@ -91,9 +91,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 AusgewaehltesObjekt is { } selectedObject ? [selectedObject] : []);
         });
         FotoOeffnenCommand       = new DelegateCommand(_ => FotoOeffnen());
-        AddPhotoObjectsCommand   = new DelegateCommand(_ => FotoOeffnen(addToCurrentBoards: true));
-        LoadBoardTemplateCommand = new DelegateCommand(_ => FotoOeffnen(startNewProject: true));
-        OpenPdfCommand           = new DelegateCommand(_ => FotoOeffnen(forcePdf: true));
+        AddPhotoObjectsCommand   = new DelegateCommand(_ => FotoOeffnen(addToCurrentBoard: true));
+        LoadBoardTemplateCommand = new DelegateCommand(_ => FotoOeffnen(boardTemplate: true));
+        OpenPdfCommand           = new DelegateCommand(_ => FotoOeffnen(pdf: true));
         ResumePhotoCommand       = new DelegateCommand(_ => ResumePhoto());
         OpenPhotoEditCommand     = new DelegateCommand(_ => OpenPhotoEdit());
         FigurErstellenCommand    = new DelegateCommand(_ => FigurErstellen());
@@ -198,9 +198,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         contour = RecessEndpointContour.Apply(
             board, contour,
             RecessCenterline.Points(definition), width, out var squareEnds,
-            out var edgeGap, radius: radius, repositionObjects: !easyMode,
-            refineMerge: true, includeEndMotion: true, guardSquareSeparation: false,
-            description: endCorrections.Add, endLimits: endLimits.Add);
+            out var edgeGap, endRadius: radius, cutNeighbors: !easyMode,
+            onAdjusted: endCorrections.Add, onEndLimit: endLimits.Add);
         var placed = PlaceRecessContour(
             board,
             definition,
@@ -228,7 +227,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             Math.Min(25, board.MaximumDepth),
             null,
             diameter / 2,
-            IsCircular: true);
+            EllipticalRecess: true);
         // The circular figure is built with its corner at the origin, so it is shifted by half the
         // diameter to centre it on the clicked point.
         var circular = ParametricFigureService.Create(definition).Vertices.Select(v =>
@@ -269,7 +268,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // The automatic depth comes only from ordinary objects under the contour. Other recesses
         // and through cuts are left out so they do not raise the floor.
         var frozenDepth = BoardRecessProfile.AutomaticDepthForContour(
-            board, contour.Geometry(), overlapping);
+            board, contour.Geometry(), overlapping, true);
         // A seam depth from the endpoint step can only deepen the recess, never make it shallower
         // than the overlap floor. Example: a floor of 15 with a seam of 20 gives 20; no floor with
         // a seam of 20 also gives 20.
@@ -317,7 +316,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             "Griffmulde",
             [outerPolygon],
             "",
-            RecessConfiguration: definition);
+            figure: definition);
         placement.SetAutomaticRecessDepth(frozenDepth);
         // For a normal curved Griffmulde, connected real objects become
         // cutout contours.  Easy edgeprofiles are deliberately rectangular and
@@ -378,7 +377,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             foreach (var replacement in replacements)
                 if (!ContourAreaContainment.Contains(
                         limit, BoardRecessProfile.InBoardMm(
-                            replacement, board.VorschauSkalierung)))
+                            replacement, board.VorschauSkalierung), .015))
                     throw new ArgumentException(
                         "Griffmulde nicht ausgeführt: Ein nachfolgender Schnitt "
                         + "würde das innen gesetzte Ende über die "
@@ -533,16 +532,6 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             var pose = BoardGeometryEdit.PolygonTransform(
                 item, board.VorschauSkalierung);
-            var oldPolygons = item.Polygone.Select(
-                polygon => pose.MapPolygon(
-                    polygon,
-                    item,
-                    item.HasCutRecessContour
-                    ? Recess90DegreeConvention.Clockwise
-                    : Recess90DegreeConvention.Counterclockwise,
-                    item.HasCutRecessContour
-                        ? lengthAxis
-                        : pose.ToMm(lengthAxis))).ToArray();
             // The delta is measured against the length that is shown: BreiteMm for a cut contour,
             // the figure length otherwise. The two compare clauses above use the same choice.
             var delta = definition.LengthMm -
@@ -560,6 +549,20 @@ public sealed partial class MainWindowViewModel : ObservableObject
                     oldFigure.LengthMm + delta),
                 DepthMm = definition.DepthMm
             };
+            // The polygons are taken into board millimetres, and every vertex on the dragged half
+            // moves out along the axis by the length change, so the opposite end stays in place
+            // and the straight middle grows or shrinks.
+            var stretch = resizedFigure.LengthMm - oldFigure.LengthMm;
+            var extent = BoardRecessProfile.InBoardMm(item, board.VorschauSkalierung).Bounds;
+            var middle = extent.TopLeft + new Vector(extent.Width / 2, extent.Height / 2);
+            var oldPolygons = item.Polygone.Select(
+                polygon => polygon with
+                {
+                    Contour = new ClosedPolyline(BoardGeometryEdit.TransformPolygon(polygon.Contour, pose).Vertices
+                        .Select(vertex => Vector.Multiply(vertex.Position - middle, lengthAxis) > 0
+                            ? vertex with { Position = vertex.Position + lengthAxis * stretch }
+                            : vertex))
+                }).ToArray();
             var modified = BoardGeometryEdit.Placement(
                 board, item.Name, oldPolygons, item, resizedFigure);
             modified.SetAutomaticRecessDepth(item.AutomaticRecessDepth);
@@ -584,7 +587,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 definition.LengthMm,
                 definition.WidthMm,
                 [.. item.Polygone.Select(source => source.DepthMm)],
-                draggedLengthAxis: draggedLengthAxis);
+                draggedRecessAxis: draggedLengthAxis);
         }
 
         var contour = ParametricFigureService.Create(definition);
@@ -597,7 +600,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 DepthStepMm = 5
             }],
             "",
-            RecessConfiguration: definition);
+            figure: definition);
         var replacement = CreateBoardReplacement(
             board,
             item,
@@ -606,7 +609,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             false,
             false,
             0,
-            draggedLengthAxis: draggedLengthAxis);
+            draggedRecessAxis: draggedLengthAxis);
         // Without closeAtContour the rebuilt ends stay open. Rebuilding through
         // CreateRecessReplacement closes them unless a caller turns this off.
         return closeAtContour

@@ -57,7 +57,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             {
                 Contour = repairedContour,
                 DepthMm = contourCut && !polygon.IsInterior && !polygon.IsCutPart
-                    ? BoardRecessProfile.Magnitude(board.MattenHoehe)
+                    ? board.MaximumDepth
                     : polygon.DepthMm,
                 IsMergedEdgeRecess = false
             }
@@ -273,22 +273,25 @@ public sealed partial class MainWindowViewModel : ObservableObject
             .Select((polygon, index) =>
             {
                 if (removedInteriors?.Contains(index) == true) return (ObjectPolygon?)null;
-                var corners = polygon.Contour.Corners.Select(c => new StoredBoardPoint(c.X * sx, c.Y * sy)).ToList();
-                var styles = polygon.Contour.EffectiveCornerStyles.ToArray();
-                double[] cornerRadius = BoardGeometryEdit.PolygonCornerRadii(item, index);
+                var corners = BoardCornerRadii.Read(polygon.Contour);
+                // Arcs other than corner roundings keep their shape only under a uniform scale;
+                // otherwise every vertex is scaled and keeps its bulge, as for the rounded ends of
+                // a recess stretched along its length.
+                if (!corners.CanResize(sx, sy))
+                    return polygon with
+                    {
+                        Contour = new ClosedPolyline(polygon.Contour.Vertices.Select(vertex => vertex with
+                            { Position = new Point(vertex.Position.X * sx, vertex.Position.Y * sy) })),
+                        DepthMm = depths[index]
+                    };
+                // A rounded corner keeps its radius in millimetres instead of growing with the
+                // object; edited radii of this polygon replace the ones read from the contour.
+                double[] cornerRadius = [.. corners.Corners.Select(corner => corner.Radius * radiusScale)];
                 if (cornerRadii?.TryGetValue(index, out var userRadii) == true && userRadii.Length == cornerRadius.Length)
                     cornerRadius = userRadii;
-                for (var c = 0; c < corners.Count; c++)
-                {
-                    if (styles[c] == ContourCornerStyle.Pointed) continue;
-                    // The radius is capped by the corner's local coordinates before scaling, so a
-                    // rounding cannot reach past the contour origin.
-                    var maximum = Math.Min(corners[c].X, corners[c].Y);
-                    cornerRadius[c] = Math.Max(0, Math.Min(cornerRadius[c], maximum) * radiusScale);
-                }
                 return polygon with
                 {
-                    Contour = new ClosedPolyline(corners, ProfileKind.Polyline, polygon.Contour.CornerAngles, styles, cornerRadius),
+                    Contour = corners.Apply(sx, sy, cornerRadius),
                     DepthMm = depths[index]
                 };
             })
@@ -453,7 +456,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // parts.
         if (cutAssignments.Remove(item, out var changedCut))
             replacement = WithBoardOuterDepth(replacement, changedCut.Depth,
-                changedCut.DepthOffsetMm, preserveAbsentInterior: true) ?? replacement;
+                changedCut.DepthOffsetMm) ?? replacement;
         // The layout is captured before any list mutation so that one undo step restores the item
         // and every realigned cut part together.
         var before = CaptureLayout();
@@ -461,8 +464,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         foreach (var (cut, assignment) in cutAssignments)
         {
             var cutIndex = board.Objekte.IndexOf(cut);
-            var aligned = WithBoardOuterDepth(cut, assignment.Depth, assignment.DepthOffsetMm,
-                preserveAbsentInterior: false);
+            var aligned = WithBoardOuterDepth(cut, assignment.Depth, assignment.DepthOffsetMm);
             if (aligned is not null) board.Objekte[cutIndex] = aligned;
         }
         SelectedBoardObject = replacement;

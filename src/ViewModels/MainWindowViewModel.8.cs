@@ -90,8 +90,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
             if (_layoutHistory.TryGetValue(board, out var retainedHistory))
                 previousOrigins.UnionWith(retainedHistory.Undo.SelectMany(state => state.Items)
                     .Select(entry => entry.Item.PhotoOrigin).OfType<(Guid Id, int Object)>());
-            if (!ObjektEinfuegen(out var fitBoard, sources, stageFootprints: true,
-                    keepCurrentPlacements: stageAdditionalObjects))
+            if (!ObjektEinfuegen(out var fitBoard, sources, photoExport: true,
+                    stageOutsideBoard: stageAdditionalObjects))
                 return Status;
             // New items are found by reference against the snapshot taken before insertion, so
             // this depends on ObjektEinfuegen adding new instances.
@@ -105,7 +105,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 // layout.
                 _photoExportArrangement = !fitBoard && imported.Any(item =>
                     item.PhotoOrigin is { } origin && (previousOrigins.Contains(origin)
-                        || previousPhotoSessions.Contains(origin.Id)))
+                        || previousPhotoSessions.Contains(origin.SessionId)))
                     ? null : (dialog, board, imported, fitBoard);
                 board.DesktopFolderReady = true;
                 MarkDirty();
@@ -252,7 +252,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         _desktopArchive = new DesktopBoardArchive(ProjectName, CustomerDetails?.OrderNumber,
             CustomerDetails?.Contact, openedProject, CustomerDetails?.ProjectBaseDirectory);
         _desktopArchive.RememberBoardDirectories(
-            ProjectStorage.Capture(this, includeTemplateImages: false));
+            ProjectStorage.Capture(this, false));
         _desktopPending = true;
         QueueDesktopArchive();
     }
@@ -333,7 +333,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
         _desktopPending = false;
         using var activity = OperationActivity.Current.Begin("Boarddaten sichern …");
-        var state = snapshot ?? ProjectStorage.Capture(this, includeTemplateImages: false);
+        var state = snapshot ?? ProjectStorage.Capture(this, false);
         var task = _desktopWrite = Task.Run(() => WriteArchive(archive, state));
         var failure = await task;
         // Photo paths are relocated only if the archive was not replaced during the write. A
@@ -360,7 +360,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         _desktopWrite = null;
         if (!_desktopPending && inFlight is null) return null;
         _desktopPending = false;
-        var snapshot = ProjectStorage.Capture(this, includeTemplateImages: false);
+        var snapshot = ProjectStorage.Capture(this, false);
         var failure = await (_desktopWrite = Task.Run(() => WriteArchive(archive, snapshot)));
         if (failure is null)
             foreach (var board in Boards)
@@ -377,7 +377,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var inFlight = _desktopWrite?.GetAwaiter().GetResult();
         _desktopWrite = null;
         if (!_desktopPending && inFlight is null) return null;
-        var failure = WriteArchive(archive, ProjectStorage.Capture(this, includeTemplateImages: false));
+        var failure = WriteArchive(archive, ProjectStorage.Capture(this, false));
         if (failure is null)
             foreach (var board in Boards)
                 board.PhotoEditPath = archive.RelocatedPhotoPath(board.WorkspaceId, board.PhotoEditPath);
@@ -443,7 +443,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                         item.SetClearanceConflict(false);
                 // Do not make an intentionally hidden check reappear later.
                 foreach (var key in _clearanceConflicts
-                    .Where(pair => !pair.Value.IncludedInOrder)
+                    .Where(pair => !pair.Value.Dimming)
                     .Select(pair => pair.Key).ToArray())
                     _clearanceConflicts.Remove(key);
             }

@@ -73,7 +73,7 @@ public sealed partial class MainWindowViewModel
         // Appends " (2)", " (3)" … until the name is unique, ignoring case. For example, with
         // "Tray" and "Tray (2)" present, the import becomes "Tray (3)".
         if (!replaceBlankBoard) for (var number = 2; Boards.Any(existing => string.Equals(existing.Name, name, StringComparison.OrdinalIgnoreCase)); number++) name = $"{source.Name} ({number})";
-        var board = RestoreBoard(source, name, allowDialogs: true);
+        var board = RestoreBoard(source, name, prepareLabels: true);
         if (replaceBlankBoard) Boards[0] = board; else Boards.Add(board);
         SelectedBoard = board;
         var gapProblems = 0;
@@ -81,7 +81,7 @@ public sealed partial class MainWindowViewModel
         // milling-depth flag read them.
         if (format is "STEP" or "DXF")
         {
-            UpdateBoardProfiles(board, suppressErrors: false);
+            UpdateBoardProfiles(board, forExport: false);
             var check = CheckBoardClearance(board, false, false);
             // Counts each object once, even if it has both a clearance conflict and a
             // milling-depth conflict.
@@ -140,11 +140,11 @@ public sealed partial class MainWindowViewModel
                 for (var boardIndex = 0; boardIndex < snapshot.Boards.Count; boardIndex++)
                 {
                     var stored = snapshot.Boards[boardIndex];
-                    // allowDialogs is false because no UI interaction is possible on this
-                    // background thread.
-                    var board = RestoreBoard(stored, stored.Name, allowDialogs: false);
-                    CalculateBoardProfiles(board, suppressErrors: true);
-                    var clearance = new BoardClearanceCheck().Check(board, null, false, considerLabelText: true, useCurrentOverlaps: true);
+                    // prepareLabels is false because depth labels are only shown in the window, not
+                    // on this background thread.
+                    var board = RestoreBoard(stored, stored.Name, prepareLabels: false);
+                    CalculateBoardProfiles(board, forExport: true);
+                    var clearance = new BoardClearanceCheck().Check(board, null, false, captureLocations: true);
                     // Conflicting objects are stored as indices, so the caller can map them back
                     // onto its own live boards.
                     conflicts[boardIndex] = new(clearance.Conflicts.Select(board.Objekte.IndexOf).ToArray(), clearance.BoardCollision, clearance.Locations);
@@ -163,7 +163,7 @@ public sealed partial class MainWindowViewModel
                         objects.Add(placement with { Object = placement.Object with { Polygons = placement.Object.Polygons.Select((polygon, polygonIndex) => polygon with { DepthMm = item.WithEffectiveDepth(item.Polygone[polygonIndex]).DepthMm }).ToList() } });
                     }
                     exportBoards.Add(stored with { Objects = objects });
-                    drawings[boardIndex] = ApprovalBoardImage.CaptureDrawing(board, considerLabelText: true, clearance);
+                    drawings[boardIndex] = ApprovalBoardImage.CaptureDrawing(board, clearance: clearance);
                 }
                 var exportState = snapshot with { Boards = exportBoards };
                 var depthProblems = DxfExportService.DepthProblems(exportState.Boards);

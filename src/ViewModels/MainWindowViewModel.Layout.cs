@@ -48,6 +48,18 @@ public sealed partial class MainWindowViewModel
         return new(board, items, labels, contours, guide, lines, corner, dimensions, selected, activeObject, null, corners);
     }
 
+    /// <summary>
+    /// Takes one object out of its arrangement binding; the other members stay bound and nothing
+    /// moves. The change is one undo step.
+    /// </summary>
+    internal void DetachObjectFromArrangement(BoardViewModel board, ObjectViewModel item)
+    {
+        if (!ReferenceEquals(SelectedBoard, board) || !board.Objekte.Contains(item) || item.ArrangementGroup is null) return;
+        var previous = CaptureLayout();
+        item.ArrangementGroup = null;
+        CommitLayoutEdit(previous);
+    }
+
     internal void CommitLayoutEdit(LayoutState? previous)
     {
         var current = CaptureLayout();

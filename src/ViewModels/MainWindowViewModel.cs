@@ -134,7 +134,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // collision aborts the whole arrangement, so it never ends half applied.
         foreach (var (item, bounds) in arrangedBounds)
         {
-            if (board.Labels.Any(label => Intersects(bounds, new Rect(label.Left, label.Top, label.Width, label.Height)))
+            if (board.Labels.Any(label => bounds.IntersectsWith(new Rect(label.Left, label.Top, label.Width, label.Height)))
                 || board.Objekte.Any(other => !ReferenceEquals(other, item) && !other.IsFingerRecess && !other.IsThroughCut
                     && !selection.Any(group => group.Contains(item) && group.Contains(other))
                     && !(item.TouchGroup is { } itemTouch && other.TouchGroup == itemTouch
@@ -221,7 +221,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // Prefers an exact line/arc reading of the path. Otherwise it takes the largest-area
         // closed contour, and it fails if there is none.
         var contour = ShadowBoardDesigner.Services.PhotoLayoutContours.ReadLineArc(path, path.Transform?.Value ?? System.Windows.Media.Matrix.Identity)
-            ?? ShadowBoardDesigner.Services.PhotoLayoutContours.Read(mask).MaxBy(candidate => candidate.Geometry().GetArea())
+            ?? ShadowBoardDesigner.Services.PhotoLayoutContours.Read(mask, 0.025, true).MaxBy(candidate => candidate.Geometry().GetArea())
             ?? throw new ArgumentException("Die Form benötigt eine geschlossene Außenkontur.");
         if (!contour.Validate(out var error)) throw new ArgumentException(error);
         var bounds = contour.Geometry().Bounds;
@@ -239,7 +239,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         board.ResizeForCad(bounds.Width, bounds.Height, contours);
         // The source object becomes the board outline and is removed, so it is not cut as well.
         board.Objekte.Remove(item);
-        SelectLayoutItems([]);
+        SelectLayoutItems([], null);
         CommitLayoutEdit(previous);
         OnPropertyChanged(nameof(AnzahlObjekte)); OnPropertyChanged(nameof(HatKeineObjekte));
         Status = $"Geladene Kontur als Board definiert · {bounds.Width:0.##} × {bounds.Height:0.##} mm · bisheriges Grundrechteck ersetzt · Rückgängig möglich.";

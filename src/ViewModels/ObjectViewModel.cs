@@ -20,7 +20,7 @@ public sealed class ObjectViewModel : ObservableObject
             Math.Abs(polygon.ContourAllowanceMm) >= 0.0005);
     public double ContourAllowanceStrokeWidth =>
         0.35 * VorschauBreite / BreiteMm;
-    internal (Guid Group, int Index)? PhotoOrigin { get; init; }
+    internal (Guid SessionId, int ObjectId)? PhotoOrigin { get; init; }
     internal bool IsPhotoImported =>
         PhotoOrigin.HasValue ||
         Referenz is not null && !string.IsNullOrWhiteSpace(Quelldatei);
