@@ -186,25 +186,14 @@ public partial class MainWindow : Window
         }
         double scale = board.VorschauSkalierung;
         Stopwatch stopwatch = Stopwatch.StartNew();
-        // Dieselben Objektumrisse nicht pro Lockerungsversuch und Kandidat neu
-        // berechnen, sondern für die eigentlichen Kollisionsformen zwischen-
-        // speichern. Ein Versuch darf dadurch bis zur selben Deadline suchen.
-        (Geometry Shape, double Votes)[][] measured = [.. groups.Select(group =>
-            ContourPacking.WithVotedCenter(PhotoLayoutContours.RawShapes(
-                [.. group.Select(item => BoardGeometryEdit.VotedObjectShape(
-                    item,
-                    scale))],
-                0.025, scale)))];
         (bool UseRecesses, bool UseFrames)[] attempts;
         // The first attempt keeps recesses and frames in the collision shapes; the second drops
         // both, so the result is reported as relaxed.
         attempts = [(true, true), (false, false)];
         foreach (var (useRecesses, useFrames) in attempts)
         {
-            Geometry[] shapes = [.. measured.Select(group =>
-                ContourPacking.BoundedShape(
-                    [.. group.Select(measurement => measurement.Shape)],
-                    useRecesses, useFrames))];
+            Geometry[] shapes = [.. groups.Select(group =>
+                ContourPacking.BoundedShape(group, scale, useRecesses, useFrames))];
             // Groups are ranked by their current leading edge, so distribution keeps their order.
             int[] order = [.. Enumerable.Range(0, groups.Length)
                 .OrderBy(index => along(shapes[index].Bounds))];

@@ -98,15 +98,16 @@ public partial class MainWindow
     private Point ToLogical(Point surfacePoint) => BoardSurface.TranslatePoint(surfacePoint, BoardSelectionCanvas);
 
     /// <summary>
-    /// The span from the chip-breaker line's start to the pointer, snapped the way the tool
-    /// snaps its end point, in preview units; except is an object whose contour is not snapped to.
+    /// The span from the chip-breaker line's start to the pointer in preview units. The end is
+    /// snapped the way the tool snaps it, unless the pointer is taken for the object given as
+    /// unsnapped.
     /// </summary>
-    private Vector ToCanvasPoint(Point logical, ObjectViewModel? except)
+    private Vector ToCanvasPoint(Point logical, ObjectViewModel? unsnapped)
     {
         if (_geometryTool is not { First: { } start } session) return new Vector();
         var scale = session.Board.VorschauSkalierung;
         var pointer = (Point)((Vector)logical / scale);
-        var end = except is null || !ReferenceEquals(except, session.Object) ? SnapLinePoint(session, pointer, out _) : pointer;
+        var end = unsnapped is not null && ReferenceEquals(unsnapped, session.Object) ? pointer : SnapLinePoint(session, pointer, out _);
         return (end - start) * scale;
     }
 
@@ -114,16 +115,9 @@ public partial class MainWindow
     private double ToMm(double previewLength) =>
         (DataContext as MainWindowViewModel)?.SelectedBoard is { VorschauSkalierung: > 0 } board ? previewLength / board.VorschauSkalierung : previewLength;
 
-    /// <summary>
-    /// Reads the length a chip-breaker line keeps: each end is trimmed by 3.5 mm when it is
-    /// stored, so the hover shows the drawn span less 7 mm, never below zero.
-    /// </summary>
+    /// <summary>Reads the length of a drawn span for the hover display.</summary>
     private static class DateCollector
     {
-        internal static double Resolve(Vector span) => Math.Max(0, span.Length - 7 * SpanScale(span));
-
-        // The trim is given in millimetres; the span is in preview units of the shown board.
-        private static double SpanScale(Vector span) =>
-            (Application.Current?.MainWindow?.DataContext as MainWindowViewModel)?.SelectedBoard?.VorschauSkalierung ?? 1;
+        internal static double Resolve(Vector span) => span.Length;
     }
 }

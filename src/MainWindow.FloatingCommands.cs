@@ -57,6 +57,20 @@ public partial class MainWindow
         await _floatingLoadTask;
     }
 
+    /// <summary>Saves the free command fields, so a personal layout export holds their places.</summary>
+    internal Task<bool> CaptureFloatingLayout() => SaveFloatingCommands();
+
+    /// <summary>
+    /// Loads the free command fields again after a personal layout was imported or reset; the
+    /// profile is forgotten first, so the same profile is read anew.
+    /// </summary>
+    internal async Task ReloadFloatingLayout()
+    {
+        if (_floatingLoadTask is { IsCompleted: false } pending) await pending;
+        _floatingProfile = null;
+        await LoadFloatingCommands();
+    }
+
     /// <summary>
     /// While a field is dragged and the command grid option is on, the board area shows the
     /// 10-pixel grid the fields snap to.

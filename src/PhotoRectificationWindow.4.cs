@@ -65,7 +65,7 @@ internal sealed partial class PhotoRectificationWindow : Window
             // photo's scale, both captured here, and touches no UI state.
             var changes = await Task.Run(() => jobs.Select(job =>
             {
-                    var geometry = ToolJawClosure.CloseConvexMouths(job.Geometry, photo.MmPerPixel);
+                    Geometry? geometry = ToolJawClosure.CloseConvexMouths(job.Geometry, photo.MmPerPixel);
                     if (geometry is not null)
                     {
                         geometry = LocalContourNodeReduction.Apply(geometry, photo.MmPerPixel);

@@ -341,8 +341,9 @@ internal sealed partial class PhotoRectificationWindow : Window
                 // The article size is applied to the object with the longest rectangle side or,
                 // without a rectangle, the widest bounds.
                 var mainLength = Enumerable.Range(0, objectCount)
-                    .MaxBy(index => result[index].Rectangle?.LongSide
-                        ?? result[index].Outline.Bounds.Width);
+                    .MaxBy(index => result[index].Rectangle is { } rectangle
+                        ? Math.Max(rectangle.Width, rectangle.Height)
+                        : result[index].Outline.Bounds.Width);
                 ApplyArticleSize(mainLength);
             }
             SelectedObject = -1;

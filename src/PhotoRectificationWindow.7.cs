@@ -269,104 +269,16 @@ internal sealed partial class PhotoRectificationWindow : Window
         };
         panel.Children.Add(error);
 
-        // updatingScale stops the text handlers from re-entering one another. ApplyTextSize writes
-        // percent.Text, which would otherwise fire ApplyTextScale again.
-        bool updatingScale = false;
-        bool updatingRadius = false;
-        bool remembered = false;
-        int? removedInterior = null;
-        bool removedExterior = false;
-        bool detachCutPart = false;
-        bool refitted = false;
-        void ApplyTextScale(object sender, TextChangedEventArgs e)
+        // The editor holds the dialog's state and applies each field: size and scale as typed,
+        // depth, wave and interior values when a field is left, confirmed with Enter or the
+        // dialog closes. It records at most one undo step per dialog.
+        var editor = new ObjectDialog
         {
-            if (!updatingScale && double.TryParse(percent.Text, out var typed) && typed > 0)
-            {
-                updatingScale = true;
-                SetScaleMaintainingExactWidth(
-                    index,
-                    typed / 100,
-                    exactWidthMm: ExactScaledWidth(width));
-                updatingScale = false;
-            }
-        }
-
-        void ApplyTextRadius(object? sender, TextChangedEventArgs? e)
-        {
-            if (!updatingRadius && double.TryParse(radius.Text, out var typed) && typed >= 0)
-            {
-                updatingRadius = true;
-                // The radius is stored in unscaled image pixels. At 0.2 mm/px and scale 1.5, a 3
-                // mm radius is stored as 10.
-                _cornerRadii[index] =
-                    typed / (_corrected!.MmPerPixel * _objectScales[index]);
-                DrawRecognizedObjects();
-                UpdateCorrectedPreview();
-                updatingRadius = false;
-            }
-        }
-
-        void ApplyTextSize(object sender, TextChangedEventArgs e)
-        {
-            if (!updatingScale &&
-                double.TryParse(width.Text, out var typedWidth) && typedWidth > 0)
-            {
-                updatingScale = true;
-                if (circle)
-                {
-                    // A circle has one dimension, so the height field follows the width.
-                    height.Text = width.Text;
-                }
-                // The scale is relative to the unscaled width. Typing 120 for a width of 80 mm
-                // gives 1.5, shown as 150 %.
-                double scale = typedWidth / baseWidth;
-                percent.Text = $"{scale * 100:0.###}";
-                SetScaleMaintainingExactWidth(
-                    index,
-                    scale,
-                    exactWidthMm: ExactScaledWidth(width));
-                updatingScale = false;
-            }
-        }
-
-        void ApplyTextHeight(object sender, TextChangedEventArgs e)
-        {
-            if (!updatingScale &&
-                double.TryParse(height.Text, out var typedHeight) && typedHeight > 0)
-            {
-                updatingScale = true;
-                SetObjectHeight(index, typedHeight / baseHeight);
-                updatingScale = false;
-            }
-        }
-
-        // The preview, when given, must succeed before apply runs. The selection callback runs
-        // only after apply succeeds.
-        void AddDeferredInput(
-            TextBox input,
-            Func<bool> apply,
-            Func<bool>? preview,
-            bool allowEmpty,
-            Func<bool>? selection)
-        {
-            AddDeferredNumberInput(
-                dialog,
-                input,
-                () =>
-                {
-                    if (preview != null && !preview())
-                    {
-                        return false;
-                    }
-                    if (!apply())
-                    {
-                        return false;
-                    }
-                    selection?.Invoke();
-                    return true;
-                },
-                allowEmpty: allowEmpty);
-        }
+            window = this, error = error, dialog = dialog, index = index, item = item,
+            percent = percent, radius = radius, width = width, height = height, depth = depth,
+            widening = widening, baseWidth = baseWidth, baseHeight = baseHeight, circle = circle,
+            screenPoint = screenPoint
+        };
 
         var interiorList = new StackPanel();
         foreach (var (contour, interiorIndex) in InteriorContours(item)
@@ -388,256 +300,47 @@ internal sealed partial class PhotoRectificationWindow : Window
                 Target = interiorDepth
             });
             interiorList.Children.Add(interiorDepth);
-            // The field of the contour under the click gets focus. The test uses the offset shape,
-            // so a click on a grown border still counts.
-            if (OffsetInterior(index, contour, item.InteriorOffsets.GetValueOrDefault(interiorIndex))
-                .FillContains(interiorPoint))
-            {
-                dialog.Loaded += (_, _) => interiorDepth.Focus();
-            }
-            Func<bool> applyInteriorDepth = () =>
-            {
-                if (!item.InteriorDepths.TryGetValue(
-                        interiorIndex,
-                        out int currentInteriorDepth))
-                {
-                    // With no stored interior depth, the object depth is the reference for the
-                    // change.
-                    currentInteriorDepth = ObjectDepthMm(index);
-                }
-                double currentScale = _objectScales[index];
-                // One pixel of slack, scaled by at least 1, is allowed past each end of the range.
-                // At 0.2 mm/px and scale 2 this is 0.4 mm. Values in the slack are clamped
-                // afterwards.
-                double rangeToleranceMm =
-                    Math.Max(currentScale, 1) * _corrected!.MmPerPixel;
-                // An empty field drops the stored depth, which leaves the contour out of the
-                // export. With nothing stored there is nothing to change, so the input is
-                // rejected.
-                if (interiorDepth.Text.Trim().Length == 0)
-                {
-                    if (!item.InteriorDepths.ContainsKey(interiorIndex))
-                    {
-                        return false;
-                    }
-                    if (!AddLocalChangeToHistory(
-                            () =>
-                            {
-                                item.InteriorDepths.Remove(interiorIndex);
-                                DrawRecognizedObject(index);
-                                UpdateCorrectedPreview();
-                            },
-                            undoLabel: null,
-                            previewKey: $"interior-depth-empty-{index}-{interiorIndex}",
-                            () =>
-                            {
-                                if (item.InteriorDepths.TryGetValue(
-                                        interiorIndex,
-                                        out int previousDepth))
-                                {
-                                    interiorDepth.Text = previousDepth.ToString();
-                                }
-                            }))
-                    {
-                        return false;
-                    }
-                    return true;
-                }
-                if (!double.TryParse(
-                        interiorDepth.Text,
-                        NumberStyles.Float,
-                        CultureInfo.CurrentCulture,
-                        out double typed) ||
-                    double.IsNaN(typed) ||
-                    double.IsInfinity(typed) ||
-                    typed < -rangeToleranceMm ||
-                    typed >
-                        _maximumDepth + rangeToleranceMm)
-                {
-                    error.Text =
-                        $"Die Innenkontur-Tiefe muss zwischen 0 und {_maximumDepth} mm liegen.";
-                    return false;
-                }
-                // The depth is clamped, then rounded half away from zero. For example, 12.5
-                // becomes 13 and -0.2 becomes 0.
-                int exactDepth = (int)Math.Round(
-                    Math.Clamp(typed, 0, _maximumDepth),
-                    MidpointRounding.AwayFromZero);
-                var originalPixelWidth = OriginalObjectPixelWidthMm(index);
-                var originalDepth = ObjectDepthMm(index);
-                // The pixel bounds are captured before any change, and only when an existing
-                // interior depth is set to 0, so the resize baseline can keep them.
-                uint[]? originalInteriorPixels =
-                    exactDepth == 0 &&
-                    item.InteriorDepths.ContainsKey(interiorIndex)
-                        ? item.Interior.RefittingPixels()
-                        : null;
-                // A delta of 0 counts as a deletion in the confirmation; any other delta counts as
-                // a visible change.
-                double delta = exactDepth - currentInteriorDepth;
-                if (exactDepth == 0 &&
-                    RequiresPhotoOperationConfirmation(
-                        index,
-                        "delete-interior-contour",
-                        delta,
-                        visibleChanges: delta == 0 ? 0 : 1,
-                        deletedChanges: delta == 0 ? 1 : 0))
-                {
-                    if (!ConfirmPhotoOperation(
-                            index,
-                            "delete-interior-contour",
-                            delta,
-                            visibleChanges: delta == 0 ? 0 : 1,
-                            deletedChanges: delta == 0 ? 1 : 0))
-                    {
-                        // When the user declines, the field is reset to the current depth so the
-                        // rejected text is not kept.
-                        interiorDepth.Text = currentInteriorDepth.ToString();
-                        return false;
-                    }
-                    remembered = true;
-                }
-                // The definition and exact sizes are read now, before the history action can
-                // replace the object.
-                var changeDefinition = _recognizedObjects[index].ParametricDefinition;
-                var exactWidth = ExactScaledWidth(width);
-                var exactHeight = ExactScaledHeight(height);
-                return AddLocalChangeToHistory(() =>
-                {
-                    item.InteriorDepths[interiorIndex] = exactDepth;
-                    SetObjectSizeBaseline(
-                        index,
-                        originalPixelWidth,
-                        originalDepth,
-                        preservedPixelBounds: originalInteriorPixels);
-                    // The object may be replaced when its size is set. Dependent radius controls
-                    // are updated only when the instance changes; point controls are always
-                    // updated.
-                    var before = _recognizedObjects[index];
-                    SetDefinitionSize(index, exactWidth, exactHeight);
-                    SetScaleMaintainingExactWidth(
-                        index,
-                        currentScale,
-                        updateFrame: false,
-                        protectionWidthMm: exactWidth);
-                    var after = _recognizedObjects[index];
-                    if (!ReferenceEquals(before, after))
-                    {
-                        UpdateDependentCutRadiusControls(index, before, after);
-                    }
-                    UpdateDependentCutPointControls(index, before, after);
-                    DrawRecognizedObjects();
-                    UpdateCorrectedPreview();
-                    DebounceProtectionUpdate();
-                }, "Innenkontur-Tiefe", $"interior-depth-{index}-{interiorIndex}", () =>
-                {
-                    if (item.InteriorDepths.TryGetValue(
-                            interiorIndex,
-                            out int previousDepth))
-                    {
-                        interiorDepth.Text = previousDepth.ToString();
-                    }
-                }, changeDefinition);
-            };
-            AddDeferredInput(interiorDepth, applyInteriorDepth, null, true, null);
-
             var interiorOffset = new TextBox
             {
                 Text = $"{item.InteriorOffsets.GetValueOrDefault(interiorIndex):+0.###;-0.###;0}",
                 ToolTip = "Plus erweitert die Kontur, Minus zieht sie nach innen."
             };
+            var scope = new InteriorScope { interiorIndex = interiorIndex, contour = contour, editor = editor };
+            var interiorFields = new lk { depthField = interiorDepth, offsetField = interiorOffset, interior = scope };
+            // The field of the contour under the click gets focus. The test uses the offset shape,
+            // so a click on a grown border still counts.
+            if (OffsetInterior(index, contour, item.InteriorOffsets.GetValueOrDefault(interiorIndex))
+                .FillContains(interiorPoint))
+            {
+                dialog.Loaded += interiorFields.OnLoaded;
+            }
+            editor.BindField(interiorDepth, interiorFields.ApplyDepth);
+
             interiorList.Children.Add(new Label
             {
                 Content = $"Innenkontur {interiorIndex + 1} · Konturabweichung (mm)",
                 Target = interiorOffset
             });
             interiorList.Children.Add(interiorOffset);
-            var deleteInterior = ActionButton(
-                $"Innenkontur {interiorIndex + 1} entfernen",
-                () =>
+            var offsetEditor = new InteriorOffsetEditor
+            {
+                offsetField = interiorOffset,
+                ffi = new ffi
                 {
-                    removedInterior = interiorIndex;
-                    dialog.Close();
-                });
+                    interiorIndex = interiorIndex, contour = contour,
+                    ffg = new ffg { error = error, fee = this, index = index, item = item }
+                }
+            };
+            editor.BindField(interiorOffset, offsetEditor.ApplyOffset);
+            var deleteInterior = ActionButton(
+                $"Innenkontur {interiorIndex + 1} entfernen", scope.Remove);
             deleteInterior.ToolTip = "Diese Innenkontur und ihre Frästiefe entfernen.";
             interiorList.Children.Add(deleteInterior);
             var stanzen = ActionButton(
-                $"Innenkontur {interiorIndex + 1} stanzen",
-                () =>
-                {
-                    // Punching sets both this contour and the whole object to the through depth.
-                    item.InteriorDepths[interiorIndex] = PhotoThroughDepth;
-                    SetObjectDepth(index, PhotoThroughDepth);
-                    dialog.Close();
-                });
+                $"Innenkontur {interiorIndex + 1} stanzen", interiorFields.MakeThrough);
             stanzen.ToolTip =
                 $"Diese Innenkontur als Durchbruch mit {PhotoThroughDepth} mm Tiefe stanzen; Außenkontur bleibt erhalten.";
             interiorList.Children.Add(stanzen);
-            AddDeferredInput(interiorOffset, () =>
-            {
-                double scale = _objectScales[index];
-                double toleranceMm = Math.Max(scale, 1) * _corrected!.MmPerPixel;
-                double offsetText = 0;
-                // An empty offset field shows the stored value again and removes the entry. The
-                // input counts as applied only if an entry existed.
-                if (interiorOffset.Text.Trim().Length == 0)
-                {
-                    double originalOffset =
-                        item.InteriorOffsets.TryGetValue(
-                            interiorIndex,
-                            out double offset)
-                            ? offset
-                            : 0;
-                    interiorOffset.Text =
-                        $"{originalOffset:+0.###;-0.###;0}";
-                    return item.InteriorOffsets.Remove(interiorIndex);
-                }
-                if (double.TryParse(interiorOffset.Text, out offsetText))
-                {
-                    if (offsetText < -toleranceMm ||
-                        offsetText >
-                            baseWidth * scale + toleranceMm)
-                    {
-                        error.Text =
-                            "Die Innenkontur-Abweichung muss außerhalb des Außenrahmens liegen.";
-                        return false;
-                    }
-                    // The offset is stored in unscaled pixels. At 0.2 mm/px and scale 2, 1 mm
-                    // becomes 2.5. Magnitudes up to 0.001 px in millimetres are treated as 0.
-                    double correctedPixels =
-                        offsetText / _corrected.MmPerPixel;
-                    double offsetPixels = Math.Abs(offsetText) <=
-                        _corrected.MmPerPixel * 0.001
-                        ? 0
-                        : correctedPixels / scale;
-                    var changeDefinition = _recognizedObjects[index].ParametricDefinition;
-                    return AddLocalChangeToHistory(() =>
-                    {
-                        if (offsetText == 0)
-                        {
-                            item.InteriorOffsets.Remove(interiorIndex);
-                        }
-                        else
-                        {
-                            item.InteriorOffsets[interiorIndex] = offsetPixels;
-                        }
-                        DrawRecognizedObject(index);
-                        UpdateCorrectedPreview();
-                    }, "Innenkontur-Abweichung",
-                        $"interior-offset-{index}-{interiorIndex}", () =>
-                    {
-                        double scale = _objectScales[index];
-                        double originalOffset = item.InteriorOffsets.TryGetValue(
-                            interiorIndex,
-                            out double current)
-                            ? current
-                            : 0;
-                        interiorOffset.Text =
-                            $"{originalOffset / (scale * _corrected!.MmPerPixel):+0.###;-0.###;0}";
-                    }, changeDefinition);
-                }
-                return false;
-            }, null, false, null);
         }
         if (interiorList.Children.Count > 0)
         {
@@ -649,185 +352,55 @@ internal sealed partial class PhotoRectificationWindow : Window
             });
         }
 
-        percent.TextChanged += ApplyTextScale;
-        radius.TextChanged += ApplyTextRadius;
-
-        Func<bool>? applyWaveDimensions = null;
-
+        percent.TextChanged += editor.OnPercentChanged;
+        radius.TextChanged += editor.OnRadiusChanged;
         if (parametricWave == null)
         {
-            ((TextBox)width).TextChanged += ApplyTextSize;
-            ((TextBox)height).TextChanged += ApplyTextHeight;
+            width.TextChanged += editor.OnWidthChanged;
+            height.TextChanged += editor.OnHeightChanged;
         }
         else
         {
-            applyWaveDimensions = () =>
-            {
-                if (!double.TryParse(
-                        width.Text,
-                        NumberStyles.Float,
-                        CultureInfo.CurrentCulture,
-                        out double length) ||
-                    !double.TryParse(
-                        height.Text,
-                        NumberStyles.Float,
-                        CultureInfo.CurrentCulture,
-                        out double slotWidth) ||
-                    length <= 0 ||
-                    slotWidth <= 0)
-                {
-                    error.Text = "Länge und Schlitzmaß müssen größer als 0 mm sein.";
-                    return false;
-                }
-                if (widening!.TryGetDefinition(
-                        parametricWave.SlotSeparationMm,
-                        out var wideningDefinition,
-                        out var wideningError) != true)
-                {
-                    error.Text = wideningError;
-                    return false;
-                }
-
-                // A wave template edits itself; a generated wave edits its template.
-                int waveIndex = item.IsWaveTemplate ? index : item.TemplateIndex;
-                WaveOutlineFactory.Dimensions? currentPreview = null;
-                    // The measured section is used only when a frame mesh with triangles and a
-                    // complete frame scale exist.
-                    if (_frameMesh != null && _frameMesh.Triangles.Count > 0 &&
-                        _frameScale.IsComplete)
-                    {
-                    currentPreview = WaveOutlineFactory.Evaluate(
-                        Mat.WorldToDistortedBed(
-                            _corrected.FrameMillimeters(item.Outline)),
-                        _frameMesh,
-                        _frameScale,
-                        MatDistortionCorrection.Direct);
-                }
-                // Without a measurement, the width is at least 5 % of the length; a length of 200
-                // mm gives at least 10 mm.
-                double derivedWidth = currentPreview == null
-                    ? Math.Max(parametricWave.WidthMm, length * 0.05)
-                    : _corrected.MmPerPixel * currentPreview.SectionHeightPx;
-                var definition = ParametricFigureDefinition.ForWave(
-                    ObjectIds.GenerateShared(),
-                    length,
-                    Math.Max(slotWidth, 10 * double.Epsilon),
-                    parametricWave.ThicknessMm,
-                    wideningDefinition,
-                    parametricWave.SlotSeparationMm,
-                    derivedWidth);
-                ReplaceRecognizedObjectWithTemplate(waveIndex, definition);
-                // item is reassigned because the template was replaced. Closures created earlier,
-                // including the interior handlers, now see the new object.
-                item = _recognizedObjects[waveIndex];
-                BeginWaveRegeneration(
-                    waveIndex,
-                    item,
-                    (_objectOffsets[waveIndex].X, _objectOffsets[waveIndex].Y),
-                    1,
-                    null,
-                    _useMatColor[waveIndex],
-                    null,
-                    "parametrische Welle aktualisieren",
-                    true);
-                remembered = true;
-                double templateLength = item.Wave!.LengthMm;
-                // The fields show the regenerated template's values, which may differ from what
-                // was typed.
-                width.Text = templateLength.ToString("0.###");
-                height.Text = item.Wave.WidthMm.ToString("0.###");
-                DrawRecognizedObjects();
-                PlaceObjectOnFrame(waveIndex);
-                UpdateCorrectedPreview();
-                DebounceProtectionUpdate();
-                error.Text = "";
-                return true;
-            };
-            AddDeferredInput(width, applyWaveDimensions, null, false, null);
-            AddDeferredInput(height, applyWaveDimensions, null, false, null);
+            editor.BindField(width, editor.ApplyWave);
+            editor.BindField(height, editor.ApplyWave);
             var generateWave = new Button
             {
                 Content = "Wellenmaße übernehmen",
                 Margin = new Thickness(0, 8, 0, 0),
                 IsDefault = true
             };
-            generateWave.Click += (_, _) => applyWaveDimensions();
+            generateWave.Click += editor.OnApplyWave;
             panel.Children.Add(generateWave);
         }
 
-        Func<bool> applyDepth = () =>
-        {
-            if (double.TryParse(depth.Text, out double rawDepth))
-            {
-                // The object depth is clamped to 0…_maximumDepth and rounded half away from zero.
-                // Unparsable text leaves the depth unchanged.
-                _objectDepths[index] = (int)Math.Round(
-                    Math.Min(_maximumDepth, Math.Max(0, rawDepth)),
-                    MidpointRounding.AwayFromZero);
-                _depthWasEdited[index] = true;
-                DrawRecognizedObjects();
-                UpdateCorrectedPreview();
-                return true;
-            }
-            return false;
-        };
-        AddDeferredInput(depth, applyDepth, null, true, null);
+        // Enter on an unchanged depth still confirms it, and a typed depth is applied when the
+        // dialog closes.
+        editor.BindField(depth, editor.ApplyDepth, editor.AllowsMatColor, true, editor.HasEditedDepth);
 
         if (Enumerable.Any(InteriorContours(item)))
         {
-            var removeExterior = ActionButton("Außenkontur entfernen", () =>
-            {
-                removedExterior = true;
-                dialog.Close();
-            });
+            var removeExterior = ActionButton("Außenkontur entfernen", editor.RemoveExterior);
             removeExterior.ToolTip = "Löscht die Außenkontur. Innenkonturen bleiben an ihrer Position.";
             panel.Children.Add(removeExterior);
         }
-        var ok = ActionButton("Schließen", () => dialog.Close());
+        var ok = ActionButton("Schließen", editor.CloseDialog);
         if (item.CutGroupId != null)
         {
-            var detach = ActionButton("Schnittteil lösen", () =>
-            {
-                detachCutPart = true;
-                dialog.Close();
-            });
+            var detach = ActionButton("Schnittteil lösen", editor.DetachCutPart);
             panel.Children.Add(detach);
         }
         if (parametricWave == null)
         {
             var fitGrid = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
-            var fitCircle = ActionButton("○  Kreis erkennen", () =>
-            {
-                // ObjectTransform's first child must be a ScaleTransform; otherwise the cast
-                // throws.
-                if (RefitObjectAsCircle(index, item, ((ScaleTransform)ObjectTransform(index).Children[0]).ScaleX))
-                {
-                    remembered = true;
-                    dialog.Close();
-                }
-            });
+            var fitCircle = ActionButton("○  Kreis erkennen", editor.FitAsCircle);
             fitCircle.ToolTip = "Passt einen Kreis an die ausgewählte Kontur an. Der Durchmesser bleibt bearbeitbar.";
-            var fitRectangle = ActionButton("▭  Rechteck erkennen", () =>
-            {
-                if (RefitObjectAsRectangle(index, item, ((ScaleTransform)ObjectTransform(index).Children[0]).ScaleX))
-                {
-                    remembered = true;
-                    dialog.Close();
-                }
-            });
+            var fitRectangle = ActionButton("▭  Rechteck erkennen", editor.FitAsRectangle);
             fitRectangle.ToolTip = "Erkennt Ausrichtung und Eckenradius. Breite, Höhe und Radius bleiben bearbeitbar.";
             fitGrid.Children.Add(fitCircle);
             fitGrid.Children.Add(fitRectangle);
             if (CanSmooth(item))
             {
-                var fitWaveCurve = ActionButton("Zacken als Kurve", () =>
-                {
-                    if (RefitObjectAsWaveCurve(index, item, _objectScales[index]))
-                    {
-                        remembered = true;
-                        dialog.Close();
-                    }
-                });
+                var fitWaveCurve = ActionButton("Zacken als Kurve", editor.FitTeeth);
                 fitWaveCurve.ToolTip = "Überbrückt Zacken mit flachen Bögen und zeichnet runde Zahnkränze als Vollkreis.";
                 fitGrid.Children.Add(fitWaveCurve);
             }
@@ -836,43 +409,9 @@ internal sealed partial class PhotoRectificationWindow : Window
         if (!circle && item.Rectangle == null && parametricWave == null)
         {
             var fitAboveBelow = new WrapPanel { Margin = new Thickness(0, 6, 0, 0) };
-            var enclosingCircle = ActionButton("Mit Kreis umschließen", () =>
-            {
-                if (TryGetBinaryPolygonGeometryOptions(
-                    index,
-                    BinaryPolygonGeometryPartMode.EnclosingCircle,
-                    out double sheetWidthMm,
-                    out double sheetHeightMm,
-                    out double mirrorAxisMm))
-                {
-                    RefitObjectAsBinaryPolygonCircle(
-                        index,
-                        sheetWidthMm,
-                        sheetHeightMm,
-                        mirrorAxisMm);
-                    remembered = true;
-                    dialog.Close();
-                }
-            });
+            var enclosingCircle = ActionButton("Mit Kreis umschließen", editor.EncloseAsCircle);
             enclosingCircle.ToolTip = "Ersetzt den Außenumriss durch einen umschließenden Kreis.";
-            var enclosingRectangle = ActionButton("Mit Rechteck umschließen", () =>
-            {
-                if (TryGetBinaryPolygonGeometryOptions(
-                    index,
-                    BinaryPolygonGeometryPartMode.EnclosingRectangle,
-                    out double sheetWidthMm,
-                    out double sheetHeightMm,
-                    out double mirrorAxisMm))
-                {
-                    RefitObjectAsBinaryPolygonRectangle(
-                        index,
-                        sheetWidthMm,
-                        sheetHeightMm,
-                        mirrorAxisMm);
-                    remembered = true;
-                    dialog.Close();
-                }
-            });
+            var enclosingRectangle = ActionButton("Mit Rechteck umschließen", editor.EncloseAsRectangle);
             enclosingRectangle.ToolTip = "Ersetzt den Außenumriss durch ein achsparalleles Rechteck.";
             fitAboveBelow.Children.Add(enclosingCircle);
             fitAboveBelow.Children.Add(enclosingRectangle);
@@ -882,25 +421,11 @@ internal sealed partial class PhotoRectificationWindow : Window
         ok.IsCancel = true;
         if (item.HasProtectionFrame)
         {
-            panel.Children.Add(PhotoProtectionFields(index, null));
+            panel.Children.Add(PhotoProtectionFields(index, editor));
         }
         panel.Children.Add(ok);
-        // For a wave, the current dimensions are applied once on opening, before the length field
-        // gets focus.
-        dialog.Loaded += (_, _) =>
-        {
-            if (applyWaveDimensions == null)
-            {
-                width.Focus();
-                width.SelectAll();
-            }
-            else
-            {
-                applyWaveDimensions();
-                width.Focus();
-                width.SelectAll();
-            }
-        };
+        // The dialog opens next to the clicked point with the first size field selected.
+        dialog.Loaded += editor.OnDialogLoaded;
         _photoPropertiesDialog = dialog;
         try
         {
@@ -917,15 +442,70 @@ internal sealed partial class PhotoRectificationWindow : Window
         }
         // The button handlers only set flags. The removal and detach run after the dialog has
         // closed.
-        if (removedInterior is int removedIndex)
+        if (editor.removedInterior is int removedIndex)
         {
             RemovePhotoInterior(index, removedIndex);
         }
-        if (detachCutPart)
+        if (editor.detachCutPart)
         {
             DetachPhotoCutPart(index);
         }
         UpdateButtons();
-        if (refitted) Dispatcher.BeginInvoke(() => StartFrameFit());
+        // An object replaced by an enclosing shape is framed, so its handles fit the new shape
+        // to the photo at once.
+        if (editor.refitted)
+        {
+            _frameSelection.Clear();
+            _framedObject = index;
+            SelectedObject = index;
+            DrawRecognizedObjects();
+        }
+    }
+
+    /// <summary>
+    /// Size fields of an object's protection frame: width and height of the scaled frame, or an
+    /// even distance around the outline, which takes precedence when above zero.
+    /// </summary>
+    private FrameworkElement PhotoProtectionFields(int index, ObjectDialog editor)
+    {
+        var item = _recognizedObjects[index];
+        var basis = PhotoProtectionBasis(index);
+        var panel = new StackPanel { Margin = new Thickness(0, 8, 0, 0) };
+        panel.Children.Add(new TextBlock { Text = "Schutzrahmen", FontWeight = FontWeights.SemiBold });
+        TextBox Field(string label, double value)
+        {
+            var box = new TextBox { Text = value.ToString("0.###") };
+            panel.Children.Add(new Label { Content = label, Target = box });
+            panel.Children.Add(box);
+            return box;
+        }
+        var frameWidth = Field("Rahmenbreite (mm)", item.ProtectionWidthMm ?? basis.Width.Length * _corrected!.MmPerPixel);
+        var frameHeight = Field("Rahmenhöhe (mm)", item.ProtectionHeightMm ?? basis.Height.Length * _corrected!.MmPerPixel);
+        var frameOffset = Field("Abstand zur Kontur (mm)", item.ProtectionOffsetMm);
+        bool Apply(TextBox box, bool offset)
+        {
+            if (!double.TryParse(box.Text, out var value) || !double.IsFinite(value)
+                || (offset ? value < 0 : value <= 0) || value > 10000)
+            {
+                editor.error.Text = offset
+                    ? "Der Abstand muss zwischen 0 und 10000 mm liegen."
+                    : "Das Rahmenmaß muss größer 0 und höchstens 10000 mm sein.";
+                return false;
+            }
+            var current = _recognizedObjects[index];
+            var changed = ReferenceEquals(box, frameWidth) ? current with { ProtectionWidthMm = value }
+                : ReferenceEquals(box, frameHeight) ? current with { ProtectionHeightMm = value }
+                : current with { ProtectionOffsetMm = value };
+            if (changed == current) return true;
+            editor.RememberEdit();
+            SetRecognizedObject(index, changed, false);
+            editor.error.Text = "";
+            DrawRecognizedObjects();
+            return true;
+        }
+        editor.BindField(frameWidth, () => Apply(frameWidth, false));
+        editor.BindField(frameHeight, () => Apply(frameHeight, false));
+        editor.BindField(frameOffset, () => Apply(frameOffset, true));
+        return panel;
     }
 }

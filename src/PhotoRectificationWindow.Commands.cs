@@ -1,5 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Shapes;
 using ShadowBoardDesigner.Services;
 
 namespace ShadowBoardDesigner;
@@ -37,6 +39,10 @@ internal sealed partial class PhotoRectificationWindow
         _wasteReview.IsEnabled = idle && objects && !local;
         _regionRecognition.IsEnabled = _objectRegionRecognition.IsEnabled = idle && corrected && _monochrome is not null;
         _confirmLocalRecognition.IsEnabled = idle && local && _localRecognitionDrag is null && _localRecognitionResize is null;
+        // The scan that opened a waiting region preview stays checked; its next click takes the
+        // region over.
+        _regionRecognition.IsPreviewActive = local && _returnToRegionRecognition;
+        _objectRegionRecognition.IsPreviewActive = local && !_returnToRegionRecognition && _objectRegionRecognition.IsChecked == true;
         _localOptions.Visibility = local ? Visibility.Visible : Visibility.Collapsed;
 
         // Undo and redo also cover the draft of a running tool and the floating commands.
@@ -50,6 +56,9 @@ internal sealed partial class PhotoRectificationWindow
         _subtractShape.IsEnabled = editing && NarrowContourSelection >= 0;
         _mergeShape.IsEnabled = editing && _buildShape.IsChecked == true && _tracePoints.Count >= 3;
         _convexClose.IsEnabled = editing && selection;
+        // The handle-gap toggle shows the setting of the selected object; a click recognises the
+        // object again with the other setting.
+        _keepHandleGapOpen.IsChecked = selected && _recognizedObjects[SelectedObject].KeepHandleGapOpen;
         _undoErase.IsEnabled = idle && corrected && _erasures.Any(stroke => stroke.Count > 0 && !stroke[0].Black);
         _undoInk.IsEnabled = idle && corrected && _erasures.Any(stroke => stroke.Count > 0 && stroke[0].Black);
         _resetErasure.IsEnabled = idle && corrected && HasResettableErasures;
@@ -211,5 +220,48 @@ internal sealed partial class PhotoRectificationWindow
         var direction = to - from;
         var length = direction.Length;
         return length > 0 ? from + direction * (Math.Min(gap, length / 2) / length) : from;
+    }
+
+    /// <summary>
+    /// Draws the reference frame over the original photo: the corners set so far, numbered in
+    /// click order, the frame through them and, once all four exist, an orange grip in the middle
+    /// of each edge. Sizes are divided by the view scale so they keep their size on screen.
+    /// </summary>
+    private void DrawReferenceOverlay(double scale)
+    {
+        _referenceOverlay.Children.Clear();
+        double unit = 1 / Math.Max(scale, 1e-9);
+        if (_corners.Count > 1)
+        {
+            Shape frame = _corners.Count == 4
+                ? new Polygon { Points = new PointCollection(_corners) }
+                : new Polyline { Points = new PointCollection(_corners) };
+            frame.Stroke = Brushes.DeepSkyBlue;
+            frame.StrokeThickness = 2 * unit;
+            _referenceOverlay.Children.Add(frame);
+        }
+        if (_corners.Count == 4)
+        {
+            for (int edge = 0; edge < 4; edge++)
+            {
+                var grip = new Rectangle { Width = 12 * unit, Height = 12 * unit, Fill = Brushes.Orange, Stroke = Brushes.White, StrokeThickness = unit };
+                var middle = EdgeMidpoint(edge);
+                Canvas.SetLeft(grip, middle.X - 6 * unit);
+                Canvas.SetTop(grip, middle.Y - 6 * unit);
+                _referenceOverlay.Children.Add(grip);
+            }
+        }
+        for (int index = 0; index < _corners.Count; index++)
+        {
+            var corner = _corners[index];
+            var dot = new Ellipse { Width = 14 * unit, Height = 14 * unit, Fill = Brushes.DodgerBlue, Stroke = Brushes.White, StrokeThickness = 2 * unit };
+            Canvas.SetLeft(dot, corner.X - 7 * unit);
+            Canvas.SetTop(dot, corner.Y - 7 * unit);
+            var number = new TextBlock { Text = $"{index + 1}", FontSize = 16 * unit, FontWeight = FontWeights.Bold, Foreground = Brushes.DodgerBlue, Background = Brushes.White };
+            Canvas.SetLeft(number, corner.X + 9 * unit);
+            Canvas.SetTop(number, corner.Y + 9 * unit);
+            _referenceOverlay.Children.Add(dot);
+            _referenceOverlay.Children.Add(number);
+        }
     }
 }

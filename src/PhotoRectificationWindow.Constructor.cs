@@ -23,6 +23,7 @@ internal sealed partial class PhotoRectificationWindow
         _maximumDepth = maximumDepth;
         _matBrush = ObjectDisplayColor.ForBoard(matBrush);
         _directPdfImport = startOnSourcePage;
+        PhotoSessionId = Guid.NewGuid();
         Title = "Foto entzerren";
         _photoSaveTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2) };
         _constructionAnchorTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(40) };
@@ -151,9 +152,11 @@ internal sealed partial class PhotoRectificationWindow
         _smoothContour = ToolButton(nameof(_smoothContour), "Kontur glätten", "Kontur mit dem Glättpinsel überfahren.");
         _stampTool = ToolButton(nameof(_stampTool), "Konturstempel", "Kreis oder Rechteck als Stempel setzen.");
         _valleyFill = ToolButton(nameof(_valleyFill), "Brücke · ⌀10 mm", "");
-        _regionRecognition = new RegionScanButton { Name = nameof(_regionRecognition), Content = "Fotobereich scannen", ToolTip = "Einen Rahmen um einen Fotobereich ziehen und ihn scannen.", Margin = new Thickness(3) };
-        _objectRegionRecognition = new RegionScanButton { Name = nameof(_objectRegionRecognition), Content = "Teilbereich scannen", ToolTip = "Einen Teilbereich eines Objekts rahmen und neu erkennen.", Margin = new Thickness(3) };
-        _wasteReview = new PixelWasteReviewButton { Name = nameof(_wasteReview), Content = "Pixelreste prüfen", Margin = new Thickness(3) };
+        // The scan toggles share the tool template, whose triggers show the waiting region preview
+        // and the delete mode of the remnant review.
+        _regionRecognition = new RegionScanButton { Name = nameof(_regionRecognition), Content = "Fotobereich scannen", ToolTip = "Einen Rahmen um einen Fotobereich ziehen und ihn scannen.", Margin = new Thickness(3), Template = CreateToolTemplate(false) };
+        _objectRegionRecognition = new RegionScanButton { Name = nameof(_objectRegionRecognition), Content = "Teilbereich scannen", ToolTip = "Einen Teilbereich eines Objekts rahmen und neu erkennen.", Margin = new Thickness(3), Template = CreateToolTemplate(false) };
+        _wasteReview = new PixelWasteReviewButton { Name = nameof(_wasteReview), Content = "Pixelreste prüfen", Margin = new Thickness(3), Template = CreateToolTemplate(false) };
         _showDimensions = ViewCheckBox(nameof(_showDimensions), "Messung anzeigen", true);
         _dimensionVisibility = ViewCheckBox(nameof(_dimensionVisibility), "Maße anzeigen", true);
         _alignFloatingButtons = ViewCheckBox(nameof(_alignFloatingButtons), "Befehlsfelder ausrichten", true);
@@ -180,7 +183,7 @@ internal sealed partial class PhotoRectificationWindow
         _insertName = new TextBox { MinWidth = 140, VerticalContentAlignment = VerticalAlignment.Center };
         _matLength = new TextBox { Width = 60, VerticalContentAlignment = VerticalAlignment.Center };
         _matWidth = new TextBox { Width = 60, VerticalContentAlignment = VerticalAlignment.Center };
-        _matThickness = new ComboBox { Width = 60, ItemsSource = new[] { 20, 30, 40, 50, 60 } };
+        _matThickness = new ComboBox { Width = 60, ItemsSource = MainWindow.BoardThicknessOptions };
         _photoBoardCorners = new BoardCornerControls();
         _polygonSides = new ComboBox { ItemsSource = Enumerable.Range(5, 8).ToArray(), SelectedItem = 6, Margin = new Thickness(3) };
         _stampShapeChoice = new ComboBox { ItemsSource = new[] { "Kreis", "Rechteck" }, SelectedIndex = 0, Margin = new Thickness(3) };
@@ -226,13 +229,15 @@ internal sealed partial class PhotoRectificationWindow
 
         WireCommands();
         WireTools();
-        WirePhotoSurface();
         InitializeOpeningClosure();
         InitializePhotoProtection();
         InitializeConstructionAnchor();
         InitializeKeepHandleGapOpen();
         InitializeWorkflowNavigation();
         CompactScanButtons();
+        // The general pointer and key handling comes after the tools' own key handlers (F9,
+        // protection frames), so those see their keys first.
+        WirePhotoSurface();
         Closed += (_, _) =>
         {
             _closed = true;
@@ -351,8 +356,8 @@ internal sealed partial class PhotoRectificationWindow
         _waveStretchButton.Click += (_, _) => BeginPhotoWaveStretch();
         _replaceWithSpline.Click += async (_, _) => await BeginSplineReplacement();
         _measureSplineWidth.Click += (_, _) => ToggleSplineWidthMeasurement();
-        _regionRecognition.Click += (_, _) => ToggleRegionScan(_regionRecognition);
-        _objectRegionRecognition.Click += (_, _) => ToggleRegionScan(_objectRegionRecognition);
+        _regionRecognition.Click += async (_, _) => await ToggleRegionScan(_regionRecognition);
+        _objectRegionRecognition.Click += async (_, _) => await ToggleRegionScan(_objectRegionRecognition);
         _threshold.ValueChanged += (_, _) =>
         {
             _thresholdValue.Text = $"{(int)_threshold.Value}";
@@ -381,10 +386,16 @@ internal sealed partial class PhotoRectificationWindow
 
     /// <summary>
     /// Starts or ends one of the two region scans. Checking arms the left-drag frame; unchecking
-    /// drops a region that is still open.
+    /// drops a region that is still open. While the scan's region preview waits, the button stays
+    /// checked and a click takes the region over.
     /// </summary>
-    private void ToggleRegionScan(RegionScanButton button)
+    private async Task ToggleRegionScan(RegionScanButton button)
     {
+        if (button.IsPreviewActive && _localRecognition is not null)
+        {
+            await ConfirmLocalRecognition(null);
+            return;
+        }
         var other = ReferenceEquals(button, _regionRecognition) ? _objectRegionRecognition : _regionRecognition;
         if (button.IsChecked == true)
         {
@@ -447,7 +458,7 @@ internal sealed partial class PhotoRectificationWindow
             _photoCutTargets = null;
             _cutPlacement.Clear();
         }
-        if (_tracePoints.Count > 0 || _openArcs.Count > 0) DeleteTraceDraft();
+        if (_tracePoints.Count > 0 || _shapeCorners.Items.Count > 0) ResetShapeDraft();
         if (_repairPoints is not null) CancelRepairStroke();
         _erasePosition = null;
         _eraseHorizontal = null;
@@ -654,6 +665,7 @@ internal sealed partial class PhotoRectificationWindow
         _panStart = e.GetPosition(_viewport);
         _panOffset = new Point(_viewport.HorizontalOffset, _viewport.VerticalOffset);
         _photoPanButton = e.ChangedButton;
+        UpdatePhotoPanCursor();
         e.Handled = true;
     }
 
@@ -672,6 +684,7 @@ internal sealed partial class PhotoRectificationWindow
         _panStart = null;
         _photoPanButton = null;
         _viewport.ReleaseMouseCapture();
+        UpdatePhotoPanCursor();
         e.Handled = true;
     }
 

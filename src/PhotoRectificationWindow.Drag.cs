@@ -105,7 +105,7 @@ internal sealed partial class PhotoRectificationWindow
 				System.Windows.Point pathFirst = first, pathLast = last; var pathBuild = build;
 				double pathFit = fit, pathFlatness = flatness; bool? pathHeight = reversed;
 				double? pathDepth = _corrected.MmPerPixel * _objectScales[index] * Math.Max(1, _heightRatios[index]);
-				Action pathRestore = () => RestorePhotoAutosaveDraft();
+				Action pathRestore = () => _correctionNodeLimitReached = true;
 				if (ThreePointCurveJoin.Create(pathContour, pathTransform, pathFirst, pathLast,
 					pathBuild, pathFit, pathFlatness, pathHeight,
 					pathDepth, pathRestore, contourVertices) is { } join)
@@ -178,7 +178,7 @@ internal sealed partial class PhotoRectificationWindow
 				int curveVertices = contourVertices;
 				bool curveInsert = insertQuadratic;
 				bool? curveHeight = null;
-				Action curveRestore = () => RestorePhotoAutosaveDraft();
+				Action curveRestore = () => _correctionNodeLimitReached = true;
 				if (ThreePointCurveJoin.Create(outline, ownTransform, curveFirst, curveLast,
 				curveBuild, curveFit, curveFlatness, curveHeight,
 				curveDepth, curveRestore, curveVertices, curveInsert) is { } joined)

@@ -256,7 +256,7 @@ internal sealed partial class PhotoRectificationWindow : Window
     /// The case-insensitive comparer makes command keys that differ only in letter case refer to
     /// the same floating command.
     /// </summary>
-    private readonly Dictionary<string, (Border field, PhotoFloatingCommand command)> _photoFloatingCommands = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, (Border Frame, PhotoFloatingCommand Position)> _photoFloatingCommands = new(StringComparer.OrdinalIgnoreCase);
     string _photoFloatingProfile;
     Task _photoFloatingLoadTask;
     private readonly Dictionary<Func<Action>, string> _photoFloatingHistoryProfiles = new();

@@ -38,7 +38,7 @@ sealed class UserGuideWindow : Window
         window.Show(); // non-modal: the user can compare the guide with the open board
     }
 
-    /// <summary>The interface language seen at the previous call of ShowAfterLanguageChangeOnce.</summary>
+    /// <summary>The interface language the guide was last offered or shown in.</summary>
     private static string? _offeredLanguage;
 
     /// <summary>
@@ -47,9 +47,12 @@ sealed class UserGuideWindow : Window
     /// </summary>
     internal static void ShowAfterLanguageChangeOnce(Window owner)
     {
+        // A window that is not shown yet cannot own the guide; the change then waits for a later
+        // call.
+        if (!owner.IsVisible) return;
         var previous = _offeredLanguage;
         _offeredLanguage = InterfaceLanguage.Current.Code;
-        if (previous is null || previous == _offeredLanguage || !owner.IsVisible) return;
+        if (previous is null || previous == _offeredLanguage) return;
         Open(owner);
     }
 
@@ -104,6 +107,8 @@ sealed class UserGuideWindow : Window
             var lines = part.Trim().Split('\n');
             return new Chapter(lines[0].Trim(), string.Join('\n', lines.Skip(1)).Trim());
         }).ToArray();
+        // The guide now stands in this language, so a later photo editor need not offer it again.
+        _offeredLanguage = InterfaceLanguage.Current.Code;
         // Rebuilds the list so a language switch replaces the topics and reapplies the current
         // search.
         Filter();
