@@ -256,7 +256,6 @@ internal sealed partial class PhotoRectificationWindow
         ResizeMode = ResizeMode.CanResize;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         Content = page;
-        _status.Text = "Referenzart wählen und mit Weiter das Foto laden.";
     }
 
     private static Button CommandButton(string name, string label, string toolTip) => new()
@@ -573,7 +572,14 @@ internal sealed partial class PhotoRectificationWindow
         if (_cut is not null) { CutAt(Clamp(point)); return; }
         if (_splineReplacement is not null) { AddSplineReplacementPoint(Clamp(point)); return; }
         if (_waveStretch is not null) { BeginWaveStretchFrame(point); return; }
-        if (_waveDraft is { } wave) { PlacePhotoWave(Clamp(point), wave, 0); return; }
+        if (_waveDraft is not null)
+        {
+            // A click places the preset wave, a drag sets its length and direction; it is placed
+            // on release.
+            if (_canvas.CaptureMouse()) _waveDrag = (Clamp(point), e.GetPosition(this));
+            DrawTracePreview();
+            return;
+        }
         if (_measure.IsChecked == true) { AddPhotoMeasurementPoint(point); return; }
         if (_photoProtection.IsChecked == true)
         {
@@ -605,7 +611,23 @@ internal sealed partial class PhotoRectificationWindow
         if (_localRecognitionResize is not null) { FinishLocalRecognitionResize(point); e.Handled = true; return; }
         if (_waveStretchFrameStart is not null) { FinishWaveStretchFrame(point); e.Handled = true; return; }
         if (_valleyStroke is not null) { FinishValleyStroke(point); e.Handled = true; return; }
+        if (_waveDrag is { } waveDrag && _waveDraft is not null)
+        {
+            _waveDrag = null;
+            _canvas.ReleaseMouseCapture();
+            e.Handled = true;
+            try
+            {
+                var (definition, angle) = PhotoWavePose(waveDrag, Clamp(point), e.GetPosition(this));
+                PlacePhotoWave(waveDrag.start, definition, angle);
+            }
+            catch (ArgumentException exception) { _status.Text = exception.Message; }
+            DrawTracePreview();
+            return;
+        }
         if (_repairDrawing) { FinishRepairStroke(Clamp(point)); e.Handled = true; return; }
+        // A smoothing stroke runs from one click to the next, so releasing the button keeps it.
+        if (_smoothStroke is not null) { e.Handled = true; return; }
         if (_stampMove is not null || _stampResize is not null) { FinishStampMove(); FinishStampResize(); e.Handled = true; return; }
         bool maskStroke = _erasePosition is not null;
         if (_selectionStart is { } start && _objectDrag is null) FinishSelection(new Rect(start, Clamp(point)), point);

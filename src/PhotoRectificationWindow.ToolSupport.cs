@@ -12,15 +12,43 @@ internal sealed partial class PhotoRectificationWindow
     private void UpdatePhotoPanCursor() => _viewport.Cursor = _panStart is null ? null : Cursors.ScrollAll;
 
     /// <summary>
-    /// Extends the repair stroke while the button is held; a point within one photo pixel of the
-    /// last one adds nothing.
+    /// Adds the pointer to the repair stroke. The first point snaps onto the centre line of the
+    /// contour under it and makes that object the repair target. Later points are added while the
+    /// button is held; a point within one photo pixel of the last one adds nothing. With the
+    /// orthogonal modifier held, the stroke runs horizontally or vertically from the point where
+    /// the axis was fixed.
     /// </summary>
     private void ContinueRepairStroke(Point pointer)
     {
-        if (!_repairDrawing || _repairPoints is not { Count: > 0 } points) return;
+        if (_repairPoints is not { } points || _corrected is null) return;
+        if (points.Count == 0)
+        {
+            if (FindRepairStart(pointer, out int target) is { } start) pointer = start;
+            _repairTargetId = target >= 0 ? _objectIds[target] : null;
+            points.Add(pointer);
+            _repairAxisOrigin = pointer;
+            DrawRepairPreview();
+            return;
+        }
+        if (!_repairDrawing) return;
+        if (!OrthogonalInput.IsHeld)
+        {
+            // Releasing the modifier frees the axis; the next hold fixes it from the last point.
+            _repairHorizontal = null;
+            _repairAxisOrigin = points[^1];
+        }
+        else
+        {
+            var delta = pointer - _repairAxisOrigin;
+            // The axis waits for 0.05 mm of travel, so jitter does not choose it.
+            if (_repairHorizontal is null && delta.Length >= 0.05 / _corrected.MmPerPixel)
+                _repairHorizontal = OrthogonalInput.IsHorizontal(delta);
+            if (_repairHorizontal is not { } horizontal) return;
+            pointer = OrthogonalInput.Constrain(pointer, _repairAxisOrigin, horizontal);
+        }
+        if ((pointer - _repairPointerStart).Length >= 1) _repairPointerMoved = true;
         if ((pointer - points[^1]).Length < 1) return;
         points.Add(pointer);
-        _repairPointerMoved = true;
         DrawRepairPreview();
     }
 
