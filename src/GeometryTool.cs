@@ -1,3 +1,3 @@
 namespace ShadowBoardDesigner;
 
-public enum GeometryTool { Line, Spline, Circle, Triangle, Polygon, Wave, WaveStretch, Subtract, Island, PunchBoard, Split, ObjectLine, Guide }
+public enum GeometryTool { Line, Spline, Rectangle, Circle, Triangle, Polygon, Wave, WaveStretch, Subtract, Island, PunchBoard, Split, ObjectLine, Guide }
