@@ -363,6 +363,8 @@ public partial class MainWindow : Window
             menu.Items.Add(removeCutoutItem);
         }
 
+        if (item.Polygone.Any(polygon => polygon.IsInterior && !polygon.IsIsland))
+            Add("Außenkontur entfernen", () => model.RemoveBoardExterior(board, item), true);
         if (item.CanDetachCutPart)
         {
             Add("Schnittteil lösen", () => model.DetachBoardCutPart(board, item), true);

@@ -27,7 +27,7 @@ public partial class MainWindow
             return;
         ClearLayoutDepth();
         _recessSelectionClick = item.IsSelected ? e.GetPosition(BoardSurface) : null;
-        if (!item.IsSelected) model.SelectedBoardObject = item;
+        if (!item.IsSelected) model.SelectedBoardObject = item; else model.ActivateSelectedBoardObject(item);
         // Focus goes to the board so the arrow keys and shortcuts act on the new selection.
         BoardSurface.Focusable = true; BoardSurface.Focus();
         // A double click opens the object's properties instead of starting a drag.
