@@ -652,28 +652,16 @@ public partial class MainWindow : Window
         }
 
         // The outermost groups along the axis stay where they are; the groups between them are
-        // spaced so every gap between neighbouring bounds is the same. Example: anchors ending at
-        // 100 and starting at 300 with two groups of 40 between them give three gaps of 40.
+        // spaced evenly, by their contours where that fits, otherwise by their bounds.
         void DistributeBetweenAnchors(bool horizontal)
         {
-            double Start(Rect bounds) => horizontal ? bounds.Left : bounds.Top;
-            double Size(Rect bounds) => horizontal ? bounds.Width : bounds.Height;
-            var ordered = groups.Select(group => (Group: group, Bounds: ObjectBounds(group)))
-                .OrderBy(entry => Start(entry.Bounds) + Size(entry.Bounds) / 2).ToArray();
-            var first = ordered[0].Bounds;
-            var last = ordered[^1].Bounds;
-            var inner = ordered.Skip(1).Take(ordered.Length - 2).ToArray();
-            var gap = (Start(last) - (Start(first) + Size(first)) - inner.Sum(entry => Size(entry.Bounds))) / (ordered.Length - 1);
-            var position = Start(first) + Size(first) + gap;
-            var placements = new List<(ObjectViewModel Item, Point Point, double Rotation, Rect Bounds)>();
-            foreach (var (group, bounds) in inner)
-            {
-                var shift = position - Start(bounds);
-                var delta = horizontal ? new Vector(shift, 0) : new Vector(0, shift);
-                placements.AddRange(group.Select(item => (item, new Point(item.X, item.Y) + delta, item.Rotation, item.RotatedBounds)));
-                position += Size(bounds) + gap;
-            }
-            ApplyArrangementUntilConflict(model, board, placements.ToArray(), false, true);
+            var offsets = ContourDistributionOffsets(board, groups, horizontal, out _)
+                ?? DistributionOffsets([.. groups.Select(ObjectBounds)], horizontal);
+            if (offsets is null) { model.Status = "Die Auswahl lässt sich nicht gleichmäßig verteilen."; return; }
+            var placements = groups.SelectMany((group, index) => group.Select(item => (item,
+                new Point(item.X, item.Y) + (horizontal ? new Vector(offsets[index], 0) : new Vector(0, offsets[index])),
+                item.Rotation, item.RotatedBounds))).ToArray();
+            ApplyArrangementUntilConflict(model, board, placements, false, true);
         }
 
         // The whole selection moves as one block, so its members keep their spacing.

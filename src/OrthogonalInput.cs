@@ -4,12 +4,12 @@ using System.Windows.Input;
 namespace ShadowBoardDesigner;
 
 /// <summary>
-/// Shift locks pointer input to the horizontal or vertical line through an anchor point, in the
-/// layout and in the photo window alike.
+/// Ctrl or the up-arrow key ("Strg oder ↑") locks pointer input to the horizontal or vertical line
+/// through an anchor point, in the layout and in the photo window alike.
 /// </summary>
 internal static class OrthogonalInput
 {
-    public static bool IsHeld => (Keyboard.Modifiers & ModifierKeys.Shift) != 0;
+    public static bool IsHeld => (Keyboard.Modifiers & ModifierKeys.Control) != 0 || Keyboard.IsKeyDown(Key.Up);
 
     // The larger component decides; an exact diagonal counts as horizontal.
     public static bool IsHorizontal(Vector delta) => Math.Abs(delta.X) >= Math.Abs(delta.Y);

@@ -433,8 +433,8 @@ internal sealed partial class PhotoRectificationWindow
         _traceContour.Checked += (_, _) => _status.Text = "Startpunkt auf der Kontur anklicken · weitere Punkte setzen · Doppelklick beendet.";
         _threePointCurve.Checked += (_, _) => _status.Text = "Start, Mitte und Ende des Bogens anklicken.";
         _trimSegment.Checked += (_, _) => _status.Text = "Überstehenden Abschnitt anklicken.";
-        _eraser.Checked += (_, _) => _status.Text = "Radieren · linke Maustaste halten · Umschalt sperrt die Achse · Esc beendet.";
-        _drawOnPhoto.Checked += (_, _) => _status.Text = "Zeichnen · linke Maustaste halten · Umschalt sperrt die Achse · Esc beendet.";
+        _eraser.Checked += (_, _) => _status.Text = "Radieren · linke Maustaste halten · Strg oder ↑ sperrt die Achse · Esc beendet.";
+        _drawOnPhoto.Checked += (_, _) => _status.Text = "Zeichnen · linke Maustaste halten · Strg oder ↑ sperrt die Achse · Esc beendet.";
         _repairContour.Checked += (_, _) => _status.Text = "Kontur reparieren · Verlauf mit gedrückter linker Maustaste ziehen.";
         _smoothContour.Checked += (_, _) => _status.Text = "Kontur glätten · Konturabschnitt mit gedrückter linker Maustaste überfahren.";
         _measure.Checked += (_, _) => { _measureStart = _measureEnd = null; _measureCommitted = false; DrawMeasurement(); _status.Text = "Ersten Messpunkt anklicken."; };
@@ -662,7 +662,7 @@ internal sealed partial class PhotoRectificationWindow
         {
             _measureStart = snapped;
             _measureStartSegment = segment;
-            _status.Text = "Zweiten Messpunkt anklicken · Umschalt sperrt die Achse.";
+            _status.Text = "Zweiten Messpunkt anklicken · Strg oder ↑ sperrt die Achse.";
         }
         else
         {
@@ -761,7 +761,10 @@ internal sealed partial class PhotoRectificationWindow
             else if (_buildShape.IsChecked == true && _tracePoints.Count >= 3) MergeBuiltShape();
             else if (_cut is not null && _photoCutPoints.Count > 0) CutAt(_photoCutPoints[^1], true);
             else if (_selectedCrossSection.IsChecked == true) ConfirmSelectedCrossSectionDepth();
-            else if (!TryPhotoWaveCut(e.IsRepeat) && !TryMergeOpenCurve() && !TryMergeOverlappingPhotoObjects()) e.Handled = false;
+            else if (_smoothStroke is not null) FinishSmoothingStroke();
+            else if (SelectedObject >= 0 && _recognizedObjects[SelectedObject].RectangleMergePending) MergeResizedRectangle(SelectedObject);
+            else if (_frameSelection.Count >= 2 && _frameSelection.Any(IsCircleOrRectangle)) ConfirmSelectedDepths();
+            else if (!TryPhotoWaveCut(e.IsRepeat) && !TryMergeOpenCurve() && !MergeGeometricShape(NarrowContourSelection) && !TryMergeOverlappingPhotoObjects()) e.Handled = false;
             return;
         }
         if (e.Key == Key.Escape)
@@ -783,6 +786,7 @@ internal sealed partial class PhotoRectificationWindow
         {
             e.Handled = true;
             if (_selectedArc >= 0) DeleteOpenArc();
+            else if (_traceContour.IsChecked == true && _tracePoints.Count > 0) DeleteTraceDraft();
             else if (_localRecognition is not null) UndoLocalErasure();
             else DeleteSelectedObject();
             return;
