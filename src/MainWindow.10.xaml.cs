@@ -58,6 +58,7 @@ public partial class MainWindow : Window
         System.Windows.Automation.AutomationProperties.SetName(editor, "Beschriftung eingeben");
         _labelEntry = new LabelEntry(board, local, editor, kind, filled, depth);
         BoardLabelEntryOverlay.Children.Add(editor);
+        BoardLabelEntryOverlay.Visibility = Visibility.Visible;
         PositionLabelEntry();
 
         editor.PreviewKeyDown += (_, args) =>
@@ -153,6 +154,7 @@ public partial class MainWindow : Window
         // and fire LostKeyboardFocus, which then sees no current entry.
         _labelEntry = null;
         BoardLabelEntryOverlay.Children.Remove(entry.Editor);
+        BoardLabelEntryOverlay.Visibility = Visibility.Collapsed;
     }
 
     void BoardLabelMouseDown(object sender, MouseButtonEventArgs e)

@@ -143,6 +143,7 @@ public partial class MainWindow : Window
                 BoardMeasureButton.SetCurrentValue(Control.BackgroundProperty,
                     ToolFolderColors.GetButtonFill(BoardMeasureButton) ?? Brushes.LightBlue);
             LastUsedButton.SetIsLastUsed(BoardMeasureButton, BoardSurface.IsMeasuring && !BoardSurface.IsDimensioning);
+            BoardDimensionButton.Content = BoardSurface.IsDimensioning ? "Bemaßen beenden" : "Bemaßen";
         };
 
         // Registered with handledEventsToo so recess keys still arrive after other handlers mark

@@ -51,6 +51,15 @@ public partial class MainWindow
     /// </summary>
     private void ObjectMove(object sender, MouseEventArgs e)
     {
+        // A drag from the rotation grip (RotationDown) turns its groups about their common centre.
+        if (_rotationDrag is { } rotation && e.LeftButton == MouseButtonState.Pressed)
+        {
+            if (rotation.Pointer.TryTurn((e.GetPosition(rotation.Canvas) - rotation.Center) * BoardSurface.Zoom, out var turn))
+                foreach (var (member, origin, angle, _) in RotatedPlacements(rotation.Items, rotation.Center, turn))
+                { member.X = origin.X; member.Y = origin.Y; member.Rotation = angle; }
+            e.Handled = true;
+            return;
+        }
         if (_drag is not { } item || e.LeftButton != MouseButtonState.Pressed || sender is not UIElement element
             || !element.IsMouseCaptured || DataContext is not MainWindowViewModel model || model.SelectedBoard is not { } board)
             return;

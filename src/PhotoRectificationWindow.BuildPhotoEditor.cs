@@ -365,6 +365,7 @@ internal sealed partial class PhotoRectificationWindow
         gridPanel.Children.Add(_showPhotoRotation);
         _alignFloatingButtons.ContentTemplate = (DataTemplate)FindResource("ActionContentTemplate");
         gridPanel.Children.Add(_alignFloatingButtons);
+        gridPanel.Children.Add(ActionButton("Schaltflächenpositionen speichern", () => _ = SavePhotoCommandPositions()));
         gridPanel.Children.Add(_showPhotoProtectionFrames);
         gridPanel.Children.Add(_dimensionVisibility);
         var viewFolder = new Expander

@@ -173,7 +173,7 @@ internal sealed partial class PhotoRectificationWindow
         _inkWidth = new Slider { Minimum = 0.2, Maximum = 10, Value = 1, Width = 140, ToolTip = "Linienbreite (mm)" };
         _cutOverlap = new Slider { Minimum = 0, Maximum = 5, Value = 0.5, Width = 110, TickFrequency = 0.1, IsSnapToTickEnabled = true };
         _smoothWidth = new Slider { Minimum = 1, Maximum = 20, Value = 4, Width = 150 };
-        _smoothAmount = new Slider { Minimum = 1, Maximum = 100, Value = 50, Width = 150 };
+        _smoothAmount = new Slider { Minimum = 0.01, Maximum = 1, Value = 0.5, Width = 150 };
         _valleyRange = new Slider { Minimum = 1, Maximum = 20, Value = 10, Width = 150, TickFrequency = 1, IsSnapToTickEnabled = true };
         _cornerRadiusInput = new TextBox { Width = 60, Text = "2" };
         _replacementSplineWidth = new TextBox { Width = 60 };
@@ -346,7 +346,7 @@ internal sealed partial class PhotoRectificationWindow
         _confirmSelectedDepths.Click += (_, _) => ConfirmSelectedDepths();
         _cutObject.Click += (_, _) => StartCut();
         _fillNarrowContour.Click += (_, _) => FillNarrowPhotoContour();
-        _subtractShape.Click += (_, _) => SubtractGeometricShape();
+        _subtractShape.Click += (_, _) => StampPhotoSelection();
         _mergeShape.Click += (_, _) => MergeBuiltShape();
         _undoErase.Click += (_, _) => UndoMaskStroke(false);
         _undoInk.Click += (_, _) => UndoMaskStroke(true);
@@ -514,7 +514,9 @@ internal sealed partial class PhotoRectificationWindow
         {
             if (HandleStampDoubleClick(point) || TryReturnPlacedPhotoOnDoubleClick(point)) { e.Handled = true; return; }
             if (_buildShape.IsChecked == true && _tracePoints.Count >= 3) { MergeBuiltShape(); e.Handled = true; return; }
-            int hit = HitRecognizedObject(point);
+            if (_cut is not null) { CutAt(Clamp(point), true); e.Handled = true; return; }
+            if (_selectedArc >= 0 && TryMergeOpenCurve()) { e.Handled = true; return; }
+            int hit = _photoProtection.IsChecked == true && HitPhotoProtection(point) is var frame and >= 0 ? frame : HitRecognizedObject(point);
             if (hit >= 0 && _traceContour.IsChecked != true && !MaskBrushActive && _localRecognition is null)
             {
                 EditObjectProperties(hit, PointToScreen(e.GetPosition(this)));
@@ -742,6 +744,9 @@ internal sealed partial class PhotoRectificationWindow
         }
         if (e.OriginalSource is TextBoxBase) return;
         if (HandleDepthInput(e)) { e.Handled = true; return; }
+        // A finished repair stroke is saved with Ctrl or Up as well; while the button is held they
+        // lock the axis instead.
+        if (_repairPoints is not null && !_repairDrawing && !e.IsRepeat && e.Key is Key.LeftCtrl or Key.RightCtrl or Key.Up) { e.Handled = true; CommitRepairStroke(); return; }
         var control = (Keyboard.Modifiers & ModifierKeys.Control) != 0;
         switch (e.Key)
         {

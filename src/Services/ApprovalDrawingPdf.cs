@@ -3,6 +3,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using PdfSharp.Drawing;
+using PdfSharp.Fonts;
 using PdfSharp.Pdf;
 
 namespace ShadowBoardDesigner.Services;
@@ -10,6 +11,18 @@ namespace ShadowBoardDesigner.Services;
 internal static class ApprovalDrawingPdf
 {
     private static readonly CultureInfo German = CultureInfo.GetCultureInfo("de-DE");
+
+    // The core build of PDFsharp finds no Windows font by itself, so Segoe UI comes from the
+    // Windows font folder.
+    static ApprovalDrawingPdf() => GlobalFontSettings.FontResolver = new SegoeUiFontResolver();
+
+    private sealed class SegoeUiFontResolver : IFontResolver
+    {
+        public FontResolverInfo? ResolveTypeface(string familyName, bool bold, bool italic) =>
+            familyName.Equals("Segoe UI", StringComparison.OrdinalIgnoreCase) ? new(bold ? "segoeuib" : "segoeui") : null;
+        public byte[]? GetFont(string faceName) =>
+            File.ReadAllBytes(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Fonts), faceName + ".ttf"));
+    }
 
     /// <summary>
     /// Writes a one-page A4 PDF to path. The board image is scaled to fit the layout box, and

@@ -126,7 +126,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                 string boardFile = Path.Combine(
                     boardDirectory,
                     baseNames[boardIndex] + (string.Equals(baseNames[boardIndex], "Projekt", StringComparison.OrdinalIgnoreCase)
-                        ? "_Board.torsalor" : ".torsalor"));
+                        ? "_Board.boardit" : ".boardit"));
                 Status = "Geschützte Boarddatei und PDF „Dein Shadowboard“ werden gespeichert …";
                 await Task.Run(() => ProjectStorage.Save(boardFile, boardState));
                 string pdfPath = Path.Combine(directories[boardIndex], baseNames[boardIndex] + "_Dein Shadowboard.pdf");
