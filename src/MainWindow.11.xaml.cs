@@ -182,76 +182,25 @@ public partial class MainWindow : Window
         // conflicts keep no frame.
         double frameMargin(ObjectViewModel item) =>
             item.IgnoreObjectConflicts ? 0 : Math.Max(0, BoardClearanceCheck.ObjectFrameMm(item) - 0.15) * scale;
-        // Only placements that move an object by more than 0.001 mm or turn it by more than
-        // 0.001° are applied.
-        bool keepsPlacement(KeyValuePair<ObjectViewModel, (Point Position, double Rotation, Rect Contour)> entry) =>
-            (entry.Value.Position - new Point(entry.Key.X, entry.Key.Y)).Length > 0.001 * scale
-            || Math.Abs(entry.Value.Rotation - entry.Key.Rotation) > 0.001;
-        double OverlapArea(Geometry first, Geometry second) =>
-            Geometry.Combine(first, second, GeometryCombineMode.Intersect, null, 0.001 * scale, ToleranceType.Absolute)
-                .GetArea(0.001 * scale, ToleranceType.Absolute);
-        // The area of a shape that lies outside the material.
-        double OutsideArea(Geometry shape) =>
-            Geometry.Combine(shape, material, GeometryCombineMode.Exclude, null, 0.001 * scale, ToleranceType.Absolute)
-                .GetArea(0.001 * scale, ToleranceType.Absolute);
-        // An overlap counts as a conflict; when conflicts may be reduced or translations are
-        // coordinated, it only counts when it grows by more than 0.001 mm² compared with the start.
-        bool Overlaps(ArrangementContourCollision current, ArrangementContourCollision original,
-            ObjectViewModel first, ObjectViewModel second, bool frame)
+        // The trial rules are those of the closure class ej: board edge clearance, labels, other
+        // contours and frames; only placements that move an object by more than 0.001 mm or turn
+        // it by more than 0.001° are applied.
+        var rules = new ej
         {
-            if (!current.Overlaps(first, second)) return false;
-            if (!coordinateTranslations && !allowReducingConflicts) return true;
-            var key = (first, second, frame);
-            if (!originalOverlaps.TryGetValue(key, out double overlap))
-                originalOverlaps[key] = overlap = OverlapArea(original.GeometryOf(first), original.GeometryOf(second));
-            return OverlapArea(current.GeometryOf(first), current.GeometryOf(second)) > overlap + 0.001 * scale * scale;
-        }
-        // Tests the poses together with everything accepted so far; the first object that breaks
-        // a rule (board edge clearance, labels, other contours or frames) rejects the whole trial.
+            scale = scale, requested = requested, coordinateTranslations = coordinateTranslations, clock = clock,
+            accepted = accepted, allowOutsideBoard = allowOutsideBoard, material = material,
+            allowReducingConflicts = allowReducingConflicts, originalOutside = originalOutside,
+            initialContours = initialContours, board = board, moveTogether = moveTogether, window = this,
+            initialFrames = initialFrames, originalOverlaps = originalOverlaps
+        };
+        bool keepsPlacement(KeyValuePair<ObjectViewModel, (Point Position, double Rotation, Rect Contour)> entry) =>
+            rules.HasMoved(entry);
+        // Tests the poses together with everything accepted so far.
         bool placementFits((ObjectViewModel Object, (Point Position, double Rotation, Rect Contour) Pose)[] trialPoses)
         {
-            var trial = new Dictionary<ObjectViewModel, (Point Position, double Rotation, Rect Contour)>(accepted);
+            var trial = new Dictionary<ObjectViewModel, (Point Origin, double Rotation, Rect Bounds)>(accepted);
             foreach (var (hit, pose) in trialPoses) trial[hit] = pose;
-            Rect TrialBounds(ObjectViewModel item) => trial.TryGetValue(item, out var pose)
-                ? new Rect(pose.Position + (Vector)pose.Contour.TopLeft, pose.Contour.Size) : ContourBounds(item);
-            double TrialAngle(ObjectViewModel item) => trial.TryGetValue(item, out var pose) ? pose.Rotation : item.Rotation;
-            var contours = new ArrangementContourCollision(scale, TrialBounds, TrialAngle);
-            var frames = new ArrangementContourCollision(scale, TrialBounds, TrialAngle, frameMargin);
-            foreach (var item in trial.Keys)
-            {
-                // With coordinated translations, objects that did not move are not checked again.
-                if (coordinateTranslations && (trial[item].Position - new Point(item.X, item.Y)).Length < 1e-6 * scale) continue;
-                // Finger recesses need no margin; edge recesses and boards that allow going
-                // outside skip the material check.
-                double margin = item.IsFingerRecess ? 0 : Math.Max(10, 5 + BoardClearanceCheck.ObjectFrameMm(item)) * scale;
-                Geometry? clearance = allowOutsideBoard || item.IsFingerRecess && item.IsEdgeRecess ? null
-                    : BoardClearanceCheck.Expand(contours.GeometryOf(item), margin, scale);
-                if (clearance is not null && !material.FillContains(clearance, 0.005 * scale, ToleranceType.Absolute))
-                {
-                    if (!coordinateTranslations && !allowReducingConflicts) return false;
-                    if (!originalOutside.TryGetValue(item, out double outside))
-                        originalOutside[item] = outside = OutsideArea(
-                            BoardClearanceCheck.Expand(initialContours.GeometryOf(item), margin, scale));
-                    if (OutsideArea(clearance) > outside + 0.001 * scale * scale) return false;
-                }
-                var bounds = TrialBounds(item);
-                if (board.Labels.Any(label => bounds.IntersectsWith(new Rect(label.Left, label.Top, label.Width, label.Height))))
-                    return false;
-                foreach (var other in board.Objekte)
-                {
-                    // Objects moving together, finger recesses, through cuts and members of the
-                    // same touch or cut group never collide.
-                    if (ReferenceEquals(other, item) || moveTogether && trial.ContainsKey(other)
-                        || other.IsFingerRecess || other.IsThroughCut
-                        || item.TouchGroup is { } touch && touch == other.TouchGroup
-                        || item.CutGroup is { } cut && cut == other.CutGroup) continue;
-                    if (Overlaps(contours, initialContours, item, other, false)
-                        || RespectArrangementFrames && !item.IgnoreObjectConflicts && !other.IgnoreObjectConflicts
-                            && Overlaps(frames, initialFrames, item, other, true))
-                        return false;
-                }
-            }
-            return true;
+            return rules.IsAcceptable(trial);
         }
         try
         {

@@ -10,7 +10,8 @@ public partial class MainWindow
 {
     /// <summary>
     /// Starts dimensioning on the shown board; a second press ends it. Each pair of snapped points
-    /// becomes a dimension line (BoardViewport.DimensionMeasured).
+    /// becomes a dimension line (BoardViewport.DimensionMeasured); the button's caption follows
+    /// BoardSurface.ViewChanged.
     /// </summary>
     private void ToggleBoardDimensioning(object sender, RoutedEventArgs e)
     {
@@ -24,7 +25,6 @@ public partial class MainWindow
             if (DataContext is MainWindowViewModel model)
                 model.Status = "Bemaßen: zwei Punkte an Konturen anklicken · Strg oder ↑ sperrt die Achse · Esc beendet.";
         }
-        BoardDimensionButton.Content = BoardSurface.IsDimensioning ? "Bemaßen beenden" : "Bemaßen";
     }
 
     /// <summary>

@@ -188,10 +188,11 @@ public partial class MainWindow
         if (DataContext is not MainWindowViewModel { SelectedBoard: { } board }) return;
         var scale = board.VorschauSkalierung;
         var outline = BoardRecessProfile.InBoardMm(candidate, scale);
-        var screen = new MatrixTransform(BoardSurface.MillimeterScale * BoardSurface.Zoom, 0, 0,
-            BoardSurface.MillimeterScale * BoardSurface.Zoom,
-            BoardSurface.BoardPointToScreen(new Point()).X, BoardSurface.BoardPointToScreen(new Point()).Y);
-        var geometry = BoardRecessProfile.Transform(outline, screen.Value);
+        // Board millimetres are scaled by mm-to-screen and offset by the screen position of the
+        // board origin.
+        var origin = BoardSurface.BoardPointToScreen(new Point());
+        var zoom = BoardSurface.MillimeterScale * BoardSurface.Zoom;
+        var geometry = BoardRecessProfile.Transform(outline, new Matrix(zoom, 0, 0, zoom, origin.X, origin.Y));
         geometry.Freeze();
         RecessResizePreview.Children.Add(new System.Windows.Shapes.Path
         {

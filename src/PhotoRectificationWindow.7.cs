@@ -328,7 +328,7 @@ internal sealed partial class PhotoRectificationWindow : Window
                 ffi = new ffi
                 {
                     interiorIndex = interiorIndex, contour = contour,
-                    ffg = new ffg { error = error, fee = this, index = index, item = item }
+                    ffg = new ffg { error = error, fee = this, index = index, item = item, editor = editor }
                 }
             };
             editor.BindField(interiorOffset, offsetEditor.ApplyOffset);

@@ -138,24 +138,13 @@ internal sealed partial class PhotoRectificationWindow
         public PhotoRectificationWindow fee;
         public int index;
         public BinaryPolygonRecognition.RecognizedObject item;
-        public bool remembered;
+        public ObjectDialog editor;
 
         /// <summary>
-        /// RememberEdit: at most one undo entry per dialog session; a cut-group member saves the
-        /// whole deletion state.
+        /// The dialog's RememberEdit, so an offset edit shares the one undo entry of the dialog
+        /// session with its other fields.
         /// </summary>
-        internal void fet()
-        {
-            if (remembered)
-                return;
-            if (item.CutGroupId.HasValue)
-            {
-                var restore = fee.CaptureDeletionState();
-                fee.RecordObjectEdit(-1, () => { var forward = fee.CaptureDeletionState(); restore(); return forward; });
-            }
-            else fee.RememberObjectEdit(index, fee._objectOffsets[index], fee._objectScales[index], item);
-            remembered = true;
-        }
+        internal void fet() => editor.RememberEdit();
     }
 
     private sealed partial class InteriorOffsetEditor

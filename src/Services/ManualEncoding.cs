@@ -10,8 +10,8 @@ namespace ShadowBoardDesigner.Services;
 internal static class ManualEncoding
 {
     /// <summary>
-    /// UTF-8 when the stream starts with its byte order mark or decodes as strict UTF-8 from its
-    /// current position, otherwise Latin-1. The stream is left where it was.
+    /// UTF-8 when the stream decodes as strict UTF-8 from its current position (a byte order mark
+    /// included), otherwise Latin-1. The stream is left where it was.
     /// </summary>
     internal static Encoding Decoding(Stream stream)
     {
@@ -21,7 +21,6 @@ internal static class ManualEncoding
             using var buffer = new MemoryStream();
             stream.CopyTo(buffer);
             var bytes = buffer.GetBuffer().AsSpan(0, (int)buffer.Length);
-            if (bytes.StartsWith(Encoding.UTF8.Preamble)) return Encoding.UTF8;
             try
             {
                 new UTF8Encoding(false, true).GetCharCount(bytes);

@@ -28,16 +28,14 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var lowest = board.Objekte.Where(item => !item.IsFingerRecess && !item.IsThroughCut)
             .Select(item => item.DisplayY + item.DisplayHeight).DefaultIfEmpty(0).Max();
         // Candidates are uncut photo objects lying fully above the lowest regular object edge
-        // (finger recesses are exempt) and at least as large as their stored source, whose
-        // outer photo contour in pixels times MmPerPixel gives its size; 0.001 mm absorbs
-        // rounding.
+        // (finger recesses are exempt) and at least as large as their stored source, whose photo
+        // contour bounds times MmPerPixel give its size, as AlignExportedBottomRow reads them;
+        // 0.001 mm absorbs rounding.
         static Size SourceSizeMm(StoredObject source)
         {
-            var outer = source.Polygons.Where(polygon => !polygon.IsInterior).SelectMany(polygon => polygon.Vertices).ToArray();
-            if (outer.Length == 0) return new(0, 0);
+            var bounds = ProjectStorage.RestoreObject(source).FotoKontur.Bounds;
             var mmPerPixel = source.MmPerPixel ?? 1;
-            return new((outer.Max(vertex => vertex.X) - outer.Min(vertex => vertex.X)) * mmPerPixel,
-                (outer.Max(vertex => vertex.Y) - outer.Min(vertex => vertex.Y)) * mmPerPixel);
+            return new(bounds.Width * mmPerPixel, bounds.Height * mmPerPixel);
         }
         return items.Where(item => !item.Polygone.Any(polygon => polygon.IsCutPart) && !item.IsThroughCut
             && (item.IsFingerRecess || item.DisplayY + item.DisplayHeight <= lowest) && item.PhotoOrigin is { } origin && sources.TryGetValue(origin, out var source)

@@ -401,6 +401,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         {
             case nameof(BoardViewModel.Laenge) or nameof(BoardViewModel.Breite) or nameof(BoardViewModel.MattenHoehe)
                 or nameof(BoardViewModel.BoardContours) or nameof(BoardViewModel.Corners) or nameof(BoardViewModel.CrossEdge):
+                // A new board size is checked for clearance again at the next geometry update.
+                if (e.PropertyName is nameof(BoardViewModel.Laenge) or nameof(BoardViewModel.Breite)) _sizeChangedBoards.Add(changed);
                 MarkDirty();
                 ScheduleBoardGeometryUpdate(changed);
                 break;
