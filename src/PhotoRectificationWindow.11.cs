@@ -363,12 +363,10 @@ internal sealed partial class PhotoRectificationWindow : Window
                         // BlackWhite pixels are packed one bit per pixel with the most significant
                         // bit first, so x = 0 maps to 0x80 and x = 9 to 0x40 in the second byte.
                         var bit = 0x80 >> (x & 7);
-                        // Without an ink buffer, every stroke clears its bits whatever its mode.
-                        // With one, ink strokes set the bit and erase strokes clear it, and the
-                        // same change is mirrored into the ink buffer.
-                        pixels[index] = ink is not null
-                            ? black ? (byte)(pixels[index] | bit) : (byte)(pixels[index] & ~bit)
-                            : (byte)(pixels[index] & ~bit);
+                        // A set bit is white and a clear bit is dark, as Binarize writes them:
+                        // ink strokes clear the bit and erase strokes set it. With an ink buffer,
+                        // ink strokes also set its bit and erase strokes clear it.
+                        pixels[index] = black ? (byte)(pixels[index] & ~bit) : (byte)(pixels[index] | bit);
                         if (ink is not null)
                         {
                             if (black) ink[index] |= (byte)bit;
