@@ -612,7 +612,7 @@ internal sealed partial class PhotoRectificationWindow : Window
             window.EditObjectProperties(index, screenPoint);
         }
 
-        internal void Enclose(bool asCircle)
+        internal void Fit(bool asCircle)
         {
             if (!window.EncloseObject(index, asCircle, true))
             {
@@ -623,7 +623,7 @@ internal sealed partial class PhotoRectificationWindow : Window
             dialog.Close();
         }
 
-        internal void Fit(bool asCircle)
+        internal void Enclose(bool asCircle)
         {
             if (window.EncloseObject(index, asCircle, false))
                 dialog.Close();

@@ -451,8 +451,8 @@ internal sealed partial class PhotoRectificationWindow : Window
             DetachPhotoCutPart(index);
         }
         UpdateButtons();
-        // An object replaced by an enclosing shape is framed, so its handles fit the new shape
-        // to the photo at once.
+        // An object refitted as a recognised circle or rectangle is framed, so its handles fit
+        // the new shape to the photo at once.
         if (editor.refitted)
         {
             _frameSelection.Clear();

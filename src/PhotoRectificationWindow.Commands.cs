@@ -81,7 +81,7 @@ internal sealed partial class PhotoRectificationWindow
         // reference tools are shown.
         var correctedVisibility = corrected ? Visibility.Visible : Visibility.Collapsed;
         _traceContour.Visibility = _cutObject.Visibility = _buildCircle.Visibility = correctedVisibility;
-        _standardEditActions.Visibility = _measure.Visibility = _confirmSelectedDepths.Visibility = correctedVisibility;
+        _standardEditActions.Visibility = _measure.Visibility = _selectedCrossSection.Visibility = _confirmSelectedDepths.Visibility = correctedVisibility;
         _thresholdBar.Visibility = photo ? Visibility.Visible : Visibility.Collapsed;
         _threshold.IsEnabled = idle && corrected && (_recognizedObjects.Count == 0 || GlobalMaskEditing || local);
 

@@ -669,8 +669,7 @@ internal sealed partial class PhotoRectificationWindow
         else
         {
             _measureEnd = snapped;
-            var target = segment ?? _measureStartSegment;
-            _measureTargetId = target is int index && index >= 0 && index < _objectIds.Length ? _objectIds[index] : null;
+            _measureTargetId = segment ?? _measureStartSegment;
             _measureForObjectDimensions = _measureTargetId is not null && _measureStartSegment == segment;
             if (_measureTargetId is int id) SelectedObject = Array.IndexOf(_objectIds, id);
             _status.Text = $"{(snapped - start).Length * _corrected!.MmPerPixel:0.##} mm · Enter übernimmt das Maß"
