@@ -207,12 +207,10 @@ internal sealed partial class PhotoRectificationWindow : Window {
             int addedId = trimSegment ? originalId : _nextPhotoObjectId++;
             AppendTracedOutline(shape, addedId, part);
         }
-        Func<Action>? redo = () => {
-            var undo = CaptureDeletionState();
-            restore();
-            return undo;
-        };
-        RecordObjectEdit(-1, redo);
+        // An arc that trimmed the boundary is consumed: it is no longer open nor drawn.
+        var merge = new ArcMergeUndo { index = index, owner = this, restore = restore, arcIndex = arcIndex };
+        merge.SetConsumed(true);
+        RecordObjectEdit(-1, merge.Undo);
         if (!trimSegment) {
             _cut = (-1, null);
         }

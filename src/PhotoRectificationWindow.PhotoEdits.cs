@@ -296,22 +296,10 @@ internal sealed partial class PhotoRectificationWindow
 
     private void DeleteOpenArc()
     {
-        // This relies on _selectedArc being a valid index. Undo and redo insert or remove at the
-        // same index, so the order of the other arcs is kept.
-        int index = _selectedArc;
-        var removed = _openArcs[index];
-        void Do(bool remove)
-        {
-            if (remove) _openArcs.RemoveAt(index);
-            else _openArcs.Insert(index, removed);
-        }
-
-        Do(true);
-        RecordObjectEdit(null, () =>
-        {
-            Do(false);
-            return () => Do(true);
-        });
+        // The deleted arc keeps its slot in _openArcs, so the indices in _mergedArcs stay valid.
+        var deletion = new ArcDeletion { owner = this, index = _selectedArc };
+        deletion.Redo();
+        RecordObjectEdit(null, deletion.Undo);
         UpdateButtons();
     }
 
