@@ -92,7 +92,9 @@ public partial class MainWindow : Window
         BoardSurface.MouseLeftButtonDown += BeginBoardSelection;
         BoardSurface.MouseMove += MoveBoardSelection;
         BoardSurface.MouseLeftButtonUp += EndBoardSelection;
-        BoardSurface.MouseRightButtonUp += BoardClipboardMenu;
+        // Registered on the board content so it runs before the viewport's own menu, which marks the
+        // click handled.
+        BoardSurface.Child.MouseRightButtonUp += BoardClipboardMenu;
         BoardSurface.LostMouseCapture += (_, _) =>
         {
             // Capture lost by other means, such as focus change, drops the frame; the check skips

@@ -321,7 +321,11 @@ public partial class MainWindow : Window
         Add("Boardmessung ausblenden", HideMeasurements, true);
         if (model.SelectedBoardObjects.Count == 1 && !item.IsFingerRecess)
         {
-            Add("Als Boardaußenkontur definieren", () => model.DefineBoardContour(item), true);
+            Add("Als Boardaußenkontur definieren", () =>
+            {
+                try { model.DefineBoardContour(item); }
+                catch (ArgumentException ex) { model.Status = ex.Message; }
+            }, true);
         }
         // With several objects selected, only the shared and arrangement commands are shown. The
         // single-object commands below are skipped.
@@ -364,7 +368,11 @@ public partial class MainWindow : Window
         }
 
         if (item.Polygone.Any(polygon => polygon.IsInterior && !polygon.IsIsland))
-            Add("Außenkontur entfernen", () => model.RemoveBoardExterior(board, item), true);
+            Add("Außenkontur entfernen", () =>
+            {
+                try { model.RemoveBoardExterior(board, item); }
+                catch (ArgumentException ex) { model.Status = ex.Message; }
+            }, true);
         if (item.CanDetachCutPart)
         {
             Add("Schnittteil lösen", () => model.DetachBoardCutPart(board, item), true);
@@ -414,6 +422,7 @@ public partial class MainWindow : Window
         void ShowActionMenu()
         {
             menu.IsOpen = true;
+            e.Handled = true;
         }
         // Every command stays clickable. A command whose condition is false reports the
         // requirement in the status line instead of running.
