@@ -440,7 +440,7 @@ internal sealed partial class PhotoRectificationWindow : Window
                 measured[0] = measuredStart;
                 measured[^1] = measuredEnd;
                 return BuildTrace(false, measured, reversed);
-            }))
+            }, split: true))
             {
                 _traceContour.IsChecked = false;
                 UpdateButtons();
@@ -452,7 +452,7 @@ internal sealed partial class PhotoRectificationWindow : Window
         if (IsOpenArc(_selectedArc))
         {
             var arc = _openArcs[_selectedArc];
-            if (!ReplaceDockedBoundary(arc.Start, arc.End, (start, end, _) => CreateOpenArc(start, arc.Middle, end), _selectedArc))
+            if (!ReplaceDockedBoundary(arc.Start, arc.End, (start, end, _) => CreateOpenArc(start, arc.Middle, end), _selectedArc, split: true))
                 _status.Text = "Die Kurve muss das Polygon von Rand zu Rand innerhalb der Fläche teilen.";
             return;
         }

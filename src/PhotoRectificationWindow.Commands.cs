@@ -62,7 +62,7 @@ internal sealed partial class PhotoRectificationWindow
         _undoErase.IsEnabled = idle && corrected && _erasures.Any(stroke => stroke.Count > 0 && !stroke[0].Black);
         _undoInk.IsEnabled = idle && corrected && _erasures.Any(stroke => stroke.Count > 0 && stroke[0].Black);
         _resetErasure.IsEnabled = idle && corrected && HasResettableErasures;
-        _waveButton.IsEnabled = idle && corrected && !local && _waveDraft is null;
+        _waveButton.IsEnabled = _waveDraft is not null || (idle && corrected && !local);
         _waveStretchButton.IsEnabled = editing && selected && _recognizedObjects[SelectedObject].Wave is not null;
         _replaceWithSpline.IsEnabled = editing && _splineReplacement is null;
         _measureSplineWidth.IsEnabled = idle && _splineReplacement is not null;

@@ -776,6 +776,7 @@ internal sealed partial class PhotoRectificationWindow
             e.Handled = true;
             if (_localRecognition is not null) { UndoLocalRecognitionDraft(); return; }
             if (_repairPoints is not null) { CancelRepairStroke(); return; }
+            if (_waveDraft is not null) { EndPhotoWave(); _status.Text = "Wellenlinie abgebrochen."; UpdateButtons(); return; }
             if (_cut is not null || _tracePoints.Count > 0) { EndPhotoToolDrafts(); DrawTracePreview(); UpdateButtons(); return; }
             if (_roundCorner.IsChecked == true) { _roundCorner.IsChecked = false; return; }
             ExclusiveToggleTools.DeactivateGroup(_traceContour);
