@@ -84,11 +84,11 @@ public partial class PhotoImportOptionsWindow : Window
         PaperSizePanel.Visibility = type == PhotoReferenceType.DinA4 || type == PhotoReferenceType.DinA3 || type == PhotoReferenceType.DinA2
             ? Visibility.Visible
             : Visibility.Collapsed;
-        // The single pair of width/height boxes is shared by four reference types, and each type
-        // keeps its own cached pair. The outgoing type's text must be saved before the incoming
-        // type's text is written, or one type's values would overwrite another's. On the first
-        // call _previousType is null, so nothing is saved and the boxes keep whatever they already
-        // show.
+        // The single pair of width/height boxes is shared by five reference types, and each type
+        // but the article template keeps its own cached pair. The outgoing type's text must be
+        // saved before the incoming type's text is written, or one type's values would overwrite
+        // another's. On the first call _previousType is null, so nothing is saved and the boxes
+        // keep whatever they already show.
         if (_previousType != type)
         {
             if (_previousType == PhotoReferenceType.Leuchttisch)
@@ -133,10 +133,10 @@ public partial class PhotoImportOptionsWindow : Window
             }
             _previousType = type;
         }
-        DimensionTitle.Text = type is PhotoReferenceType.Lineal or PhotoReferenceType.VierEcken
+        DimensionTitle.Text = type is PhotoReferenceType.Lineal or PhotoReferenceType.VierEcken or PhotoReferenceType.Artikelvorlage
             ? "MASSE DES REFERENZRECHTECKS"
             : "INNENMASSE DER LEUCHTFLÄCHE";
-        PaperDimensionsPanel.Visibility = type is PhotoReferenceType.PapierEigeneMasse or PhotoReferenceType.Lineal or PhotoReferenceType.Leuchttisch or PhotoReferenceType.VierEcken
+        PaperDimensionsPanel.Visibility = type is PhotoReferenceType.PapierEigeneMasse or PhotoReferenceType.Lineal or PhotoReferenceType.Leuchttisch or PhotoReferenceType.VierEcken or PhotoReferenceType.Artikelvorlage
             ? Visibility.Visible
             : Visibility.Collapsed;
         SaveLightStandard.Visibility = type == PhotoReferenceType.Leuchttisch ? Visibility.Visible : Visibility.Collapsed;
@@ -145,9 +145,10 @@ public partial class PhotoImportOptionsWindow : Window
         {
             PhotoReferenceType.DinA4 or PhotoReferenceType.DinA3 or PhotoReferenceType.DinA2 => "Das Blatt vollständig mit allen vier Ecken fotografieren. Board IT entzerrt das Foto anhand des gewählten Papierformats.",
             PhotoReferenceType.PapierEigeneMasse => "Länge × Tiefe der nutzbaren Leuchtfläche ohne Rahmen in Millimetern eingeben. Die Innenkanten vollständig aufnehmen. Vorgabe: 740 × 540 mm. Das Foto wird vor dem Entzerren um 180° gedreht.",
-            PhotoReferenceType.Millimeterpapier => "Das Rastermaß angeben und die Gitterlinien im Foto sichtbar lassen. ",
+            PhotoReferenceType.Millimeterpapier => "Das Rastermaß angeben und die Gitterlinien im Foto sichtbar lassen. Nach der Bildauswahl die vier Ecken eines Rasterquadrats dieser Seitenlänge im Uhrzeigersinn markieren, beginnend oben links.",
             PhotoReferenceType.PdfSeite => "Die Maße der ausgewählten Seite werden aus der PDF-Datei übernommen.",
             PhotoReferenceType.VierEcken => "Länge und Tiefe des Referenzrechtecks eingeben. Nach der Bildauswahl die vier Ecken im Uhrzeigersinn markieren, beginnend oben links.",
+            PhotoReferenceType.Artikelvorlage => "Länge und Tiefe des Artikels eingeben. Nach der Bildauswahl seine vier Ecken im Uhrzeigersinn markieren, beginnend oben links. Die Maße werden auf die erkannte Kontur angewandt.",
             PhotoReferenceType.Lineal => "Mit dem Lineal Länge und Tiefe eines sichtbaren Rechtecks messen, das die Objekte umschließt und in derselben Ebene liegt. Das Lineal außerhalb des Rechtecks platzieren. Im nächsten Schritt die vier Ecken markieren.",
             PhotoReferenceType.Leuchttisch => "Eigene Leuchtfläche: Länge × Tiefe der Innenfläche ohne Rahmen eingeben. Mit ‚Als meinen Standard speichern‘ werden die Maße für diesen Kunden und Ansprechpartner dauerhaft vorgemerkt.",
             _ => string.Empty
@@ -173,9 +174,9 @@ public partial class PhotoImportOptionsWindow : Window
             case PhotoReferenceType.DinA2:
                 Auswahl = new(type, 420, 594);
                 break;
-            // These four types read their size from the shared boxes, so the values belong to
+            // These five types read their size from the shared boxes, so the values belong to
             // whichever type is active.
-            case PhotoReferenceType.PapierEigeneMasse or PhotoReferenceType.Lineal or PhotoReferenceType.Leuchttisch or PhotoReferenceType.VierEcken:
+            case PhotoReferenceType.PapierEigeneMasse or PhotoReferenceType.Lineal or PhotoReferenceType.Leuchttisch or PhotoReferenceType.VierEcken or PhotoReferenceType.Artikelvorlage:
                 if (!MassLesen(PaperWidth.Text, out var width) || !MassLesen(PaperHeight.Text, out var height))
                 {
                     ReferenceHint.Text = "Bitte Länge und Tiefe als positive Millimeterwerte bis 10000 mm eingeben.";

@@ -429,15 +429,16 @@ internal sealed partial class PhotoRectificationWindow : Window
             if (outlines.Count != 1) throw new ArgumentException("Die Einlage braucht einen geschlossenen Außenumriss.");
             var outline = outlines[0];
             var sourceBounds = outline.Geometry().Bounds;
-            // An outline too large for 1000 × 680 but fitting when turned is moved by 20 mm on
-            // both axes.
+            // An outline too large for 1000 × 680 but fitting when turned is turned by 90 degrees.
             if (sourceBounds.Height > 680 || sourceBounds.Width > 1000)
                 if (sourceBounds.Width <= 680 && sourceBounds.Height <= 1000)
                 {
-                    outline = new ClosedPolyline(outline.Vertices.Select(v => v with { Position = v.Position + new Vector(20, 20) }));
+                    outline = new ClosedPolyline(outline.Vertices.Select(v => v with { Position = new Point(-v.Position.Y, v.Position.X) }));
                     sourceBounds = outline.Geometry().Bounds;
                 }
-            var transform = Matrix.Identity;
+            // The outline is in photo millimetres; it is moved so its bounds start at the origin,
+            // where the view model places the board rectangle.
+            var transform = Matrix.Identity; transform.Translate(-sourceBounds.Left, -sourceBounds.Top);
             var scaled = new ClosedPolyline(outline.Vertices.Select(vertex =>
             {
                 var point = transform.Transform(vertex.Position);
