@@ -66,8 +66,8 @@ internal static class ProtectedBoardPackage
     }
 
     /// <summary>
-    /// Returns the readable ZIP bytes of a board file. Plain ZIPs written before protection are
-    /// returned as they are; a manufacturing-only order needs the factory's private key.
+    /// Returns the readable ZIP bytes of a protected board file; a manufacturing-only order needs
+    /// the factory's private key.
     /// </summary>
     internal static Stream OpenRead(string path)
     {
@@ -78,10 +78,7 @@ internal static class ProtectedBoardPackage
         {
             int read = file.ReadAtLeast(header, HeaderLength, throwOnEndOfStream: false);
             if (read < HeaderLength || Encoding.ASCII.GetString(header, 0, Magic.Length) != Magic)
-            {
-                file.Position = 0;
-                return file;
-            }
+                throw new InvalidDataException("Die Datei ist keine geschützte Boarddatei.");
             if (header[8] is not (UserFormat or ManufacturingFormat))
                 throw new InvalidDataException("Unbekanntes Format der geschützten Boarddatei.");
             if (file.Length > int.MaxValue) throw new InvalidDataException("Die geschützte Boarddatei ist zu groß.");

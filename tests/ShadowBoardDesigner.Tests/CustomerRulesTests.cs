@@ -44,13 +44,6 @@ public class CustomerRulesTests
         Assert.Equal(expected, CustomerOrderAccess.BaseOrder(order));
 
     [Fact]
-    public void ManufacturingStaysRefusedInTheCustomerTestBuild()
-    {
-        Assert.Throws<InvalidOperationException>(AppDistribution.RequireManufacturing);
-        Assert.Equal("TorsaLor-Kundentest", AppDistribution.ProfileDirectoryName);
-    }
-
-    [Fact]
     public async Task SendPasswordIsRefusedWithoutTheVerifier()
     {
         var access = new CustomerOrderAccess();

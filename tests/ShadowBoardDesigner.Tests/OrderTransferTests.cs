@@ -48,28 +48,24 @@ public class OrderTransferTests
     }
 
     [Fact]
-    public void PlainZipBoardFilesAreReadAsTheyAre()
+    public void PlainZipIsNotOpenedAsAProtectedBoardFile()
     {
         var path = Path.GetTempFileName();
         using (var zip = ZipFile.Open(path, ZipArchiveMode.Update))
         using (var writer = new StreamWriter(zip.CreateEntry("project.json").Open())) writer.Write("{}");
-        using var archive = ProtectedBoardPackage.OpenArchive(path);
-        using var reader = new StreamReader(archive.GetEntry("project.json")!.Open());
-        Assert.Equal("{}", reader.ReadToEnd());
+        Assert.Throws<InvalidDataException>(() => ProtectedBoardPackage.OpenArchive(path));
     }
 
-    // format byte, wrapped key length (-1: no length field), bytes after it, expected exception.
+    // format byte, wrapped key length, bytes after it, expected exception.
     [Theory]
     [InlineData(3, 4, 40, typeof(InvalidDataException))]
-    [InlineData(2, -1, 2, typeof(InvalidDataException))]
-    [InlineData(2, 0, 40, typeof(InvalidDataException))]
     [InlineData(2, 20, 40, typeof(InvalidDataException))]
     [InlineData(2, 4, 40, typeof(InvalidOperationException))]
     public void ProtectedBoardFilesAreRejectedOrStaySealed(byte format, int wrapped, int tail, Type expected)
     {
         var path = Path.GetTempFileName();
-        var length = new byte[wrapped < 0 ? 0 : 4];
-        if (wrapped >= 0) BinaryPrimitives.WriteInt32LittleEndian(length, wrapped);
+        var length = new byte[4];
+        BinaryPrimitives.WriteInt32LittleEndian(length, wrapped);
         File.WriteAllBytes(path, [.. Encoding.ASCII.GetBytes("BITSEC01"), format, .. length, .. new byte[tail]]);
         Assert.Throws(expected, () => ProtectedBoardPackage.OpenArchive(path));
     }

@@ -21,8 +21,10 @@ public class ResourceTests
     }
 
     [Fact]
-    public void TranslationTableRowsHaveFourColumnsAndTheBuildIdIsSet()
+    public void LogoTranslationTableAndBuildIdShipWithTheProgram()
     {
+        using (var logo = ApprovalDrawingBrand.OpenLogo())
+            Assert.Equal([0xFF, 0xD8], new[] { (byte)logo.ReadByte(), (byte)logo.ReadByte() });
         using var stream = Program.GetManifestResourceStream("BoardIt.Translations.tsv");
         Assert.NotNull(stream);
         var rows = new StreamReader(stream).ReadToEnd().Split('\n', StringSplitOptions.RemoveEmptyEntries);

@@ -33,6 +33,10 @@ public class SmallRulesTests
     }
 
     [Fact]
+    public void ApprovalCustomerDataKeepsLabelsOfBlankFields() =>
+        Assert.Equal("Firma\nACME\nTelefon", ApprovalDrawingCustomerData.Text([new("Firma", " ACME "), new("Telefon", " ")]));
+
+    [Fact]
     public void PhpLiteralsEscapeBackslashBeforeQuote()
     {
         Assert.Equal(@"'a\'b'", CustomerAccessServerSetup.Php("a'b"));
