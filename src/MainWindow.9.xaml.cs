@@ -143,6 +143,7 @@ public partial class MainWindow : Window
                 throw new ArgumentException("Für die KI-Anordnung fehlt ein gültiger Boardmaßstab.");
             }
             (double Length, double Width) boardSize = (board.Laenge, board.Breite);
+            var boardCorners = board.Corners;
             var boardContours = board.BoardContours.ToArray();
             var saved = board.Objekte.Select(o => (o, o.X, o.Y, o.Rotation, o.VorschauBreite, o.VorschauHoehe, o.Kontur)).ToArray();
             Rect area = new(0, 0, board.VorschauBreite, board.VorschauHoehe);
@@ -178,6 +179,7 @@ public partial class MainWindow : Window
             // anything differs, so positions computed for a stale layout are never written back.
             if (model.SelectedBoard != board
                 || boardSize != (board.Laenge, board.Breite)
+                || boardCorners != board.Corners
                 || !boardContours.SequenceEqual(board.BoardContours)
                 || saved.Length != board.Objekte.Count
                 || saved.Any(applied.HasChanged)
