@@ -481,7 +481,8 @@ public partial class MainWindow : Window
                 Bold = parsedBold,
                 Kind = kind.SelectedIndex == 1 ? BoardLabelKind.Auxiliary : BoardLabelKind.Laser,
                 Filled = fill.SelectedIndex == 1,
-                VectorPath = initial.VectorPath
+                VectorPath = initial.VectorPath,
+                VectorBounds = initial.VectorBounds
             };
             try
             {

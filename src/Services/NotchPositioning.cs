@@ -55,6 +55,7 @@ public sealed record StoredBoardLine(
 /// Machining depth in mm. Defaults to 1.
 /// </param>
 /// <param name="MillingCharacterWidthMm">Optional character width.</param>
+/// <param name="VectorBounds">Optional bounds of the vector outline; carried over with it.</param>
 public record StoredBoardLabel(
     string Text,
     double X,
@@ -66,4 +67,5 @@ public record StoredBoardLabel(
     bool Filled = true,
     int DepthMm = 1,
     double? MillingCharacterWidthMm = null,
-    double Rotation = 0);
+    double Rotation = 0,
+    Rect? VectorBounds = null);
