@@ -80,7 +80,7 @@ internal sealed partial class PhotoRectificationWindow : Window
             // The pixel work runs off the UI thread; afterwards the window may have closed or a
             // newer region may have replaced this one, so each await is followed by a staleness
             // check.
-            var pixels = await Task.Run(() => MonochromePhotoService.Binarize(workItem.Photo, workItem.Gray, threshold, 0));
+            var pixels = await Task.Run(() => SurfaceWithBlackTransparent(workItem.Photo));
             // Results for a superseded or closed region are dropped silently so they never land on
             // the current layer.
             if (_closed || !ReferenceEquals(workItem, _localRecognition))
@@ -96,7 +96,7 @@ internal sealed partial class PhotoRectificationWindow : Window
             // collection while the pipeline reads it.
             var rejectedFigures = _rejectedFigureContours.ToArray();
             var (recognized, warning, alternativeContours) = await Task.Run(() => PhotoObjectRecognitionPipelines.Area(
-                workItem.Gray, workItem.Area, mmPerPixel, existing, rejectedFigures, removal,
+                workItem.Photo, workItem.Area, mmPerPixel, threshold, existing, rejectedFigures, removal,
                 remaining, nearbyCircles));
             if (_closed || !ReferenceEquals(workItem, _localRecognition))
             {
@@ -217,6 +217,11 @@ internal sealed partial class PhotoRectificationWindow : Window
             UpdateButtons();
             _status.Text = keep;
         }
+
+        // The area's photo at the threshold as a black-and-white mask: dark pixels black, the rest
+        // white. No border band is left white, so objects touching the frame stay whole.
+        System.Windows.Media.Imaging.BitmapSource SurfaceWithBlackTransparent(System.Windows.Media.Imaging.BitmapSource bitmap) =>
+            MonochromePhotoService.Binarize(bitmap, workItem.Gray, threshold, 0);
     }
 
     /// <summary>Reverses one selection preview without changing the layer.</summary>

@@ -13,12 +13,13 @@ internal static class PhotoObjectRecognitionPipelines
     /// Scans a marked free area: finds the objects that the existing outlines do not already cover
     /// (in photo coordinates) and, for each recognised circle, the pieces of its traced outline
     /// that grow out of the fitted circle. Residues[i] belongs to Recognized[i] and is null when
-    /// there is none.
+    /// there is none. The gray values are prepared from the area's photo at the threshold.
     /// </summary>
     internal static (IReadOnlyList<BinaryPolygonRecognition.RecognizedObject> Recognized, string? Warning, IReadOnlyList<Geometry>?[] Residues) Area(
-        byte[] gray, Int32Rect area, double mmPerPixel, IReadOnlyList<Geometry> existing, IReadOnlyList<Geometry> rejectedFigures,
+        BitmapSource bitmap, Int32Rect area, double mmPerPixel, int threshold, IReadOnlyList<Geometry> existing, IReadOnlyList<Geometry> rejectedFigures,
         byte[]? ink, BitmapSource mask, IReadOnlyList<BinaryPolygonRecognition.ObjectLabel> nearbyCircles)
     {
+        var gray = MonochromePhotoService.Prepare(bitmap, mmPerPixel, threshold).Gray;
         var recognized = LocalContourRecognition.RecognizeFreeArea(mask, gray, area, mmPerPixel, out var warning, existing, nearbyCircles, ink!, rejectedFigures);
         return (recognized, string.IsNullOrEmpty(warning) ? null : warning, recognized.Select(item => CircleResidues(item, mmPerPixel)).ToArray());
     }
