@@ -456,7 +456,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // parts.
         if (cutAssignments.Remove(item, out var changedCut))
             replacement = WithBoardOuterDepth(replacement, changedCut.Depth,
-                changedCut.DepthOffsetMm) ?? replacement;
+                changedCut.DepthOffsetMm, preserveAbsentInterior: true) ?? replacement;
         // The layout is captured before any list mutation so that one undo step restores the item
         // and every realigned cut part together.
         var before = CaptureLayout();
@@ -464,7 +464,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         foreach (var (cut, assignment) in cutAssignments)
         {
             var cutIndex = board.Objekte.IndexOf(cut);
-            var aligned = WithBoardOuterDepth(cut, assignment.Depth, assignment.DepthOffsetMm);
+            var aligned = WithBoardOuterDepth(cut, assignment.Depth, assignment.DepthOffsetMm,
+                preserveAbsentInterior: false);
             if (aligned is not null) board.Objekte[cutIndex] = aligned;
         }
         SelectedBoardObject = replacement;

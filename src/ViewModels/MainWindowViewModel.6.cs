@@ -156,7 +156,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
     private static IEnumerable<ObjectViewModel> GetCutDepthMembers(BoardViewModel board, Guid group, ObjectViewModel excluded) =>
         board.Objekte.Where(item => !ReferenceEquals(item, excluded) && item.CutGroup == group && !item.IsThroughCut && !item.IsFingerRecess);
 
-    private static ObjectViewModel? WithBoardOuterDepth(ObjectViewModel item, int depth, double? depthOffsetMm = null, double? measuredWidthMm = null, bool? depthReference = null)
+    private static ObjectViewModel? WithBoardOuterDepth(ObjectViewModel item, int depth, double? depthOffsetMm = null, double? measuredWidthMm = null, bool? depthReference = null, bool preserveAbsentInterior = true)
     {
         // Returns null when no outer polygon would change, so callers skip the replacement and no
         // undo step is recorded for a no-op. A null measuredWidthMm means "keep the stored width"
@@ -165,6 +165,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
         if (!item.Polygone.Any(polygon => !polygon.IsInterior && (polygon.DepthMm != depth ||
                 polygon.CutDepthOffsetMm != depthOffsetMm || measuredWidthMm is not null && polygon.MeasuredCutWidthMm != measuredWidthMm ||
                 depthReference is not null && polygon.IsCutDepthReference != depthReference.Value))) return null;
+        // An interior that is no island and no deeper than the new outer depth is not milled (as in
+        // the DXF export); without preserveAbsentInterior it is dropped instead of kept.
         var polygons = item.Polygone.Select(polygon => polygon.IsInterior ? polygon : polygon with
         {
             DepthMm = depth,
@@ -172,7 +174,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             CutDepthOffsetMm = depthOffsetMm,
             IsCutDepthReference = depthReference ?? depthOffsetMm is not null && polygon.IsCutDepthReference,
             MeasuredCutWidthMm = measuredWidthMm ?? polygon.MeasuredCutWidthMm
-        }).ToArray();
+        }).Where(polygon => preserveAbsentInterior || !polygon.IsInterior || polygon.IsIsland || polygon.DepthMm > depth).ToArray();
         var figure = item.Figure is { } current ? current with { DepthMm = depth } : null;
         return new(item.Name, item.Kontur, item.X, item.Y, item.VorschauBreite, item.VorschauHoehe, item.BreiteMm, item.HoeheMm, polygons, item.Quelldatei, item.Referenz, item.MmPerPixel, figure)
         {
