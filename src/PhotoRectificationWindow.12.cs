@@ -200,8 +200,12 @@ internal sealed partial class PhotoRectificationWindow : Window
             return true;
         int wave = waves[0];
         double tolerance = 0.025 / _corrected.MmPerPixel;
-        // Each object takes part with its outline placed by the object transform.
-        Geometry Tool(int index) => BoardRecessProfile.Transform(ObjectOutline(index), ObjectTransform(index).Value);
+        // When an original outline and scale are stored, the scale is applied after the object
+        // transform; WPF matrices multiply with row vectors. Otherwise the board profile transform
+        // is used.
+        Geometry Tool(int index) => _recognizedObjects[index].OriginalOutline is Geometry exact && _recognizedObjects[index].OriginalScale is { } scale
+            ? ObjectOutline(index).Clone().Transform(ObjectTransform(index).Value * new Matrix(scale.X, 0, 0, scale.Y, 0, 0))
+            : BoardRecessProfile.Transform(ObjectOutline(index), ObjectTransform(index).Value);
         try
         {
             Geometry waveTool = Tool(wave);

@@ -1306,6 +1306,7 @@ internal static class BinaryPolygonRecognition
         internal IReadOnlyDictionary<int, int> InteriorDepths { get; init; } = new Dictionary<int, int>();
         internal IReadOnlyDictionary<int, double> InteriorOffsets { get; init; } = new Dictionary<int, double>();
         internal Geometry? OriginalOutline { get; init; }
+        internal Vector? OriginalScale { get; init; }
         internal Geometry? OriginalInterior { get; init; }
         internal bool OriginalInteriorCaptured { get; init; }
         internal Point? PartialCoreAnchor { get; init; }

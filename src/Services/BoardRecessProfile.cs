@@ -347,7 +347,7 @@ internal static class BoardRecessProfile
         return Combine(basis, strips, GeometryCombineMode.Union);
     }
 
-    internal static Geometry Transform(Geometry geometry, Matrix matrix) =>
+    internal static Geometry Transform(this Geometry geometry, Matrix matrix) =>
         new GeometryGroup { FillRule = FillRule.Nonzero, Children = { geometry },
             Transform = new MatrixTransform(matrix) };
     internal static PathGeometry Combine(Geometry first, Geometry second, GeometryCombineMode mode) =>
