@@ -10,7 +10,8 @@ using ShadowBoardDesigner.Services;
 
 namespace ShadowBoardDesigner;
 
-// Decompiler-style closure classes used by the lifted twins of the photo window.
+// State the photo window's nested helpers share: the window, tool buttons, mm per pixel, a loop
+// index, the object dialog's edit state, field bindings and interior editors, contour vertices.
 internal sealed partial class PhotoRectificationWindow
 {
     private sealed class kc

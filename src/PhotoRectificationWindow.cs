@@ -93,7 +93,7 @@ internal sealed partial class PhotoRectificationWindow : Window
     private readonly Slider _inkWidth;
     /// <summary>
     /// Each entry is one undoable erase or ink stroke, so undo pops a whole stroke rather than
-    /// single points. The erase flag tells erasing from drawing within the same history.
+    /// single points. The Black flag tells drawing (ink) from erasing within the same history.
     /// </summary>
     private readonly Stack<List<(Point Position, double Radius, bool Black)>> _erasures = new();
     private readonly Canvas _eraserOverlay;
