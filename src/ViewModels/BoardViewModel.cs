@@ -410,6 +410,12 @@ public sealed class BoardViewModel : ObservableObject
     /// the width limits the scale.
     /// </summary>
     public double VorschauSkalierung => Math.Min(900.0 / Laenge, 500.0 / Breite);
+    /// <summary>
+    /// Content copied onto this board keeps its source file and is sized at this board's preview
+    /// scale, which may differ from the scale of the board it was copied from.
+    /// </summary>
+    internal (string Quelldatei, double Scale) CopyContentToFurtherBoard(string quelldatei) =>
+        (quelldatei, VorschauSkalierung);
     public double VorschauBreite => Laenge * VorschauSkalierung;
     public double VorschauHoehe => Breite * VorschauSkalierung;
     internal IReadOnlyList<StoredBoardDimension> Dimensions { get => _dimensions; set => Set(ref _dimensions, value); }

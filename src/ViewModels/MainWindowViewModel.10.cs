@@ -257,21 +257,15 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var groups = source.SelectMany(state => state.Item.Polygone).Where(polygon => polygon.CutGroupId.HasValue).Select(polygon => polygon.CutGroupId!.Value).Distinct().ToDictionary(id => id, _ => Guid.NewGuid());
         var touchGroups = source.Select(state => state.Item.TouchGroup).OfType<Guid>().Distinct().ToDictionary(id => id, _ => Guid.NewGuid());
         var arrangementGroups = source.Select(state => state.ArrangementGroup).OfType<Guid>().Distinct().ToDictionary(id => id, _ => Guid.NewGuid());
-        return [.. source.Select(state =>
-        {
-            var item = state.Item;
-            var clone = new ObjectViewModel(item.Name, item.Kontur, state.PositionMm.X * scale, state.PositionMm.Y * scale,
-                item.BreiteMm * scale, item.HoeheMm * scale, item.BreiteMm, item.HoeheMm,
-                item.Polygone.Select(polygon => polygon with { CutGroupId = polygon.CutGroupId.HasValue ? groups[polygon.CutGroupId.Value] : null }).ToList(),
-                item.Quelldatei, item.Referenz, item.MmPerPixel, item.Figure)
-            {
-                Rotation = state.Rotation,
-                TouchGroup = item.TouchGroup.HasValue ? touchGroups[item.TouchGroup.Value] : null,
-                ArrangementGroup = state.ArrangementGroup.HasValue ? arrangementGroups[state.ArrangementGroup.Value] : null
-            };
-            clone.SetAutomaticRecessDepth(item.AutomaticRecessDepth);
-            return clone;
-        })];
+        return [.. source.Select(state => state.Item.Clone(
+            board.CopyContentToFurtherBoard(state.Item.Quelldatei),
+            state.PositionMm.X * scale,
+            state.PositionMm.Y * scale,
+            state.Item.Name,
+            state.Item.Polygone.Select(polygon => polygon with { CutGroupId = polygon.CutGroupId.HasValue ? groups[polygon.CutGroupId.Value] : null }).ToList(),
+            state.Rotation,
+            state.Item.TouchGroup.HasValue ? touchGroups[state.Item.TouchGroup.Value] : null,
+            state.ArrangementGroup.HasValue ? arrangementGroups[state.ArrangementGroup.Value] : null))];
     }
 
     /// <summary>

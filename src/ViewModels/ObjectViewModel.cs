@@ -114,6 +114,27 @@ public sealed class ObjectViewModel : ObservableObject
         OnPropertyChanged(nameof(HasShallowPhotoDepth));
     }
 
+    /// <summary>
+    /// A copy at a preview position of the target board, with the given name, polygons, rotation
+    /// and groups; its preview size follows that board's scale, and the automatic recess depth is
+    /// carried over.
+    /// </summary>
+    internal ObjectViewModel Clone((string Quelldatei, double Scale) content, double x, double y,
+        string name, IReadOnlyList<ObjectPolygon> polygons, double rotation, Guid? touchGroup,
+        Guid? arrangementGroup)
+    {
+        var clone = new ObjectViewModel(name, Kontur, x, y, BreiteMm * content.Scale,
+            HoeheMm * content.Scale, BreiteMm, HoeheMm, polygons, content.Quelldatei, Referenz,
+            MmPerPixel, Figure)
+        {
+            Rotation = rotation,
+            TouchGroup = touchGroup,
+            ArrangementGroup = arrangementGroup
+        };
+        clone.SetAutomaticRecessDepth(AutomaticRecessDepth);
+        return clone;
+    }
+
     internal void SetPolygonDepth(int index, int depth)
     {
         if (_polygone[index].DepthMm == depth)
