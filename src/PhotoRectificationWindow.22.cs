@@ -346,6 +346,9 @@ internal sealed partial class PhotoRectificationWindow : Window
     }
 
     internal Action<string, ClosedPolyline>? ImportInsertOutline { get; set; }
+    // The board's outer edge taken from a photo is the Boardkontur (title "Boardkontur laden"); an
+    // object of that name is the board edge, not a tool, so the export arrangement leaves it out.
+    internal const string BoardEdgeOutlineName = "Boardkontur";
     internal bool IsBoardTemplateMode => _templateLoaded && _articleIsInsert;
     internal void EnableBoardTemplateMode() { _templateLoaded = _articleIsInsert = true; Title = "Boardkontur laden"; }
 

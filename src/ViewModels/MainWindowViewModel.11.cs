@@ -37,7 +37,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
             var mmPerPixel = source.MmPerPixel ?? 1;
             return new(bounds.Width * mmPerPixel, bounds.Height * mmPerPixel);
         }
-        return items.Where(item => !item.Polygone.Any(polygon => polygon.IsCutPart) && !item.IsThroughCut
+        return items.Where(item => item.Name != PhotoRectificationWindow.BoardEdgeOutlineName && !item.Polygone.Any(polygon => polygon.IsCutPart) && !item.IsThroughCut
             && (item.IsFingerRecess || item.DisplayY + item.DisplayHeight <= lowest) && item.PhotoOrigin is { } origin && sources.TryGetValue(origin, out var source)
             && SourceSizeMm(source.Source) is var minimum
             && item.BreiteMm >= minimum.Width - 0.001 && item.HoeheMm >= minimum.Height - 0.001).ToHashSet();
