@@ -126,7 +126,7 @@ public partial class MainWindow : Window
         return true;
     }
 
-    private void FinishDrawingSpline(MainWindowViewModel model, GeometrySession session, bool includePreviewEndpoint = false)
+    private void FinishDrawingSpline(MainWindowViewModel model, GeometrySession session, bool includePreviewEndpoint = false, bool closed = false)
     {
         try
         {
@@ -154,6 +154,8 @@ public partial class MainWindow : Window
             model.Status = "Spline-Endpunkt nicht übernommen: " + exception.Message;
             return;
         }
+        // A closed spline ends where it started: its first point is appended as the last one.
+        if (closed && session.SplinePoints is [var origin, ..] open) session = session with { SplinePoints = [.. open, origin] };
         // A B-spline needs at least three control points; the start and end become the line's
         // endpoints and everything between is stored as interior control points.
         if (session.SplinePoints is not { Length: >= 3 } controlPoints)

@@ -58,7 +58,7 @@ public partial class MainWindow
                         // click counts are ignored, and so is a double click before any point
                         // exists.
                         if (e.ClickCount == 2 && tool.SplinePoints is { Length: > 0 })
-                            FinishDrawingSpline(model, tool);
+                            FinishDrawingSpline(model, tool, closed: false);
                     }
                     else
                     {
@@ -71,13 +71,14 @@ public partial class MainWindow
                             if ((point - spline[0]).Length <= closeTolerance)
                             {
                                 // Clicking near the first point appends a copy of it so the point
-                                // list ends where it started.
-                                FinishDrawingSpline(model, tool with { SplinePoints = [.. spline, spline[0]] });
+                                // list ends where it started, yet it is still passed as not
+                                // closed.
+                                FinishDrawingSpline(model, tool with { SplinePoints = [.. spline, spline[0]] }, closed: false);
                                 break;
                             }
                             if ((point - spline[^1]).Length <= closeTolerance)
                             {
-                                FinishDrawingSpline(model, tool);
+                                FinishDrawingSpline(model, tool, closed: false);
                                 break;
                             }
                         }
@@ -99,7 +100,7 @@ public partial class MainWindow
                                 drawn[1..^1].Select(p => new StoredBoardPoint(p.X, p.Y)).ToArray());
                             if (BoardSplineRecess.CanClose(tool.Board, closing))
                             {
-                                FinishDrawingSpline(model, _geometryTool);
+                                FinishDrawingSpline(model, _geometryTool, closed: false);
                                 break;
                             }
                         }
@@ -305,7 +306,7 @@ public partial class MainWindow
         }
         // A point inside the target keeps the cut open; a point outside the target, or a finish
         // request, performs the split.
-        if (!finish && BoardRecessProfile.InBoardMm(target, session.Board.VorschauSkalierung, true).FillContains(point))
+        if (!finish && BoardRecessProfile.InBoardMm(target, session.Board.VorschauSkalierung, effective: true).FillContains(point))
         {
             UpdateGeometryPreview((Point)((Vector)point * session.Board.VorschauSkalierung));
             model.Status = "Schnittpunkt gesetzt · weitere Punkte, Enter oder linker Doppelklick beendet den Schnitt.";
@@ -392,7 +393,7 @@ public partial class MainWindow
         // Layout order is the z-order; the topmost selected object wins when objects overlap.
         return board.Objekte.Reverse().OrderByDescending(item => item.IsSelected)
             .FirstOrDefault(item => !ReferenceEquals(item, except)
-                && BoardRecessProfile.InBoardMm(item, board.VorschauSkalierung, true).FillContains(point));
+                && BoardRecessProfile.InBoardMm(item, board.VorschauSkalierung, effective: true).FillContains(point));
     }
 
     private void PickBoardWaveStretch(MainWindowViewModel model, GeometrySession session, Point point)

@@ -36,7 +36,7 @@ internal static class MergedContourBudget
             if (Count(candidate) > maximum)
                 return false;
 
-            var contours = PhotoLayoutContours.Read(candidate, tolerance, exterior: true);
+            var contours = PhotoLayoutContours.Read(candidate, tolerance);
             if (contours.Count != 1 || !contours[0].Validate(out _))
                 return false;
 
@@ -233,8 +233,7 @@ internal static class MergedContourBudget
         // one contour.
         var flattened = PhotoLayoutContours.Read(
             ContourNodeReduction.Reduce(shape.GetFlattenedPathGeometry(0.025 / mmPerUnit, ToleranceType.Absolute), mmPerUnit),
-            tolerance: 0.005 / mmPerUnit,
-            exterior: true);
+            tolerance: 0.005 / mmPerUnit);
         return flattened.Count == 1 && Accept(flattened[0]) ? flattened[0] : null;
     }
 

@@ -12,7 +12,7 @@ internal static class ToothContour
         // Tolerances are set in millimetres and divided by the scale, so at 0.1 mm per pixel this
         // is 0.5 pixels.
         var tolerance = 0.05 / mmPerPixel;
-        var readings = PhotoLayoutContours.Read(source, tolerance, exterior: true);
+        var readings = PhotoLayoutContours.Read(source, tolerance);
         // Only a single closed reading can be fitted; none or several readings give no result.
         if (readings.Count != 1)
         {
