@@ -81,12 +81,13 @@ public partial class MainWindow : Window
             var localEnd = transform.Transform(trimmedEnd);
             var path = new LineGeometry(localStart, localEnd);
             var polygons = item.Polygone.ToArray();
-            // The first polygon whose contour holds the whole trimmed segment and which is milled
-            // at least 2 mm deep receives the line; array order decides between overlapping
-            // polygons. The segment is widened to a thin strip so containment is tested as an area.
-            var strip = path.GetWidenedPathGeometry(new Pen(Brushes.Black, 0.01));
-            int index = Array.FindIndex(polygons, polygon => item.WithEffectiveDepth(polygon).DepthMm >= 2
-                && polygon.Contour.Geometry().FillContains(strip, 0.005, ToleranceType.Absolute));
+            // The first polygon whose material holds the trimmed segment with at least 2 mm of
+            // contour depth receives the line; array order decides between overlapping polygons.
+            int index = Array.FindIndex(polygons, polygon => DrawingPath.MaterialContainsModelPoint(
+                polygon.Profilkontur.IsEmpty() ? polygon.Kontur : path, polygon.Profilkontur,
+                polygon.Kontur, new Point((path.StartPoint.X + path.EndPoint.X) / 2,
+                                          (path.StartPoint.Y + path.EndPoint.Y) / 2))
+                && ArrangementMath.LocalSegmentFitsContour(localStart, localEnd, polygon.Kontur, 2));
             if (index < 0)
             {
                 model.Status = "Die gekürzte Linie muss vollständig in einer Objektkontur mit mindestens 2 mm Tiefe liegen.";
@@ -113,8 +114,8 @@ public partial class MainWindow : Window
             model.Status = $"Spanbrechlinie: {(trimmedEnd - trimmedStart).Length:0.##} mm · Layer {item.WithEffectiveDepth(polygons[index]).DepthMm - 1:00}_MM_LINE.";
             return;
         }
-        // A start point is looked up in this order: the session object, a direct hit, then the
-        // topmost object whose profile contour or outline contains the point.
+        // A start point is looked up in this order: the session object, a direct hit on the
+        // profile contour or outline, then the topmost object whose outline contains the point.
         var target = session.Object ?? HitGeometryObject(session.Board, point, null) ??
                      session.Board.Objekte.Reverse().FirstOrDefault(item =>
                          BoardRecessProfile.InBoardMm(item, session.Board.VorschauSkalierung).FillContains(point));

@@ -10,6 +10,15 @@ public sealed record ObjectPolygon(ClosedPolyline Contour, int DepthMm)
 
     public ClosedPolyline Contour { get; init; } = Contour;
 
+    /// <summary>The contour as a geometry in the polygon's own coordinates.</summary>
+    internal System.Windows.Media.Geometry Kontur => Contour.Geometry();
+
+    /// <summary>
+    /// A polygon carries no profile contour of its own; the board profile belongs to the object
+    /// (ObjectViewModel.BoardProfile), so this is always empty.
+    /// </summary>
+    internal System.Windows.Media.Geometry Profilkontur => System.Windows.Media.Geometry.Empty;
+
     /// <summary>0 bedeutet: noch nicht festgelegt.</summary>
     public int DepthMm { get; init; } = DepthMm;
 
