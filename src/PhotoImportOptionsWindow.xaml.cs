@@ -84,11 +84,12 @@ public partial class PhotoImportOptionsWindow : Window
         PaperSizePanel.Visibility = type == PhotoReferenceType.DinA4 || type == PhotoReferenceType.DinA3 || type == PhotoReferenceType.DinA2
             ? Visibility.Visible
             : Visibility.Collapsed;
-        // The single pair of width/height boxes is shared by five reference types, and each type
-        // but the article template keeps its own cached pair. The outgoing type's text must be
-        // saved before the incoming type's text is written, or one type's values would overwrite
-        // another's. On the first call _previousType is null, so nothing is saved and the boxes
-        // keep whatever they already show.
+        // The single pair of width/height boxes is shared by four reference types, and each type
+        // keeps its own cached pair. The outgoing type's text must be saved before the incoming
+        // type's text is written, or one type's values would overwrite another's. On the first
+        // call _previousType is null, so nothing is saved and the boxes keep whatever they already
+        // show.
+        // The article template uses the same boxes without a cached pair of its own.
         if (_previousType != type)
         {
             if (_previousType == PhotoReferenceType.Leuchttisch)
@@ -133,10 +134,12 @@ public partial class PhotoImportOptionsWindow : Window
             }
             _previousType = type;
         }
-        DimensionTitle.Text = type is PhotoReferenceType.Lineal or PhotoReferenceType.VierEcken or PhotoReferenceType.Artikelvorlage
+        DimensionTitle.Text = type is PhotoReferenceType.Lineal or PhotoReferenceType.VierEcken
+                or PhotoReferenceType.Artikelvorlage
             ? "MASSE DES REFERENZRECHTECKS"
             : "INNENMASSE DER LEUCHTFLÄCHE";
-        PaperDimensionsPanel.Visibility = type is PhotoReferenceType.PapierEigeneMasse or PhotoReferenceType.Lineal or PhotoReferenceType.Leuchttisch or PhotoReferenceType.VierEcken or PhotoReferenceType.Artikelvorlage
+        PaperDimensionsPanel.Visibility = type is PhotoReferenceType.PapierEigeneMasse or PhotoReferenceType.Lineal or PhotoReferenceType.Leuchttisch or PhotoReferenceType.VierEcken
+                or PhotoReferenceType.Artikelvorlage
             ? Visibility.Visible
             : Visibility.Collapsed;
         SaveLightStandard.Visibility = type == PhotoReferenceType.Leuchttisch ? Visibility.Visible : Visibility.Collapsed;
@@ -174,9 +177,10 @@ public partial class PhotoImportOptionsWindow : Window
             case PhotoReferenceType.DinA2:
                 Auswahl = new(type, 420, 594);
                 break;
-            // These five types read their size from the shared boxes, so the values belong to
+            // These four types read their size from the shared boxes, so the values belong to
             // whichever type is active.
-            case PhotoReferenceType.PapierEigeneMasse or PhotoReferenceType.Lineal or PhotoReferenceType.Leuchttisch or PhotoReferenceType.VierEcken or PhotoReferenceType.Artikelvorlage:
+            case PhotoReferenceType.Artikelvorlage:
+            case PhotoReferenceType.PapierEigeneMasse or PhotoReferenceType.Lineal or PhotoReferenceType.Leuchttisch or PhotoReferenceType.VierEcken:
                 if (!MassLesen(PaperWidth.Text, out var width) || !MassLesen(PaperHeight.Text, out var height))
                 {
                     ReferenceHint.Text = "Bitte Länge und Tiefe als positive Millimeterwerte bis 10000 mm eingeben.";

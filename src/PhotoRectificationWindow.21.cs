@@ -123,8 +123,9 @@ internal sealed partial class PhotoRectificationWindow : Window
                     area = "Objektbearbeitung";
             }
             // A button is offered only if it is one of the cataloged fields and a command lists
-            // both its name and the area it was found in. It is also registered as a drag source,
-            // so it can be dragged onto the workspace as a floating command.
+            // both its name and the area it was found in.
+            // It is also registered as a drag source, so it can be dragged onto the workspace as a
+            // floating command.
             if (current is ButtonBase button && fields.TryGetValue(button, out var label)
                 && PhotoPersonal.Commands.Any(command => command.Field == button.Name
                                                           && command.Area == area))

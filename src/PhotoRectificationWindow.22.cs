@@ -441,7 +441,8 @@ internal sealed partial class PhotoRectificationWindow : Window
                 }
             // The outline is in photo millimetres; it is moved so its bounds start at the origin,
             // where the view model places the board rectangle.
-            var transform = Matrix.Identity; transform.Translate(-sourceBounds.Left, -sourceBounds.Top);
+            var transform = Matrix.Identity;
+            transform.Translate(-sourceBounds.Left, -sourceBounds.Top);
             var scaled = new ClosedPolyline(outline.Vertices.Select(vertex =>
             {
                 var point = transform.Transform(vertex.Position);

@@ -475,8 +475,9 @@ internal sealed partial class PhotoRectificationWindow : Window
             _photoReference = reference;
             _original = photo;
             _rejectedFigureContours.Clear();
+            _width = reference.BreiteMm ?? 0; _height = reference.HoeheMm ?? 0;
             // Grid paper gives no width and height: its reference is one grid square of the pitch.
-            _width = reference.BreiteMm ?? reference.RasterabstandMm ?? 0; _height = reference.HoeheMm ?? reference.RasterabstandMm ?? 0;
+            if (reference.RasterabstandMm is { } pitch) _width = _height = pitch;
             // An article template is also the article size that "Maße auf Auswahl" and recognition apply.
             if (reference.Typ == PhotoReferenceType.Artikelvorlage) { _templateLoaded = true; _articleSize = reference.BreiteMm is { } length ? new SavedTemplateSize(length, reference.HoeheMm) : null; }
             BuildPhotoEditor();

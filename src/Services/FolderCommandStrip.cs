@@ -6,8 +6,9 @@ using System.Windows.Media;
 namespace ShadowBoardDesigner.Services;
 
 /// <summary>
-/// Keeps at most one folder, with the folders that contain it, expanded and collapses buttons that
-/// are disabled or rejected by the canUse callback; Dispose undoes every change it made.
+/// Keeps at most one folder expanded and collapses buttons that are disabled or rejected by the
+/// canUse callback; Dispose undoes every change it made.
+/// Folders that contain the expanded one stay expanded with it.
 /// </summary>
 internal sealed class FolderCommandStrip
 {
@@ -152,7 +153,9 @@ internal sealed class FolderCommandStrip
     {
         foreach (var folder in _folders)
         {
-            if (!ReferenceEquals(folder, opened) && folder.IsExpanded && !folder.IsAncestorOf(opened))
+            // A folder that contains the opened one stays open with it.
+            if (folder.IsAncestorOf(opened)) continue;
+            if (!ReferenceEquals(folder, opened) && folder.IsExpanded)
             {
                 // SetCurrentValue keeps any binding on IsExpanded alive instead of replacing it
                 // with a local value.
