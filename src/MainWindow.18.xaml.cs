@@ -281,13 +281,13 @@ public partial class MainWindow : Window
         var menu = new ContextMenu();
         Add(
             "Kopieren",
-            () => RunLayoutAction("Copy"),
+            () => CopyAlignment(),
             model.SelectedBoardObjects.Count > 0
         );
-        Add("Einfügen", () => RunLayoutAction("Paste"), model.HasLayoutClipboard);
+        Add("Einfügen", () => PasteAlignment(), model.HasLayoutClipboard);
         Add(
             "Löschen",
-            () => RunLayoutAction("Delete"),
+            () => DeleteAlignmentOrRectangle(),
             model.SelectedBoardObjects.Count > 0
         );
         Add(
@@ -321,11 +321,7 @@ public partial class MainWindow : Window
         Add("Boardmessung ausblenden", HideMeasurements, true);
         if (model.SelectedBoardObjects.Count == 1 && !item.IsFingerRecess)
         {
-            Add("Als Boardaußenkontur definieren", () =>
-            {
-                try { model.DefineBoardContour(item); }
-                catch (ArgumentException ex) { model.Status = ex.Message; }
-            }, true);
+            Add("Als Boardaußenkontur definieren", DefineBoardOutline, true);
         }
         // With several objects selected, only the shared and arrangement commands are shown. The
         // single-object commands below are skipped.
@@ -375,7 +371,7 @@ public partial class MainWindow : Window
             }, true);
         if (item.CanDetachCutPart)
         {
-            Add("Schnittteil lösen", () => model.DetachBoardCutPart(board, item), true);
+            Add("Schnittteil lösen", () => DetachCutPart(item), true);
         }
         Add("+45° drehen", () => Rotate(item, item.Rotation + 45), true);
         Add("−45° drehen", () => Rotate(item, item.Rotation - 45), true);
@@ -423,6 +419,18 @@ public partial class MainWindow : Window
         {
             menu.IsOpen = true;
             e.Handled = true;
+        }
+        // The clipboard commands act on the selection as the board's own menu does.
+        void CopyAlignment() => RunLayoutAction("Copy");
+        void PasteAlignment() => RunLayoutAction("Paste");
+        void DeleteAlignmentOrRectangle() => RunLayoutAction("Delete");
+        void DetachCutPart(ObjectViewModel part) => model.DetachBoardCutPart(board, part);
+        // A shape under 100 x 100 mm is refused with an ArgumentException; its message goes to
+        // the status line.
+        void DefineBoardOutline()
+        {
+            try { model.DefineBoardContour(item); }
+            catch (ArgumentException ex) { model.Status = ex.Message; }
         }
         // Every command stays clickable. A command whose condition is false reports the
         // requirement in the status line instead of running.
