@@ -128,12 +128,12 @@ internal sealed class CustomerOrdersWindow : Window
                 await CustomerOrderInbox.Download(_connection, entry, _target.Text, progress, _closing.Token);
                 saved++;
             }
-            catch (Exception error) when (error is IOException or HttpRequestException or JsonException or CryptographicException)
+            catch (Exception error) when (error is IOException or UnauthorizedAccessException or HttpRequestException or JsonException or CryptographicException)
             {
                 failed++;
                 // Only file system messages are shown; network, JSON and decryption failures get
                 // one generic text.
-                lastError = error is IOException ? error.Message
+                lastError = error is IOException or UnauthorizedAccessException ? error.Message
                     : "Download oder Entschlüsselung nicht erfolgreich.";
             }
         }
