@@ -74,7 +74,7 @@ public partial class MainWindow
         // matched items move their Left and Bounds by the same offset.
         return changes.Select(change => (change.Item, shifts.TryGetValue(change.Item, out var shift)
             ? change.Left + shift : change.Left, change.Rotation,
-            new Rect(change.Left + shift, change.Bounds.Size))).ToArray();
+            new Rect(change.Bounds.TopLeft + shift, change.Bounds.Size))).ToArray();
     }
 
     /// <summary>
