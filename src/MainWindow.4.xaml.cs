@@ -79,7 +79,15 @@ public partial class MainWindow
         if (picker.ShowDialog(this) != true) return;
         // A manually chosen result file gets a fresh space assignment instead of keeping the one
         // from the working copy.
-        session.UseDrawing(picker.FileName, keepSpaceAssignment: false);
+        try
+        {
+            session.UseDrawing(picker.FileName, keepSpaceAssignment: false);
+        }
+        catch (IOException exc)
+        {
+            MessageBox.Show(this, exc.Message, "CAD-Arbeitskopie", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
         StartCadWatching();
         ShowCadWorkingFile(session);
         CadModeSwitch.IsChecked = false;
