@@ -188,7 +188,8 @@ internal sealed partial class PhotoRectificationWindow : Window
             Rect visible = Rect.Intersect(bounds, area);
             // The clip is in the image element's own coordinates, so the intersection is shifted
             // to its origin.
-            visible.Offset(-bounds.X, -bounds.Y);
+            if (!visible.IsEmpty)
+                visible.Offset(-bounds.X, -bounds.Y);
             _localMaskPreview.Clip = new RectangleGeometry(visible);
             Position(_localMaskPreview, bounds);
             _localRecognitionOverlay.Children.Add(_localMaskPreview);
