@@ -306,7 +306,10 @@ internal sealed partial class PhotoRectificationWindow : Window
             }
             Func<string?>? directoryProvider = PhotoSaveDirectoryProvider ?? ProjectDirectoryProvider;
             if (directoryProvider == null)
+            {
+                _photoSaveDirty = true;
                 return;
+            }
             string directory = directoryProvider()!;
             string prefix = _transferPhotoSelection != null ? "Zusatzfoto_" + PhotoSessionId.ToString("N") : "Bearbeitung";
             string path = Path.Combine(directory, prefix + ".boarditfoto");
