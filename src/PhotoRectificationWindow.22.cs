@@ -97,8 +97,9 @@ internal sealed partial class PhotoRectificationWindow : Window
                 : RepairPath().GetWidenedPathGeometry(stroke, tolerance, ToleranceType.Absolute);
             // The cheap bounds test runs first, so the exact geometric intersection is only
             // computed for outlines that may overlap.
-            bool Touches(int index) => _recognizedObjects[index].Outline.Bounds.IntersectsWith(strokeGeometry.Bounds) && Geometry.Combine(
-                BoardRecessProfile.Transform(ObjectOutline(index), ObjectTransform(index).Value),
+            bool Touches(int index) => BoardRecessProfile.Transform(ObjectOutline(index), ObjectTransform(index).Value) is var placed
+                && placed.Bounds.IntersectsWith(strokeGeometry.Bounds) && Geometry.Combine(
+                placed,
                 strokeGeometry, GeometryCombineMode.Intersect, null, tolerance, ToleranceType.Relative).GetArea() > 0;
             // An object requested for the repair wins if the stroke really touches it. Otherwise
             // stamps come first among the touched objects, and -1 means none was touched.
@@ -298,14 +299,14 @@ internal sealed partial class PhotoRectificationWindow : Window
         if (_busy || _replacingPlacedPhotoObject || (uint)index >= (uint)_objectIds.Length || index >= _recognizedObjects.Count
             || _photoPropertiesDialog is { IsVisible: true } || ReplaceLayoutObject is null
             || PlacedPhotoObjectIds?.Invoke().Contains(_objectIds[index]) != true) return false;
-        // Both flags are set before any work, so re-entrant calls and the window's other actions
-        // are blocked until finally.
+        // The replacement flag is set before any work and the busy flag once the source is read,
+        // so re-entrant calls and the window's other actions are blocked until finally.
         _replacingPlacedPhotoObject = true;
-        _busy = true;
         try
         {
-            UpdateButtons();
             var source = ReadPhotoObjectSource(_objectIds[index], false, $"Objekt {index + 1}");
+            _busy = true;
+            UpdateButtons();
             if (source is null)
             {
                 _status.Text = "Das überarbeitete Objekt enthält keine gültige Außenkontur. Der bisherige Boardstand bleibt erhalten.";
