@@ -432,6 +432,7 @@ internal sealed partial class PhotoRectificationWindow : Window
         // Second check on the built geometry catches differences below the size tolerance that
         // still produce the same outline.
         if (replacement.Outline.ToString() == last.Outline.ToString()
+            && replacement.Outline.Bounds == last.Outline.Bounds
             && replacement.Label.CircleRadius == last.Label.CircleRadius)
             return true;
         // The edit is remembered before replacing the object so undo restores the previous shape
