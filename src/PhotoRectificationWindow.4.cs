@@ -555,7 +555,7 @@ internal sealed partial class PhotoRectificationWindow : Window
         if (_busy || _appliedReference is not { } applied) return;
         // Before switching to the reference view, the corners and size of the applied reference
         // are restored so that they can be edited.
-        if (!_showCorrected)
+        if (_showCorrected)
         {
             _corners.Clear(); _corners.AddRange(applied.Corners);
             (_width, _height) = (applied.Width, applied.Height);
