@@ -339,7 +339,8 @@ internal sealed partial class PhotoRectificationWindow : Window
         // Bulge tan(π/8) marks each corner as a quarter-circle arc.
         var tangent = Math.Tan(Math.PI / 8);
 
-        ContourVertex Vertex(double x, double y, double bulge) => new(rotation.Transform(new Point(x, y)), bulge);
+        ContourVertex Vertex(double x, double y, double bulge) =>
+            new(rotation.Transform(new Point(item.ScaleCenter.X + x, item.ScaleCenter.Y + y)), bulge);
 
         var vertices = new[]
         {
