@@ -181,7 +181,7 @@ internal static class ArrangementNeighborSpacing
                 double fixedCenter = (boxes.Min(box => horizontal ? box.Left : box.Top) + boxes.Max(box => horizontal ? box.Right : box.Bottom)) / 2;
                 // Keeps the row centred on its current middle, but clamps it so it starts at or
                 // after the margin and ends at or before the far margin.
-                double target = Math.Clamp(fixedCenter - rowSpan / 2, boundaryMargin, (horizontal ? board.VorschauBreite : board.VorschauHoehe) - boundaryMargin - rowSpan);
+                double target = Math.Clamp(fixedCenter - rowSpan / 2, boundaryMargin, Math.Max(boundaryMargin, (horizontal ? board.VorschauBreite : board.VorschauHoehe) - boundaryMargin - rowSpan));
                 var changes = new Dictionary<ObjectViewModel, Rect>();
                 double movement = 0;
                 for (int index = 0; index < row.Length; index++)
