@@ -913,10 +913,10 @@ internal static class BinaryPolygonRecognition
                 }
                 if (!HasEdge(normal, minY, axis, width) || !HasEdge(normal, maxY, axis, width) ||
                     !HasEdge(axis, minX, normal, height) || !HasEdge(axis, maxX, normal, height)) continue;
-                // For a rectangle with four corners of radius r, the missing area is (1 − π/4)·r²,
-                // so r = √((box area − shape area)/(1 − π/4)). Example: a 100 × 60 box whose
-                // outline covers 5785.4 px² gives r ≈ 10.
-                double fittedRadius = Math.Sqrt(Math.Max(0, area - doubleArea / 2d) / (1 - Math.PI / 4));
+                // For a rectangle with four corners of radius r, the missing area is 4·(1 − π/4)·r²,
+                // so r = √((box area − shape area)/(4 − π)). Example: a 100 × 60 box whose
+                // outline covers 5914.2 px² gives r ≈ 10.
+                double fittedRadius = Math.Sqrt(Math.Max(0, area - doubleArea / 2d) / (4 - Math.PI));
                 fittedRadius = Math.Min(fittedRadius, Math.Min(width, height) / 2);
                 if (fittedRadius < 1) continue;
                 double centerX = (minX + maxX) / 2, centerY = (minY + maxY) / 2;
