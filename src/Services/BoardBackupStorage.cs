@@ -74,9 +74,10 @@ static class BoardBackupStorage
 
     internal static void DeleteBoardBackups(string directory)
     {
-        // File.Delete does not throw for a missing file, so this also runs when the board folder
-        // is gone.
-        File.Delete(Path.Combine(directory, ProjectFileName));
+        // Board files are removed only while the board folder exists, so the cleanup below also
+        // runs when the board folder is gone.
+        if (Directory.Exists(directory))
+            File.Delete(Path.Combine(directory, ProjectFileName));
         if (Directory.Exists(directory))
             foreach (var photo in Directory.EnumerateFiles(directory).Where(IsPhotoBackup))
                 File.Delete(photo);
