@@ -285,8 +285,8 @@ internal sealed class BoardClearanceCheck
                 return false;
             try
             {
-                var insertedArea = LocationOf(hole);
-                var receivingArea = LocationOf(inserted);
+                var insertedArea = LocationOf(inserted);
+                var receivingArea = LocationOf(hole);
                 var receivingBounds = receivingArea.Bounds;
                 // The cheap bounds test runs first. The fill test then allows 0.015 in board
                 // millimetres.
