@@ -92,7 +92,7 @@ internal static class BoardDimensionDrawing
         // The leader runs from the label's inner edge back toward the dimension line and exists
         // only for an outside label.
         var leaderEnd = side != 0
-            ? textCenter + direction * (side * (labelWidth / 2 + margin))
+            ? textCenter - direction * (side * (labelWidth / 2 + margin))
             : null as Point?;
 
         var angle = Math.Atan2(direction.Y, direction.X) * 180 / Math.PI;
