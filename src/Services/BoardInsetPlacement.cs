@@ -191,9 +191,13 @@ internal static class BoardInsetPlacement
         // Pairs whose unshifted shapes already overlap are not reported as a collision here.
         if (first.Bounds.IntersectsWith(second.Bounds) &&
             first.Shape.FillContainsWithDetail(second.Shape, .001, ToleranceType.Absolute) != IntersectionDetail.Empty) return false;
-        // With a positive gap, the inflated bounding boxes meeting is already a conflict, and no
-        // exact shape test is made.
-        if (gap > 0) return true;
+        // With a positive gap, the inflated bounding boxes overlapping by at least 0.001 is already
+        // a conflict, and no exact shape test is made.
+        if (gap > 0)
+        {
+            Rect z = Rect.Intersect(inflated, b);
+            return z.Width >= .001 && z.Height >= .001;
+        }
         Rect y = Rect.Intersect(a, b);
         // Box overlaps thinner than 0.001 count as touching, not overlapping.
         if (y.Width < .001 || y.Height < .001) return false;
