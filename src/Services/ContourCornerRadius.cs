@@ -170,7 +170,7 @@ internal static class ContourCornerRadius
                 // corner are then recomputed from the curve tangents there.
                 if (!CurveTangency(
                         firstEdge, secondEdge, display, radius, allowConvex ? Math.Sign(turn) : -currentWinding, tolerance,
-                        ref atA, ref atB, out start, out end, out incoming, out outgoing, multipleStarts: cutJunction))
+                        ref atA, ref atB, out start, out end, out incoming, out outgoing, multipleStarts: cutJunction, oppositeSide: allowConvex))
                     continue;
                 turn = Math.Atan2(Vector.CrossProduct(incoming, outgoing), incoming * outgoing);
                 if (Math.Abs(turn) < 0.001 || Math.Abs(turn) >= Math.PI - 1e-3 ||
@@ -303,7 +303,8 @@ internal static class ContourCornerRadius
         out Point end,
         out Vector u,
         out Vector v,
-        bool multipleStarts = false)
+        bool multipleStarts = false,
+        bool oppositeSide = true)
     {
         // The single-start path refines from the caller's parameters only.
         if (!multipleStarts) return SolveCurveTangency(
@@ -321,9 +322,9 @@ internal static class ContourCornerRadius
         // lengthA + atB * lengthB.
         var lengthA = (display.Transform(a.End) - display.Transform(a.Start)).Length;
         var lengthB = (display.Transform(b.End) - display.Transform(b.Start)).Length;
-        // Both sides are tried. SolveCurveTangency only accepts a solution whose tangent turn sign
-        // matches the side it was given.
-        foreach (var candidateSide in new[] { side, -side })
+        // Both sides are tried, or only the given one without oppositeSide. SolveCurveTangency
+        // only accepts a solution whose tangent turn sign matches the side it was given.
+        foreach (var candidateSide in oppositeSide ? new[] { side, -side } : new[] { side })
         foreach (var seed in seeds)
         {
             double candidateA = seed.A, candidateB = seed.B;
