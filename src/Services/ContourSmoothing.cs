@@ -24,9 +24,9 @@ static class ContourSmoothing
         var area = BrushArea(stroke, diameterMm / (2 * mmPerPixel), tolerance);
         // A stroke that misses the outline's bounds cannot change it.
         if (!area.Bounds.IntersectsWith(outline.Bounds)) return null;
-        // Excluding the image rectangle leaves only paint outside the image bounds.
+        // Intersecting with the image rectangle keeps only paint inside the image bounds.
         var painted = Geometry.Combine(area, new RectangleGeometry(image),
-            GeometryCombineMode.Exclude, null, tolerance, ToleranceType.Absolute);
+            GeometryCombineMode.Intersect, null, tolerance, ToleranceType.Absolute);
         var leveled = ContourKnotLeveling.Apply(outline, painted,
             diameterMm / (2 * mmPerPixel), tolerance, image);
         // A result from knot leveling is returned as is and the chord search does not run.
