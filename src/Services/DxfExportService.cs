@@ -284,7 +284,7 @@ public static class DxfExportService
                     // When an island winds opposite to the outer cut, it is reversed so that both
                     // share one winding direction.
                     if (island && cut is not null
-                        && ClosedPolyline.Winding(drawn) == -ClosedPolyline.Winding(cut.Vertices))
+                        && ClosedPolyline.Winding(contour.Vertices) == -ClosedPolyline.Winding(cut.Vertices))
                         drawn = ClosedPolyline.ReverseWinding(drawn);
                     shapes.Add((layer_name, drawn));
                 }
