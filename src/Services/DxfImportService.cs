@@ -497,7 +497,7 @@ internal static class DxfImportService
             using var reader = new BinaryReader(stream, Encoding.UTF8, leaveOpen: true);
             // Binary group codes are 16-bit, and the loop only ends when the reader runs out of
             // data; an end of stream mid-group throws EndOfStreamException.
-            while (true) { var code = reader.ReadUInt16(); yield return (code, code == 0 ? ReadBinaryString(reader) : ReadBinaryChunk(reader)); }
+            while (true) { var code = reader.ReadUInt16(); yield return (code, ReadBinaryValue(reader, code)); }
         }
         stream.Position = 0;
         using var textReader = new StreamReader(stream, ManualEncoding.Decoding(stream), leaveOpen: true);
@@ -524,7 +524,21 @@ internal static class DxfImportService
     }
 
     /// <summary>
-    /// Binary values other than strings are returned as hex text with a one-byte length prefix; a
+    /// Reads one binary value in the form its group code defines and returns it as text.
+    /// </summary>
+    private static string ReadBinaryValue(BinaryReader reader, int code) => code switch
+    {
+        (>= 310 and <= 319) or 1004 => ReadBinaryChunk(reader),
+        (>= 10 and <= 59) or (>= 110 and <= 149) or (>= 210 and <= 239) or (>= 460 and <= 469) or (>= 1010 and <= 1059) => reader.ReadDouble().ToString("R", CultureInfo.InvariantCulture),
+        (>= 60 and <= 79) or (>= 170 and <= 179) or (>= 270 and <= 289) or (>= 370 and <= 389) or (>= 400 and <= 409) or (>= 1060 and <= 1070) => reader.ReadInt16().ToString(CultureInfo.InvariantCulture),
+        (>= 90 and <= 99) or (>= 420 and <= 429) or (>= 440 and <= 459) or 1071 => reader.ReadInt32().ToString(CultureInfo.InvariantCulture),
+        >= 160 and <= 169 => reader.ReadInt64().ToString(CultureInfo.InvariantCulture),
+        >= 290 and <= 299 => reader.ReadByte().ToString(CultureInfo.InvariantCulture),
+        _ => ReadBinaryString(reader)
+    };
+
+    /// <summary>
+    /// Binary chunk values are returned as hex text with a one-byte length prefix; a
     /// truncated chunk fails.
     /// </summary>
     private static string ReadBinaryChunk(BinaryReader reader)
