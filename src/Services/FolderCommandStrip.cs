@@ -22,9 +22,12 @@ internal sealed class FolderCommandStrip
     {
         _folders = folders;
         _canUse = canUse;
+        object? oldContent = host.Content;
+        Visibility oldBar = bar.Visibility, oldTitle = title.Visibility;
         host.Content = null;
         bar.Visibility = Visibility.Collapsed;
         title.Visibility = Visibility.Collapsed;
+        _restoreStyles.Add(() => { host.Content = oldContent; bar.Visibility = oldBar; title.Visibility = oldTitle; });
         // Restore actions are recorded per control so Dispose can put local values, bindings and
         // the folder-command flag back exactly.
         foreach (var control in FolderContents().OfType<Control>())
