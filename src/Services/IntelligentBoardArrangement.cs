@@ -1136,8 +1136,9 @@ internal static class IntelligentBoardArrangement
     private static Geometry Translate(Geometry shape, Vector delta) =>
         BoardRecessProfile.Transform(shape, new Matrix(1, 0, 0, 1, delta.X, delta.Y));
 
-    // Rows above the lowest band are levelled on the median bottom edge of their bodies and
-    // packed along the row. Returns the number of rows that could not be aligned.
+    // Rows above the lowest band are levelled on the median bottom edge of their bodies (the
+    // right edge for lying tools) and packed along the row. Returns the number of rows that
+    // could not be aligned.
     private static int AlignUpperRows(Block[] blocks, Rect board, Geometry material, Geometry[] obstacles,
         int[][] rows, Position[] positions, Located[] located, Func<Position, Located> locate, double unit)
     {
@@ -1148,8 +1149,10 @@ internal static class IntelligentBoardArrangement
         foreach (int[] row in rows.Where(row => row.Max(index => blocks[index].Original.Bottom) < lowest - 30.0 * unit))
         {
             if (clock.ElapsedMilliseconds >= 600) { unaligned++; continue; }
-            int[] ordered = row.OrderBy(index => blocks[index].Original.Left).ToArray();
-            double baseline = ordered.Select(index => Bounds(located[index].Bodies).Bottom).Order()
+            bool vertical = blocks[row[0]].Original.Height >= blocks[row[0]].Original.Width;
+            int[] ordered = row.OrderBy(index => vertical ? blocks[index].Original.Left : blocks[index].Original.Top).ToArray();
+            double baseline = ordered.Select(index => vertical ? Bounds(located[index].Bodies).Bottom
+                    : Bounds(located[index].Bodies).Right).Order()
                 .ElementAt((ordered.Length - 1) / 2);
             var silhouettes = new Geometry[ordered.Length];
             var shifts = new Vector[ordered.Length];
@@ -1157,20 +1160,24 @@ internal static class IntelligentBoardArrangement
             {
                 int index = ordered[slot];
                 Rect frame = Bounds(located[index].Frames);
-                // Each member is moved to x = 0 and onto the row's median baseline before spacing.
-                shifts[slot] = new Vector(-frame.Left, baseline - Bounds(located[index].Bodies).Bottom);
+                // Each member is moved to the start of the row axis and onto the row's median
+                // baseline before spacing.
+                shifts[slot] = vertical ? new Vector(-frame.Left, baseline - Bounds(located[index].Bodies).Bottom)
+                    : new Vector(baseline - Bounds(located[index].Bodies).Right, -frame.Top);
                 var group = new GeometryGroup { FillRule = FillRule.Nonzero };
                 foreach (Geometry shape in located[index].Frames) group.Children.Add(Translate(shape, shifts[slot]));
                 silhouettes[slot] = group;
             }
             if (!ContourRowSpacing.TryOffsets(silhouettes, Enumerable.Range(0, ordered.Length).ToArray(),
-                unit, clock, out double[] offsets, true, 600)) { unaligned++; continue; }
-            double[] starts = ordered.Select((index, slot) => Bounds(located[index].Frames).Left - offsets[slot])
+                unit, clock, out double[] offsets, vertical, 600)) { unaligned++; continue; }
+            double[] starts = ordered.Select((index, slot) => (vertical ? Bounds(located[index].Frames).Left
+                    : Bounds(located[index].Frames).Top) - offsets[slot])
                 .Order().ToArray();
             // The median start keeps the packed row near its previous horizontal place.
             double start = starts[(starts.Length - 1) / 2];
             Position[] plan = ordered.Select((index, slot) => positions[index] with
-                { Origin = positions[index].Origin + shifts[slot] + new Vector(start + offsets[slot], 0) }).ToArray();
+                { Origin = positions[index].Origin + shifts[slot] + (vertical
+                    ? new Vector(start + offsets[slot], 0) : new Vector(0, start + offsets[slot])) }).ToArray();
             Located[] shapes = plan.Select(locate).ToArray();
             HashSet<int> members = ordered.ToHashSet();
             bool feasible = shapes.All(item => item.Clearance.All(shape => board.Contains(shape.Bounds)
