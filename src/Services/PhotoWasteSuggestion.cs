@@ -19,10 +19,10 @@ internal static class PhotoWasteSuggestion
         // curve accuracy stays constant in millimetres.
         var flattened = outline.GetFlattenedPathGeometry(0.15 / mmPerPixel, ToleranceType.Absolute);
         var matrix = flattened.Transform?.Value ?? Matrix.Identity;
-        var points = new List<Point>(); double inkPixels = 0;
+        var points = new List<Point>(); var starts = new List<int>(); double inkPixels = 0;
         foreach (var figure in flattened.Figures)
         {
-            var start = matrix.Transform(figure.StartPoint); var previous = start; points.Add(start);
+            var start = matrix.Transform(figure.StartPoint); var previous = start; starts.Add(points.Count); points.Add(start);
             foreach (var segment in figure.Segments)
             {
                 IEnumerable<Point> candidates = segment is PolyLineSegment polyline ? polyline.Points :
@@ -98,7 +98,7 @@ internal static class PhotoWasteSuggestion
         // Circularity is 1 for a circle and falls toward 0 for thin or jagged shapes.
         double circularity = 4 * Math.PI * shapeArea / (inkPixels * inkPixels);
         // A perimeter close to the hull's with a regular width profile reads as a real tool.
-        if (inkRatio <= 1.35 && HasRegularToolProfile(points, outlineAxis, mmPerPixel, needle || relativeFragment)) return false;
+        if (inkRatio <= 1.35 && HasRegularToolProfile(points, starts, outlineAxis, mmPerPixel, needle || relativeFragment)) return false;
         // Compact, nearly convex, smooth shapes are kept as tools unless they are needles or
         // relative fragments.
         if (!needle && !relativeFragment && fill >= 0.85 && circularity >= 0.5 && inkRatio <= 1.2) return false;
@@ -115,7 +115,7 @@ internal static class PhotoWasteSuggestion
     /// Samples 23 cross-sections along the axis and measures width and centre from the edge
     /// crossings of each.
     /// </summary>
-    private static bool HasRegularToolProfile(IReadOnlyList<Point> points, Vector axis, double mmPerPixel,
+    private static bool HasRegularToolProfile(IReadOnlyList<Point> points, IReadOnlyList<int> starts, Vector axis, double mmPerPixel,
         bool requireShaft)
     {
         var normal = new Vector(-axis.Y, axis.X);
@@ -125,13 +125,21 @@ internal static class PhotoWasteSuggestion
         const int sampleCount = 23;
         List<double> widths = [], centers = [];
         int twoEdgeSections = 0;
+        // Each point links to the next point of its own figure; the last one closes back to the
+        // figure's start.
+        var next = new int[local.Length];
+        for (int f = 0; f < starts.Count; f++)
+        {
+            int first = starts[f], end = f + 1 < starts.Count ? starts[f + 1] : local.Length;
+            for (int j = first; j < end; j++) next[j] = j + 1 < end ? j + 1 : first;
+        }
         for (int i = 1; i <= sampleCount; i++)
         {
             double u = minU + length * i / (sampleCount + 1);
             List<double> crossings = [];
             for (int j = 0; j < local.Length; j++)
             {
-                var a = local[j]; var b = local[(j + 1) % local.Length];
+                var a = local[j]; var b = local[next[j]];
                 // Only edges that straddle the section line count; this also rules out dividing by
                 // zero.
                 if (a.X <= u == b.X <= u) continue;
