@@ -268,6 +268,14 @@ internal static class TightObjectArrangement
                     return false;
                 if (board.Labels.Any(label => Overlaps(bounds, new Rect(label.Left, label.Top, label.Width, label.Height))))
                     return false;
+                // Tools left in place because they are linked to a finger recess belong to no
+                // unit, so an overlap with one cannot be repaired by a later pass.
+                if (board.Objekte.Any(other => !other.IsFingerRecess && !other.IsThroughCut && !Linked(item, other)
+                        && !units.Any(unit => unit.Contains(other))
+                        && (collision.Overlaps(item, other)
+                            || (!item.IgnoreObjectConflicts && !other.IgnoreObjectConflicts
+                                && (frameCollision?.Overlaps(item, other) ?? false)))))
+                    return false;
 
                 for (var i = 0; i < units.Count; i++)
                 {
