@@ -750,6 +750,7 @@ internal sealed class UserPreferencePersistence
         {
             if (!_sliderProfiles.TryGetValue(window, out string? profile) || !profile.StartsWith(prefix, StringComparison.Ordinal)) continue;
             RestoreDefaultToolLayout(window);
+            if (allSettings) RestoreDefaultSliders(window);
             RestoreToolLayout(window, profile);
             if (window is MainWindow board) await board.ReloadFloatingLayout();
             if (window is PhotoRectificationWindow photo) await photo.ReloadFloatingLayout();
@@ -819,7 +820,8 @@ internal sealed class UserPreferencePersistence
         string profile = person + "/" + _windows[window] + "/";
         _sliderProfiles[window] = profile;
         // TryAdd keeps the first snapshot of slider values. A later profile switch therefore does
-        // not replace the window's original values.
+        // not replace the window's original values, and applies them before the new profile.
+        RestoreDefaultSliders(window);
         _defaultSliders.TryAdd(window, Sliders(window).Select(entry => (entry.Slider, entry.Slider.Value)).ToArray());
         bool wasRestoring = _restoring;
         _restoring = true;
@@ -847,6 +849,25 @@ internal sealed class UserPreferencePersistence
                     slider.SetCurrentValue(RangeBase.ValueProperty,
                         Math.Clamp(value, slider.Minimum, slider.Maximum));
                 }
+            }
+        }
+        finally
+        {
+            _restoring = wasRestoring;
+        }
+    }
+
+    private void RestoreDefaultSliders(Window window)
+    {
+        if (!_defaultSliders.TryGetValue(window, out var sliders)) return;
+        bool wasRestoring = _restoring;
+        _restoring = true;
+        try
+        {
+            foreach ((Slider slider, double value) in sliders)
+            {
+                if (KeepDocumentSliderValue(slider)) continue;
+                slider.SetCurrentValue(RangeBase.ValueProperty, Math.Clamp(value, slider.Minimum, slider.Maximum));
             }
         }
         finally
