@@ -15,7 +15,7 @@ if(title==null){title=new ContentControl{Content=folder.Header,ContentTemplate=f
 title.Background=Tint(color,.58); title.Foreground=System.Windows.Media.Brushes.Black; title.Padding=new Thickness(6,5,6,5); title.HorizontalContentAlignment=HorizontalAlignment.Stretch;
 // The open or closed look is rebuilt on every change from the saved closed brushes, so collapsing
 // a folder restores its original tint.
-void UpdateState(){bool open=folder.IsExpanded;title.Background=open?ActiveToolColors.Fill:System.Windows.Media.Brushes.Orange;title.BorderBrush=open?ActiveToolColors.Border:System.Windows.Media.Brushes.Transparent;title.BorderThickness=new Thickness(open?2:0);title.FontWeight=open?FontWeights.Bold:FontWeights.SemiBold;title.ToolTip=open?"Ordner geöffnet":"Ordner geschlossen";folder.SetCurrentValue(Control.BackgroundProperty,open?ActiveToolColors.Fill:closedBackground);folder.SetCurrentValue(Control.BorderBrushProperty,open?ActiveToolColors.Border:closedBorder);folder.SetCurrentValue(Control.BorderThicknessProperty,new Thickness(open?2:1));}
+void UpdateState(){bool open=folder.IsExpanded;title.Background=open?ActiveToolColors.Fill:Tint(color,.58);title.BorderBrush=open?ActiveToolColors.Border:System.Windows.Media.Brushes.Transparent;title.BorderThickness=new Thickness(open?2:0);title.FontWeight=open?FontWeights.Bold:FontWeights.SemiBold;title.ToolTip=open?"Ordner geöffnet":"Ordner geschlossen";folder.SetCurrentValue(Control.BackgroundProperty,open?ActiveToolColors.Fill:closedBackground);folder.SetCurrentValue(Control.BorderBrushProperty,open?ActiveToolColors.Border:closedBorder);folder.SetCurrentValue(Control.BorderThicknessProperty,new Thickness(open?2:1));}
 // Expanded and Collapsed bubble up from nested expanders. The source check keeps a child folder
 // from switching its parent's look.
 folder.Expanded+=(_,args)=>{if(args.OriginalSource==folder)UpdateState();};folder.Collapsed+=(_,args)=>{if(args.OriginalSource==folder)UpdateState();};UpdateState();
@@ -37,8 +37,9 @@ var pair=name switch{"objekterkennung" or "vorlage scannen" or "objekt scannen"=
 // folder accent (alpha not zero) and its name is in the listed set. Every other button gets a
 // generated colour.
 Color bg; Color border; if(area is Color areaFill){bg=areaFill;border=Color.FromRgb((byte)(bg.R*.65),(byte)(bg.G*.65),(byte)(bg.B*.65));}else if(pair is (var fill,var fixedBorder)&&accent.A!=0&&name is "vorlage scannen" or "objekterkennung" or "dxf importieren" or "objekt scannen" or "bild einpassen"or "messen beenden"or "objekte binden"or "boardkontur laden"or "bereichskorrektur"or "bereichserkennung"or "pixelreste prüfen"or "bildvorlage laden"or "objektscan rückgängig"or "fotobereich erkennung"or "bearbeitung speichern"or "teilbereich scannen"or "fotobereich scannen"or "quickreleasebinding"or "board laden"or "dein layout" or "mein layout"or "bereich übernehmen"or "quickcreatebinding"or "boardvorlage laden" or "bereich dem objekt hinzufügen"or "undo"or "redo"or "copy"or "rückgängig"or "dxf import"or "wiederherstellen"or "bereich erkennen"or "arbeit speichern"or "kopieren"or "einfügen"or "paste"or "objekte aus weiterem foto"or "bereich erkennen und übernehmen"or "objekterkennung rückgängig"or "einpassen" or "grundstellung"or "bindung lösen" or "messen"or"measure"){bg=fill;border=fixedBorder;}else
-do{
-// This loop repeats until fill and border differ and neither has been handed out before. Each pass
+{int attempts=0;do{
+// This loop repeats until fill and border differ and neither has been handed out before, or until
+// it has tried as many candidates as there are used colours. Each pass
 // moves a counter forward, so every retry yields a new candidate.
 if(accent.A!=0)
 {
@@ -67,7 +68,7 @@ else
     // 25°. The border tint then lies between 0.37 and 0.50.
     double white=.72+((tone*0.41421356237)%1)*.13;bg=Hue((25+standalone*137.507764)%360);border=TintColor(bg,Math.Max(0,white-.35));
 }
-}while(bg==border || UsedButtonColors.Contains(bg) || UsedButtonColors.Contains(border));
+}while(bg==border || (++attempts<=UsedButtonColors.Count && (UsedButtonColors.Contains(bg) || UsedButtonColors.Contains(border))));}
 // Fixed-table and shape colours are recorded here too, so later generated colours will not repeat
 // them.
 UsedButtonColors.Add(bg);
