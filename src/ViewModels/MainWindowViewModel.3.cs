@@ -166,12 +166,21 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // centre of the usable area.
         var packing = await Task.Run(() => BoardContourPacking.Center(
             BoardContourPacking.Pack(usable, shapes, obstacles, material, scale), usable, shapes, obstacles, material, scale));
+        void RestoreSourcePose()
+        {
+            foreach (var state in source)
+            {
+                state.Item.Rotation = state.Rotation;
+                state.Item.X = state.PositionMm.X * scale;
+                state.Item.Y = state.PositionMm.Y * scale;
+            }
+        }
         // The fill runs off the UI thread; if the user switched boards meanwhile, the result is
         // dropped rather than applied to a board no longer shown.
-        if (!ReferenceEquals(SelectedBoard, board)) return [];
+        if (!ReferenceEquals(SelectedBoard, board)) { RestoreSourcePose(); return []; }
         // A result of one or zero placements adds no copies, so nothing is committed and the
         // layout stays as captured.
-        if (packing.Count <= 1) return [];
+        if (packing.Count <= 1) { RestoreSourcePose(); return []; }
         var created = new List<ObjectViewModel>();
         var boardCenter = usable.TopLeft + new Vector(usable.Width / 2, usable.Height / 2);
         // Placements are ordered by squared distance from the usable area's centre, so the
