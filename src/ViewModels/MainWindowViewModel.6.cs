@@ -119,7 +119,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var depth = offset is { } derivedOffset
             ? CutSegmentDepths.FromWidth(width, derivedOffset, board.MaximumDepth)
             : polygon.DepthMm;
-        if (WithBoardOuterDepth(item, depth, offset, width) is { } updated)
+        if (WithBoardOuterDepth(item, depth, polygon.CutDepthOffsetMm, width) is { } updated)
         {
             var state = CaptureLayout();
             var selected = SelectedBoardObjects.Select(selected => ReferenceEquals(selected, item) ? updated : selected).ToArray();
