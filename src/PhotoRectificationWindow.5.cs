@@ -576,7 +576,7 @@ internal sealed partial class PhotoRectificationWindow : Window
             }
             else if (RoundedRectangle(i) is { } outline)
             {
-                polygons.Add(builder.ApplyBadge(new ObjectPolygon(outline, depth), "main", ref scope, ref loop));
+                polygons.Add(builder.ApplyBadge(new ObjectPolygon(new ClosedPolyline(outline.Vertices.Select(builder.TransformVertex)), depth), "main", ref scope, ref loop));
             }
             else
             {
