@@ -41,4 +41,14 @@ public class ProfileStoreTests
         Assert.Equal(remembered, ImageImportDirectoryStore.Resolve(board, saved, fallback));
         Assert.Null(ImageImportDirectoryStore.Resolve(Guid.NewGuid(), null, "relative/path"));
     }
+
+    [Fact]
+    public void BoardBackupsAreRemovedWhenTheBoardFolderIsGone()
+    {
+        var directory = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        var generation = Directory.CreateDirectory(Path.Combine(directory + "_S", "20260101_120000_000Z_0123abcd")).FullName;
+        File.WriteAllBytes(Path.Combine(generation, "Projekt.boardit"), [1]);
+        BoardBackupStorage.DeleteBoardBackups(directory);
+        Assert.False(Directory.Exists(directory + "_S"));
+    }
 }
