@@ -1,8 +1,0 @@
-using System.Windows;
-
-namespace ShadowBoardDesigner
-{
-    public partial class MainWindow : Window
-    {
-    }
-}
