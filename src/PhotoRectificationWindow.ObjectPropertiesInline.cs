@@ -10,7 +10,7 @@ using ShadowBoardDesigner.Services;
 namespace ShadowBoardDesigner;
 
 // Kept out of the build: the first commit's inline EditObjectProperties. The photo window's
-// properties dialog now runs through its ObjectDialog / InteriorScope / lk twins (PhotoRectificationWindow.7.cs);
+// properties dialog now runs through its ObjectDialog / InteriorScope / lk twins (PhotoRectificationWindow.ObjectProperties.cs);
 // this copy calls about 25 members and types that no file of the project declares
 // (SetScaleMaintainingExactWidth, ExactScaledWidth, RefitObjectAs*, StartFrameFit, WaveOutlineFactory,
 // MatDistortionCorrection, _frameMesh, ...).
