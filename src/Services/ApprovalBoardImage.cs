@@ -105,28 +105,28 @@ internal sealed record ApprovalBoardImage(byte[] Png, int Width, int Height)
 
         // Draw order: normal recesses, then through-cuts, then finger recesses, so later kinds
         // paint over earlier ones.
-        foreach (var obj in board.Objekte
+        foreach (var item in board.Objekte
             .OrderBy(item => item.IsFingerRecess ? 2 : item.IsThroughCut ? 1 : 0))
         {
-            context.PushTransform(new TranslateTransform(obj.DisplayX, obj.DisplayY));
+            context.PushTransform(new TranslateTransform(item.DisplayX, item.DisplayY));
             // Brush precedence: through-cut white, then reduced contour, recess fill, shallow
             // photo depth grey (unless one colour for all objects), else the board's object brush.
-            var objectBrush = obj.IsThroughCut
+            var objectBrush = item.IsThroughCut
                 ? Brushes.White
-                : obj.IsContourReduced
+                : item.IsContourReduced
                     ? ManualContourAllowance.ReducedFill
-                    : obj.UsesRecessFill
+                    : item.UsesRecessFill
                     ? board.GriffmuldenFarbbuerste
-                    : obj.HasShallowPhotoDepth && !board.EinheitlicheObjektfarbe
+                    : item.HasShallowPhotoDepth && !board.EinheitlicheObjektfarbe
                         ? Brushes.DarkGray
                         : board.ObjektFarbbuerste;
-            context.DrawGeometry(objectBrush, null, obj.EffectiveDisplayGeometry);
-            foreach (var polygon in obj.PolygonOutlines
+            context.DrawGeometry(objectBrush, null, item.EffectiveDisplayGeometry);
+            foreach (var polygon in item.PolygonOutlines
                 .Where(p => p.IsInterior || p.IsCutPart))
             {
                 // Cut parts that are not interior, through-cut or island get a depth-based shade
                 // of the object's brush; others keep their own fill.
-                var brush = !polygon.IsInterior && obj.IsContourReduced
+                var brush = !polygon.IsInterior && item.IsContourReduced
                     ? ManualContourAllowance.ReducedFill
                     : polygon.IsCutPart && !polygon.IsInterior
                                 && !polygon.IsThroughCut
@@ -135,15 +135,15 @@ internal sealed record ApprovalBoardImage(byte[] Png, int Width, int Height)
                         : polygon.Fill;
                 context.DrawGeometry(brush, null, polygon.Outline);
             }
-            if (obj.HasContourAllowance)
+            if (item.HasContourAllowance)
             {
                 context.DrawGeometry(
                     null,
-                    new Pen(ManualContourAllowance.OutlineBrush, obj.ContourAllowanceStrokeWidth)
+                    new Pen(ManualContourAllowance.OutlineBrush, item.ContourAllowanceStrokeWidth)
                     {
                         LineJoin = PenLineJoin.Round,
                     },
-                    obj.EffectiveDisplayGeometry);
+                    item.EffectiveDisplayGeometry);
             }
             context.Pop();
         }
@@ -211,7 +211,7 @@ internal sealed record ApprovalBoardImage(byte[] Png, int Width, int Height)
         if (clearance is not null)
         {
             // Conflicting objects are outlined in green with a stroke scaled to the preview.
-            var activeBrush = (SolidColorBrush)Brushes.Green;
+            var activeBrush = Brushes.Green;
             foreach (var conflict in clearance.Conflicts)
             {
                 context.PushTransform(new TranslateTransform(conflict.DisplayX, conflict.DisplayY));

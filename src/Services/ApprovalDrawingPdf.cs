@@ -32,8 +32,8 @@ internal static class ApprovalDrawingPdf
     {
         var quote = ApprovalPricing.Calculate(board);
         using var document = new PdfDocument();
-        var document_title = customerReceipt ? "Dein Shadowboard" : "Freigabezeichnung";
-        document.Info.Title = $"Board IT · {document_title} · {board.Name} · Index {revisionIndex:00}";
+        var documentTitle = customerReceipt ? "Dein Shadowboard" : "Freigabezeichnung";
+        document.Info.Title = $"Board IT · {documentTitle} · {board.Name} · Index {revisionIndex:00}";
         var page = document.AddPage(); page.Size = PdfSharp.PageSize.A4;
         using var imageStream = new MemoryStream(image.Png, false);
         using var boardImage = XImage.FromStream(imageStream);
@@ -61,7 +61,7 @@ internal static class ApprovalDrawingPdf
             // guards against division by zero.
             var claimFont = new XFont("Segoe UI", value.Size * 128 / Math.Max(.001, claimSize.Width));
             graphics.DrawString("Ordnung in Schaumstoff", claimFont, new XSolidBrush(XColor.FromArgb(25, 58, 105)), 40, 61);
-            graphics.DrawString(document_title, title, ink, 40, 99);
+            graphics.DrawString(documentTitle, title, ink, 40, 99);
             Right(DateTime.Now.ToString("dd.MM.yyyy", German), value, top + 32);
             graphics.DrawLine(line, 40, 111, right, 111);
             var customerColumns = ApprovalDrawingCustomerData.Columns(board, project);
@@ -124,12 +124,12 @@ internal static class ApprovalDrawingPdf
             double extraNoticeHeight = Math.Max(0, noteLines.Count * noteFont.GetHeight() - 52);
             double boardTop = maximumCustomerTextBottom + 16;
             graphics.DrawString("Boardlayout", ui, accent, 40, boardTop);
-            double drawing = boardTop + 11, maximumDrawingBottom = 550 - extraNoticeHeight, drawingHeight = maximumDrawingBottom - drawing;
-            graphics.DrawRectangle(line, 40, drawing, right - 40, drawingHeight);
+            double drawingTop = boardTop + 11, maximumDrawingBottom = 550 - extraNoticeHeight, drawingHeight = maximumDrawingBottom - drawingTop;
+            graphics.DrawRectangle(line, 40, drawingTop, right - 40, drawingHeight);
             // The 8 pt margins leave 4 pt padding on each side, and the image is scaled uniformly
             // and centred vertically.
-            double fit = Math.Min((right - 48) / image.Width, (drawingHeight - 8) / image.Height); double drawn = image.Width * fit, drawnHeight = image.Height * fit;
-            graphics.DrawImage(boardImage, 44, drawing + (drawingHeight - drawnHeight) / 2, drawn, drawnHeight);
+            double fit = Math.Min((right - 48) / image.Width, (drawingHeight - 8) / image.Height); double drawnWidth = image.Width * fit, drawnHeight = image.Height * fit;
+            graphics.DrawImage(boardImage, 44, drawingTop + (drawingHeight - drawnHeight) / 2, drawnWidth, drawnHeight);
             graphics.DrawString($"Außenmaße  {board.Length.ToString("0.##", German)} × {board.Width.ToString("0.##", German)} × {board.Height} mm", value, ink, 40, 562 - extraNoticeHeight);
             Right("Boardfarbe  " + ApprovalBoardImage.ColorDescription(board), value, 562 - extraNoticeHeight);
             graphics.DrawString("Kosten", total, accent, 40, 579 - extraNoticeHeight);

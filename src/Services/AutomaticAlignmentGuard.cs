@@ -22,7 +22,7 @@ internal sealed class AutomaticAlignmentGuard
     {
         // A full or zero turn leaves the outlines where they are, so it is always allowed.
         if (Math.Abs(Math.IEEERemainder(angle, 360)) < .0001) return true;
-        var ids = group.ToHashSet();
+        var members = group.ToHashSet();
         var matrix = new RotateTransform(angle, center.X, center.Y).Value;
         foreach (var item in group)
         {
@@ -33,7 +33,7 @@ internal sealed class AutomaticAlignmentGuard
             var rotated = BoardRecessProfile.Transform(frame, matrix);
             // Both the current and the rotated outline must stay clear of every part outside the
             // group.
-            foreach (var neighbor in _neighbors) if (!ids.Contains(neighbor.Item) && (Overlaps(frame, neighbor) || Overlaps(rotated, neighbor))) return false;
+            foreach (var neighbor in _neighbors) if (!members.Contains(neighbor.Item) && (Overlaps(frame, neighbor) || Overlaps(rotated, neighbor))) return false;
         }
         return true;
     }

@@ -244,14 +244,14 @@ internal static class AutomaticRecessPlanner
         var shaftSections = sections.Where(section => section.Along > start + length * .3 && section.Along < start + length * .7).ToArray();
         var shaft = shaftSections.Length > 0 ? shaftSections.Min(section => section.Width) : crossLength;
         var headWidth = sections.Where(section => section.Along < start + length * .25).Select(section => section.Width).DefaultIfEmpty(shaft).Max();
-        var goWidth = sections.Where(section => section.Along > start + length * .75).Select(section => section.Width).DefaultIfEmpty(shaft).Max();
+        var tailWidth = sections.Where(section => section.Along > start + length * .75).Select(section => section.Width).DefaultIfEmpty(shaft).Max();
         var preferred = start + length / 2;
         var lower = name.ToLowerInvariant();
         var spikes = sections.Where(section => section.Intervals >= 2).ToArray();
         var pliers = lower.Contains("zange") || lower.Contains("pliers") ||
             spikes.Count(section => section.Along > start + length * .2 && section.Along < start + length * .85) >= 6;
         var wrench = !pliers && (lower.Contains("schlüssel") || lower.Contains("schluessel") || lower.Contains("wrench") ||
-            lower.Contains("spanner") || (headWidth > shaft * 1.25 && goWidth > shaft * 1.25));
+            lower.Contains("spanner") || (headWidth > shaft * 1.25 && tailWidth > shaft * 1.25));
         var shaftMiddle = start + length / 2;
         // The shaft midpoint is the center of the longest run of single-piece sections within 1.4
         // times the shaft width around the middle.
@@ -266,21 +266,21 @@ internal static class AutomaticRecessPlanner
             shaftMiddle = (sections[first].Along + sections[last].Along) / 2;
         }
         var hammer = lower.Contains("hammer") ||
-            (Math.Max(headWidth, goWidth) > shaft * 2.2 && Math.Min(headWidth, goWidth) < Math.Max(headWidth, goWidth) * .65);
+            (Math.Max(headWidth, tailWidth) > shaft * 2.2 && Math.Min(headWidth, tailWidth) < Math.Max(headWidth, tailWidth) * .65);
         if (wrench) preferred = shaftMiddle;
         else if (hammer)
         {
             // Hammer-like tools have one large head; the recess goes just beyond it.
-            var headAtStart = headWidth >= goWidth;
+            var headAtStart = headWidth >= tailWidth;
             var head = sections.Where(section => section.Width > shaft * 1.6 && (headAtStart ? section.Along < start + length * .35 : section.Along > start + length * .65)).ToArray();
             preferred = (head.Length == 0 ? headAtStart ? start : start + length :
                 (headAtStart ? head.Max(section => section.Along) : head.Min(section => section.Along))) + (headAtStart ? 30 : -30);
         }
-        else if (pliers) preferred = spikes.Length > 0 ? spikes.Average(section => section.Along) : start + length * (headWidth > goWidth ? .7 : .3);
+        else if (pliers) preferred = spikes.Length > 0 ? spikes.Average(section => section.Along) : start + length * (headWidth > tailWidth ? .7 : .3);
         // Clamping to 15–85% keeps the recess off the very ends, for example 15–85 mm on a 100 mm
         // tool starting at 0.
         preferred = Math.Clamp(preferred, start + length * .15, start + length * .85);
-        return new(edges, flattened.FillRule, axis, cross, start, length, crossStart, crossLength, preferred, shaftMiddle, wrench, pliers, headWidth >= goWidth);
+        return new(edges, flattened.FillRule, axis, cross, start, length, crossStart, crossLength, preferred, shaftMiddle, wrench, pliers, headWidth >= tailWidth);
     }
 
     internal static Point? ShaftMidpoint(Geometry outline) =>

@@ -375,8 +375,7 @@ internal static class BinaryPolygonRecognition
         if (frame.Radius <= 1) return null;
         // The circular limit is 1 pixel smaller than the frame's radius so that objects touching
         // the drawn ring are not counted as inside.
-        var limit = new EllipseGeometry(frame.Center, frame.Radius - 1, frame.Radius - 1);
-        return limit;
+        return new EllipseGeometry(frame.Center, frame.Radius - 1, frame.Radius - 1);
     }
 
     private static bool IsFullyInside(RecognizedObject item, Rect interior, EllipseGeometry? circularLimit)
@@ -504,8 +503,8 @@ internal static class BinaryPolygonRecognition
                         foreach (int turn in Turns)
                         {
                             int nextDirection = direction + turn & 3;
-                            int offset2 = Offset(currentX, currentY, nextDirection);
-                            if (offset2 >= 0 && (edges[offset2] & (1 << nextDirection)) != 0)
+                            int nextOffset = Offset(currentX, currentY, nextDirection);
+                            if (nextOffset >= 0 && (edges[nextOffset] & (1 << nextDirection)) != 0)
                             {
                                 if (nextDirection != direction)
                                     points.Add(new Point(currentX, currentY));
@@ -554,11 +553,11 @@ internal static class BinaryPolygonRecognition
                         Math.Min(rectangle.Width, rectangle.Height) >=
                             0.92 * Math.Max(rectangle.Width, rectangle.Height) &&
                         familyRadius >= 0.44 * Math.Min(rectangle.Width, rectangle.Height);
-                    bool legacyOval = detectShapes &&
+                    bool tryCircle = detectShapes &&
                         doubleArea > 0 &&
                         (rectangle?.DetectedRadius is null || fullyRoundedFamily);
-                    ObjectLabel? geometricCore = legacyOval ? DetectCircle(points, doubleArea) : null;
-                    if (geometricCore is null && legacyOval)
+                    ObjectLabel? geometricCore = tryCircle ? DetectCircle(points, doubleArea) : null;
+                    if (geometricCore is null && tryCircle)
                         geometricCore = DetectCircleAfterDeburring(outline, mmPerPixel);
                     ObjectLabel? circle = geometricCore;
                     if (circle is not null && !IsCircleLargeEnough(circle)) circle = null;
@@ -843,7 +842,7 @@ internal static class BinaryPolygonRecognition
             ObjectLabel? circle = DetectCircle(points, doubleArea);
             // Selected circles under 4 mm in diameter are rejected, matching
             // MinimumCircleDiameterMm.
-            return circle is null || 2 * circle.CircleRadius * mmPerPixel < 4 ? null
+            return circle is null || 2 * circle.CircleRadius * mmPerPixel < MinimumCircleDiameterMm ? null
                 : (circle, new EllipseGeometry(circle.Position, circle.CircleRadius, circle.CircleRadius), null);
         }
         RectangleShape? rectangle = DetectRectangle(points,
@@ -893,10 +892,10 @@ internal static class BinaryPolygonRecognition
             double tolerance = Math.Max(1.1, Math.Min(width, height) * 0.08);
             Point Corner(double x, double y) => (Point)(axis * x + normal * y);
             Point[] corners = [Corner(minX, minY), Corner(maxX, minY), Corner(maxX, maxY), Corner(minX, maxY)];
-            bool NearOutline(Point corner) => !points.Any(point => (point - corner).Length <= tolerance);
+            bool FarFromOutline(Point corner) => !points.Any(point => (point - corner).Length <= tolerance);
             // An outline that fills less than 91 % of the box, or leaves a box corner far from
             // every outline point, is tested as a rounded rectangle before it is accepted.
-            bool roundedFamilyCandidate = doubleArea < 1.82 * area || corners.Any(NearOutline);
+            bool roundedFamilyCandidate = doubleArea < 1.82 * area || corners.Any(FarFromOutline);
             if (roundedFamilyCandidate)
             {
                 double edgeTolerance = Math.Max(1, Math.Min(width, height) * .025);
@@ -1102,7 +1101,7 @@ internal static class BinaryPolygonRecognition
         // doubled area, so dividing by 3·signedHullArea gives the area centroid of the hull.
         var center = initial + weightedCenter / (3 * signedHullArea);
         double perimeter = 0, longestEdge = 0, minimumWidth = double.PositiveInfinity;
-        double areaScatter = 0, maximumResidual = 0;
+        double areaScatter = 0, maximumWidth = 0;
         for (int index = 0; index < hull.Count; index++)
         {
             Point edgeStart = hull[index];
@@ -1120,7 +1119,7 @@ internal static class BinaryPolygonRecognition
             // the widest.
             double distance = hull.Max(point => Vector.CrossProduct(edge, point - edgeStart)) / length;
             minimumWidth = Math.Min(minimumWidth, distance);
-            maximumResidual = Math.Max(maximumResidual, distance);
+            maximumWidth = Math.Max(maximumWidth, distance);
         }
 
         // circularity compares hull area to perimeter squared; signedHullArea is twice the area,
@@ -1128,7 +1127,7 @@ internal static class BinaryPolygonRecognition
         double circularity = 2 * Math.PI * signedHullArea / (perimeter * perimeter);
         double roundnessTolerance = Math.Clamp(1 - radius / 10, 0, 1);
         double residualScatter = Math.Sqrt(areaScatter / perimeter);
-        double widthRatio = minimumWidth / maximumResidual;
+        double widthRatio = minimumWidth / maximumWidth;
         double fillRatio = doubleArea / signedHullArea;
         // A closed outline counts as a circle when all five tests hold: its widths are nearly
         // equal, its hull area is close to a disc of that perimeter, it fills most of its hull, it

@@ -25,7 +25,7 @@ internal static class BitmapCornerCandidates
         for (var index = 0; index < points.Length; index++)
             distances[index + 1] = distances[index] + (points[(index + 1) % points.Length] - points[index]).Length;
         var perimeter = distances[^1];
-        var duplicateDistance = 0.25 / mmPerPixel;
+        var pathTolerance = 0.25 / mmPerPixel;
         var timer = Stopwatch.StartNew();
         var previousDistance = double.NegativeInfinity;
 
@@ -116,7 +116,7 @@ internal static class BitmapCornerCandidates
                 for (var sample = 0; sample <= 20; sample++)
                 {
                     var point = Position(distances[index] - reach + 2 * reach * sample / 20);
-                    if (Math.Min(Distance(point, previous, position), Distance(point, position, next)) > duplicateDistance)
+                    if (Math.Min(Distance(point, previous, position), Distance(point, position, next)) > pathTolerance)
                     {
                         straight = false;
                         break;

@@ -19,11 +19,11 @@ internal static class Board3DGeometry
         var shape = BoardRecessProfile.Transform(board.BoardPreviewClip ?? throw new ArgumentException("Das Board hat keine gültige Außenkontur."), new Matrix(1 / scale, 0, 0, 1 / scale, 0, 0));
         var pockets = new List<Pocket>();
         int unassigned = 0;
-        foreach (var obj in board.Objekte)
+        foreach (var item in board.Objekte)
         {
             cancel.ThrowIfCancellationRequested();
-            var pose = new Matrix(1 / scale, 0, 0, 1 / scale, obj.DisplayX / scale, obj.DisplayY / scale);
-            var polygons = obj.PolygonOutlines;
+            var pose = new Matrix(1 / scale, 0, 0, 1 / scale, item.DisplayX / scale, item.DisplayY / scale);
+            var polygons = item.PolygonOutlines;
             foreach (var main in polygons.Where(p => !p.IsIsland))
             {
                 // Recesses without a depth that are not through-cuts are left out of the model and

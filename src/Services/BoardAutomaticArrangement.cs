@@ -117,7 +117,7 @@ internal static class BoardAutomaticArrangement
         {
             var row = rows[rowIndex];
             // Largest combined clearance of any adjacent pair in the row, or 0 for a single tool.
-            var diameter = row.Indices.Skip(1).Select((index, position) =>
+            var pairClearance = row.Indices.Skip(1).Select((index, position) =>
                     entries[row.Indices[position]].FrameOffset + entries[index].FrameOffset)
                 .DefaultIfEmpty().Max();
             var lineLength = row.Indices.Sum(index => Length(index, row.Horizontal));
@@ -126,7 +126,7 @@ internal static class BoardAutomaticArrangement
             // Example: 10 units per mm gives 190 units.
             var knurlLength = Math.Max(19 * unitsPerMm, margin);
             var preserveOuterKnurling = row.Horizontal;
-            if (preserveOuterKnurling && lineLength + diameter * (row.Indices.Length - 1) >
+            if (preserveOuterKnurling && lineLength + pairClearance * (row.Indices.Length - 1) >
                     area.Width - 2 * knurlLength)
                 knurlLength = margin;
             // Horizontal rows run from edge strip to edge strip. Vertical bands run within their
@@ -150,7 +150,7 @@ internal static class BoardAutomaticArrangement
             // Pulls the gap and start into what every tool's limits allow. The gap is never made
             // smaller than the clearance, or the spread gap if that is smaller.
             if (row.FirstFit)
-                FitRow(row.Indices, true, Math.Min(diameter, gap), ref gap, ref start, ref acrossCenter);
+                FitRow(row.Indices, true, Math.Min(pairClearance, gap), ref gap, ref start, ref acrossCenter);
 
             for (var i = 0; i < row.Indices.Length; i++)
             {
@@ -225,13 +225,13 @@ internal static class BoardAutomaticArrangement
             for (var index = 0; index < entries.Length; index++)
             {
                 if (entries[index].IsCircle || rowOf[index] < 0) continue;
-                var pastMyself = targets[index] -
+                var topLeft = targets[index] -
                     new Vector(entries[index].AlignedSize.Width / 2, entries[index].AlignedSize.Height / 2);
-                if (entries[index].PositionLimits.Contains(pastMyself) &&
-                        entries[index].CanPlace(pastMyself))
+                if (entries[index].PositionLimits.Contains(topLeft) &&
+                        entries[index].CanPlace(topLeft))
                 {
-                    placements[index] = new Rect(pastMyself, entries[index].AlignedSize);
-                    moved[index] = pastMyself;
+                    placements[index] = new Rect(topLeft, entries[index].AlignedSize);
+                    moved[index] = topLeft;
                 }
             }
 
@@ -242,10 +242,10 @@ internal static class BoardAutomaticArrangement
             .OrderByDescending(index => originals[index].Width * originals[index].Height).ToArray();
         // At most five rounds of improvement, switching between largest-first and smallest-first
         // order each round. The loop stops early once a round changes nothing.
-        for (var rule = 0; rule < 5; rule++)
+        for (var round = 0; round < 5; round++)
         {
             var changed = false;
-            foreach (var index in rule % 2 == 0 ? largestFirst : Enumerable.Reverse(largestFirst))
+            foreach (var index in round % 2 == 0 ? largestFirst : Enumerable.Reverse(largestFirst))
             {
                 if (entries[index].IsCircle) continue;
                 // A tool that has not moved starts with the worst possible cost, so any allowed
@@ -285,16 +285,16 @@ internal static class BoardAutomaticArrangement
         for (var pass = 0; pass < entries.Length; pass++)
         {
             var removedConflict = false;
-            for (var job = 0; job < entries.Length; job++)
-                foreach (var rule in priorities[job])
+            for (var entry = 0; entry < entries.Length; entry++)
+                foreach (var rule in priorities[entry])
                 {
                     var delta = rule.Direction * (
-                        Along(Center(placements[job]), rule.Horizontal) -
+                        Along(Center(placements[entry]), rule.Horizontal) -
                         Along(Center(placements[rule.Entry]), rule.Horizontal));
                     // A rule holds only when the later tool is ahead by at least 1e-6. Equal
                     // centres count as broken.
                     if (delta >= 1e-6) continue;
-                    foreach (var conflicted in new[] { job, rule.Entry })
+                    foreach (var conflicted in new[] { entry, rule.Entry })
                         if (moved[conflicted] is not null)
                         {
                             moved[conflicted] = null;

@@ -97,11 +97,11 @@ internal sealed class BoardClearanceCheck
 
     internal static double ObjectFrameMm(ObjectViewModel item)
     {
-        var edgeMaterialMm = item.Polygone.Where(polygon => !polygon.IsIsland)
+        var deepestMm = item.Polygone.Where(polygon => !polygon.IsIsland)
             .DefaultIfEmpty().Max(polygon => polygon is null ? 0 : item.WithEffectiveDepth(polygon).DepthMm);
         // Pieces whose deepest outer pocket is over 0 and at most 10 mm get a 3 mm margin. Deeper
         // pieces, or pieces with no outer polygon (max 0), get the full ClearanceMm.
-        return edgeMaterialMm is > 0 and <= 10
+        return deepestMm is > 0 and <= 10
             ? 3 : ClearanceMm;
     }
 
@@ -126,7 +126,7 @@ internal sealed class BoardClearanceCheck
         var overlappingPairs = new HashSet<(ObjectViewModel First, ObjectViewModel Second)>();
         var boardConflicts = new HashSet<ObjectViewModel>();
         var locations = new List<Geometry>();
-        var holes = board.Objekte.Where(item => item.IsFingerRecess).ToArray();
+        var fingerRecesses = board.Objekte.Where(item => item.IsFingerRecess).ToArray();
         RecessConflictExemption? recessAllowances = null;
         for (var index = 0; index < placements.Length; index++)
         {
@@ -188,18 +188,18 @@ internal sealed class BoardClearanceCheck
                 // insert in its hole, not as a conflict.
                 if (item.IsThroughCut != other.IsThroughCut && PlacedIn(item, other))
                     continue;
-                if ((item.IsFingerRecess || other.IsFingerRecess) && RecesssOverlap(item, other))
+                if ((item.IsFingerRecess || other.IsFingerRecess) && RecessesOverlap(item, other))
                     continue;
                 var area = FrameOf(item);
                 var otherArea = FrameOf(other);
                 if (area is null || otherArea is null || !Intersects(area, otherArea, _scale, out var common))
                     continue;
-                if (common is not null && holes.Length != 0)
+                if (common is not null && fingerRecesses.Length != 0)
                 {
-                    recessAllowances ??= new(_scale, holes.Select(hole =>
+                    recessAllowances ??= new(_scale, fingerRecesses.Select(recess =>
                     {
-                        var shape = BoardRecessProfile.Transform(BoundsOf(hole),
-                            new Matrix(1, 0, 0, 1, hole.DisplayX, hole.DisplayY));
+                        var shape = BoardRecessProfile.Transform(BoundsOf(recess),
+                            new Matrix(1, 0, 0, 1, recess.DisplayX, recess.DisplayY));
                         return (shape, false);
                     }));
                     // Parts of the overlap lying inside finger recesses are removed. If what
@@ -299,7 +299,7 @@ internal sealed class BoardClearanceCheck
             }
         }
 
-        bool RecesssOverlap(ObjectViewModel first, ObjectViewModel second)
+        bool RecessesOverlap(ObjectViewModel first, ObjectViewModel second)
         {
             try
             {

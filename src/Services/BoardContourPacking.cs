@@ -40,7 +40,7 @@ internal static class BoardContourPacking
             .Select(shape =>
             {
                 // Rounding up means the mask never covers less than the tool's bounds, so the
-                // check at line 86 keeps the whole tool inside the grid.
+                // placement check keeps the whole tool inside the grid.
                 int shapeWidth = (int)Math.Ceiling(shape.Bounds.Width / pitch);
                 int shapeHeight = (int)Math.Ceiling(shape.Bounds.Height / pitch);
                 return (shape, shapeWidth, shapeHeight,
@@ -75,11 +75,11 @@ internal static class BoardContourPacking
                     {
                         for (int b = 0; b < span; b++)
                         {
-                            // With transpose off, a walks columns and b walks rows, so the scan
-                            // goes top to bottom and then moves right; transpose swaps this to
-                            // rows first.
-                            int gridX = transpose ? b : a;
-                            int gridY = transpose ? a : b;
+                            // With transpose off, a walks rows and b walks columns, so the scan
+                            // goes left to right and then moves down; transpose swaps this to
+                            // columns first.
+                            int gridRow = transpose ? b : a;
+                            int gridColumn = transpose ? a : b;
                             foreach (var mask in ordered)
                             {
                                 bool Fits(int x, int y) =>
@@ -96,8 +96,8 @@ internal static class BoardContourPacking
                                     });
                                 // Mirroring scans from the bottom-right corner, so the mask's far
                                 // edge is aligned to the grid position rather than its near edge.
-                                int x = mirror ? width - gridY - mask.shapeWidth : gridY;
-                                int y = mirror ? height - gridX - mask.shapeHeight : gridX;
+                                int x = mirror ? width - gridColumn - mask.shapeWidth : gridColumn;
+                                int y = mirror ? height - gridRow - mask.shapeHeight : gridRow;
                                 if (x < 0 || y < 0 || x + mask.shapeWidth > width ||
                                     y + mask.shapeHeight > height || !Fits(x, y)) { continue; }
 

@@ -36,7 +36,7 @@ internal static class BoardCopyPacking
         var variantLayouts = orientations.Select(orientation => new[] { orientation }).Cast<IReadOnlyList<Orientation>>();
         // Each orientation is tried alone first and then all together, so Prefer can favour a
         // layout that uses a single variant when it places as many copies.
-        foreach (var appendOrder in variantLayouts.Append(orientations))
+        foreach (var orientationSet in variantLayouts.Append(orientations))
         for (int pass = 0; pass < 4; pass++)
         {
             // Every pass restarts from the obstacle-split free list; placements from one pass
@@ -49,7 +49,7 @@ internal static class BoardCopyPacking
                 (double, double, double) bestKey = (double.PositiveInfinity, double.PositiveInfinity, double.PositiveInfinity);
                 foreach (Rect space in free)
                 {
-                    foreach (var orientation in appendOrder)
+                    foreach (var orientation in orientationSet)
                     {
                         Size size = orientation.Size;
                         if (size.Width > space.Width || size.Height > space.Height) continue;

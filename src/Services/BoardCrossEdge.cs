@@ -4,10 +4,10 @@ using System.Windows;
 namespace ShadowBoardDesigner.Services;
 
 /// <summary>
-/// One crossEdge allocation stored beside the persisted line (§11.2x).
-/// ``Chamfer`` selects the §12.1 recipe; ``SizeMm`` is the cutter-offset /
-/// notch depth it carves into the neighbouring prong; the builder restores the
-/// §12.1 minimum at read time per §11.2x · LineCrossEdge rule 9.
+/// One cross-edge setting stored beside the persisted line.
+/// ``Chamfer`` selects the chamfer recipe; ``SizeMm`` is the cutter-offset /
+/// notch depth it carves into the neighbouring prong; the builder raises it to at least
+/// MinimumBuildMm at build time.
 /// </summary>
 public sealed record BoardCrossEdge(bool Chamfer, double SizeMm)
 {
@@ -16,7 +16,7 @@ public sealed record BoardCrossEdge(bool Chamfer, double SizeMm)
     /// </summary>
     internal static BoardCrossEdge Default { get; } = new(false, 2);
 
-    /// <summary>§12.1 floor for both recipes.</summary>
+    /// <summary>Build floor for both recipes.</summary>
     internal const double MinimumBuildMm = 2.3;
 
     /// <summary>

@@ -258,9 +258,8 @@ internal static class BoardDepthLabelPlacement
                     {
                         // Plain text dimensions scale the ink measurement linearly, taking 64 as
                         // the font size the ink was measured at.
-                        var plainSize = ink.Width * plain.FontSize / 64.0;
                         var plainBadgeSize = new Size(
-                            plainSize,
+                            ink.Width * plain.FontSize / 64.0,
                             ink.Height * plain.FontSize / 64.0);
                         labels.Add(new BoardDepthLabel(
                             depth,

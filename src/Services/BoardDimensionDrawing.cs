@@ -39,7 +39,7 @@ internal static class BoardDimensionDrawing
         var offsetDistance = dimension.Offset + (dimension.Offset >= 0 ? extensionOffset : -extensionOffset);
         var start = transform(middle - direction * (length / 2) + normal * offsetDistance);
         var end = transform(middle + direction * (length / 2) + normal * offsetDistance);
-        var spanMm = (end - start).Length;
+        var span = (end - start).Length;
         var margin = unitsPerMm;
         // The label rounds half away from zero to one decimal in the current culture, so 12.25
         // shows as "12.3", or "12,3" with a comma separator.
@@ -66,7 +66,7 @@ internal static class BoardDimensionDrawing
         // arrows, and it stays within the 12–36 pt range. The .001 floors keep the ratio finite on
         // tiny spans or empty text.
         formatted = Measure(Math.Clamp(
-            preferredFontSize * Math.Max(.001, spanMm - 2 * margin - 6 * unitsPerMm) /
+            preferredFontSize * Math.Max(.001, span - 2 * margin - 6 * unitsPerMm) /
             Math.Max(.001, formatted.Width),
             minimumFontSize,
             preferredFontSize));
@@ -78,7 +78,7 @@ internal static class BoardDimensionDrawing
         // TextSide 0 means centred. If the label plus arrow room does not fit, it moves past
         // whichever end has more distance to the nearest viewport edge. A stored non-zero side is
         // kept as is.
-        if (side == 0 && labelWidth + 6 * unitsPerMm > spanMm)
+        if (side == 0 && labelWidth + 6 * unitsPerMm > span)
         {
             var above = start - direction * (labelWidth / 2 + 5 * unitsPerMm);
             var below = end + direction * (labelWidth / 2 + 5 * unitsPerMm);

@@ -28,9 +28,9 @@ internal static class BoardGeometryEdit
                 new(bounds.TopLeft), new(bounds.TopRight),
                 new(bounds.BottomRight), new(bounds.BottomLeft)});
 
-        // A non-zero setback on the vertex before each corner turns that corner segment into an
+        // A non-zero bulge on the vertex before each corner turns that corner segment into an
         // arc; tan(pi/8) is the bulge of a quarter circle. A chamfer uses 0, a straight cut.
-        var cornerSetback = corners.Chamfer
+        var cornerBulge = corners.Chamfer
             ? 0
             : System.Math.Tan(System.Math.PI / 8);
         var left = bounds.Left;
@@ -39,13 +39,13 @@ internal static class BoardGeometryEdit
         var bottom = bounds.Bottom;
         return new ClosedPolyline(new ContourVertex[] {
             new(new Point(left + corner, top)),
-            new(new Point(right - corner, top), cornerSetback),
+            new(new Point(right - corner, top), cornerBulge),
             new(new Point(right, top + corner)),
-            new(new Point(right, bottom - corner), cornerSetback),
+            new(new Point(right, bottom - corner), cornerBulge),
             new(new Point(right - corner, bottom)),
-            new(new Point(left + corner, bottom), cornerSetback),
+            new(new Point(left + corner, bottom), cornerBulge),
             new(new Point(left, bottom - corner)),
-            new(new Point(left, top + corner), cornerSetback)});
+            new(new Point(left, top + corner), cornerBulge)});
     }
 
     internal static Geometry Material(Rect bounds,
@@ -185,16 +185,16 @@ internal static class BoardGeometryEdit
                 && member.CutGroup == existingGroup
                 && !member.IsThroughCut && !member.IsFingerRecess).ToArray()
             : null;
-        var coveredRows = groupedMembers?.Select(member =>
+        var memberShapes = groupedMembers?.Select(member =>
             BoardRecessProfile.InBoardMm(member, board.VorschauSkalierung, false)).ToArray();
         // Per-part depths are only computed when the group members are known or there is no group,
         // so a grouped item without an offset keeps its outer depth.
         var segmentDepths = outer.DepthMm > 0 && !item.IsFingerRecess &&
-            !outer.IsThroughCut && (item.CutGroup is null || coveredRows is not null)
+            !outer.IsThroughCut && (item.CutGroup is null || memberShapes is not null)
             ? CutSegmentDepths.Calculate(convertedOutlines, -1, outer.DepthMm,
                 board.MaximumDepth, null, outer.CutDepthOffsetMm,
-                coveredRows is null ? null : new[] { shape }.Concat(coveredRows).ToArray(),
-                coveredRows,
+                memberShapes is null ? null : new[] { shape }.Concat(memberShapes).ToArray(),
+                memberShapes,
                 groupedMembers?.Select(member => Exterior(member).MeasuredCutWidthMm).ToArray())
             : null;
         var cut = convertedOutlines.Select((shape, index) =>
@@ -552,15 +552,15 @@ internal static class BoardGeometryEdit
         var polygon = Exterior(item);
         var cutRadius = item.IsFingerRecess ? polygon.RecessCutRadiusMm : 0;
         var shape = BoardRecessProfile.InBoardMm(item, scale, false);
-        var red = BoardRecessProfile.InBoardMm(cutter, scale, false);
-        if (BoardRecessProfile.CoveredArea(shape, red) is null)
+        var cutterShape = BoardRecessProfile.InBoardMm(cutter, scale, false);
+        if (BoardRecessProfile.CoveredArea(shape, cutterShape) is null)
             throw new System.ArgumentException("Die gezeichnete Form muss das Zielobjekt überlappen.");
         // A cutter fully inside would make a hole; islands are the tool for that.
-        if (shape.FillContainsWithDetail(red, CutToleranceMm, ToleranceType.Absolute) is IntersectionDetail.FullyContains)
+        if (shape.FillContainsWithDetail(cutterShape, CutToleranceMm, ToleranceType.Absolute) is IntersectionDetail.FullyContains)
             throw new System.ArgumentException("Die Form liegt vollständig innen. Für eine stehenbleibende Fläche verwende „Insel bilden“.");
-        var result = BoardRecessProfile.Combine(shape, red, GeometryCombineMode.Exclude);
-        var result2 = RoundCut(result, red.GetOutlinedPathGeometry(CutToleranceMm, ToleranceType.Absolute), cutRadius);
-        var contours = Read(result2);
+        var result = BoardRecessProfile.Combine(shape, cutterShape, GeometryCombineMode.Exclude);
+        var rounded = RoundCut(result, cutterShape.GetOutlinedPathGeometry(CutToleranceMm, ToleranceType.Absolute), cutRadius);
+        var contours = Read(rounded);
         if (contours.Count == 0)
             throw new System.ArgumentException("Nach dem Ausschneiden muss ein Objekt übrig bleiben.");
         // The largest contour is the outer outline; any other contour is a hole and is rejected
@@ -574,7 +574,7 @@ internal static class BoardGeometryEdit
         var outer = polygon with { Contour = outerContour };
         if (holes.Length != 0)
             throw new System.ArgumentException("Die Form liegt vollständig innen. Für eine stehenbleibende Fläche verwende „Insel bilden“.");
-        var inner = ClipInteriors(Interiors(item, scale), result2).ToArray();
+        var inner = ClipInteriors(Interiors(item, scale), rounded).ToArray();
         return Placement(board, item.Name, [outer, .. inner], item);
     }
 
@@ -642,12 +642,12 @@ internal static class BoardGeometryEdit
             ArrangementGroup = previous?.ArrangementGroup,
             Rotation = angle
         };
-        var board2 = new Rect(0, 0, board.Laenge, board.Breite);
+        var boardBounds = new Rect(0, 0, board.Laenge, board.Breite);
         // The board rectangle grows 0.001 mm on each side to absorb rounding.
-        board2.Inflate(.001, .001);
+        boardBounds.Inflate(.001, .001);
         // Shapes outside the board are allowed only when edge recesses are permitted and the shape
         // forms an edge recess or an imported overhang.
-        if (!board2.Contains(BoardRecessProfile.InBoardMm(item, scale, false).Bounds)
+        if (!boardBounds.Contains(BoardRecessProfile.InBoardMm(item, scale, false).Bounds)
             && (!allowEdgeRecess || (BoardEdgeRecessProfile.Create(board, item) is null
                 && !BoardEdgeRecessProfile.IsImportedOverhang(board, item))))
             throw new System.ArgumentException("Die Form muss vollständig auf die Einlage passen.");
@@ -733,15 +733,15 @@ internal static class BoardGeometryEdit
         var band = Stroke(shape.GetOutlinedPathGeometry(CutToleranceMm, ToleranceType.Absolute), 2 * radius);
         // Shrink the shape by the radius and grow it back to round its
         // corners; only the area near the cut edge takes the rounded form.
-        var inserted = (Geometry)BoardRecessProfile.Combine(shape, band, GeometryCombineMode.Exclude);
-        if (inserted.IsEmpty())
+        var shrunk = BoardRecessProfile.Combine(shape, band, GeometryCombineMode.Exclude);
+        if (shrunk.IsEmpty())
             throw new System.ArgumentException("Der Eckenradius ist zu groß für die abgeschnittene Griffmulde.");
-        var usable = BoardClearanceCheck.Expand(inserted, radius, 1);
+        var regrown = BoardClearanceCheck.Expand(shrunk, radius, 1);
         // Only an area of twice the radius around the cut edge is replaced by the rounded form, so
         // corners away from the cut stay as they were.
-        var incoming = Stroke(cutEdge, 4 * radius);
-        var body = BoardRecessProfile.Combine(shape, incoming, GeometryCombineMode.Exclude);
-        var arc = BoardRecessProfile.Combine(BoardRecessProfile.Combine(shape, usable, GeometryCombineMode.Intersect), incoming, GeometryCombineMode.Intersect);
+        var cutBand = Stroke(cutEdge, 4 * radius);
+        var body = BoardRecessProfile.Combine(shape, cutBand, GeometryCombineMode.Exclude);
+        var arc = BoardRecessProfile.Combine(BoardRecessProfile.Combine(shape, regrown, GeometryCombineMode.Intersect), cutBand, GeometryCombineMode.Intersect);
         return BoardRecessProfile.Combine(body, arc, GeometryCombineMode.Union);
     }
 }

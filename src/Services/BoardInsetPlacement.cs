@@ -195,12 +195,12 @@ internal static class BoardInsetPlacement
         // a conflict, and no exact shape test is made.
         if (gap > 0)
         {
-            Rect z = Rect.Intersect(inflated, b);
-            return z.Width >= .001 && z.Height >= .001;
+            Rect inflatedOverlap = Rect.Intersect(inflated, b);
+            return inflatedOverlap.Width >= .001 && inflatedOverlap.Height >= .001;
         }
-        Rect y = Rect.Intersect(a, b);
+        Rect overlap = Rect.Intersect(a, b);
         // Box overlaps thinner than 0.001 count as touching, not overlapping.
-        if (y.Width < .001 || y.Height < .001) return false;
+        if (overlap.Width < .001 || overlap.Height < .001) return false;
         return Shift(first.Shape, firstShift).FillContainsWithDetail(Shift(second.Shape, secondShift), .001, ToleranceType.Absolute) !=
             IntersectionDetail.Empty;
     }

@@ -80,13 +80,13 @@ internal static class BoardLabelGeometry
             {
                 // Widening is driven by the narrowest contour, so every contour reaches the
                 // requested width.
-                var textBounds = PhotoLayoutContours.Read(placed, CurveToleranceMm, true)
+                var contourWidths = PhotoLayoutContours.Read(placed, CurveToleranceMm, true)
                     .Select(contour => contour.Geometry().Bounds.Width)
                     .Where(width => width > 0)
                     .ToArray();
                 // Scale never drops below 1, so widening only ever stretches.
-                var importedScale = textBounds.Length == 0
-                    ? 1 : Math.Max(1, importedWidth / textBounds.Min());
+                var importedScale = contourWidths.Length == 0
+                    ? 1 : Math.Max(1, importedWidth / contourWidths.Min());
                 return RoundForMilling(BoardRecessProfile.Transform(placed,
                     new Matrix(importedScale, 0, 0, 1, 0, 0)));
             }
@@ -105,8 +105,8 @@ internal static class BoardLabelGeometry
         var formatted = new FormattedText(label.Text, CultureInfo.CurrentCulture,
             FlowDirection.LeftToRight, typeface, 100, Brushes.Black,
             1);
-        var baseline = formatted.BuildGeometry(new Point());
-        var fittedBounds = baseline.Bounds;
+        var glyphs = formatted.BuildGeometry(new Point());
+        var fittedBounds = glyphs.Bounds;
         if (fittedBounds.IsEmpty || fittedBounds.Width <= 0 || fittedBounds.Height <= 0)
             throw new ArgumentException("Die Beschriftung enthält keine sichtbaren Zeichen.");
         // Height is fitted to the visible ink bounds, not the font's line height.
@@ -136,7 +136,7 @@ internal static class BoardLabelGeometry
         }
         var outline = new GeometryGroup
         {
-            Children = { baseline },
+            Children = { glyphs },
             Transform = new MatrixTransform(horizontalScale, 0, 0, scale,
                 -fittedBounds.X * horizontalScale, -fittedBounds.Y * scale)
         };

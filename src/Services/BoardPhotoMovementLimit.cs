@@ -104,22 +104,22 @@ internal sealed class BoardPhotoMovementLimit
             {
                 continue;
             }
-            var high = (step - 1.0) / steps;
-            var low = fraction;
+            var fitting = (step - 1.0) / steps;
+            var blocked = fraction;
             // Fourteen halvings narrow the stop point to 1/16384 of one step.
             for (var refinement = 0; refinement < 14; refinement++)
             {
-                var middle = (high + low) / 2;
+                var middle = (fitting + blocked) / 2;
                 if (Fits(current + movement * middle))
                 {
-                    high = middle;
+                    fitting = middle;
                 }
                 else
                 {
-                    low = middle;
+                    blocked = middle;
                 }
             }
-            return current + movement * high;
+            return current + movement * fitting;
         }
         return target;
     }

@@ -9,7 +9,7 @@ internal static class BoardProjectData
 
     internal static string BoardFilePath(string boardDirectory, string boardName)
     {
-        // Legacy German default keeps project files stable through the localized UI cleanup.
+        // The German fallback stem keeps project file names the same in every interface language.
         var stem = DxfExportService.SafeFileStem(boardName, "Einlage", 80);
         // A board named "Projekt" gets an "_Einlage" suffix, giving "Projekt_Einlage.boardit".
         var fileName = stem.Equals("Projekt", StringComparison.OrdinalIgnoreCase)
@@ -23,10 +23,10 @@ internal static class BoardProjectData
     internal static string DirectoryPath(string boardDirectory)
     {
         // A directory that already ends in the project data folder name is used as it is.
-        var exportDirectory = Path.TrimEndingDirectorySeparator(boardDirectory);
+        var trimmed = Path.TrimEndingDirectorySeparator(boardDirectory);
         // Trailing separators are trimmed only for the name test; the returned path keeps the
         // input as given.
-        return Path.GetFileName(exportDirectory).Equals(DirectoryName, StringComparison.OrdinalIgnoreCase)
+        return Path.GetFileName(trimmed).Equals(DirectoryName, StringComparison.OrdinalIgnoreCase)
             ? boardDirectory
             : Path.Combine(boardDirectory, DirectoryName);
     }

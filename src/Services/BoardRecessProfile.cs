@@ -64,7 +64,7 @@ internal static class BoardRecessProfile
         IEnumerable<Geometry> recesses, BoardCrossEdge edge)
     {
         Geometry current = existing?.Geometry() ?? original;
-        Geometry widened = current, minusWithoutTolerance = null!;
+        Geometry widened = current, permittedArea = null!;
         Geometry? bridge = null;
         foreach (Geometry recess in recesses) {
             if (!Touches(recess, original)) continue;
@@ -75,13 +75,13 @@ internal static class BoardRecessProfile
             if (gap.IsEmpty()) continue;
             PathGeometry cleanup = Combine(Dilate(recess, edge.BuildMm, PenLineJoin.Round), bridge, GeometryCombineMode.Intersect);
             widened = Combine(widened, gap, GeometryCombineMode.Union);
-            minusWithoutTolerance = minusWithoutTolerance is null ? cleanup :
-                Combine(minusWithoutTolerance, cleanup, GeometryCombineMode.Union);
+            permittedArea = permittedArea is null ? cleanup :
+                Combine(permittedArea, cleanup, GeometryCombineMode.Union);
         }
-        ClosedPolyline? contour = minusWithoutTolerance is null ? existing
-            : Complete(current, widened, minusWithoutTolerance, edge);
+        ClosedPolyline? contour = permittedArea is null ? existing
+            : Complete(current, widened, permittedArea, edge);
         // A recess touched the object but no valid contour resulted; the existing contour is kept.
-        if (minusWithoutTolerance is not null && contour is null) return existing;
+        if (permittedArea is not null && contour is null) return existing;
         return contour;
     }
     internal static Geometry CoveredArea(Geometry recess, Geometry target)
@@ -90,7 +90,7 @@ internal static class BoardRecessProfile
         PathGeometry common = Combine(recess, target, GeometryCombineMode.Intersect);
         double area = common.GetArea(ToleranceMm, ToleranceType.Absolute);
         // Overlaps of at most 0.000225 mm² (0.015 mm squared) count as none.
-        return area > 0.000225 ? (Geometry)common : null;
+        return area > 0.000225 ? common : null;
     }
     internal static bool Touches(Geometry first, Geometry second)
     {
@@ -129,7 +129,7 @@ internal static class BoardRecessProfile
         {
             // Sample count grows with angle and radius, about one sample per 0.15 mm of arc; the
             // radius used is at least 2 mm, the outer corner radius.
-            int steps = (int)Math.Ceiling(Math.Abs(angle) * Math.Max(size, 2) / 0.15);
+            int steps = (int)Math.Ceiling(Math.Abs(angle) * Math.Max(size, OuterCrossCornerRadiusMm) / 0.15);
             allowanceWithTolerance ??= Dilate(allowed, ToleranceMm, PenLineJoin.Round);
             for (int segment = 1; segment < steps; segment++) {
                 double intermediate = angle * segment / steps;
@@ -221,7 +221,7 @@ internal static class BoardRecessProfile
             Vector next = contour.Vertices[(index + 1) % contour.Vertices.Count].Position - vertex.Position;
             // Right angle when the dot product is negligible relative to the edge lengths.
             bool rightAngle = Math.Abs(Vector.Multiply(previous, next)) <= 1e-6 * previous.Length * next.Length;
-            return (vertex.Position, rightAngle && local.FillContains(vertex.Position, .015, ToleranceType.Absolute));
+            return (vertex.Position, rightAngle && local.FillContains(vertex.Position, ToleranceMm, ToleranceType.Absolute));
         })
             .Where(corner => corner.Item2)
             .Select(corner => corner.Item1).ToArray();
@@ -234,7 +234,7 @@ internal static class BoardRecessProfile
             bool outer = winding * Vector.CrossProduct(corner - previous, next - corner) > 0;
             // Outer corners get 2 mm, inner corners the edge size; any failed rounding rejects the
             // whole attempt.
-            try { contour = PhotoLayoutContours.RoundCorner(contour, index, outer ? 2 : radius); }
+            try { contour = PhotoLayoutContours.RoundCorner(contour, index, outer ? OuterCrossCornerRadiusMm : radius); }
             catch (ArgumentException) { return null; }
         }
         PathGeometry rounded = contour.Geometry();

@@ -130,22 +130,22 @@ internal static class BoardRectanglePacking
                     break;
                 }
 
-                double leftover = space.Width - footprintWidth;
-                double topoff = space.Height - footprintHeight;
+                double leftoverWidth = space.Width - footprintWidth;
+                double leftoverHeight = space.Height - footprintHeight;
                 // Epsilon lets a footprint that matches the space within rounding still fit.
-                if (leftover < -Epsilon || topoff < -Epsilon)
+                if (leftoverWidth < -Epsilon || leftoverHeight < -Epsilon)
                 {
                     continue;
                 }
 
-                foreach (var corner in BoardCopyPacking.CandidateCorners(space, Math.Max(0, leftover), Math.Max(0, topoff), true).Distinct())
+                foreach (var corner in BoardCopyPacking.CandidateCorners(space, Math.Max(0, leftoverWidth), Math.Max(0, leftoverHeight), true).Distinct())
                 {
                     // The corner is for the padded footprint; the block itself sits one padding in
                     // from it.
                     var point = corner + new Vector(block.Padding, block.Padding);
                     // Tuples compare left to right: the tightest short-side fit wins, then the
                     // tightest long side, then the point nearest the original top-left.
-                    var score = (Math.Min(leftover, topoff), Math.Max(leftover, topoff), (point - block.Original.TopLeft).LengthSquared);
+                    var score = (Math.Min(leftoverWidth, leftoverHeight), Math.Max(leftoverWidth, leftoverHeight), (point - block.Original.TopLeft).LengthSquared);
                     // The score is checked before Valid, so the costlier CanPlace test runs only
                     // for points that would improve the best.
                     if (score.CompareTo(bestScore) < 0 && Valid(index, point))
@@ -166,10 +166,10 @@ internal static class BoardRectanglePacking
         // A placed block may not cover the original spot of an unplaced block, so that item can
         // stay where it was. Unplacing one block adds its original as a new obstacle, so repeat
         // until nothing changes. Positions only ever become null, so this ends.
-        bool ResolveNewTradeoffs;
+        bool changed;
         do
         {
-            ResolveNewTradeoffs = false;
+            changed = false;
             Rect[] unplacedOriginals = Enumerable.Range(0, blocks.Count)
                 .Where(index => !positions[index].HasValue)
                 .Select(index => Inflate(blocks[index].Original, blocks[index].Padding))
@@ -182,11 +182,11 @@ internal static class BoardRectanglePacking
                     if (unplacedOriginals.Any(obstacle => Overlaps(footprint, obstacle)))
                     {
                         positions[index] = null;
-                        ResolveNewTradeoffs = true;
+                        changed = true;
                     }
                 }
             }
-        } while (ResolveNewTradeoffs);
+        } while (changed);
 
         int[] placed = Enumerable.Range(0, blocks.Count).Where(index => positions[index].HasValue).ToArray();
         if (placed.Length == 0)

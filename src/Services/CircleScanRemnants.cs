@@ -23,9 +23,9 @@ internal static class CircleScanRemnants
         if (boundedArea <= 0 || originalArea <= 0 || intersectionArea < 0.9 * boundedArea || intersectionArea < 0.8 * originalArea)
             return null;
         PathGeometry combined = Geometry.Combine(original, item.Outline, GeometryCombineMode.Exclude, null, tolerance, ToleranceType.Absolute);
-        PathGeometry originalPath = PathGeometry.CreateFromGeometry(combined);
-        return [.. originalPath.Figures.Where(figure => figure.IsClosed && figure.IsFilled)
-            .Select(figure => new PathGeometry([figure.CloneCurrentValue()], originalPath.FillRule, originalPath.Transform))
+        PathGeometry remnants = PathGeometry.CreateFromGeometry(combined);
+        return [.. remnants.Figures.Where(figure => figure.IsClosed && figure.IsFilled)
+            .Select(figure => new PathGeometry([figure.CloneCurrentValue()], remnants.FillRule, remnants.Transform))
             .Where(outline => outline.GetArea(tolerance, ToleranceType.Absolute) * mmPerPixel * mmPerPixel >= 0.005)
             .Select(outline => { outline.Freeze(); return (Geometry)outline; })];
     }

@@ -34,9 +34,9 @@ public sealed class ClosedPolyline
     {
         // A bulge is the tangent of a quarter of the arc angle, so four quarter arcs of this bulge
         // close a full circle.
-        const double quarterTangentRatio=.39269908169872414;
-        var kappa=Math.Tan(quarterTangentRatio);return new([new(center+new Vector(radius,0),kappa),new(center+new Vector(0,radius),kappa),
-            new(center+new Vector(-radius,0),kappa),new(center+new Vector(0,-radius),kappa)]);
+        const double quarterOfArcAngle=.39269908169872414;
+        var bulge=Math.Tan(quarterOfArcAngle);return new([new(center+new Vector(radius,0),bulge),new(center+new Vector(0,radius),bulge),
+            new(center+new Vector(-radius,0),bulge),new(center+new Vector(0,-radius),bulge)]);
     }
 
     public PathGeometry Geometry()
@@ -109,7 +109,7 @@ public sealed class ClosedPolyline
         // active list.
         var sweepX=points.Max(p=>p.X)-points.Min(p=>p.X)>=points.Max(p=>p.Y)-points.Min(p=>p.Y);var edges=points.Select((a,i)=>
         {var b=points[(i+1)%points.Count];var box=new Rect(a,b);return(Index:i,A:a,B:b,Lower:sweepX?box.Left:box.Top,Upper:sweepX?box.Right:box.Bottom,
-            Lower2:sweepX?box.Top:box.Left,Upper2:sweepX?box.Bottom:box.Right);}).OrderBy(edge=>edge.Lower).ToArray();
+            CrossLower:sweepX?box.Top:box.Left,CrossUpper:sweepX?box.Bottom:box.Right);}).OrderBy(edge=>edge.Lower).ToArray();
         var active=new List<int>();
         for(var sweep=0;sweep<edges.Length;sweep++)
         {
@@ -121,7 +121,7 @@ public sealed class ClosedPolyline
                 var candidate=edges[other];var circular=Math.Abs(edge.Index-candidate.Index);
                 // Neighbouring edges share an endpoint and always touch, so they are skipped,
                 // including the pair formed by the last and first edge.
-                if(circular==1||circular==points.Count-1||candidate.Upper2<edge.Lower2-1e-7||edge.Upper2<candidate.Lower2-1e-7)continue;
+                if(circular==1||circular==points.Count-1||candidate.CrossUpper<edge.CrossLower-1e-7||edge.CrossUpper<candidate.CrossLower-1e-7)continue;
                 if(Crosses(edge.A,edge.B,candidate.A,candidate.B)){error="Die Kontur überschneidet oder berührt sich selbst. Bitte die Kontur korrigieren.";return false;}
             }
             active.Add(sweep);

@@ -97,11 +97,11 @@ internal static class ContourCenterline
         points.Add(chain[^1]);
 
         // Each end is extended along its direction up to the outline.
-        var clearance = Math.Min(2, points.Count - 1);
+        var sampleOffset = Math.Min(2, points.Count - 1);
         // The direction is taken from the end toward a point up to two samples inside, which is
         // less noisy than the adjacent step.
-        points[0]=Extend(points[0],points[clearance],edges,bounds,chain.Count,cell);
-        points[^1]=Extend(points[^1],points[^(clearance+1)],edges,bounds,chain.Count,cell);
+        points[0]=Extend(points[0],points[sampleOffset],edges,bounds,chain.Count,cell);
+        points[^1]=Extend(points[^1],points[^(sampleOffset+1)],edges,bounds,chain.Count,cell);
         return points.ToArray();
 
         static Point Extend(Point endpoint,Point inside,PlanarLineCut.Edge[] edges,Rect bounds,int pixels,double cell)

@@ -33,10 +33,10 @@ internal static class ContourCornerAnchors
         {
             var incoming=points[index]-points[(index-1+count)%count];var outgoing=points[(index+1)%count]-points[index];
             const double joinTolerance=.866025403784;
-            var angleWidth=incoming.Length*outgoing.Length;
+            var lengthProduct=incoming.Length*outgoing.Length;
             // Joins whose turn has a cosine above the threshold are too gentle to be corners.
             // Zero-length neighbours are skipped.
-            if(angleWidth<=1e-16||Vector.Multiply(incoming,outgoing)/angleWidth>joinTolerance)continue;
+            if(lengthProduct<=1e-16||Vector.Multiply(incoming,outgoing)/lengthProduct>joinTolerance)continue;
             var before=Sample(index,-1);var after=Sample(index,1);
             if(before is not Vector left||after is not Vector right)continue;
             var interior=-Vector.Multiply(left,right)/(left.Length*right.Length);

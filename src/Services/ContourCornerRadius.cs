@@ -34,8 +34,8 @@ internal static class ContourCornerRadius
         var source = PathGeometry.CreateFromGeometry(geometry).CloneCurrentValue();
         var display = source.Transform?.Value ?? Matrix.Identity;
         // Reads display when it is called, not when it is declared, so at the call below the pose
-        // appended on line 55 is already included and distances compare with the knot in posed
-        // coordinates.
+        // appended before that call is already included and distances compare with the knot in
+        // posed coordinates.
         void MergeLocalLines(List<PhotoContourNodes.Edge> current)
         {
             // Walks backwards so RemoveAt never shifts an unvisited index. The count floor of 3
@@ -68,7 +68,7 @@ internal static class ContourCornerRadius
         inverse.Invert();
         var best = double.PositiveInfinity;
         var figure = -1;
-        var before2 = -1;
+        var knotEdge = -1;
         List<PhotoContourNodes.Edge>? selected = null;
         // Only closed, filled figures are searched, and the nearest edge start over all of them
         // wins.
@@ -83,7 +83,7 @@ internal static class ContourCornerRadius
                 if (distance >= best) continue;
                 best = distance;
                 figure = contour;
-                before2 = index;
+                knotEdge = index;
                 selected = current;
             }
         }
@@ -104,17 +104,17 @@ internal static class ContourCornerRadius
         var budget = Math.Clamp(searchBudgetMilliseconds, 1, 2_000);
         var attempts = 0;
         // skipped edges between the two sides are dropped from the result. For each count,
-        // blockSize moves the dropped run backwards. Example: skipped 0 uses edges before2-1 and
-        // before2, which meet at the knot. skipped 1 with blockSize 0 uses before2-1 and before2+1
-        // and drops edge before2.
+        // blockSize moves the dropped run backwards. Example: skipped 0 uses edges knotEdge-1 and
+        // knotEdge, which meet at the knot. skipped 1 with blockSize 0 uses knotEdge-1 and
+        // knotEdge+1 and drops edge knotEdge.
         var maximumSkipped = Math.Min(edges - 2, 256);
         for (var skipped = 0; skipped <= maximumSkipped && attempts < 1_024 && clock.ElapsedMilliseconds <= budget; skipped++)
         for (var blockSize = 0; blockSize <= skipped && attempts < 1_024 && clock.ElapsedMilliseconds <= budget; blockSize++)
         {
             if (++attempts > 1_024 || clock.ElapsedMilliseconds > budget) break;
             var innerStart = skipped - blockSize;
-            var first = (before2 - 1 - blockSize + edges) % edges;
-            var second = (before2 + innerStart) % edges;
+            var first = (knotEdge - 1 - blockSize + edges) % edges;
+            var second = (knotEdge + innerStart) % edges;
             var firstEdge = selected[first];
             var secondEdge = selected[second];
             var firstStart = display.Transform(firstEdge.Start);
@@ -182,7 +182,7 @@ internal static class ContourCornerRadius
             // Left normal of the incoming direction, signed by the turn, so the centre lies on the
             // inner side of the bend.
             var center = start + new Vector(-incoming.Y, incoming.X) * (Math.Sign(turn) * radius);
-            var bounds = new EllipseGeometry(center, radius + tolerance, radius + tolerance);
+            var arcDisc = new EllipseGeometry(center, radius + tolerance, radius + tolerance);
             // For a curved cut, everything removed must lie within the farther tangent point's
             // distance from the knot, capped at 4 * radius.
             var curvedCutMargin = (start - knot).Length;
@@ -211,11 +211,11 @@ internal static class ContourCornerRadius
             if (firstEdge.Segment is not LineSegment || secondEdge.Segment is not LineSegment)
                 for (var sample = 0; sample <= 8; sample++)
                 {
-                    var cosine = sample / 8d;
+                    var fraction = sample / 8d;
                     if (!InRoundingArea(display.Transform(PhotoContourNodes.At(
-                            firstEdge, atA + (1 - atA) * cosine))) ||
+                            firstEdge, atA + (1 - atA) * fraction))) ||
                         !InRoundingArea(display.Transform(PhotoContourNodes.At(
-                            secondEdge, atB * cosine))))
+                            secondEdge, atB * fraction))))
                         hasUnmovedBlockingKnot = true;
                     if (hasUnmovedBlockingKnot) break;
                 }
@@ -231,13 +231,13 @@ internal static class ContourCornerRadius
             segments.Add(LocalArc(localEnd, radius, turn, inverse));
             if (atB < 1 - 1e-9)
                 segments.Add(PhotoContourNodes.Split(secondEdge, atB, localEnd).Item2);
-            var index2 = (second + 1) % edges;
+            var copyIndex = (second + 1) % edges;
             // Copies the untouched edges from after second round to first. The skipped ones are
             // left out.
-            while (index2 != first)
+            while (copyIndex != first)
             {
-                segments.Add(selected[index2].Segment.CloneCurrentValue());
-                index2 = (index2 + 1) % edges;
+                segments.Add(selected[copyIndex].Segment.CloneCurrentValue());
+                copyIndex = (copyIndex + 1) % edges;
             }
             var figureOut = new PathFigure(
                 firstEdge.Start, segments, true) { IsFilled = source.Figures[figure].IsFilled };
@@ -264,17 +264,16 @@ internal static class ContourCornerRadius
                 if ((!removeBlockingKnots || skipped == 0) && !allowConvex) continue;
                 // The region the removal may touch: the knot disc for curved cuts, the corner
                 // triangle for outer corners, otherwise the slightly enlarged arc circle.
-                Geometry midpoint = curvedCut
+                Geometry allowedRegion = curvedCut
                     ? new EllipseGeometry(knot, curvedCutMargin, curvedCutMargin)
                     : allowConvex && turn * currentWinding > 0
                         ? new ClosedPolyline(new[]
                         {
                             new ContourVertex(start, 0), new ContourVertex(corner, 0), new ContourVertex(end, 0)
                         }).Geometry()
-                        : bounds;
-                var covered = midpoint;
+                        : arcDisc;
                 if (Geometry.Combine(
-                        result, covered, GeometryCombineMode.Exclude, null,
+                        result, allowedRegion, GeometryCombineMode.Exclude, null,
                         tolerance, ToleranceType.Absolute).GetArea(tolerance, ToleranceType.Absolute) >
                     4 * tolerance * tolerance) continue;
             }

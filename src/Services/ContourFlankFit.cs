@@ -99,17 +99,17 @@ internal static class ContourFlankFit
             var a = points[start];
             var c = points[(start + end) / 2];
             var b = points[end];
-            var ab = c - a;
-            var ac = b - a;
+            var toMiddle = c - a;
+            var toEnd = b - a;
             // Twice the cross product is zero for collinear points, which have no circumscribed
             // circle.
-            var denominator = 2 * Vector.CrossProduct(ab, ac);
+            var denominator = 2 * Vector.CrossProduct(toMiddle, toEnd);
             if (Math.Abs(denominator) < 1e-10)
                 return null;
             // Circle centre through the three points, relative to a.
             var center = new Vector(
-                (ab.LengthSquared * ac.Y - ac.LengthSquared * ab.Y) / denominator,
-                (ab.X * ac.LengthSquared - ac.X * ab.LengthSquared) / denominator);
+                (toMiddle.LengthSquared * toEnd.Y - toEnd.LengthSquared * toMiddle.Y) / denominator,
+                (toMiddle.X * toEnd.LengthSquared - toEnd.X * toMiddle.LengthSquared) / denominator);
             // Least-squares centre on the chord's perpendicular bisector using all points, in
             // place of the three-point circle.
             if (fitAllPoints)
@@ -121,19 +121,19 @@ internal static class ContourFlankFit
                 var middle = a + chord * .5;
                 var normal = new Vector(-chord.Y, chord.X) / chordLength;
                 var numerator = 0.0;
-                var denominator2 = 0.0;
+                var fitDenominator = 0.0;
                 for (var index = start + 1; index < end; index++)
                 {
                     var offset = points[index] - middle;
                     var along = offset * normal;
                     numerator += along
                         * (offset.LengthSquared - chordLength * chordLength / 4);
-                    denominator2 += 2 * along * along;
+                    fitDenominator += 2 * along * along;
                 }
-                if (denominator2 <= 1e-16)
+                if (fitDenominator <= 1e-16)
                     return null;
                 // Offset from a so it matches the three-point centre's frame.
-                center = middle - a + normal * (numerator / denominator2);
+                center = middle - a + normal * (numerator / fitDenominator);
             }
             var centerPoint = a + center;
             var radius = center.Length;

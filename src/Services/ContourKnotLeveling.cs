@@ -49,8 +49,8 @@ internal static class ContourKnotLeveling
         // At most 32 knot runs are attempted.
         for (var offset = 1; offset < edges.Count && repaired < 32; )
         {
-            var line = (first + offset) % edges.Count;
-            if (!convex[line])
+            var knot = (first + offset) % edges.Count;
+            if (!convex[knot])
             {
                 offset++;
                 continue;
@@ -59,7 +59,7 @@ internal static class ContourKnotLeveling
             while (offset < edges.Count && convex[(first + offset) % edges.Count])
                 nodes.Add((first + offset++) % edges.Count);
             repaired++;
-            var before = (line + edges.Count - 1) % edges.Count;
+            var before = (knot + edges.Count - 1) % edges.Count;
             var after = (nodes[^1] + 1) % edges.Count;
             var anchor = points[before];
             var axis = points[after] - anchor;
@@ -73,12 +73,12 @@ internal static class ContourKnotLeveling
             var changed = false;
             foreach (var node in nodes)
             {
-                var plane = Vector.Multiply(points[node] - anchor, normal);
+                var excess = Vector.Multiply(points[node] - anchor, normal);
                 // Only vertices beyond the chord by more than tolerance move, each pulled back at
                 // most radius.
-                if (plane <= tolerance)
+                if (excess <= tolerance)
                     continue;
-                var shift = -normal * Math.Min(plane, radius);
+                var shift = -normal * Math.Min(excess, radius);
                 if (!image.Contains(points[node] + shift))
                     continue;
                 shifts[node] = shift;

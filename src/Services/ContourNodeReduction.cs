@@ -192,7 +192,7 @@ internal static class ContourNodeReduction
         int FarthestIndex(int start, int end)
         {
             Vector span = points[end] - points[start];
-            double spanLength = span.LengthSquared;
+            double spanSquared = span.LengthSquared;
             double maximum = toleranceSquared;
             int result = -1;
             for (int i = start + 1; i < end; i++)
@@ -200,7 +200,7 @@ internal static class ContourNodeReduction
                 Vector offset = points[i] - points[start];
                 // The projection is clamped to the segment, so distance is measured to the nearer
                 // end point beyond it; a zero-length span measures from the start.
-                double projection = spanLength > 0 ? Math.Clamp(Vector.Multiply(offset, span) / spanLength, 0, 1) : 0;
+                double projection = spanSquared > 0 ? Math.Clamp(Vector.Multiply(offset, span) / spanSquared, 0, 1) : 0;
                 double deviation = (offset - projection * span).LengthSquared;
                 if (deviation > maximum)
                 {

@@ -46,10 +46,10 @@ static class ContourSmoothing
         for (var iteration = 0; iteration < 32 && added < addedCap; iteration++)
         {
             var samples = edges.Select(edge => SampledEdge(edge, mmPerPixel, sourcePose)).ToArray();
-            var window = ClosedPolyline.Winding(samples.SelectMany(sample =>
+            var winding = ClosedPolyline.Winding(samples.SelectMany(sample =>
                 sample.SkipLast(1)).Select(point => new ContourVertex(point, 0)).ToArray());
             // A winding of zero gives no inner side, so depths below would be meaningless.
-            if (window == 0) break;
+            if (winding == 0) break;
             var selected = samples.Select(sample => sample.All(point =>
                 image.Contains(point) && painted.Bounds.Contains(point)
                 && painted.FillContains(point, tolerance, ToleranceType.Absolute))).ToArray();
@@ -62,14 +62,14 @@ static class ContourSmoothing
                 if (added >= addedCap) break;
                 var anchor = samples[first][0];
                 // The edge before the run supplies the reference direction, its last sampled step.
-                var following = samples[(first + edges.Count - 1) % edges.Count];
-                if (following.Length < 2) continue;
-                var direction = following[^1] - following[^2];
+                var preceding = samples[(first + edges.Count - 1) % edges.Count];
+                if (preceding.Length < 2) continue;
+                var direction = preceding[^1] - preceding[^2];
                 if (direction.LengthSquared < 1e-16) continue;
                 direction.Normalize();
                 // Multiplying by the winding flips the normal so positive depth always points to
                 // the inner side.
-                var inward = window * new Vector(-direction.Y, direction.X);
+                var inward = winding * new Vector(-direction.Y, direction.X);
                 var maximumDepth = 0.0;
                 for (var last = 1; last < edges.Count - 1 && added < addedCap; last++)
                 {

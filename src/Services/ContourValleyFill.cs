@@ -240,7 +240,7 @@ namespace ShadowBoardDesigner.Services
                     }
                     // Points and segments stay in figure coordinates and the original transform is
                     // reattached, so the result draws under the same pose as the outline.
-                    var candidatePath = new PathGeometry(new[] { new PathFigure(figureStart, segments, true) }, path.FillRule, ((Geometry)path).Transform);
+                    var candidatePath = new PathGeometry(new[] { new PathFigure(figureStart, segments, true) }, path.FillRule, path.Transform);
                     if (Accepts(candidatePath)) return candidatePath;
                 }
                 return null;

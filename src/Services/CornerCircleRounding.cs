@@ -43,7 +43,7 @@ internal static class CornerCircleRounding
         // count their inward corners against the outer contour's sense.
         var orientation = Math.Sign(rings.MaxBy(ring => Math.Abs(ring.Area)).Area);
         Point? best = null;
-        var bestFlatness = double.NegativeInfinity;
+        var bestDepth = double.NegativeInfinity;
         foreach (var ring in rings)
         {
             var points = ring.Points;
@@ -74,8 +74,8 @@ internal static class CornerCircleRounding
                     continue;
                 // Depth of the corner below the chord across the nearby run. The tiny distance
                 // term only breaks ties in favour of the point closest to the pointer.
-                var flatness = Math.Abs(Vector.CrossProduct(chord, points[index] - chordStart)) / chord.Length - (points[index] - pointer).Length * 1e-6;
-                if (flatness > bestFlatness) { bestFlatness = flatness; best = points[index]; }
+                var depth = Math.Abs(Vector.CrossProduct(chord, points[index] - chordStart)) / chord.Length - (points[index] - pointer).Length * 1e-6;
+                if (depth > bestDepth) { bestDepth = depth; best = points[index]; }
             }
         }
         return best;

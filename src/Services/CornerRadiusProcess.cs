@@ -158,9 +158,9 @@ internal static class CornerRadiusProcess
             }
             // The attempt budget shrinks with elapsed search time and stays between 1 and 350. At
             // 4800 ms it is 200; past 4999 ms it is 1.
-            var attempts = Math.Clamp(5000 - (int)state.search.ElapsedMilliseconds, 1, 350);
+            var budgetMilliseconds = Math.Clamp(5000 - (int)state.search.ElapsedMilliseconds, 1, 350);
             return ContourCornerRadius.Apply(state.source, state.pose, state.knot, radius,
-                state.tolerance, out actual, removeBlockingKnots: true, searchBudgetMilliseconds: attempts);
+                state.tolerance, out actual, removeBlockingKnots: true, searchBudgetMilliseconds: budgetMilliseconds);
         }
         // Every radius at or above this value is treated as not fitting; the search starts from
         // the requested radius.

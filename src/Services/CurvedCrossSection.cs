@@ -14,7 +14,7 @@ internal static class CurvedCrossSection
         if (bounds.IsEmpty || Math.Max(bounds.Width, bounds.Height) < 20 ||
             Math.Max(bounds.Width, bounds.Height) < 2 * Math.Min(bounds.Width, bounds.Height)) return null;
         var outlineEdges = PlanarLineCut.Edges(outline, 0.025).ToArray();
-        var gaps = new List<double>();
+        var midpoints = new List<double>();
         bool horizontal = bounds.Width >= bounds.Height;
         for (int step = 1; step < 20; step++)
         {
@@ -37,11 +37,11 @@ internal static class CurvedCrossSection
             // Only samples that cross the outline exactly twice give a midpoint; other crossing
             // counts are ignored.
             if (intersections.Count == 2)
-                gaps.Add((intersections[0] + intersections[1]) / 2);
+                midpoints.Add((intersections[0] + intersections[1]) / 2);
         }
         // Midpoints varying less than 0.35 across at least five samples mean the profile runs
         // straight, so no curved width is reported.
-        if (gaps.Count >= 5 && gaps.Max() - gaps.Min() < 0.35) return null;
+        if (midpoints.Count >= 5 && midpoints.Max() - midpoints.Min() < 0.35) return null;
         var centers = ContourCenterline.Extract(outline, 1);
         if (centers.Length < 5) return null;
         var chord = centers[^1] - centers[0];

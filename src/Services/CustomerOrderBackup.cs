@@ -85,7 +85,7 @@ internal static class CustomerOrderBackup
        Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
        item.ExtractToFile(destination);
       }
-      else using(var input=item.Open())using(var output2=output.CreateEntry(name,CompressionLevel.Fastest).Open())input.CopyTo(output2);
+      else using(var input=item.Open())using(var entryStream=output.CreateEntry(name,CompressionLevel.Fastest).Open())input.CopyTo(entryStream);
      }
     }
     File.Copy(source,Path.Combine(work,entry.Id+".torsalorauftrag"));

@@ -78,7 +78,7 @@ internal static class DenseContourNodeReduction
                 // lengths, measured in plan space and mapped back through the inverse pose.
                 var lengthGuess = ((planJoint - planStart).Length +
                     (planEnd - planJoint).Length) / 3;
-                var projectedProjectedHandleSegment = new BezierSegment(
+                var mergedSegment = new BezierSegment(
                     inversePose.Transform(planStart + firstTangent * lengthGuess),
                     inversePose.Transform(planEnd - secondTangent * lengthGuess),
                     second.End, true);
@@ -87,7 +87,7 @@ internal static class DenseContourNodeReduction
                         [first.Segment.CloneCurrentValue(), second.Segment.CloneCurrentValue()], false)
                 ], FillRule.Nonzero, path.Transform);
                 var candidatePath = new PathGeometry([
-                    new PathFigure(first.Start, [projectedProjectedHandleSegment], false)
+                    new PathFigure(first.Start, [mergedSegment], false)
                 ], FillRule.Nonzero, path.Transform);
                 budget++;
                 var originalShape = BoardRecessProfile.Transform(originalPath, Matrix.Identity);
@@ -96,7 +96,7 @@ internal static class DenseContourNodeReduction
                 if (!Fits(originalShape, candidateShape) ||
                     !Fits(candidateShape, originalShape)) continue;
                 edges[index] = new PhotoContourNodes.Edge(
-                    first.Start, second.End, projectedProjectedHandleSegment);
+                    first.Start, second.End, mergedSegment);
                 // index is not moved back, so the merged edge is next paired with the following
                 // one.
                 edges.RemoveAt(index + 1); changed = passChanged = true;
@@ -112,8 +112,8 @@ internal static class DenseContourNodeReduction
         ], path.FillRule, path.Transform);
         // The whole reduced contour is checked once more, since merges that each pass alone can
         // still add up.
-        var levels = PhotoLayoutContours.Read(reduced, precision, false);
-        if (levels.Count != 1 || !levels[0].Validate(out _) ||
+        var contours = PhotoLayoutContours.Read(reduced, precision, false);
+        if (contours.Count != 1 || !contours[0].Validate(out _) ||
             !Fits(outline, reduced) || !Fits(reduced, outline)) return null;
         reduced.Freeze();
         return reduced;

@@ -42,35 +42,35 @@ internal static class DrawnObjectFrame
         var vertical = LineSums(columns, rows, gridOccupiedColumn);
         // At most 16 candidate lines per direction, so the four nested loops test at most 16^4
         // rectangles.
-        var lefts = Candidates(vertical, columns, rows);
-        var bottoms = Candidates(horizontal, rows, columns);
+        var verticalCandidates = Candidates(vertical, columns, rows);
+        var horizontalCandidates = Candidates(horizontal, rows, columns);
         (int Left, int Top, int Bottom, int Right)? best = null;
         var bestScore = 0d;
-        foreach (var left in lefts)
-        foreach (var right in lefts)
+        foreach (var left in verticalCandidates)
+        foreach (var right in verticalCandidates)
         {
             // Opposite sides must be at least 18 cells and a quarter of the grid apart, so small
             // drawn boxes are never taken as the frame.
             if (right - left < Math.Max(18, columns / 4)) continue;
-            foreach (var top in bottoms)
-            foreach (var bottom in bottoms)
+            foreach (var top in horizontalCandidates)
+            foreach (var bottom in horizontalCandidates)
             {
                 if (bottom - top < Math.Max(18, rows / 4)) continue;
-                var ls = SideScore(horizontal, top, left, right);
-                var lr = SideScore(horizontal, bottom, left, right);
-                var lu = SideScore(vertical, left, top, bottom);
-                var ld = SideScore(vertical, right, top, bottom);
-                if (!SupportedSide(ls, horizontal, top, left, right)
-                    || !SupportedSide(lr, horizontal, bottom, left, right)
-                    || !SupportedSide(lu, vertical, left, top, bottom)
-                    || !SupportedSide(ld, vertical, right, top, bottom)) continue;
+                var topScore = SideScore(horizontal, top, left, right);
+                var bottomScore = SideScore(horizontal, bottom, left, right);
+                var leftScore = SideScore(vertical, left, top, bottom);
+                var rightScore = SideScore(vertical, right, top, bottom);
+                if (!SupportedSide(topScore, horizontal, top, left, right)
+                    || !SupportedSide(bottomScore, horizontal, bottom, left, right)
+                    || !SupportedSide(leftScore, vertical, left, top, bottom)
+                    || !SupportedSide(rightScore, vertical, right, top, bottom)) continue;
                 // At most one side may fall below .48, and then the total must reach 2.5 instead
                 // of 2.7.
-                var weak = (ls < .48 ? 1 : 0) + (lr < .48 ? 1 : 0) + (lu < .48 ? 1 : 0) + (ld < .48 ? 1 : 0);
-                if (weak > 1 || ls + lr + lu + ld < (weak == 0 ? 2.7 : 2.5)) continue;
+                var weak = (topScore < .48 ? 1 : 0) + (bottomScore < .48 ? 1 : 0) + (leftScore < .48 ? 1 : 0) + (rightScore < .48 ? 1 : 0);
+                if (weak > 1 || topScore + bottomScore + leftScore + rightScore < (weak == 0 ? 2.7 : 2.5)) continue;
                 // Score weights summed side strength by enclosed area, so the largest well-drawn
                 // rectangle wins.
-                var score = (ls + lr + lu + ld) * (right - left) * (bottom - top);
+                var score = (topScore + bottomScore + leftScore + rightScore) * (right - left) * (bottom - top);
                 if (score <= bestScore) continue;
                 var interiorOccupied = 0;
                 var interiorWindow = 0;
@@ -198,31 +198,31 @@ internal static class DrawnObjectFrame
             var height = bottom - top;
             // Bounding box must be nearly square, its shorter side at least 94% of the longer.
             if (Math.Min(width, height) < minimumDiameter || Math.Min(width, height) < .94 * Math.Max(width, height)) continue;
-            // Despite its name this is the radius: the average of width and height, halved.
-            var diameter = (width + height) / 4.0;
+            // The ring radius: the average of width and height, halved.
+            var ringRadius = (width + height) / 4.0;
             var cx = (left + right) / 2.0;
             var cy = (top + bottom) / 2.0;
-            var band = Math.Max(2.5, .045 * diameter);
-            var angle = 0;
+            var band = Math.Max(2.5, .045 * ringRadius);
+            var sectors = 0;
             var contained = 0;
-            var innerRadius = diameter;
+            var innerRadius = ringRadius;
             foreach (var cell in component)
             {
                 var dx = cell % columns - cx;
                 var dy = cell / columns - cy;
                 var radius = Math.Sqrt(dx * dx + dy * dy);
-                if (Math.Abs(radius - diameter) > band) continue;
+                if (Math.Abs(radius - ringRadius) > band) continue;
                 // Splits the angle into 32 sectors; the ring must touch at least 30 of them, so
                 // small gaps are tolerated.
                 var bucket = (int)((Math.Atan2(dy, dx) + Math.PI) * (32 / (2 * Math.PI))) % 32;
-                angle |= 1 << bucket;
+                sectors |= 1 << bucket;
                 contained++;
                 innerRadius = Math.Min(innerRadius, radius);
             }
             // At least 93% of the component must lie on the ring band, which rejects filled blobs
             // and shapes with inner strokes.
             if (contained < .93 * component.Count
-                || System.Numerics.BitOperations.PopCount((uint)angle) < 30)
+                || System.Numerics.BitOperations.PopCount((uint)sectors) < 30)
                 continue;
             // One cell inside the innermost ring cell, scaled to pixels; the largest qualifying
             // circle wins.

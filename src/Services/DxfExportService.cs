@@ -18,9 +18,9 @@ public static class DxfExportService
         // materialized first.
         StoredBoard[] materialized = [.. boards];
         foreach (StoredBoard board in materialized)
-        foreach (StoredPlacement material in board.Objects)
+        foreach (StoredPlacement placement in board.Objects)
         {
-            StoredObject stored = material.Object;
+            StoredObject stored = placement.Object;
             int material_depth = stored.Polygons
                 .Where(polygon => !polygon.IsInterior)
                 .Select(polygon => polygon.DepthMm).DefaultIfEmpty(0)

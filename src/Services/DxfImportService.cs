@@ -241,7 +241,7 @@ internal static class DxfImportService
                             // Polyline flags 2 to 64 cover curve-fit, spline-fit, 3D, mesh and
                             // polyface forms, none of which is a plain 2D outline.
                             if ((Flags(entity) & (2 | 4 | 8 | 16 | 32 | 64)) != 0) { skipped++; break; }
-                            AddVertices(entityLayer, [.. vertices.Select(VertexWithWidth)], (Flags(entity) & 1) != 0, transform);
+                            AddVertices(entityLayer, [.. vertices.Select(VertexWithBulge)], (Flags(entity) & 1) != 0, transform);
                             break;
                         case "CIRCLE":
                             AddVertices(entityLayer, ClosedPolyline.CreateCircle(ReadPoint(entity, 10, 20), ReadRadius(entity)).Vertices, true, transform);
@@ -313,7 +313,7 @@ internal static class DxfImportService
             }
         }
 
-        ContourVertex VertexWithWidth(Entity vertex) => new(ReadPoint(vertex, 10, 20), Number(vertex, 42, 0));
+        ContourVertex VertexWithBulge(Entity vertex) => new(ReadPoint(vertex, 10, 20), Number(vertex, 42, 0));
 
         Point ReadPoint(Entity entity, int xCode, int yCode) => CheckedPoint(Number(entity, xCode) * factor, Number(entity, yCode) * factor);
 
@@ -706,10 +706,10 @@ internal static class DxfImportService
         var holes = new List<ClosedPolyline>();
         var boardHeight = 0;
         var profiles = new List<Profile>();
-        var textLayers = new List<ClosedPolyline>();
+        var textContours = new List<ClosedPolyline>();
         foreach (var outline in outlines)
         {
-            if (string.Equals(outline.Layer, "Laser_TEXT", StringComparison.OrdinalIgnoreCase)) { textLayers.Add(outline.Contour); continue; }
+            if (string.Equals(outline.Layer, "Laser_TEXT", StringComparison.OrdinalIgnoreCase)) { textContours.Add(outline.Contour); continue; }
             var depth = LayerDepth(outline.Layer, "_MM_UR");
             var recessDepth = LayerDepth(outline.Layer, "_MM_DB");
             if (!outline.Contour.Validate(out _))
@@ -748,7 +748,7 @@ internal static class DxfImportService
         {
             throw new InvalidDataException("Für DB-Konturen fehlt ein Boardumriss auf dem UR-Layer.");
         }
-        if (profiles.Count == 0 && textLayers.Count == 0 && boardBounds is null) throw new InvalidDataException("Die DXF-Datei enthält keine unterstützte geschlossene Kontur.");
+        if (profiles.Count == 0 && textContours.Count == 0 && boardBounds is null) throw new InvalidDataException("Die DXF-Datei enthält keine unterstützte geschlossene Kontur.");
         var thicknesses = new[] { 30, 40, 50, 60 };
         var maximumDepth = profiles.Select(profile => profile.Depth).DefaultIfEmpty().Max();
         // Without a UR layer, the thinnest board leaving at least 5 mm under the deepest pocket is
@@ -761,7 +761,7 @@ internal static class DxfImportService
         {
             bounds = Rect.Empty;
             foreach (var profile in profiles) bounds.Union(profile.Geometry.Bounds);
-            foreach (var layer in textLayers) bounds.Union(layer.Geometry().Bounds);
+            foreach (var textContour in textContours) bounds.Union(textContour.Geometry().Bounds);
             // Without an outline, the board is the content bounds grown by up to 5 mm per side
             // without passing 1000 × 680, and then at least to 100 × 100.
             var maximumExpansionX = Math.Clamp((1000 - bounds.Width) / 2, 0, 5);
@@ -827,7 +827,7 @@ internal static class DxfImportService
             ? null
             : contours.Select(contour => contour.Vertices.Select(vertex => new StoredVertex(vertex.Position.X - bounds.Left, bounds.Bottom - vertex.Position.Y, -vertex.Bulge)).ToList()).ToList();
         return new Result(ProjectStorage.RestoreEditableHoles(new StoredBoard(name, bounds.Width, bounds.Height, boardHeight,
-            "#2385B6", placements, 1, DxfLaserLabels.Create(textLayers, bounds), laserCore, null, null, null, false, null, 0, allowCadSize, default, true, null, null, null, 0, false), preserveBoardContour), skipped);
+            "#2385B6", placements, 1, DxfLaserLabels.Create(textContours, bounds), laserCore, null, null, null, false, null, 0, allowCadSize, default, true, null, null, null, 0, false), preserveBoardContour), skipped);
     }
 
     private static bool IsBoardRectangle(ClosedPolyline contour, Rect bounds)

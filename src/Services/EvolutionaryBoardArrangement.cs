@@ -27,13 +27,13 @@ internal static class EvolutionaryBoardArrangement
                 // further along that axis and whose extent across the axis overlaps by at least
                 // 15% of the smaller of the two sizes; an item with no such neighbour gets no
                 // rule.
-                var side = Enumerable.Range(0, items.Length)
+                var nearest = Enumerable.Range(0, items.Length)
                     .Where(j => j != first && Along(Center(items[j].Original), horizontal) > Along(Center(origin), horizontal) + 1e-6 &&
                         Math.Min(horizontal ? origin.Bottom : origin.Right, horizontal ? items[j].Original.Bottom : items[j].Original.Right) -
                         Math.Max(horizontal ? origin.Top : origin.Left, horizontal ? items[j].Original.Top : items[j].Original.Left) >=
                         0.15 * Math.Min(horizontal ? origin.Height : origin.Width, horizontal ? items[j].Original.Height : items[j].Original.Width))
                     .OrderBy(j => Along(Center(items[j].Original), horizontal)).FirstOrDefault(-1);
-                if (side >= 0) rules.Add((first, side, horizontal));
+                if (nearest >= 0) rules.Add((first, nearest, horizontal));
             }
         }
 

@@ -88,26 +88,26 @@ internal sealed record ExistingSelectionGrid(
             // Tracks are shifted toward their source centers, weighted by shapes per track.
             // Neighbouring blocks whose mean shift would break the track order are pooled, so
             // the track order and spacing are preserved.
-            var blocks = new List<(int First, int Last, double Degree, int Count)>();
+            var blocks = new List<(int First, int Last, double WeightedShift, int Count)>();
             for (int t = 0; t < tracks.Length; t++)
             {
-                int degree = tracks[t].Length;
+                int weight = tracks[t].Length;
                 double delta = tracks[t].Average(i => Center(bounds[i], horizontal)) - offsets[t];
-                blocks.Add((t, t, delta * degree, degree));
+                blocks.Add((t, t, delta * weight, weight));
                 // Pooling adjacent violators: when the left block's mean shift exceeds the right
                 // one's, the two merge into one block with a shift weighted by shape count, e.g.
                 // shifts 10 (2 shapes) and 4 (1 shape) pool to 8.
-                while (blocks.Count >= 2 && blocks[^2].Degree / blocks[^2].Count > blocks[^1].Degree / blocks[^1].Count)
+                while (blocks.Count >= 2 && blocks[^2].WeightedShift / blocks[^2].Count > blocks[^1].WeightedShift / blocks[^1].Count)
                 {
                     var right = blocks[^1]; var left = blocks[^2]; blocks.RemoveRange(blocks.Count - 2, 2);
-                    blocks.Add((left.First, right.Last, left.Degree + right.Degree, left.Count + right.Count));
+                    blocks.Add((left.First, right.Last, left.WeightedShift + right.WeightedShift, left.Count + right.Count));
                 }
             }
             var adjusted = new double[bounds.Count];
             // Every member of a pooled block gets the block's mean shift plus its own track
             // offset, so offset differences, and therefore spacing and order, are unchanged inside
             // a block.
-            foreach (var block in blocks) foreach (int track in Enumerable.Range(block.First, block.Last - block.First + 1)) foreach (int member in tracks[track]) adjusted[member] = block.Degree / block.Count + offsets[track];
+            foreach (var block in blocks) foreach (int track in Enumerable.Range(block.First, block.Last - block.First + 1)) foreach (int member in tracks[track]) adjusted[member] = block.WeightedShift / block.Count + offsets[track];
             return adjusted;
         }
         double[] x = Positions(Columns, true), y = Positions(Rows, false);

@@ -22,7 +22,7 @@ static class InnerCornerTarget
         display.Append(pose);
         Target? answer = null;
         var deepest = double.NegativeInfinity;
-        var curviest = double.PositiveInfinity;
+        var bestSymmetry = double.PositiveInfinity;
         var nearest = double.PositiveInfinity;
         // Knot membership is tested in geometry space, before the pose is applied, so the lookups
         // below transform by the geometry's own matrix only.
@@ -70,7 +70,7 @@ static class InnerCornerTarget
                 if (!inside[k]) continue;
                 var arriving = edges[(k + edges.Count - 1) % edges.Count];
                 var departing = edges[k];
-                if (!corners.Contains(((Matrix?)(geometry.Transform?.Value)) is { } boundaryPose ? boundaryPose.Transform(departing.Start) : Matrix.Identity.Transform(departing.Start))) continue;
+                if (!corners.Contains(geometry.Transform?.Value is { } boundaryPose ? boundaryPose.Transform(departing.Start) : Matrix.Identity.Transform(departing.Start))) continue;
                 // Tangents are sampled at 0.9 and 0.1 along the edges, not at the endpoints, so
                 // curved segments give their direction at the knot.
                 var arriveVector = display.Transform(departing.Start) - display.Transform(PhotoContourNodes.At(arriving, 0.9));
@@ -86,7 +86,7 @@ static class InnerCornerTarget
             for (var k = 0; k < edges.Count; k++)
             {
                 if (!inside[k] || !answered.Contains(chords[k])) continue;
-                if (!corners.Contains(((Matrix?)(geometry.Transform?.Value)) is { } booleanPose ? booleanPose.Transform(edges[k].Start) : Matrix.Identity.Transform(edges[k].Start))) continue;
+                if (!corners.Contains(geometry.Transform?.Value is { } boundaryPose ? boundaryPose.Transform(edges[k].Start) : Matrix.Identity.Transform(edges[k].Start))) continue;
                 var candidate = positions[k];
                 var distance = (candidate - pointer).LengthSquared;
                 if (distance > reach * reach)
@@ -104,10 +104,10 @@ static class InnerCornerTarget
                 var tied = Math.Abs(depth - deepest) <= tolerance;
                 // Ties in depth within tolerance go to the more central knot, then to the one
                 // nearer the pointer.
-                if (depth < deepest - tolerance || (tied && (symmetry > curviest + tolerance || (Math.Abs(symmetry - curviest) <= tolerance && distance >= nearest))))
+                if (depth < deepest - tolerance || (tied && (symmetry > bestSymmetry + tolerance || (Math.Abs(symmetry - bestSymmetry) <= tolerance && distance >= nearest))))
                     continue;
                 deepest = Math.Max(deepest, depth);
-                curviest = symmetry;
+                bestSymmetry = symmetry;
                 nearest = distance;
                 // Scope lists every inside knot sharing this chord, which is the set the rebuild
                 // may remove.
@@ -137,7 +137,7 @@ static class InnerCornerTarget
         var geometry = PathGeometry.CreateFromGeometry(outline).CloneCurrentValue();
         var figure = geometry.Figures[target.Figure];
         var edges = PhotoContourNodes.ReadEdges(figure);
-        var display = ((Matrix?)(geometry.Transform?.Value)) is { } geometryPose ? geometryPose : Matrix.Identity;
+        var display = geometry.Transform?.Value is { } geometryPose ? geometryPose : Matrix.Identity;
         display.Append(pose);
         var chord = target.End - target.Start;
         if (chord.LengthSquared < 1e-16)

@@ -60,7 +60,7 @@ internal static class IntelligentBoardArrangement
             Rect[] cells = cluster.Select(index => blocks[index].Original).ToArray();
             ExistingSelectionGrid grid = ExistingSelectionGrid.Detect(cells, unit);
             Rect originalBounds = cells.Aggregate(Rect.Union);
-            double actualHoleDiameter = cluster.Max(index => {
+            double rimWidth = cluster.Max(index => {
                 Shape shape = blocks[index].Variants[0].Shapes[0];
                 // The hole's rim width is taken as frame size minus body size. The largest value
                 // in the cluster sets the full spacing so that every pair keeps at least that
@@ -72,11 +72,11 @@ internal static class IntelligentBoardArrangement
             // When a cluster does not fit at the full rim separation, relax the spacing
             // (half, then none) before falling back to the original arrangement.
             Position[]? plan = null;
-            double usedGap = actualHoleDiameter;
-            // Distinct removes the duplicate when the diameter is zero, so the zero gap is not
+            double usedGap = rimWidth;
+            // Distinct removes the duplicate when the rim width is zero, so the zero gap is not
             // tried twice.
             foreach (double gap in new[] {
-                actualHoleDiameter, actualHoleDiameter / 2, 0.0 }.Distinct())
+                rimWidth, rimWidth / 2, 0.0 }.Distinct())
             {
                 double[] xs = PackTracks(grid.Columns, horizontal: true, gap);
                 double[] ys = PackTracks(grid.Rows, horizontal: false, gap);
@@ -129,7 +129,7 @@ internal static class IntelligentBoardArrangement
                 ++relaxedPatterns;
                 usedGap = 0.0;
             }
-            else if (usedGap < actualHoleDiameter - 0.001 * unit)
+            else if (usedGap < rimWidth - 0.001 * unit)
             {
                 ++relaxedPatterns;
             }
@@ -138,7 +138,7 @@ internal static class IntelligentBoardArrangement
             {
                 Shape shape = blocks[position.Block].Variants[0].Shapes[0];
                 circleObstacles.Add(Translate(
-                    usedGap < actualHoleDiameter ? shape.Body : shape.Frame,
+                    usedGap < rimWidth ? shape.Body : shape.Frame,
                     (Vector)position.Origin));
             }
 
@@ -360,9 +360,9 @@ internal static class IntelligentBoardArrangement
         HashSet<int> members = moving.ToHashSet();
         Rect bounds = moving.SelectMany(index => located[index].Frames).Select(shape => shape.Bounds)
             .Aggregate(Rect.Union);
-        double tolerance = moving.Max(index => blocks[index].Variants[positions[index].Variant].EdgeInset);
+        double inset = moving.Max(index => blocks[index].Variants[positions[index].Variant].EdgeInset);
         Rect available = board;
-        available.Inflate(-tolerance, -tolerance);
+        available.Inflate(-inset, -inset);
         // An empty list is returned when the moving group cannot fit inside the board shrunk by
         // the largest edge inset.
         if (available.IsEmpty || bounds.Width > available.Width || bounds.Height > available.Height)
@@ -589,7 +589,7 @@ internal static class IntelligentBoardArrangement
             return group;
         }).ToArray();
         var offsets = new Vector[layers.Count];
-        var delayed = new Geometry[layers.Count];
+        var staggered = new Geometry[layers.Count];
         // Layers are processed bottom-up, because each layer's horizontal offset depends on the
         // already offset layer beneath it.
         for (int layer = layers.Count - 1; layer >= 0; layer--)
@@ -612,9 +612,9 @@ internal static class IntelligentBoardArrangement
             // The offset also moves each silhouette's top to zero, so TryOffsets sees every layer
             // from a common start and returns absolute stacking positions.
             offsets[layer] = new Vector(offset, -boundary.Top);
-            delayed[layer] = Translate(silhouettes[layer], offsets[layer]);
+            staggered[layer] = Translate(silhouettes[layer], offsets[layer]);
         }
-        if (!ContourRowSpacing.TryOffsets(delayed,
+        if (!ContourRowSpacing.TryOffsets(staggered,
             Enumerable.Range(0, layers.Count).ToArray(), unit, clock, out double[] packed, false, deadline)) return;
         var runs = new List<(int Start, int End, double Sum, double Weight)>();
         for (int layer = 0; layer < layers.Count; layer++) {
@@ -636,13 +636,13 @@ internal static class IntelligentBoardArrangement
                     left.Weight + right.Weight));
             }
         }
-        var prerun = new double[layers.Count];
+        var layerTops = new double[layers.Count];
         foreach (var run in runs) for (int layer = run.Start; layer <= run.End; layer++)
-            prerun[layer] = packed[layer] + run.Sum / run.Weight;
+            layerTops[layer] = packed[layer] + run.Sum / run.Weight;
         Position[] adjusted = positions.ToArray();
         for (int layer = 0; layer < layers.Count; layer++)
             foreach (int index in layers[layer])
-                adjusted[index] = positions[index] with { Origin = positions[index].Origin + memberShifts[index] + offsets[layer] + new Vector(0, prerun[layer]) };
+                adjusted[index] = positions[index] with { Origin = positions[index].Origin + memberShifts[index] + offsets[layer] + new Vector(0, layerTops[layer]) };
         var shapes = adjusted.Select(locate).ToArray();
         if (shapes.Any(item => item.Clearance.Any(shape => !board.Contains(shape.Bounds)
             || !material.FillContains(shape, 0.005 * unit, ToleranceType.Absolute))))
@@ -781,11 +781,11 @@ internal static class IntelligentBoardArrangement
                             Position candidate = new(index, variant, positions[index].Origin
                                 + (blocks[index].Variants[variant].OriginalOrigin - blocks[index].Variants[positions[index].Variant].OriginalOrigin)
                                 + direction * (factor * unit));
-                            double shift = Direct(candidate);
+                            double displacementCost = Direct(candidate);
                             Located candidateShape = Locate(candidate);
                             double penalty = Penalty(index, candidateShape, true);
-                            if (penalty + shift >= best) continue;
-                            position = candidate; shape = candidateShape; best = penalty + shift; directRelaxed = penalty == 0;
+                            if (penalty + displacementCost >= best) continue;
+                            position = candidate; shape = candidateShape; best = penalty + displacementCost; directRelaxed = penalty == 0;
                         }
                     }
                     if (directRelaxed || clock.ElapsedMilliseconds >= budget) break;
@@ -1110,8 +1110,8 @@ internal static class IntelligentBoardArrangement
                 double a = vertical ? first.Y : first.X, b = vertical ? second.Y : second.X;
                 if (coordinate < Math.Min(a, b) || coordinate > Math.Max(a, b)
                     || Math.Abs(b - a) < 1e-9) continue;
-                double span = (vertical ? first.X : first.Y) + (vertical ? second.X - first.X : second.Y - first.Y) * (coordinate - a) / (b - a);
-                minimum = Math.Min(minimum, span); maximum = Math.Max(maximum, span);
+                double crossing = (vertical ? first.X : first.Y) + (vertical ? second.X - first.X : second.Y - first.Y) * (coordinate - a) / (b - a);
+                minimum = Math.Min(minimum, crossing); maximum = Math.Max(maximum, crossing);
             }
             if (double.IsFinite(minimum) && maximum > minimum) sections.Add((coordinate, maximum - minimum));
         }
@@ -1374,13 +1374,13 @@ internal static class IntelligentBoardArrangement
             // The offsets bring own heads to the neighbour's neck, the neighbour's heads to own
             // neck, the lane matches, or no shift. They are limited to 60% of the shorter length
             // and widened by ±2 mm.
-            double[] heads = own.Heads.Select(head => Along(neighborOrigin) + neighbor.Neck - Along(ownOrigin) - head)
+            double[] offsets = own.Heads.Select(head => Along(neighborOrigin) + neighbor.Neck - Along(ownOrigin) - head)
                 .Concat(neighbor.Heads.Select(head => Along(neighborOrigin) + head - Along(ownOrigin) - own.Neck))
                 .Concat(rowOffsets).Append(0.0)
                 .Where(offset => Math.Abs(offset) <= Math.Min(own.Length, neighbor.Length) * 0.6)
                 .SelectMany(offset => new[] { offset, offset - 2.0 * unit, offset + 2.0 * unit })
                 .OrderBy(Math.Abs).ToArray();
-            foreach (double shift in heads)
+            foreach (double shift in offsets)
             {
                 if (clock.ElapsedMilliseconds >= budget) yield break;
                 Vector move = vertical ? new(0, shift) : new(shift, 0);

@@ -89,12 +89,12 @@ internal static class LengthMatchedSpline
             // itself, so both tangents are unit vectors leaning toward the end point.
             inTangent = Forward(inTangent, chord);
             outTangent = Forward(outTangent, chord);
-            var cross = Vector.Multiply(inTangent, outTangent);
+            var tangentCosine = Vector.Multiply(inTangent, outTangent);
             var dot = Vector.Multiply(chord, inTangent + outTangent);
             // Tangent length along the unit in/out tangents so the two arcs meet at a shared
-            // corner point; equal to |chord|²/(√(dot² + 2(1−cross)|chord|²) + dot), which stays
-            // finite for a straight chord where dot is 2|chord| and the result is |chord|/2.
-            var tangentLength = chord.LengthSquared / (Math.Sqrt(dot * dot + 2 * (1 - Math.Clamp(cross, -1, 1)) * chord.LengthSquared) + dot);
+            // corner point; equal to |chord|²/(√(dot² + 2(1−tangentCosine)|chord|²) + dot), which
+            // stays finite for a straight chord where dot is 2|chord| and the result is |chord|/2.
+            var tangentLength = chord.LengthSquared / (Math.Sqrt(dot * dot + 2 * (1 - Math.Clamp(tangentCosine, -1, 1)) * chord.LengthSquared) + dot);
             var corner = start + (chord + (inTangent - outTangent) * tangentLength) / 2;
             Append(CircularSpan.FromTangent(start, corner, inTangent));
             // The second arc is built backwards from the end point with the reversed out tangent,
@@ -162,10 +162,10 @@ internal static class LengthMatchedSpline
 
     internal static PathGeometry OutlineWithRoundedEnds(Curve curve, double width, double radius, double tolerance)
     {
-        var centerline = Outline(curve, width, tolerance);
+        var outline = Outline(curve, width, tolerance);
         // The widened path must be one closed figure; a self-overlapping curve splits into several
         // figures and cannot take rounded ends.
-        if (centerline.Figures.Count != 1 || !centerline.Figures[0].IsClosed)
+        if (outline.Figures.Count != 1 || !outline.Figures[0].IsClosed)
         {
             throw new ArgumentException("Die gewählte Breite ergibt keinen einzelnen geschlossenen Kurvenumriss.");
         }
@@ -178,7 +178,7 @@ internal static class LengthMatchedSpline
             LineSegment line => line.Point,
             _ => throw new InvalidOperationException("Unbekanntes Kurvensegment.")
         };
-        var edges = PlanarLineCut.Edges(centerline, tolerance).ToArray();
+        var edges = PlanarLineCut.Edges(outline, tolerance).ToArray();
         Dictionary<int, IReadOnlyList<ContourVertex>> caps = [];
         Dictionary<int, Point> joins = [];
 

@@ -55,8 +55,8 @@ internal static class LocalCenterlineSnap
                     continue;
                 // Zero when the pointer lies between the two crossings, otherwise the gap to the
                 // nearer one.
-                double distanceFromSubject = left > 0 ? left : right < 0 ? -right : 0;
-                if (distanceFromSubject > reach)
+                double distanceFromPointer = left > 0 ? left : right < 0 ? -right : 0;
+                if (distanceFromPointer > reach)
                     continue;
                 var centre = pointer + normal * ((left + right) / 2);
                 // Checking containment drops gaps between separate shapes, where the middle lies
@@ -65,7 +65,7 @@ internal static class LocalCenterlineSnap
                     continue;
                 // Closeness dominates; width only breaks ties among gaps at about the same
                 // distance.
-                double score = distanceFromSubject * 1000 + width;
+                double score = distanceFromPointer * 1000 + width;
                 if (score >= bestScore)
                     continue;
                 bestScore = score;

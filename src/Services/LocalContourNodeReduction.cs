@@ -73,16 +73,16 @@ internal static class LocalContourNodeReduction
         var figure = original.Figures[0];
         var edges = PhotoContourNodes.ReadEdges(figure);
         if (edges.Count < 4 || edges.Count > 8192) return null;
-        var transform = ((Geometry)original).Transform?.Value ?? Matrix.Identity;
+        var transform = original.Transform?.Value ?? Matrix.Identity;
         if (!transform.HasInverse) return null;
-        // a is the squared Frobenius norm and x the determinant; the expression gives the largest
+        // a is the squared Frobenius norm; with the determinant, the expression gives the largest
         // singular value, so a tolerance divided by it stays within bounds after the transform,
         // e.g. uniform scale 2 gives 2.
         double a = transform.M11 * transform.M11 + transform.M12 * transform.M12
                  + transform.M21 * transform.M21 + transform.M22 * transform.M22;
-        double x = transform.Determinant;
+        double determinant = transform.Determinant;
         double measuredDeviationScale = Math.Sqrt((a + Math.Sqrt(
-            Math.Max(0, a * a - 4 * x * x))) / 2);
+            Math.Max(0, a * a - 4 * determinant * determinant))) / 2);
         if (!double.IsFinite(measuredDeviationScale) || measuredDeviationScale <= 0) return null;
 
         var segments = new List<PathSegment>();
@@ -145,7 +145,7 @@ internal static class LocalContourNodeReduction
 
         return new PathGeometry([
             new PathFigure(edges[0].Start, segments, true) { IsFilled = figure.IsFilled }
-        ], original.FillRule, ((Geometry)original).Transform);
+        ], original.FillRule, original.Transform);
     }
 
     /// <summary>
@@ -157,13 +157,13 @@ internal static class LocalContourNodeReduction
         var figure = original.Figures[0];
         var edges = PhotoContourNodes.ReadEdges(figure);
         if (edges.Count < 4 || edges.Count > 8192) return null;
-        var transform = ((Geometry)original).Transform?.Value ?? Matrix.Identity;
+        var transform = original.Transform?.Value ?? Matrix.Identity;
         if (!transform.HasInverse) return null;
         double a = transform.M11 * transform.M11 + transform.M12 * transform.M12
                  + transform.M21 * transform.M21 + transform.M22 * transform.M22;
-        double x = transform.Determinant;
+        double determinant = transform.Determinant;
         double measuredDeviationScale = Math.Sqrt((a + Math.Sqrt(
-            Math.Max(0, a * a - 4 * x * x))) / 2);
+            Math.Max(0, a * a - 4 * determinant * determinant))) / 2);
         if (!double.IsFinite(measuredDeviationScale) || measuredDeviationScale <= 0)
             return null;
 
@@ -181,7 +181,7 @@ internal static class LocalContourNodeReduction
                 return null;
             return new PathGeometry([
                 new PathFigure(points[0], segments, true) { IsFilled = figure.IsFilled }
-            ], original.FillRule, ((Geometry)original).Transform);
+            ], original.FillRule, original.Transform);
         }
 
         var output = new List<PathSegment>();
@@ -218,6 +218,6 @@ internal static class LocalContourNodeReduction
         if (!changed) return null;
         return new PathGeometry([
             new PathFigure(figure.StartPoint, output, true) { IsFilled = figure.IsFilled }
-        ], original.FillRule, ((Geometry)original).Transform);
+        ], original.FillRule, original.Transform);
     }
 }

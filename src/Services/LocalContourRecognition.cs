@@ -41,8 +41,8 @@ internal static class LocalContourRecognition
         foreach (var item in objects)
         {
             Rect bounds = item.Outline.Bounds;
-            Geometry? original_outline = item.OriginalOutline;
-            if (original_outline is not null) bounds.Union(original_outline.Bounds);
+            Geometry? unadjustedOutline = item.OriginalOutline;
+            if (unadjustedOutline is not null) bounds.Union(unadjustedOutline.Bounds);
             bounds.Offset(crop.X, crop.Y);
             // Bounds include the pre-adjustment outline, so an object whose adjusted outline left
             // the area is still kept when its earlier outline reached in.
@@ -52,14 +52,14 @@ internal static class LocalContourRecognition
             if (displayItem.Rectangle is { } rectangle)
             {
                 double radius = BinaryPolygonRecognition.RectangleCornerRadius(rectangle, mmPerPixel) / mmPerPixel;
-                Point ce = displayItem.ScaleCenter; Rect rect = new(ce.X - rectangle.Width / 2, ce.Y - rectangle.Height / 2, rectangle.Width, rectangle.Height);
-                outline = new RectangleGeometry(rect, radius, radius, new RotateTransform(rectangle.Angle, ce.X, ce.Y));
+                Point center = displayItem.ScaleCenter; Rect rect = new(center.X - rectangle.Width / 2, center.Y - rectangle.Height / 2, rectangle.Width, rectangle.Height);
+                outline = new RectangleGeometry(rect, radius, radius, new RotateTransform(rectangle.Angle, center.X, center.Y));
             }
-            Geometry displayedBar = BoardRecessProfile.Transform(outline, translation);
+            Geometry translatedOutline = BoardRecessProfile.Transform(outline, translation);
             // Intersecting with the region is skipped when the shape already lies inside it.
-            // displayedBar then stays the same instance, which the reference check further down
-            // relies on.
-            Geometry filled = region.Bounds.Contains(displayedBar.Bounds) ? displayedBar : Geometry.Combine(displayedBar, region, GeometryCombineMode.Intersect, null, tolerance, ToleranceType.Absolute);
+            // translatedOutline then stays the same instance, which the reference check further
+            // down relies on.
+            Geometry filled = region.Bounds.Contains(translatedOutline.Bounds) ? translatedOutline : Geometry.Combine(translatedOutline, region, GeometryCombineMode.Intersect, null, tolerance, ToleranceType.Absolute);
             filled = LocalBlackPixelArea.Constrain(filled, localBlackArea);
             if (!neighborReplacement.IsEmpty())
             {
@@ -75,16 +75,16 @@ internal static class LocalContourRecognition
                 replacement.Children.Add(component);
                 // Only a shape that came through every step untouched keeps its recognised
                 // metadata; a clipped or split shape leaves shape null and takes the merge path.
-                if (ReferenceEquals(component, displayedBar))
+                if (ReferenceEquals(component, translatedOutline))
                     shape = TranslateShape(displayItem with { Outline = outline }, translation);
             }
         }
         if (replacement.Children.Count == 0) return null;
-        var holeGap = Geometry.Combine(original, region, GeometryCombineMode.Exclude, null, tolerance, ToleranceType.Absolute);
+        var originalOutside = Geometry.Combine(original, region, GeometryCombineMode.Exclude, null, tolerance, ToleranceType.Absolute);
         // Fast path: a whole-crop re-trace with nothing of the original outside the area, exactly
         // one component and intact interiors replaces the outline outright and keeps the
         // recognised shape.
-        if (!appendOriginal && area == crop && holeGap.IsEmpty() && replacement.Children.Count == 1 && shape is not null
+        if (!appendOriginal && area == crop && originalOutside.IsEmpty() && replacement.Children.Count == 1 && shape is not null
             && (interiors.IsEmpty() || replacement.Children[0].FillContains(interiors, tolerance, ToleranceType.Absolute)))
         {
             // Rectangles and circles are already exact primitives, so only free-form traces are
@@ -107,7 +107,7 @@ internal static class LocalContourRecognition
         }
         // When appending, the whole original is kept and the trace only adds to it; otherwise only
         // the original outside the area survives and the inside is replaced.
-        Geometry originalOutline = appendOriginal ? original : holeGap;
+        Geometry originalOutline = appendOriginal ? original : originalOutside;
         PathGeometry activeReplacement = Geometry.Combine(originalOutline, replacement, GeometryCombineMode.Union, null, tolerance, ToleranceType.Absolute);
         var contourAwareReplacement = new GeometryGroup { FillRule = FillRule.Nonzero };
         foreach (var component in SplitComponents(activeReplacement, tolerance))
@@ -122,11 +122,11 @@ internal static class LocalContourRecognition
         if (!interiors.IsEmpty() && !activeReplacement.FillContains(interiors, tolerance, ToleranceType.Absolute)) return null;
         // Separate components are allowed here; each still has to be closed and pass contour
         // validation.
-        PathGeometry? oldBoth = ValidOutline(activeReplacement, tolerance, allowComponents: true);
-        if (oldBoth is null) return null;
+        PathGeometry? validated = ValidOutline(activeReplacement, tolerance, allowComponents: true);
+        if (validated is null) return null;
         // The component sharing the most area with the original comes first and becomes the main
         // outline; the rest are returned as extra objects.
-        Geometry[] outlines = SplitComponents(oldBoth, tolerance).OrderByDescending(component => Geometry.Combine(component, original, GeometryCombineMode.Intersect, null, tolerance, ToleranceType.Absolute).GetArea()).ToArray();
+        Geometry[] outlines = SplitComponents(validated, tolerance).OrderByDescending(component => Geometry.Combine(component, original, GeometryCombineMode.Intersect, null, tolerance, ToleranceType.Absolute).GetArea()).ToArray();
         if (outlines.Length == 0) return null;
         if (!interiors.IsEmpty())
         {
@@ -242,7 +242,7 @@ internal static class LocalContourRecognition
         outline.Freeze(); originalOutline?.Freeze(); rectangle?.Outline.Freeze();
         // The with expression copies the label, scale centre, interiors and anchor unchanged, so
         // they are moved explicitly here.
-        var shape = item with
+        return item with
         {
             Outline = outline,
             OriginalOutline = originalOutline,
@@ -252,7 +252,6 @@ internal static class LocalContourRecognition
             Interior = TransformInteriors(item.Interior, translation),
             PartialCoreAnchor = item.PartialCoreAnchor is { } p ? translation.Transform(p) : null
         };
-        return shape;
     }
 
     /// <summary>
