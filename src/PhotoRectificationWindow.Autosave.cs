@@ -68,7 +68,7 @@ internal sealed partial class PhotoRectificationWindow : Window
             };
             return MovePhotoSelection(direction);
         }
-        return RotatePhotoSelection(key is Key.Left or Key.Up ? -0.2 : 0.2);
+        return RotatePhotoSelection(key is Key.Left or Key.Up ? -PhotoKeyboardRotationStep : PhotoKeyboardRotationStep);
     }
 
     private bool MovePhotoSelection(Vector direction)
@@ -198,7 +198,7 @@ internal sealed partial class PhotoRectificationWindow : Window
         // press and release.
         if (modifiers is not (ModifierKeys.None or ModifierKeys.Shift) || MaskBrushActive ||
             _measure.IsChecked == true || _cut != null || _splineReplacement != null) return;
-        e.Handled = _pendingPhotoArrowRotation ? RotatePhotoSelection(-0.2)
+        e.Handled = _pendingPhotoArrowRotation ? RotatePhotoSelection(-PhotoKeyboardRotationStep)
             : MovePhotoSelection(new Vector(0, -1));
     }
 

@@ -54,26 +54,26 @@ internal sealed partial class PhotoRectificationWindow : Window {
             return;
         }
 
-        // A negative index means no object has been hit yet; the point is only recorded as the new
-        // end of the polyline.
-        if (cutState.Index < 0) {
-            _cut = (cutState.Index, point);
+        // A negative target id means no object has been hit yet; the point is only recorded as the
+        // new end of the polyline.
+        if (cutState.TargetId < 0) {
+            _cut = (cutState.TargetId, point);
             _status.Text = "Weitere Schnittpunkte setzen; die Linie muss ein Objekt kreuzen.";
             return;
         }
 
         // The cut stores the object's id rather than its slot index, because slot indexes shift
         // when objects are removed; if the id is no longer present, the cut is abandoned.
-        var index = Array.IndexOf(_objectIds, cutState.Index);
+        var index = Array.IndexOf(_objectIds, cutState.TargetId);
         if (index < 0) {
             _cut = null;
             UpdateButtons();
             return;
         }
 
-        var localGeometry = new GeometryGroup { Transform = (Transform)ObjectTransform(index) };
+        var localGeometry = new GeometryGroup { Transform = ObjectTransform(index) };
         localGeometry.Children.Add(ObjectOutline(index));
-        _cut = (cutState.Index, point);
+        _cut = (cutState.TargetId, point);
         if (!finish && localGeometry.FillContains(point)) {
             UpdatePhotoCutPreview(point);
             // Only a point inside the object's filled outline keeps the polyline open; a point
@@ -92,7 +92,7 @@ internal sealed partial class PhotoRectificationWindow : Window {
         // A null result means the polyline does not yet split the outline into two connected
         // parts; the points and the open cut are kept so more points can be added.
         if (parts is null) {
-            _cut = (cutState.Index, point);
+            _cut = (cutState.TargetId, point);
             UpdatePhotoCutPreview(point);
             _status.Text = "Der Linienzug ergibt noch keine zwei zusammenhängenden Teile. Weitere Punkte setzen oder Esc drücken.";
             return;

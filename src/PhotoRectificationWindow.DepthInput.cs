@@ -500,8 +500,8 @@ internal sealed partial class PhotoRectificationWindow : Window
 
     private bool IsCircleOrRectangle(int index)
     {
-        var object_ = _recognizedObjects[index];
-        return object_.Label.CircleRadius > 0 || object_.Rectangle is not null;
+        var recognized = _recognizedObjects[index];
+        return recognized.Label.CircleRadius > 0 || recognized.Rectangle is not null;
     }
 
     private bool CanConfirmDepth(int index)

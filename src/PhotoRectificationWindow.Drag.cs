@@ -101,14 +101,10 @@ internal sealed partial class PhotoRectificationWindow
 				// With a trim click, the side nearer the click decides the direction instead of
 				// the shorter boundary.
 				reversed = d2 < d1;
-				Geometry pathContour = ObjectOutline(index); Matrix pathTransform = transform.Value;
-				System.Windows.Point pathFirst = first, pathLast = last; var pathBuild = build;
-				double pathFit = fit, pathFlatness = flatness; bool? pathHeight = reversed;
-				double? pathDepth = _corrected.MmPerPixel * _objectScales[index] * Math.Max(1, _heightRatios[index]);
-				Action pathRestore = () => _correctionNodeLimitReached = true;
-				if (ThreePointCurveJoin.Create(pathContour, pathTransform, pathFirst, pathLast,
-					pathBuild, pathFit, pathFlatness, pathHeight,
-					pathDepth, pathRestore, contourVertices) is { } join)
+				if (ThreePointCurveJoin.Create(ObjectOutline(index), transform.Value, first, last,
+					build, fit, flatness, reversed,
+					_corrected.MmPerPixel * _objectScales[index] * Math.Max(1, _heightRatios[index]),
+					() => _correctionNodeLimitReached = true, contourVertices) is { } join)
 				{
 					join = PathGeometry.CreateFromGeometry(BoardRecessProfile.Transform(join, transform.Value));
 					// Only the ordinary trim must stay inside the current outline: any area
@@ -169,19 +165,10 @@ internal sealed partial class PhotoRectificationWindow
 					return part;
 				}
 			}
-			Geometry outline = ObjectOutline(index);
-			Matrix ownTransform = transform.Value;
-				System.Windows.Point curveFirst = first, curveLast = last;
-				Func<System.Windows.Point, System.Windows.Point, bool, PathGeometry> curveBuild = build;
-				double curveFit = fit, curveFlatness = flatness;
-				double? curveDepth = _corrected.MmPerPixel * _objectScales[index] * Math.Max(1, _heightRatios[index]);
-				int curveVertices = contourVertices;
-				bool curveInsert = insertQuadratic;
-				bool? curveHeight = null;
-				Action curveRestore = () => _correctionNodeLimitReached = true;
-				if (ThreePointCurveJoin.Create(outline, ownTransform, curveFirst, curveLast,
-				curveBuild, curveFit, curveFlatness, curveHeight,
-				curveDepth, curveRestore, curveVertices, curveInsert) is { } joined)
+			if (ThreePointCurveJoin.Create(ObjectOutline(index), transform.Value, first, last,
+				build, fit, flatness, null,
+				_corrected.MmPerPixel * _objectScales[index] * Math.Max(1, _heightRatios[index]),
+				() => _correctionNodeLimitReached = true, contourVertices, insertQuadratic) is { } joined)
 			{
 				joined.Freeze();
 				RecognizedObject previous = _recognizedObjects[index];
@@ -348,9 +335,9 @@ internal sealed partial class PhotoRectificationWindow
 			_rotationPointer = new(delta * (_view.Width / _canvas.Width));
 		}
 		if (handle >= 4 || (handle >= 0 && _recognizedObjects[hit].Rectangle is not null))
-		{ RecognizedObject rectangle = _recognizedObjects[hit]; _rectangleDragStart = rectangle;
+		{ RecognizedObject grabbed = _recognizedObjects[hit]; _rectangleDragStart = grabbed;
 			// The anchor is the opposite side handle, two places further round the four sides.
-			if (rectangle.Rectangle is null && rectangle.Wave is null) { System.Windows.Point[] sideCorners = SideHandles(OrientedFrameCorners(hit)); System.Windows.Point anchor = sideCorners[(handle - 4 + 2) % 4]; _shapeSideDrag = (anchor, sideCorners[handle - 4] - anchor); } }
+			if (grabbed.Rectangle is null && grabbed.Wave is null) { System.Windows.Point[] sideCorners = SideHandles(OrientedFrameCorners(hit)); System.Windows.Point anchor = sideCorners[(handle - 4 + 2) % 4]; _shapeSideDrag = (anchor, sideCorners[handle - 4] - anchor); } }
 		if (handle == -1) _status.Text = _recognizedObjects[hit].Wave is not null ? "Wellenlinie frei ziehen · Enter ersetzt den Objektabschnitt zwischen den Kreuzungen." : $"Objekt {hit + 1} · Richtungstasten verschieben · Drehkreis anklicken zum Drehen · Frästiefe direkt tippen.";
 		if (handle == -2) _status.Text = "Drehen mit Richtungstasten aktiv · 0,2° · Objekt anklicken für Verschieben.";
 		_canvas.Focus(); DrawRecognizedObjects();

@@ -135,9 +135,9 @@ internal sealed partial class PhotoRectificationWindow : Window
         }
         var center = item.ScaleCenter;
         var rotation = new RotateTransform(frame.Angle, center.X, center.Y);
-        var transform2 = ObjectTransform(index);
+        var objectTransform = ObjectTransform(index);
         Point Handle(double x, double y) =>
-            transform2.Transform(rotation.Transform(center + new Vector(x, y)));
+            objectTransform.Transform(rotation.Transform(center + new Vector(x, y)));
         return [
             .. corners, Handle(0,-frame.Height/2), Handle(frame.Width/2,0), Handle(0,frame.Height/2), Handle(-frame.Width/2,0)
         ];

@@ -362,15 +362,15 @@ internal sealed partial class PhotoRectificationWindow : Window
 
     private Geometry PhotoProtectionOutline(int index, Geometry? placed = null)
     {
-        var object_ = _recognizedObjects[index];
+        var recognized = _recognizedObjects[index];
         placed ??= ShadowBoardDesigner.Services.BoardRecessProfile.Transform(ObjectOutline(index), ObjectTransform(index).Value);
         // A positive offset takes precedence over any stored width or height, and the outline is
         // grown uniformly instead of scaled.
-        if (object_.ProtectionOffsetMm > 0)
+        if (recognized.ProtectionOffsetMm > 0)
             return BoardClearanceCheck.Expand(placed,
-                object_.ProtectionOffsetMm / _corrected.MmPerPixel,
+                recognized.ProtectionOffsetMm / _corrected.MmPerPixel,
                 1 / _corrected.MmPerPixel);
-        if (object_.ProtectionWidthMm is null && object_.ProtectionHeightMm is null)
+        if (recognized.ProtectionWidthMm is null && recognized.ProtectionHeightMm is null)
             return placed;
         var basis = PhotoProtectionBasis(index);
         var width = basis.Width.Length;
@@ -389,10 +389,10 @@ internal sealed partial class PhotoRectificationWindow : Window
         if (!local.HasInverse) return placed;
         var transform = local;
         transform.Invert();
-        var scaleX = object_.ProtectionWidthMm is { } width_
-            ? width_ / (_corrected.MmPerPixel * width) : 1;
-        var scaleY = object_.ProtectionHeightMm is { } height_
-            ? height_ / (_corrected.MmPerPixel * height) : 1;
+        var scaleX = recognized.ProtectionWidthMm is { } widthMm
+            ? widthMm / (_corrected.MmPerPixel * width) : 1;
+        var scaleY = recognized.ProtectionHeightMm is { } heightMm
+            ? heightMm / (_corrected.MmPerPixel * height) : 1;
         transform.Scale(scaleX, scaleY);
         transform.Append(local);
         return ShadowBoardDesigner.Services.BoardRecessProfile.Transform(placed, transform);

@@ -263,7 +263,7 @@ internal sealed partial class PhotoRectificationWindow : Window
         {
             if (_cut is not { } cut || _corrected is null) return;
             // Am zweiten Klick geschnittene Ziele folgen dem Mauszeiger nicht mehr.
-            if (_photoCutPoints.Count > 1 && cut.Index >= 0) return;
+            if (_photoCutPoints.Count > 1 && cut.TargetId >= 0) return;
             // The hit-test set is built lazily once, from the transformed object outlines; the
             // tolerance is 0.025 mm in canvas pixels.
             _photoCutTargets ??= new CutTargetSelection<int>(Enumerable.Range(0, _recognizedObjects.Count)
@@ -271,7 +271,7 @@ internal sealed partial class PhotoRectificationWindow : Window
                 0.025 / _corrected.MmPerPixel);
             int target = _photoCutTargets.TryFind(first, end, out int selected) ? selected : -1;
             // Nothing to redraw when the hovered target has not changed.
-            if (cut.Index == target) return;
+            if (cut.TargetId == target) return;
             _cut = (target, cut.First);
             // Array.IndexOf gives -1 when there is no target, which clears the selection.
             SelectedObject = _framedObject = Array.IndexOf(_objectIds, target);

@@ -171,7 +171,7 @@ internal sealed partial class PhotoRectificationWindow : Window
     private readonly Button _undoObjectEdit, _redoObjectEdit, _copyObject, _pasteObject, _confirmSelectedDepths, _cutObject, _fillNarrowContour, _subtractShape, _mergeShape;
     private readonly ToggleButton _trimSegment;
     private readonly Slider _cutOverlap;
-    private (int Index, Point? First)? _cut;
+    private (int TargetId, Point? First)? _cut;
     private readonly CutPlacementPreview _cutPlacement;
     private readonly List<CopiedObject> _copiedObjects = new();
     private int[] _objectDepths;
