@@ -102,15 +102,15 @@ namespace ShadowBoardDesigner.Services
                 double bestDistance = double.PositiveInfinity; var best = (index: 0, fraction: 0d, point: points[0]);
                 for (int i = 0; i < points.Length; i++)
                 {
-                    var summand = points[(i + 1) % points.Length] - points[i];
+                    var segment = points[(i + 1) % points.Length] - points[i];
                     // Zero-length segments are skipped to avoid dividing by zero.
-                    if (summand.LengthSquared <= 1e-12) continue;
+                    if (segment.LengthSquared <= 1e-12) continue;
                     // The projection is clamped to the segment. The fraction lies in 0..1 along
                     // segment i.
-                    double f = Math.Clamp(Vector.Multiply(pointer - points[i], summand) / summand.LengthSquared, 0, 1);
-                    Point spoint = points[i] + summand * f;
-                    double distance = (spoint - pointer).LengthSquared;
-                    if (distance < bestDistance) { bestDistance = distance; best = (i, f, spoint); }
+                    double f = Math.Clamp(Vector.Multiply(pointer - points[i], segment) / segment.LengthSquared, 0, 1);
+                    Point projected = points[i] + segment * f;
+                    double distance = (projected - pointer).LengthSquared;
+                    if (distance < bestDistance) { bestDistance = distance; best = (i, f, projected); }
                 }
                 // A click more than 4 tolerances from the contour is refused. The comparison uses
                 // squared distances.

@@ -25,8 +25,8 @@ internal static class MonochromePhotoService
 		int width = photo.PixelWidth;
 		int height = photo.PixelHeight;
 		// Band of about one millimeter around the photo, limited to a quarter of the smaller side.
-		int estimatedMmPerPixel = (int)Math.Ceiling(1 / mmPerPixel);
-		int border = Math.Min(estimatedMmPerPixel, Math.Min(width, height) / 4);
+		int pixelsPerMm = (int)Math.Ceiling(1 / mmPerPixel);
+		int border = Math.Min(pixelsPerMm, Math.Min(width, height) / 4);
 
 		FormatConvertedBitmap grayImage = new(photo, PixelFormats.Gray8, null, 0);
 		grayImage.Freeze();

@@ -167,29 +167,29 @@ internal static class PartialRectangleRecognition
                 var valid = new[] { first.X }
                     .Concat(wall.Select(point => point.X).Where(x => x > first.X && x < last.X))
                     .Append(last.X).Distinct().Order().ToArray();
-                var flHi = new List<Point>();
-                var test = new List<Point>();
+                var lowFlank = new List<Point>();
+                var highFlank = new List<Point>();
                 foreach (var x in valid)
                 {
                     var xs = Crossings(x);
                     if (xs.Length != 2)
                     {
-                        flHi.Clear();
+                        lowFlank.Clear();
                         break;
                     }
-                    flHi.Add(new(x, xs[0]));
-                    test.Add(new(x, xs[1]));
+                    lowFlank.Add(new(x, xs[0]));
+                    highFlank.Add(new(x, xs[1]));
                 }
-                if (flHi.Count < 2)
+                if (lowFlank.Count < 2)
                     continue;
                 // The lower flank runs forward and the upper flank backward, which closes one
                 // outline.
-                var boundary = new PathFigure { StartPoint = flHi[0], IsClosed = true, IsFilled = true };
-                foreach (var segment in ContourFlankFit.Fit([.. flHi], 0.15 / mmPerPixel, false, null))
+                var boundary = new PathFigure { StartPoint = lowFlank[0], IsClosed = true, IsFilled = true };
+                foreach (var segment in ContourFlankFit.Fit([.. lowFlank], 0.15 / mmPerPixel, false, null))
                     boundary.Segments.Add(segment);
-                test.Reverse();
-                boundary.Segments.Add(new LineSegment(test[0], true));
-                foreach (var segment in ContourFlankFit.Fit([.. test], 0.15 / mmPerPixel, false, null))
+                highFlank.Reverse();
+                boundary.Segments.Add(new LineSegment(highFlank[0], true));
+                foreach (var segment in ContourFlankFit.Fit([.. highFlank], 0.15 / mmPerPixel, false, null))
                     boundary.Segments.Add(segment);
                 var pathClosed = new PathGeometry([boundary]);
                 // The strip reaches past the bounds, so the cut removes the full height of the

@@ -27,16 +27,16 @@ public static class PerspectiveCorrectionService
         // Because the sum is doubled, the limit is 0.1% of the photo. For example, a 4000×3000
         // photo needs at least 12000 px² inside the frame.
         if (area < source.PixelWidth * source.PixelHeight * 0.002) throw new ArgumentException("Die gewählte Referenzfläche ist zu klein.");
-        double left = (corners[1] - corners[0]).Length, right = (corners[2] - corners[3]).Length, top = (corners[3] - corners[0]).Length, bottom = (corners[2] - corners[1]).Length;
+        double top = (corners[1] - corners[0]).Length, bottom = (corners[2] - corners[3]).Length, left = (corners[3] - corners[0]).Length, right = (corners[2] - corners[1]).Length;
         // Each scale averages the pixel lengths of the two opposite edges that span that real
         // dimension.
-        double xScale = ((left + right) / 2) / widthMm, yScale = ((top + bottom) / 2) / heightMm;
+        double xScale = ((top + bottom) / 2) / widthMm, yScale = ((left + right) / 2) / heightMm;
         // This keeps the finer of the two measured scales, capped at 300 dpi (about 11.81 px/mm)
         // and at 3999 px along the longer side. For example, a 2000 mm width caps the scale at
         // 1.9995 px/mm, giving ceil(3999)+1 = 4000 px.
-        double oldPixelsPerMm = Math.Min(Math.Max(xScale, yScale), Math.Min(300.0 / 25.4, 3999.0 / Math.Max(widthMm, heightMm)));
+        double pixelsPerMm = Math.Min(Math.Max(xScale, yScale), Math.Min(300.0 / 25.4, 3999.0 / Math.Max(widthMm, heightMm)));
         // The +1 keeps a pixel on the far edge at exactly widthMm or heightMm.
-        int outputWidth = Math.Min(4000, (int)Math.Ceiling(widthMm * oldPixelsPerMm) + 1), outputHeight = Math.Min(4000, (int)Math.Ceiling(heightMm * oldPixelsPerMm) + 1);
+        int outputWidth = Math.Min(4000, (int)Math.Ceiling(widthMm * pixelsPerMm) + 1), outputHeight = Math.Min(4000, (int)Math.Ceiling(heightMm * pixelsPerMm) + 1);
         if (outputWidth < 2 || outputHeight < 2) throw new ArgumentException("Die Referenz ergibt eine zu geringe Bildauflösung.");
         var target = new[] { new Point(0, 0), new Point(widthMm, 0), new Point(widthMm, heightMm), new Point(0, heightMm) };
         // This solves for the homography from millimetres to source pixels with the ninth
@@ -77,7 +77,7 @@ public static class PerspectiveCorrectionService
             {
                 // Output pixels are mapped back through millimetres so the pixel scale and the
                 // homography stay separate.
-                double mmX = destinationX / oldPixelsPerMm, mmY = destinationY / oldPixelsPerMm;
+                double mmX = destinationX / pixelsPerMm, mmY = destinationY / pixelsPerMm;
                 double denominator = destinationToSource[6] * mmX + destinationToSource[7] * mmY + 1;
                 double sourceX = (destinationToSource[0] * mmX + destinationToSource[1] * mmY + destinationToSource[2]) / denominator;
                 double sourceY = (destinationToSource[3] * mmX + destinationToSource[4] * mmY + destinationToSource[5]) / denominator;
@@ -98,10 +98,10 @@ public static class PerspectiveCorrectionService
             }
         }
         // Setting the DPI to the chosen scale makes one WPF unit map to a known physical size.
-        double inputDpi = oldPixelsPerMm * 25.4;
-        var rectified = BitmapSource.Create(outputWidth, outputHeight, inputDpi, inputDpi, PixelFormats.Bgra32, null, targetPixels, outputWidth * 4);
+        double outputDpi = pixelsPerMm * 25.4;
+        var rectified = BitmapSource.Create(outputWidth, outputHeight, outputDpi, outputDpi, PixelFormats.Bgra32, null, targetPixels, outputWidth * 4);
         rectified.Freeze();
         // Returns the millimetres per output pixel and the board rectangle in output pixels.
-        return new RectifiedPhoto(rectified, 1 / oldPixelsPerMm, new Rect(0, 0, widthMm * oldPixelsPerMm, heightMm * oldPixelsPerMm));
+        return new RectifiedPhoto(rectified, 1 / pixelsPerMm, new Rect(0, 0, widthMm * pixelsPerMm, heightMm * pixelsPerMm));
     }
 }

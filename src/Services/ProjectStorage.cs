@@ -194,7 +194,7 @@ public static class ProjectStorage
                     return entry;
                 }
 
-                StoredObject StorePhotoates(StoredObject item)
+                StoredObject StoreObjectSources(StoredObject item)
                 {
                     var reference = item.Reference;
                     var perspective = reference?.Perspective;
@@ -207,18 +207,18 @@ public static class ProjectStorage
                 }
                 var portableState = state with
                 {
-                    Library = state.Library.Select(StorePhotoates).ToList(),
+                    Library = state.Library.Select(StoreObjectSources).ToList(),
                     Boards = state.Boards.Select(b =>
                     {
                         var board = b with { Objects = b.Objects.Select(o => o with
                         {
-                            Object = StorePhotoates(o.Object)
+                            Object = StoreObjectSources(o.Object)
                         }).ToList(), PhotoEditPath = !string.IsNullOrEmpty(b.PhotoEditPath)
                             ? StoreSource(b.PhotoEditPath) : null };
                         return board;
                     }).ToList(),
                     PhotoObjects = state.PhotoObjects?.Select(item =>
-                        item with { Source = StorePhotoates(item.Source) }).ToList()
+                        item with { Source = StoreObjectSources(item.Source) }).ToList()
                 };
                 using var statePayload = archive.CreateEntry("project.json", CompressionLevel.Fastest).Open();
                 JsonSerializer.Serialize(statePayload, portableState, Json);

@@ -72,10 +72,10 @@ static class RecessCurvedCutFillet
 					double turn = Math.Atan2(cross, ta * tb);
 					// Intersection of the two infinite edge lines; cross is nonzero here, so the
 					// lines are not parallel.
-					var itsec = a + ta * (Vector.CrossProduct(c - a, tb) / cross);
+					var intersection = a + ta * (Vector.CrossProduct(c - a, tb) / cross);
 					double offset = radius * Math.Tan(Math.Abs(turn) / 2);
-					localFirst = itsec - ta * offset;
-					localLast = itsec + tb * offset;
+					localFirst = intersection - ta * offset;
+					localLast = intersection + tb * offset;
 					// Tangent points expressed as parameters along first and last edges, 0 at
 					// start and 1 at end.
 					firstStart = (localFirst - a) * ta / la;
@@ -85,7 +85,7 @@ static class RecessCurvedCutFillet
 						// Extended sides may reach beyond the edges' ends, but each edge must keep
 						// a positive remaining length.
 						if(firstStart <= 0 || lastEnd >= 1) continue;
-						if((itsec - corner).Length > searchDistance) continue;
+						if((intersection - corner).Length > searchDistance) continue;
 						if((localFirst - pose.Transform(first.End)).Length > searchDistance) continue;
 						if((localLast - c).Length > searchDistance) continue;
 					}

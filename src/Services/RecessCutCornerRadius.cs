@@ -92,9 +92,9 @@ static class RecessCutCornerRadius
 		// could not be located.
 		if(outlineNodes.Count < 2)
 		{
-			var australian = new ArgumentException("Die Schnittanschlüsse der Griffmulde konnten nicht eindeutig bestimmt werden.");
-			RecessRadiusDiagnostic.Capture(shape, current, cutEdge, radius, null, outlineNodes, context, australian);
-			throw australian;
+			var failure = new ArgumentException("Die Schnittanschlüsse der Griffmulde konnten nicht eindeutig bestimmt werden.");
+			RecessRadiusDiagnostic.Capture(shape, current, cutEdge, radius, null, outlineNodes, context, failure);
+			throw failure;
 		}
 		// Duplicates are skipped so the same node is not rounded twice; each success replaces
 		// current, and later corners search the already rounded contour.

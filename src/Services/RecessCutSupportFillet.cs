@@ -22,28 +22,28 @@ internal static class RecessCutSupportFillet
         // first candidate that validates wins.
         for (int span = 1; span <= Math.Min(24, edges.Count - 3); span++) for (int removedBefore = 0; removedBefore <= span; removedBefore++)
         {
-            int in1 = (start - 1 - removedBefore + edges.Count) % edges.Count, out0 = (start + span - removedBefore) % edges.Count;
-            var incoming = edges[in1]; var outgoing = edges[out0];
+            int incomingIndex = (start - 1 - removedBefore + edges.Count) % edges.Count, outgoingIndex = (start + span - removedBefore) % edges.Count;
+            var incoming = edges[incomingIndex]; var outgoing = edges[outgoingIndex];
             if (incoming.Segment is not LineSegment || outgoing.Segment is not LineSegment) continue;
-            var startPoint = pose.Transform(incoming.Start); var endPoint = pose.Transform(outgoing.End); var corner2 = corner;
-            var d1 = corner2 - startPoint; var d2 = endPoint - corner2; var len1 = d1.Length; var len2 = d2.Length;
+            var startPoint = pose.Transform(incoming.Start); var endPoint = pose.Transform(outgoing.End);
+            var d1 = corner - startPoint; var d2 = endPoint - corner; var len1 = d1.Length; var len2 = d2.Length;
             if (len1 < 1e-8 || len2 < 1e-8) continue; d1 /= len1; d2 /= len2;
-            double shared = Vector.CrossProduct(d1, d2);
-            if (Math.Abs(shared) < .01) continue;
+            double cross = Vector.CrossProduct(d1, d2);
+            if (Math.Abs(cross) < .01) continue;
             // Intersects the incoming line through startPoint with the outgoing line through the
-            // corner; because shared is at least .01 in size, the lines are far from parallel.
-            var apex = startPoint + d1 * (Vector.CrossProduct(corner2 - startPoint, d2) / shared);
+            // corner; because cross is at least .01 in size, the lines are far from parallel.
+            var apex = startPoint + d1 * (Vector.CrossProduct(corner - startPoint, d2) / cross);
             if ((apex - corner).Length > radius / 2) continue;
             // The tangent setback is radius·tan(turn/2): a 90° turn with radius 2 sets each
             // tangent point 2 back from the apex.
-            double angle = Math.Atan2(shared, d1 * d2); double cut = radius * Math.Tan(Math.Abs(angle) / 2);
+            double angle = Math.Atan2(cross, d1 * d2); double cut = radius * Math.Tan(Math.Abs(angle) / 2);
             var setback1 = apex - d1 * cut; var setback2 = apex + d2 * cut;
-            double t1 = (setback1 - startPoint) * d1, t2 = (setback2 - corner2) * d2;
+            double t1 = (setback1 - startPoint) * d1, t2 = (setback2 - corner) * d2;
             // Both tangent points must fall on their straight edges, or the arc would need to
             // reach past them.
             if (t1 < 0 || t1 > len1 || t2 < 0 || t2 > len2) continue;
             bool continuous = true;
-            for (int index = (in1 + 1) % edges.Count; index != out0; index = (index + 1) % edges.Count)
+            for (int index = (incomingIndex + 1) % edges.Count; index != outgoingIndex; index = (index + 1) % edges.Count)
             {
                 if (edges[index].Segment is ArcSegment)
                 {
@@ -64,8 +64,8 @@ internal static class RecessCutSupportFillet
             replacement.Add(ContourCornerRadius.LocalArc(local.Transform(setback2), radius, angle, local));
             if ((endPoint - setback2).Length > 1e-7) replacement.Add(new LineSegment(outgoing.End, true));
             // The replacement figure starts at incoming.Start and closes back there, which is why
-            // in1 itself is skipped.
-            for (int index = (out0 + 1) % edges.Count; index != in1; index = (index + 1) % edges.Count) replacement.Add(edges[index].Segment.CloneCurrentValue());
+            // incomingIndex itself is skipped.
+            for (int index = (outgoingIndex + 1) % edges.Count; index != incomingIndex; index = (index + 1) % edges.Count) replacement.Add(edges[index].Segment.CloneCurrentValue());
             var candidateGeometry = new PathGeometry([new PathFigure(incoming.Start, replacement, true) { IsFilled = true }], path.FillRule, path.Transform);
             // The candidate is accepted only as a single contour that validates.
             var contours = PhotoLayoutContours.Read(candidateGeometry, .005, false);

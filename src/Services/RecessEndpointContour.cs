@@ -144,7 +144,6 @@ internal static class RecessEndpointContour
                 .OrderBy(candidate => candidate.Distance)
                 .Take(1))
             {
-                PathGeometry decorated = target.Path;
                 PathGeometry closeTarget = target.Path;
                 // With onlyConnectedInteriorEnds the end is closed only if its tip lies in the
                 // target and some recess area (over 0.000625 square units, e.g. 0.025 × 0.025 mm)
@@ -160,15 +159,14 @@ internal static class RecessEndpointContour
                 cutTarget = target.Owner;
                 try
                 {
-                    ClosedPolyline roundedEnd = RoundedCutEnd(original, closeTarget, anchor, direction, width, exitDistance, onAdjusted, onEndLimit);
-                    return roundedEnd;
+                    return RoundedCutEnd(original, closeTarget, anchor, direction, width, exitDistance, onAdjusted, onEndLimit);
                 }
                 catch (ArgumentException rejected)
                 {
                     Vector normal = new(-direction.Y, direction.X);
                     // The pad is at least 100 and four times the summed sizes, so the half-planes
                     // built from it reach past every shape involved.
-                    double pad = Math.Max(100, decorated.Bounds.Width + decorated.Bounds.Height + original.Geometry().Bounds.Width + original.Geometry().Bounds.Height + width) * 4;
+                    double pad = Math.Max(100, closeTarget.Bounds.Width + closeTarget.Bounds.Height + original.Geometry().Bounds.Width + original.Geometry().Bounds.Height + width) * 4;
                     double? maybeRadius = endRadius;
                     // A missing or too large end radius becomes half the width, the largest radius
                     // a rectangle of that width can take; negatives become 0.
@@ -229,7 +227,7 @@ internal static class RecessEndpointContour
                         try
                         {
                             PathGeometry candidatePath = PathGeometry.CreateFromGeometry(candidate);
-                            Geometry rounded = RecessCutCornerRadius.Apply(candidatePath, shifted, 5, null, "Innenliegender Gegenkonturabschluss");
+                            Geometry rounded = RecessCutCornerRadius.Apply(candidatePath, shifted, JunctionRadiusMm, null, "Innenliegender Gegenkonturabschluss");
                             Geometry permitted = RecessCutCornerRadius.AllowRoundingOutside(outside, candidatePath, rounded);
                             // Candidates whose rounded shape strays beyond the permitted area by
                             // more than the 0.015 tolerance are skipped rather than accepted.
@@ -314,9 +312,9 @@ internal static class RecessEndpointContour
                     Segments =
                     {
                         new LineSegment(World(exit - 5, -width / 2), true),
-                        new ArcSegment(World(exit, -width / 2 + 5), new Size(5, 5), 0, false, SweepDirection.Clockwise, true),
+                        new ArcSegment(World(exit, -width / 2 + 5), new Size(JunctionRadiusMm, JunctionRadiusMm), 0, false, SweepDirection.Clockwise, true),
                         new LineSegment(World(exit, width / 2 - 5), true),
-                        new ArcSegment(World(exit - 5, width / 2), new Size(5, 5), 0, false, SweepDirection.Clockwise, true),
+                        new ArcSegment(World(exit - 5, width / 2), new Size(JunctionRadiusMm, JunctionRadiusMm), 0, false, SweepDirection.Clockwise, true),
                         new LineSegment(World(y - 0.02, width / 2), true)
                     }
                 }
@@ -325,7 +323,7 @@ internal static class RecessEndpointContour
             var cornerCircles = new GeometryGroup();
             foreach (double side in new[] { -1.0, 1.0 })
             {
-                cornerCircles.Children.Add(new EllipseGeometry(anchor + direction * (exit - 5) + normal * (side * (width / 2 - 5)), 5, 5));
+                cornerCircles.Children.Add(new EllipseGeometry(anchor + direction * (exit - 5) + normal * (side * (width / 2 - 5)), JunctionRadiusMm, JunctionRadiusMm));
             }
             PathGeometry addedBehind = Geometry.Combine(Geometry.Combine(closed, recess, GeometryCombineMode.Exclude, null), cutter, GeometryCombineMode.Intersect, null);
             var junction = new RectangleGeometry(new Rect(-5, -width / 2, 5.02, width), 0, 0, pose);
@@ -360,7 +358,7 @@ internal static class RecessEndpointContour
             }
         }
         var straight = new ArgumentException("Der geschnittene Griffmuldenabschluss konnte auch mit außenliegenden R5-Rundungen nicht als gültige Fläche gebildet werden. Bitte Lage oder Breite ändern.");
-        RecessRadiusDiagnostic.Capture(recess, recess, target, 5, anchor, Array.Empty<Point>(), "Gerader innenliegender R5-Abschluss", straight);
+        RecessRadiusDiagnostic.Capture(recess, recess, target, JunctionRadiusMm, anchor, Array.Empty<Point>(), "Gerader innenliegender R5-Abschluss", straight);
         throw straight;
     }
 

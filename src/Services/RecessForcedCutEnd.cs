@@ -22,9 +22,9 @@ internal static class RecessForcedCutEnd
 		var center = corners[0] + (corners[1] - corners[0]) / 2;
 		var outward = new Vector(-across.Y, across.X);
 		// Large enough that the half planes below cover the whole shape on either side of the cut.
-		var builderReach = shape.Bounds.Width + shape.Bounds.Height + reach + 4 * radius;
+		var extent = shape.Bounds.Width + shape.Bounds.Height + reach + 4 * radius;
 		Geometry LocalRectangle(Vector direction) =>
-			new RectangleGeometry(new Rect(0, -builderReach, builderReach, 2 * builderReach),
+			new RectangleGeometry(new Rect(0, -extent, extent, 2 * extent),
 				0, 0, new MatrixTransform(new Matrix(
 					direction.X, direction.Y, across.X, across.Y, center.X, center.Y)));
 		var forwardArea = Geometry.Combine(shape, LocalRectangle(outward),
@@ -44,7 +44,7 @@ internal static class RecessForcedCutEnd
 		// Everything beyond the cut line is removed; a cap with rounded corners
 		// then closes the end.
 		var terminator = new RectangleGeometry(
-			new Rect(-radius, -reach / 2 - .01, builderReach + radius, reach + 2 * .01),
+			new Rect(-radius, -reach / 2 - .01, extent + radius, reach + 2 * .01),
 			0, 0, transform);
 		var split = Geometry.Combine(shape, terminator, GeometryCombineMode.Exclude,
 			null, .002, ToleranceType.Absolute);

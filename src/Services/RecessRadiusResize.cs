@@ -84,9 +84,9 @@ internal static class RecessRadiusResize
                 corners[index] = vertices[index] with { Position = vertices[index].Position + delta };
         }
 
-        ClosedPolyline ink = new(corners);
-        if (!ink.Validate(out string reason)) throw new ArgumentException(reason);
-        return ink;
+        ClosedPolyline resized = new(corners);
+        if (!resized.Validate(out string reason)) throw new ArgumentException(reason);
+        return resized;
 
         // Moves a group so that whichever side touches the outer edge follows it; a free group
         // follows its centre.

@@ -111,29 +111,29 @@ internal static class StoredPhotoEditRecovery
                         alignedBounds.Width, alignedBounds.Height, angle, null);
                 }
             }
-            var group2 = new System.Windows.Media.GeometryGroup();
+            var interiors = new System.Windows.Media.GeometryGroup();
             var interiorDepths = new Dictionary<int, int>();
             foreach (var polygon in restored.Polygone.Where(polygon => polygon.IsInterior))
             {
-                // Depth keys are child indices in group2, so the depth is recorded before Add,
+                // Depth keys are child indices in interiors, so the depth is recorded before Add,
                 // under the index that child is about to get.
-                interiorDepths[group2.Children.Count] = polygon.DepthMm;
-                group2.Children.Add(BoardRecessProfile.Transform(polygon.Contour.Geometry(), scale));
+                interiorDepths[interiors.Children.Count] = polygon.DepthMm;
+                interiors.Children.Add(BoardRecessProfile.Transform(polygon.Contour.Geometry(), scale));
             }
             foreach (var saved in group.Where(saved => saved.ThroughCut))
                 foreach (var cutObject in ProjectStorage.RestoreObject(saved.Source).Polygone)
                 {
                     // Through-cuts go through the whole board, so their depth is the board height.
-                    interiorDepths[group2.Children.Count] = board.Height;
-                    group2.Children.Add(BoardRecessProfile.Transform(cutObject.Contour.Geometry(),
+                    interiorDepths[interiors.Children.Count] = board.Height;
+                    interiors.Children.Add(BoardRecessProfile.Transform(cutObject.Contour.Geometry(),
                         new System.Windows.Media.Matrix(
                             saved.Source.MmPerPixel.GetValueOrDefault(mmPerPixel) / mmPerPixel, 0, 0,
                             saved.Source.MmPerPixel.GetValueOrDefault(mmPerPixel) / mmPerPixel, 0, 0)));
                 }
             var shape = new PhotoEditStorage.Shape(PhotoEditStorage.OutlineData.Capture(outerGeometry),
                 PointData(center), recoveredRadius, PointData(center), recoveredRectangle,
-                restored.Figure, group2.Children.Count > 0
-                    ? PhotoEditStorage.OutlineData.Capture(group2) : null, interiorDepths,
+                restored.Figure, interiors.Children.Count > 0
+                    ? PhotoEditStorage.OutlineData.Capture(interiors) : null, interiorDepths,
                 new Dictionary<int, double>(), null, null, false, false,
                 false, stored.IsCutPart, stored.CutGroupId, stored.CutDepthOffsetMm,
                 0, null, stored.MeasuredCutWidthMm, stored.DetectedDiameterMm, null,
@@ -175,10 +175,10 @@ internal static class StoredPhotoEditRecovery
         // An arc segment's bulge is tan of a quarter of its sweep, so a 90° arc has bulge tan(π/8)
         // ≈ 0.4142. Only four equal quarter arcs with equal chords and square bounds count as a
         // circle.
-        const double right = Math.PI / 4;
+        const double halfRightAngle = Math.PI / 4;
         if (vertices.Count != 4
             || vertices.Any(vertex => Math.Abs(vertex.Bulge - vertices[0].Bulge) > 1e-6)
-            || Math.Abs(Math.Abs(vertices[0].Bulge) - Math.Tan(right / 2)) > 1e-6)
+            || Math.Abs(Math.Abs(vertices[0].Bulge) - Math.Tan(halfRightAngle / 2)) > 1e-6)
             return false;
         double edge = (vertices[1].Position - vertices[0].Position).Length;
         if (edge <= 0 || vertices.Where((vertex, index) => Math.Abs(

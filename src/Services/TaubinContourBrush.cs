@@ -390,11 +390,11 @@ internal sealed class TaubinContourBrush
                     double end = ((second[j + 1] - first[i]) * direction) / direction.LengthSquared;
                     double low = Math.Max(0, Math.Min(start, end)), high = Math.Min(1, Math.Max(start, end));
                     if (high <= low) continue;
-                    double physical = (low + high) / 2;
-                    Point point = first[i] + direction * physical;
+                    double middle = (low + high) / 2;
+                    Point point = first[i] + direction * middle;
                     if (painted.FillContains(point))
                     {
-                        atA = physical;
+                        atA = middle;
                         atB = Math.Clamp(((point - second[j]) * otherDirection) / otherDirection.LengthSquared, 0, 1);
                         return true;
                     }

@@ -79,9 +79,9 @@ internal static class TightObjectArrangement
                     continue;
                 var clearance = (units[source].Max(BoardClearanceCheck.ObjectFrameMm)
                                + units[i].Max(BoardClearanceCheck.ObjectFrameMm)) * scale;
-                var radius = UnitRect(units[source]);
-                radius.Inflate(clearance, clearance);
-                if (!Overlaps(radius, UnitRect(units[i])))
+                var inflated = UnitRect(units[source]);
+                inflated.Inflate(clearance, clearance);
+                if (!Overlaps(inflated, UnitRect(units[i])))
                     continue;
                 changed.Add(i);
                 affected.Enqueue(i);
@@ -193,13 +193,13 @@ internal static class TightObjectArrangement
                         0)));
                 return geometry;
             }).ToArray();
-            var row0 = Enumerable.Range(0, rows.Length).ToArray();
+            var rowIndices = Enumerable.Range(0, rows.Length).ToArray();
             // Rows are stacked by contour rather than by box, so a shallow part of one row can
             // nest into a gap in the row above.
-            if (!ContourRowSpacing.TryOffsets(rowShapes, row0, scale, watch, out var vertical, false, 750))
+            if (!ContourRowSpacing.TryOffsets(rowShapes, rowIndices, scale, watch, out var vertical, false, 750))
                 return false;
-            var structureHeight = row0.Max(r => vertical[r] + rowShapes[r].Bounds.Bottom)
-                                  - row0.Min(r => vertical[r] + rowShapes[r].Bounds.Top);
+            var structureHeight = rowIndices.Max(r => vertical[r] + rowShapes[r].Bounds.Bottom)
+                                  - rowIndices.Min(r => vertical[r] + rowShapes[r].Bounds.Top);
             if (structureHeight > usableHeight + 1e-6)
                 return false;
             var verticalGap = rows.Length < 2

@@ -606,7 +606,7 @@ internal static class ToolJawClosure
             var count = (last - first + points.Length) % points.Length;
             if (count < 2) continue;
             var lengthMm = (points[last] - points[first]).Length * mmPerPixel;
-            if (lengthMm <= 10 + MeasurementEpsilonMm) continue;
+            if (lengthMm <= MaximumAutomaticOpeningMm + MeasurementEpsilonMm) continue;
             var direction = (points[last] - points[first]) / (points[last] - points[first]).Length;
             if (Enumerable.Range(1, count - 1).Any(offset => Math.Abs(Vector.CrossProduct(direction, points[(first + offset) % points.Length] - points[first])) * mmPerPixel >= MinimumShaftNotchDepthMm))
                 for (var offset = 0; offset < count; offset++) edges[(first + offset) % points.Length] = true;

@@ -443,9 +443,9 @@ internal sealed class UserPreferencePersistence
                 string itemPath = child.Name == "PersonalToolbarToggle"
                     ? path.Split('/')[0] : path;
                 string segment = Uri.EscapeDataString(key);
-                string key2 = itemPath + "/" + segment;
-                yield return (child, key2);
-                foreach ((FrameworkElement nested, string nestedKey) in Walk(child, key2))
+                string itemKey = itemPath + "/" + segment;
+                yield return (child, itemKey);
+                foreach ((FrameworkElement nested, string nestedKey) in Walk(child, itemKey))
                 {
                     yield return (nested, nestedKey);
                 }
@@ -1431,15 +1431,15 @@ internal sealed class UserPreferencePersistence
         string prefix = profile + "Commands/" + Uri.EscapeDataString("Ansicht") + "/";
         var keys = _sliderValues.Where(pair => pair.Key.StartsWith(prefix, StringComparison.Ordinal))
             .OrderBy(pair => pair.Value).Select(pair => pair.Key).ToList();
-        string numbers = prefix + Uri.EscapeDataString("board/name:ShowBoardGrid");
-        string visibility = prefix + Uri.EscapeDataString("board/name:ShowBoardTopLayer");
-        string tolerance = prefix + Uri.EscapeDataString("board/name:MeasureBadgeVisibilityButton");
-        if (keys.Contains(visibility) && keys.Contains(numbers))
+        string grid = prefix + Uri.EscapeDataString("board/name:ShowBoardGrid");
+        string topLayer = prefix + Uri.EscapeDataString("board/name:ShowBoardTopLayer");
+        string measureBadges = prefix + Uri.EscapeDataString("board/name:MeasureBadgeVisibilityButton");
+        if (keys.Contains(topLayer) && keys.Contains(grid))
         {
-            keys.Remove(visibility);
-            keys.Insert(keys.IndexOf(numbers) + 1, visibility);
+            keys.Remove(topLayer);
+            keys.Insert(keys.IndexOf(grid) + 1, topLayer);
         }
-        if (keys.Remove(tolerance)) keys.Add(tolerance);
+        if (keys.Remove(measureBadges)) keys.Add(measureBadges);
         for (int i = 0; i < keys.Count; i++) _sliderValues[keys[i]] = i;
         _sliderValues[migration] = 1;
         _sliderDirty = true;

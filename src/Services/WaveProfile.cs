@@ -132,10 +132,10 @@ internal static class WaveProfile
                 var span = rightX - leftX;
                 // Subdivides spans over 0.5 mm, and spans of at least 0.05 mm whose quarter points
                 // leave the chord by more than 0.025 mm.
-                var created = span > 0.5 || span >= 0.05
+                var subdivide = span > 0.5 || span >= 0.05
                     && (Math.Abs(At((leftX + span / 4)).Y - (left.Y * 0.75 + right.Y * 0.25)) > 0.025
                         || Math.Abs(At((rightX - span / 4)).Y - (left.Y * 0.25 + right.Y * 0.75)) > 0.025);
-                if (created)
+                if (subdivide)
                 {
                     AddTransition(left, leftX, centre, center);
                     AddTransition(centre, center, right, rightX);
@@ -233,13 +233,13 @@ internal static class WaveProfile
 
         const double startHeading = 0;
         // Crown tangent angle where a 65 mm arc rises 2 mm.
-        var accent = Math.Asin((2.5 - 0.5) / CrownRadiusMm);
-        var crownCenterHeight = CrownRadiusMm * (1 - Math.Cos(accent));
+        var crownHeading = Math.Asin((2.5 - 0.5) / CrownRadiusMm);
+        var crownCenterHeight = CrownRadiusMm * (1 - Math.Cos(crownHeading));
         // Heading toward the wave's midpoint at height 1.5; twice the turn from the crown gives
         // the middle arc's sweep.
         var middleHeading = Math.Atan2(1.5 - crownCenterHeight, halfPitch / 2 - 2);
-        var spanHeading = 2 * (middleHeading - accent);
-        var headings = new[] { startHeading, accent, accent + spanHeading, accent, 0 };
+        var spanHeading = 2 * (middleHeading - crownHeading);
+        var headings = new[] { startHeading, crownHeading, crownHeading + spanHeading, crownHeading, 0 };
         var nodes = new[]
         {
             new Point(0, 0),
@@ -249,7 +249,7 @@ internal static class WaveProfile
             new(halfPitch, HeightMm)
         };
 
-        double Otw(double position)
+        double HeadingAt(double position)
         {
             // The wave repeats every half pitch; odd halves are mirrored, so their tangent heading
             // flips sign.
@@ -271,7 +271,7 @@ internal static class WaveProfile
             }
             return 0;
         }
-        Point Ott(Point point, int half, int sign) =>
+        Point InHalf(Point point, int half, int sign) =>
             new(point.X + half * halfPitch, sign > 0 ? point.Y : HeightMm - point.Y);
 
         // Each end flank takes half the slot width, but never more than a quarter of the length,
@@ -284,14 +284,14 @@ internal static class WaveProfile
         for (var i = 0; i < 40; i++)
         {
             var mid = (low + high) / 2;
-            var outer = flank + mid + flank * Math.Cos(Otw(mid));
+            var outer = flank + mid + flank * Math.Cos(HeadingAt(mid));
             if (outer < length) low = mid; else high = mid;
         }
         var depth = (low + high) / 2;
         // The flanks span from the left rounded end to where the wave stops; callers map this
         // range through each stretch.
         flankRange = (flank, flank + depth);
-        var endHeading = Otw(depth);
+        var endHeading = HeadingAt(depth);
 
         var points = new List<ContourVertex>();
         for (var half = 0; half * halfPitch < depth; half++)
@@ -299,9 +299,9 @@ internal static class WaveProfile
             var sign = half % 2 == 0 ? 1 : -1;
             for (var index = 0; index < nodes.Length - 1; index++)
             {
-                var segmentStart = Ott(nodes[index], half, sign);
+                var segmentStart = InHalf(nodes[index], half, sign);
                 if (segmentStart.X >= depth) break;
-                var segmentEnd = Ott(nodes[index + 1], half, sign);
+                var segmentEnd = InHalf(nodes[index + 1], half, sign);
                 var baseHeading = headings[index] * sign;
                 var sweep = (headings[index + 1] - headings[index]) * sign;
                 if (segmentEnd.X > depth)

@@ -68,10 +68,10 @@ public sealed record WaveStretch(double StartMm, double EndMm, double LengthMm, 
             }
             void Split(double a, Point left, double b, Point right)
             {
-                var module = (a + b) / 2; var middle = MapPoint(At(module)); var linear = left + (right- left) / 2;
+                var mid = (a + b) / 2; var middle = MapPoint(At(mid)); var linear = left + (right- left) / 2;
                 // Subdivides until chords are short or flat enough, never below about 0.011 on
                 // either side, which bounds recursion depth.
-                if ((right - left).Length > .08 && ((right - left).Length > 1 || (middle - linear).Length > .02) && (middle - left).Length >= .011 && (right - middle).Length >= .011) { Split(a, left, module, middle); Split(module, middle, b, right); }
+                if ((right - left).Length > .08 && ((right - left).Length > 1 || (middle - linear).Length > .02) && (middle - left).Length >= .011 && (right - middle).Length >= .011) { Split(a, left, mid, middle); Split(mid, middle, b, right); }
                 else result.Add(new(left, 0));
             }
             var a = source[i].Position;

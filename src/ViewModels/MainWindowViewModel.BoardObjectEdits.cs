@@ -176,11 +176,11 @@ public sealed partial class MainWindowViewModel : ObservableObject
         // becomes a separate object.
         if (interiors.Length == 0 || item.Polygone.Count(polygon => !polygon.IsInterior) != 1) return false;
         var pose = BoardGeometryEdit.PolygonTransform(item, board.VorschauSkalierung);
-        var replacements = interiors.Select((polygon, boardIndex) =>
+        var replacements = interiors.Select((polygon, interiorIndex) =>
         {
             var contour = BoardGeometryEdit.TransformPolygon(polygon.Contour, pose);
             var placed = BoardGeometryEdit.Placement(
-                board, $"{item.Name} · Innenkontur {boardIndex + 1}",
+                board, $"{item.Name} · Innenkontur {interiorIndex + 1}",
                 [
                     polygon with
                     {
@@ -193,7 +193,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
                         IsImportedContour = polygon.IsImportedContour || item.IsPhotoImported
                     }
                 ], item, null, 0, false,
-                boardIndex == 0, default);
+                interiorIndex == 0, default);
             placed.TouchGroup = null;
             return placed;
         }).ToArray();
@@ -359,9 +359,9 @@ public sealed partial class MainWindowViewModel : ObservableObject
         if (draggedCorner is { } uncenteredCorner)
             correction += rotation.Transform(new Vector(
                 uncenteredCorner.X * oldCenter.X, uncenteredCorner.Y * oldCenter.Y));
-        var centerline = new Vector(item.X + correction.X, item.Y + correction.Y);
+        var position = new Vector(item.X + correction.X, item.Y + correction.Y);
         var replacement = new ObjectViewModel(item.Name, source.ObjektKontur,
-            centerline.X, centerline.Y, size.Width * scale, size.Height * scale,
+            position.X, position.Y, size.Width * scale, size.Height * scale,
             size.Width, size.Height, source.Polygone, item.Quelldatei, item.Referenz, 1, source.Figure)
         {
             Rotation = item.Rotation,

@@ -234,22 +234,22 @@ public sealed partial class MainWindowViewModel : ObservableObject
         var lowest = references.Values.Max();
         double ObjectFrame(ObjectViewModel item) =>
             ShadowBoardDesigner.Services.BoardClearanceCheck.ObjectFrameMm(item) * scale;
-        var groups_ = TouchTileRowDetection.IdentifyAtBottomSeam(
+        var seamGroups = TouchTileRowDetection.IdentifyAtBottomSeam(
             board, groups, references, lowest, horizontalSpans);
-        if (groups_.Length == 0) return "";
-        var identified = groups_.SelectMany(group => group).ToHashSet();
+        if (seamGroups.Length == 0) return "";
+        var identified = seamGroups.SelectMany(group => group).ToHashSet();
         rowIdentified?.Invoke(identified);
 
         // Floor is 10 mm above the lower board edge in preview units. For example, height 600 with
         // scale 2 gives 580.
         var floor = board.VorschauHoehe - 10 * scale;
         var draft = new Dictionary<ObjectViewModel, Rect>(proposed);
-        foreach (var group_ in groups_)
+        foreach (var seamGroup in seamGroups)
         {
             // The whole group moves by one offset so its lowest object lands on the floor and the
             // group keeps its internal layout.
-            var y = floor - group_.Max(item => proposed[item].Bottom);
-            foreach (var item in group_)
+            var y = floor - seamGroup.Max(item => proposed[item].Bottom);
+            foreach (var item in seamGroup)
             {
                 var moved = proposed[item];
                 moved.Offset(0, y);

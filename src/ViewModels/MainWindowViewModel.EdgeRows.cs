@@ -187,10 +187,10 @@ public sealed partial class MainWindowViewModel
                 if (series.Length < 2) continue;
                 if (centerOnBoard && mode > 0 && series.Any(index => entries[index].Items.Any(
                         individualUpperItems!.Contains))) continue;
-                var rows = series.Select(index => proposed[entries[index].Items[0]]).Aggregate(Rect.Union);
+                var seriesBounds = series.Select(index => proposed[entries[index].Items[0]]).Aggregate(Rect.Union);
                 // Mode 1 keeps only series centred left of the board middle, and mode 2 only those
                 // centred right of it, so one column is not taken from both sides.
-                if (mode > 0 && rows.Left + rows.Width / 2 >= board.VorschauBreite / 2 !=
+                if (mode > 0 && seriesBounds.Left + seriesBounds.Width / 2 >= board.VorschauBreite / 2 !=
                     (mode == 2)) continue;
                 var spread = mode switch
                 {

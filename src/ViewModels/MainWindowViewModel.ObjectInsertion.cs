@@ -331,8 +331,8 @@ public sealed partial class MainWindowViewModel : ObservableObject
                             // each side, so the margin of 10 mm is added back here to get board
                             // coordinates.
                             var preferredDelta = new System.Windows.Vector(
-                                preferredBoardPosition.X + 10 - freshBounds.Left,
-                                preferredBoardPosition.Y + 10 - freshBounds.Top);
+                                preferredBoardPosition.X + photoSafetyMarginMm - freshBounds.Left,
+                                preferredBoardPosition.Y + photoSafetyMarginMm - freshBounds.Top);
                             foreach (var item in movableAdded)
                             {
                                 item.X += preferredDelta.X * scale;

@@ -120,14 +120,14 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }).ToDictionary(entry => entry.item, entry => entry.Item2);
         // The bottom-row alignment runs on the computed bounds before the tight arrangement, so
         // both act on the same dictionary and the status note describes both steps.
-        var louvreContactNote = AlignExportedBottomRow(board, selection.ToArray(), arrangedBounds, 0, 0, true);
+        var statusNote = AlignExportedBottomRow(board, selection.ToArray(), arrangedBounds, 0, 0, true);
         // TryArrange may rewrite the entries of arrangedBounds; if it fails, no item has been
         // moved yet, so the layout stays as it was.
         if (!TightObjectArrangement.TryArrange(board, arrangedBounds, null, columns))
         {
             throw new ArgumentException("Die gerichtet berechnete Auswahl lässt sich mit den Konfliktrahmen nicht platzieren. Die Objekte bleiben unverändert.");
         }
-        louvreContactNote += " Anschließend ausschließlich anhand der Konfliktrahmen platziert.";
+        statusNote += " Anschließend ausschließlich anhand der Konfliktrahmen platziert.";
         var arrangementCollision = new ArrangementContourCollision(
             scale, item => arrangedBounds.GetValueOrDefault(item, new Rect(item.DisplayX, item.DisplayY, item.DisplayWidth, item.DisplayHeight)), item => item.Rotation);
         // Every item is checked against labels and unrelated contours before any is moved. One
@@ -174,7 +174,7 @@ public sealed partial class MainWindowViewModel : ObservableObject
         }
         // Records the pre-move snapshot as one undoable edit.
         CommitLayoutEdit(previous);
-        Status = $"{members.Count} Objekte an bisheriger Lage angeordnet und gebunden · {structure.Rows.Length} Reihe(n) und {structure.Columns.Length} Spalte(n) · Bindung lösen gibt sie wieder frei.{louvreContactNote}";
+        Status = $"{members.Count} Objekte an bisheriger Lage angeordnet und gebunden · {structure.Rows.Length} Reihe(n) und {structure.Columns.Length} Spalte(n) · Bindung lösen gibt sie wieder frei.{statusNote}";
         return members.ToArray();
 
     }

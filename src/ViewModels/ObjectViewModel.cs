@@ -345,9 +345,9 @@ public sealed class ObjectViewModel : ObservableObject
             return 0;
         // A circle stored as four arcs has a bulge of tan(22.5°) ≈ 0.4142 on each vertex, since
         // bulge is tan of a quarter of the 90° arc angle.
-        double radius = Math.Tan(Math.PI / 8);
+        double quarterBulge = Math.Tan(Math.PI / 8);
         double bulge = first.Bulge;
-        if (Math.Abs(Math.Abs(bulge) - radius) > 1E-6 ||
+        if (Math.Abs(Math.Abs(bulge) - quarterBulge) > 1E-6 ||
             vertices.Any(vertex => Math.Abs(vertex.Bulge - bulge) > 1E-6))
             return 0;
         double firstEdge = (vertices[1].Position - first.Position).Length;
@@ -467,11 +467,11 @@ public sealed class ObjectViewModel : ObservableObject
             {
                 bool atEnd = Vector.Multiply(axis, travel) > 0;
                 Point end = atEnd ? spine[^1] : spine[0];
-                Vector inward = atEnd
+                Vector outward = atEnd
                     ? end - spine[^2]
                     : end - spine[1];
-                inward.Normalize();
-                spineEndpoint = end + inward * ((board.CornerRadiusMm ?? board.WidthMm / 2) * scale);
+                outward.Normalize();
+                spineEndpoint = end + outward * ((board.CornerRadiusMm ?? board.WidthMm / 2) * scale);
             }
             else
                 spineEndpoint = _recessSpineMiddle.Point + axis * (board.WidthMm * scale / 2);
