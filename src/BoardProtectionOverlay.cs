@@ -117,15 +117,15 @@ public sealed class BoardProtectionOverlay : FrameworkElement
     {
         var viewport = Viewport!;
         var settings = _settings.GetOrCreateValue(item);
-        var kinematicSources = item.PolygonOutlines.Where(polygon => !polygon.IsInterior).Select(polygon => polygon.Outline).ToArray();
+        var outerOutlines = item.PolygonOutlines.Where(polygon => !polygon.IsInterior).Select(polygon => polygon.Outline).ToArray();
         // The expanded outline is rebuilt only when the outer polygons, the clearance or the
         // millimetre scale change; zoom and pan are applied afterwards as a transform, so they
         // never force a rebuild.
-        if (settings.Outline is null || settings.Sources is null || !kinematicSources.SequenceEqual(settings.Sources) ||
+        if (settings.Outline is null || settings.Sources is null || !outerOutlines.SequenceEqual(settings.Sources) ||
             settings.CachedOffset != settings.OffsetMm || settings.CachedScale != viewport.MillimeterScale)
         {
             var group = new GeometryGroup { FillRule = FillRule.Nonzero };
-            foreach (var geometry in kinematicSources) group.Children.Add(geometry);
+            foreach (var geometry in outerOutlines) group.Children.Add(geometry);
             // The clearance is converted to board units, e.g. 5 mm at a scale of 4 units/mm
             // expands by 20 units; zero clearance draws the bare outline.
             settings.Outline = settings.OffsetMm > 0
@@ -133,7 +133,7 @@ public sealed class BoardProtectionOverlay : FrameworkElement
                 : group;
             // Frozen so the cached geometry can be reused across renders and transforms.
             settings.Outline.Freeze();
-            settings.Sources = kinematicSources;
+            settings.Sources = outerOutlines;
             settings.CachedOffset = settings.OffsetMm;
             settings.CachedScale = viewport.MillimeterScale;
         }

@@ -155,9 +155,9 @@ public sealed class BoardViewport:Decorator
   // pixels so both points share one space.
   if(_measureStart is {} lockStart&&OrthogonalInput.IsHeld)
   {
-   var screenStart=(Point)((Vector)lockStart*MillimeterScale);
-   horizontal=OrthogonalInput.IsHorizontal(point-screenStart);
-   point=OrthogonalInput.Constrain(point,screenStart,horizontal.Value);
+   var childStart=(Point)((Vector)lockStart*MillimeterScale);
+   horizontal=OrthogonalInput.IsHorizontal(point-childStart);
+   point=OrthogonalInput.Constrain(point,childStart,horizontal.Value);
   }
   var snap=FindMeasurementSnap(point,horizontal);
   var mm=(Point)((Vector)snap.Position/MillimeterScale);
@@ -200,9 +200,9 @@ public sealed class BoardViewport:Decorator
    bool? horizontal=null;
    if(_measureEnd is null&&_measureStart is {} anchor&&OrthogonalInput.IsHeld)
    {
-    var anchorScreen=(Point)((Vector)anchor*MillimeterScale);
-    horizontal=OrthogonalInput.IsHorizontal(source-anchorScreen);
-    source=OrthogonalInput.Constrain(source,anchorScreen,horizontal.Value);
+    var childAnchor=(Point)((Vector)anchor*MillimeterScale);
+    horizontal=OrthogonalInput.IsHorizontal(source-childAnchor);
+    source=OrthogonalInput.Constrain(source,childAnchor,horizontal.Value);
    }
    var snap=FindMeasurementSnap(source,horizontal);
    if(snap.HasMatch)match=(Point)((Vector)snap.Position/MillimeterScale);

@@ -81,10 +81,9 @@ public partial class CustomerWelcomeWindow : Window
             contactDraft: Contact.Text.Trim(), locationDraft: ProjectLocation.Text.Trim());
         if (names.titleDraft.Length == 0 && names.orderDraft.Length == 0)
             return true;
-        var current = _preparedDirectory;
         // Tuple equality compares all four trimmed values, so refocusing a field without edits
         // does not create the folder again.
-        if (current == names)
+        if (_preparedDirectory == names)
             return true;
         // The task is stored before awaiting so a concurrent call can find it and wait.
         return await (_projectDirectoryCreation = CreateNamedProjectDirectory(names));
@@ -137,7 +136,7 @@ public partial class CustomerWelcomeWindow : Window
         bool requiresVatId = XRechnung.IsChecked == true;
         // The VAT ID is required only when XRechnung is checked; every other listed field is
         // always required.
-        var required = new[]
+        var missing = new[]
         {
             (Company, "Firma"), (CompanyAddress, "Adresse"), (Contact, "Ansprechpartner"),
             (Email, "E-Mail"), (ProjectTitle, "Projektname"),
@@ -145,14 +144,14 @@ public partial class CustomerWelcomeWindow : Window
         }.Where(entry => ReferenceEquals(entry.Item1, VatId)
             ? requiresVatId && string.IsNullOrWhiteSpace(entry.Item1.Text)
             : string.IsNullOrWhiteSpace(entry.Item1.Text)).ToArray();
-        if (required.Length > 0)
+        if (missing.Length > 0)
         {
-            RequiredFieldsError.Text = "Bitte ausfüllen: " + string.Join(", ", required.Select(entry => entry.Item2)) + ".";
+            RequiredFieldsError.Text = "Bitte ausfüllen: " + string.Join(", ", missing.Select(entry => entry.Item2)) + ".";
             RequiredFieldsError.Visibility = Visibility.Visible;
             // Focus goes to the first missing field in list order, which follows the form from top
             // to bottom.
-            required[0].Item1.BringIntoView();
-            required[0].Item1.Focus();
+            missing[0].Item1.BringIntoView();
+            missing[0].Item1.Focus();
             return;
         }
         RequiredFieldsError.Visibility = Visibility.Collapsed;

@@ -137,16 +137,16 @@ public partial class MainWindow
     {
         if (!Keyboard.Modifiers.HasFlag(ModifierKeys.Control) ||
             sender is not FrameworkElement { DataContext: ObjectViewModel item } ||
-            DataContext is not MainWindowViewModel { SelectedBoard: { } board } window)
+            DataContext is not MainWindowViewModel { SelectedBoard: { } board } model)
         {
             return;
         }
         var direction = Math.Sign(e.Delta) * 5;
         // A wheel over a selected object turns the whole selection together when more than one
         // object is selected.
-        if (item.IsSelected && window.SelectedBoardObjects.Count > 1)
+        if (item.IsSelected && model.SelectedBoardObjects.Count > 1)
         {
-            RotateTogether(window, board, PlacementGroups(board, window.SelectedBoardObjects, true).SelectMany(group => group).ToArray(), direction);
+            RotateTogether(model, board, PlacementGroups(board, model.SelectedBoardObjects, true).SelectMany(group => group).ToArray(), direction);
         }
         else
         {

@@ -194,7 +194,7 @@ public partial class MainWindow : Window
             initialContours = initialContours, board = board, moveTogether = moveTogether, window = this,
             initialFrames = initialFrames, originalOverlaps = originalOverlaps
         };
-        bool keepsPlacement(KeyValuePair<ObjectViewModel, (Point Position, double Rotation, Rect Contour)> entry) =>
+        bool hasMoved(KeyValuePair<ObjectViewModel, (Point Position, double Rotation, Rect Contour)> entry) =>
             rules.HasMoved(entry);
         // Tests the poses together with everything accepted so far.
         bool placementFits((ObjectViewModel Object, (Point Position, double Rotation, Rect Contour) Pose)[] trialPoses)
@@ -283,7 +283,7 @@ public partial class MainWindow : Window
         {
             Trace.TraceWarning("Teilweise Anordnung: {0}", exception.Message); stopped = true;
         }
-        var applied = accepted.Where(keepsPlacement).ToArray();
+        var applied = accepted.Where(hasMoved).ToArray();
         if (applied.Length == 0)
         {
             model.Status = "Anordnung am ersten Konflikt gestoppt. Kein weiterer konfliktfreier Schritt möglich.";

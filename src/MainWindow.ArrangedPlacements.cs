@@ -48,14 +48,14 @@ public partial class MainWindow
         // method only continues when bottom-row alignment is requested as well.
         if (_alignWithoutConflictFrames)
         {
-            var preview = model.CaptureLayout();
+            var snapshot = model.CaptureLayout();
             foreach (var change in changes)
             {
                 change.Item.X = change.Top.X;
                 change.Item.Y = change.Top.Y;
                 change.Item.Rotation = change.Rotation;
             }
-            model.CommitLayoutEdit(preview);
+            model.CommitLayoutEdit(snapshot);
             model.Status = "Auswahl parallel zur Boardkante gerichtet. Bestehende Konflikte verhindern das Richten nicht.";
             if (!alignExportBottom) return true;
         }

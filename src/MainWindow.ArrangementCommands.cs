@@ -36,8 +36,8 @@ public partial class MainWindow : Window
         }
 
         // Read this before releasing capture, because ObjectCaptureLost resets
-        // _recessSelectionClick to null.
-        bool clickedSelectedObject = _recessSelectionClick.HasValue;
+        // _selectedObjectClick to null.
+        bool clickedSelectedObject = _selectedObjectClick.HasValue;
         ((UIElement)sender).ReleaseMouseCapture();
         e.Handled = true;
         if (DataContext is not MainWindowViewModel model)
@@ -146,8 +146,8 @@ public partial class MainWindow : Window
         _dragGroup = [];
         _dragConflictGeometry = null;
         _dragGuideLimit = null;
-        _recessSelectionClick = null;
-        _recessDragLock = null;
+        _selectedObjectClick = null;
+        _dragAxisLock = null;
         ClearanceOverlay.Clear();
         // Clearance is refreshed only while the board that was edited is still the selected one.
         if (
@@ -161,11 +161,11 @@ public partial class MainWindow : Window
         else if (
             enteredBoard
             && depthLabelBoard is not null
-            && DataContext is MainWindowViewModel fileViewModel
-            && ReferenceEquals(fileViewModel.SelectedBoard, depthLabelBoard)
+            && DataContext is MainWindowViewModel labelBoardModel
+            && ReferenceEquals(labelBoardModel.SelectedBoard, depthLabelBoard)
         )
         {
-            fileViewModel.RefreshArrangementClearance(depthLabelBoard);
+            labelBoardModel.RefreshArrangementClearance(depthLabelBoard);
         }
     }
 
@@ -281,13 +281,13 @@ public partial class MainWindow : Window
         var menu = new ContextMenu();
         Add(
             "Kopieren",
-            () => CopyAlignment(),
+            () => CopySelection(),
             model.SelectedBoardObjects.Count > 0
         );
-        Add("Einfügen", () => PasteAlignment(), model.HasLayoutClipboard);
+        Add("Einfügen", () => PasteSelection(), model.HasLayoutClipboard);
         Add(
             "Löschen",
-            () => DeleteAlignmentOrRectangle(),
+            () => DeleteSelection(),
             model.SelectedBoardObjects.Count > 0
         );
         Add(
@@ -317,7 +317,7 @@ public partial class MainWindow : Window
             );
         }
         menu.Items.Add(new Separator());
-        Add("Abstand am Board messen …", StartDepthLabeling, true);
+        Add("Abstand am Board messen …", StartBoardMeasurement, true);
         Add("Boardmessung ausblenden", HideMeasurements, true);
         if (model.SelectedBoardObjects.Count == 1 && !item.IsFingerRecess)
         {
@@ -332,7 +332,7 @@ public partial class MainWindow : Window
             ShowActionMenu();
             return;
         }
-        Add("Drehen …", ShowRotationBar, true);
+        Add("Drehen …", ShowRotationDialog, true);
         Add("Eigenschaften …", () => EditProperties(item), true);
 
         var removeCutoutItem = new MenuItem { Header = "Innenkontur entfernen" };
@@ -421,9 +421,9 @@ public partial class MainWindow : Window
             e.Handled = true;
         }
         // The clipboard commands act on the selection as the board's own menu does.
-        void CopyAlignment() => RunLayoutAction("Copy");
-        void PasteAlignment() => RunLayoutAction("Paste");
-        void DeleteAlignmentOrRectangle() => RunLayoutAction("Delete");
+        void CopySelection() => RunLayoutAction("Copy");
+        void PasteSelection() => RunLayoutAction("Paste");
+        void DeleteSelection() => RunLayoutAction("Delete");
         void DetachCutPart(ObjectViewModel part) => model.DetachBoardCutPart(board, part);
         // A shape under 100 x 100 mm is refused with an ArgumentException; its message goes to
         // the status line.
@@ -465,13 +465,13 @@ public partial class MainWindow : Window
             (_, _) =>
             {
                 AlignmentReferenceSwitch.Content = "Ausrichten: Board";
-                RefreshCascadingSelection();
+                RefreshArrangementButtons();
             };
         AlignmentReferenceSwitch.Unchecked +=
             (_, _) =>
             {
                 AlignmentReferenceSwitch.Content = "Ausrichten: Objekte";
-                RefreshCascadingSelection();
+                RefreshArrangementButtons();
             };
         foreach (var command in ArrangementCommands)
         {
@@ -522,7 +522,7 @@ public partial class MainWindow : Window
             {
                 newModel.PropertyChanged += ArrangementSelectionChanged;
             }
-            RefreshCascadingSelection();
+            RefreshArrangementButtons();
         };
         Closed += (_, _) =>
         {
@@ -537,14 +537,14 @@ public partial class MainWindow : Window
         {
             initialModel.PropertyChanged += ArrangementSelectionChanged;
         }
-        RefreshCascadingSelection();
+        RefreshArrangementButtons();
     }
 
     /// <summary>The arrangement buttons follow every change of the board or object selection.</summary>
     private void ArrangementSelectionChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
         if (e.PropertyName is null or nameof(MainWindowViewModel.SelectedBoard) or nameof(MainWindowViewModel.SelectedBoardObject) or nameof(MainWindowViewModel.SelectedBoardObjects))
-            RefreshCascadingSelection();
+            RefreshArrangementButtons();
     }
     private void AddArrangementCommands(
         ContextMenu menu,

@@ -33,13 +33,13 @@ public partial class MainWindow
   {
     internal void OnAcceptClick(object a, System.Windows.RoutedEventArgs b)
     {
-      int c;
-      int d;
-      double e;
-      double f;
+      int columnCount;
+      int rowCount;
+      double gapXMm;
+      double gapYMm;
       // All four fields must parse before anything changes. Parsing uses the current culture's
       // number format.
-      if (!int.TryParse(columns.Text, out c) || !int.TryParse(rows.Text, out d) || !double.TryParse(gapX.Text, out e) || !double.TryParse(gapY.Text, out f))
+      if (!int.TryParse(columns.Text, out columnCount) || !int.TryParse(rows.Text, out rowCount) || !double.TryParse(gapX.Text, out gapXMm) || !double.TryParse(gapY.Text, out gapYMm))
       {
         error.Text = "Gib ganze Zahlen für die Anzahl und Zahlen in Millimetern für den Abstand ein.";
         return;
@@ -50,8 +50,8 @@ public partial class MainWindow
         // Set before the call so the dialog knows work is in progress while the grid is built. The
         // button is disabled to block a second click.
         packing = true;
-        ((System.Windows.UIElement)accept).IsEnabled = false;
-        var created = model.DuplicateLayoutGrid(selection, c, d, e, f);
+        accept.IsEnabled = false;
+        var created = model.DuplicateLayoutGrid(selection, columnCount, rowCount, gapXMm, gapYMm);
         // Nothing fitted, so the dialog stays open with a message. The finally block re-enables
         // the button.
         if (created.Count == 0)
@@ -72,7 +72,7 @@ public partial class MainWindow
       finally
       {
         packing = false;
-        ((System.Windows.UIElement)accept).IsEnabled = true;
+        accept.IsEnabled = true;
       }
     }
 
@@ -80,8 +80,8 @@ public partial class MainWindow
     {
       // Focuses the columns box, or the X gap box when there is no columns field.
       var first = columns ?? gapX;
-      ((System.Windows.UIElement)first).Focus();
-      ((System.Windows.Controls.Primitives.TextBoxBase)first).SelectAll();
+      first.Focus();
+      first.SelectAll();
     }
 
     /// <summary>
@@ -95,12 +95,12 @@ public partial class MainWindow
         Text = value,
         Margin = new System.Windows.Thickness(0, 0, 0, 5)
       };
-      ((System.Windows.Controls.Panel)panel).Children.Add((System.Windows.UIElement)new System.Windows.Controls.Label
+      panel.Children.Add(new System.Windows.Controls.Label
       {
-        Content = (object)label,
-        Target = (System.Windows.UIElement)box
+        Content = label,
+        Target = box
       });
-      ((System.Windows.Controls.Panel)panel).Children.Add((System.Windows.UIElement)box);
+      panel.Children.Add(box);
       return box;
     }
   }
@@ -143,19 +143,19 @@ public partial class MainWindow
     {
       // A trial position overrides the object's current display rectangle. Objects that have not
       // been moved yet keep where they are.
-      return System.Collections.Generic.CollectionExtensions.GetValueOrDefault<ShadowBoardDesigner.ViewModels.ObjectViewModel, System.Windows.Rect>((System.Collections.Generic.IReadOnlyDictionary<ShadowBoardDesigner.ViewModels.ObjectViewModel, System.Windows.Rect>)trial, item, new System.Windows.Rect(item.DisplayX, item.DisplayY, item.DisplayWidth, item.DisplayHeight));
+      return System.Collections.Generic.CollectionExtensions.GetValueOrDefault<ShadowBoardDesigner.ViewModels.ObjectViewModel, System.Windows.Rect>(trial, item, new System.Windows.Rect(item.DisplayX, item.DisplayY, item.DisplayWidth, item.DisplayHeight));
     }
 
     /// <summary>
     /// The filter delegate is created once on first use and reused for later calls.
     /// </summary>
-    internal bool HasItemOutsideBottom(ShadowBoardDesigner.ViewModels.ObjectViewModel[] group) => System.Linq.Enumerable.Any<ShadowBoardDesigner.ViewModels.ObjectViewModel>((System.Collections.Generic.IEnumerable<ShadowBoardDesigner.ViewModels.ObjectViewModel>)group, notBottomFilter ?? (notBottomFilter = new System.Func<ShadowBoardDesigner.ViewModels.ObjectViewModel, bool>(IsNotBottom)));
+    internal bool HasItemOutsideBottom(ShadowBoardDesigner.ViewModels.ObjectViewModel[] group) => System.Linq.Enumerable.Any<ShadowBoardDesigner.ViewModels.ObjectViewModel>(group, notBottomFilter ?? (notBottomFilter = new System.Func<ShadowBoardDesigner.ViewModels.ObjectViewModel, bool>(IsNotBottom)));
 
     internal bool IsNotBottom(ShadowBoardDesigner.ViewModels.ObjectViewModel item) => !this.bottom.Contains(item);
 
     internal MainWindow.PreparedChoice PrepareChoice(MainWindow.IntelligentChoice choice) => MainWindow.Prepare(choice, this.scale);
 
-    internal double GroupLeft(int i) => System.Linq.Enumerable.Min<ShadowBoardDesigner.ViewModels.ObjectViewModel>((System.Collections.Generic.IEnumerable<ShadowBoardDesigner.ViewModels.ObjectViewModel>)this.lower[i], leftSelector ?? (leftSelector = new System.Func<ShadowBoardDesigner.ViewModels.ObjectViewModel, double>(TrialLeft)));
+    internal double GroupLeft(int i) => System.Linq.Enumerable.Min<ShadowBoardDesigner.ViewModels.ObjectViewModel>(this.lower[i], leftSelector ?? (leftSelector = new System.Func<ShadowBoardDesigner.ViewModels.ObjectViewModel, double>(TrialLeft)));
 
     internal double TrialLeft(ShadowBoardDesigner.ViewModels.ObjectViewModel item) => TrialBounds(item).Left;
 
@@ -174,7 +174,7 @@ public partial class MainWindow
     /// </summary>
     internal double GapOf(ShadowBoardDesigner.ViewModels.ObjectViewModel item) => item.IgnoreObjectConflicts ? 0.0 : Math.Max(0.0, ShadowBoardDesigner.Services.BoardClearanceCheck.ObjectFrameMm(item) - 0.15) * this.scale;
 
-    internal bool HasItemOutsideUpper(ShadowBoardDesigner.ViewModels.ObjectViewModel[] group) => System.Linq.Enumerable.Any<ShadowBoardDesigner.ViewModels.ObjectViewModel>((System.Collections.Generic.IEnumerable<ShadowBoardDesigner.ViewModels.ObjectViewModel>)group, notUpperFilter ?? (notUpperFilter = new System.Func<ShadowBoardDesigner.ViewModels.ObjectViewModel, bool>(IsNotUpper)));
+    internal bool HasItemOutsideUpper(ShadowBoardDesigner.ViewModels.ObjectViewModel[] group) => System.Linq.Enumerable.Any<ShadowBoardDesigner.ViewModels.ObjectViewModel>(group, notUpperFilter ?? (notUpperFilter = new System.Func<ShadowBoardDesigner.ViewModels.ObjectViewModel, bool>(IsNotUpper)));
 
     internal bool IsNotUpper(ShadowBoardDesigner.ViewModels.ObjectViewModel item) => !this.upperItems.Contains(item);
 
@@ -195,13 +195,13 @@ public partial class MainWindow
     {
       // A block spans the union of its group's trial bounds. It counts as circular only when every
       // member has a positive circle diameter. Aggregate throws on an empty group.
-      return new ShadowBoardDesigner.Services.IntelligentBoardArrangement.Block(System.Linq.Enumerable.Aggregate<System.Windows.Rect>(System.Linq.Enumerable.Select<ShadowBoardDesigner.ViewModels.ObjectViewModel, System.Windows.Rect>((System.Collections.Generic.IEnumerable<ShadowBoardDesigner.ViewModels.ObjectViewModel>)this.upper[index], new System.Func<ShadowBoardDesigner.ViewModels.ObjectViewModel, System.Windows.Rect>(this.TrialBounds)), (System.Func<System.Windows.Rect, System.Windows.Rect, System.Windows.Rect>)System.Windows.Rect.Union), System.Linq.Enumerable.All<ShadowBoardDesigner.ViewModels.ObjectViewModel>((System.Collections.Generic.IEnumerable<ShadowBoardDesigner.ViewModels.ObjectViewModel>)this.upper[index], (Func<ObjectViewModel, bool>)(item => item.CircleDiameterMm() > 0.0)), new ShadowBoardDesigner.Services.IntelligentBoardArrangement.Variant[] { model.Model });
+      return new ShadowBoardDesigner.Services.IntelligentBoardArrangement.Block(System.Linq.Enumerable.Aggregate<System.Windows.Rect>(System.Linq.Enumerable.Select<ShadowBoardDesigner.ViewModels.ObjectViewModel, System.Windows.Rect>(this.upper[index], new System.Func<ShadowBoardDesigner.ViewModels.ObjectViewModel, System.Windows.Rect>(this.TrialBounds)), System.Windows.Rect.Union), System.Linq.Enumerable.All<ShadowBoardDesigner.ViewModels.ObjectViewModel>(this.upper[index], item => item.CircleDiameterMm() > 0.0), new ShadowBoardDesigner.Services.IntelligentBoardArrangement.Variant[] { model.Model });
     }
 
     /// <summary>
     /// Aggregate without a seed throws on an empty group, so callers must pass at least one item.
     /// </summary>
-    internal System.Windows.Rect GroupBounds(ShadowBoardDesigner.ViewModels.ObjectViewModel[] group) => System.Linq.Enumerable.Aggregate<System.Windows.Rect>(System.Linq.Enumerable.Select<ShadowBoardDesigner.ViewModels.ObjectViewModel, System.Windows.Rect>((System.Collections.Generic.IEnumerable<ShadowBoardDesigner.ViewModels.ObjectViewModel>)group, new System.Func<ShadowBoardDesigner.ViewModels.ObjectViewModel, System.Windows.Rect>(this.TrialBounds)), (System.Func<System.Windows.Rect, System.Windows.Rect, System.Windows.Rect>)System.Windows.Rect.Union);
+    internal System.Windows.Rect GroupBounds(ShadowBoardDesigner.ViewModels.ObjectViewModel[] group) => System.Linq.Enumerable.Aggregate<System.Windows.Rect>(System.Linq.Enumerable.Select<ShadowBoardDesigner.ViewModels.ObjectViewModel, System.Windows.Rect>(group, new System.Func<ShadowBoardDesigner.ViewModels.ObjectViewModel, System.Windows.Rect>(this.TrialBounds)), System.Windows.Rect.Union);
 
     internal System.Windows.Rect UpperBoundsAt(int index) => this.upperBounds[index];
 
@@ -225,7 +225,7 @@ public partial class MainWindow
 
     internal MainWindow.IntelligentChoice CreateChoice(ShadowBoardDesigner.ViewModels.ObjectViewModel[] group)
     {
-      (ShadowBoardDesigner.ViewModels.ObjectViewModel Item, System.Windows.Point TopLeftOffset, double Angle, System.Windows.Rect Bounds)[] poses = System.Linq.Enumerable.ToArray<System.ValueTuple<ShadowBoardDesigner.ViewModels.ObjectViewModel, System.Windows.Point, double, System.Windows.Rect>>(System.Linq.Enumerable.Select<ShadowBoardDesigner.ViewModels.ObjectViewModel, System.ValueTuple<ShadowBoardDesigner.ViewModels.ObjectViewModel, System.Windows.Point, double, System.Windows.Rect>>((System.Collections.Generic.IEnumerable<ShadowBoardDesigner.ViewModels.ObjectViewModel>)group, (Func<ViewModels.ObjectViewModel, (ViewModels.ObjectViewModel Item, Point TopLeftOffset, double, Rect Bounds)>)(item => {
+      (ShadowBoardDesigner.ViewModels.ObjectViewModel Item, System.Windows.Point TopLeftOffset, double Angle, System.Windows.Rect Bounds)[] poses = System.Linq.Enumerable.ToArray<System.ValueTuple<ShadowBoardDesigner.ViewModels.ObjectViewModel, System.Windows.Point, double, System.Windows.Rect>>(System.Linq.Enumerable.Select<ShadowBoardDesigner.ViewModels.ObjectViewModel, System.ValueTuple<ShadowBoardDesigner.ViewModels.ObjectViewModel, System.Windows.Point, double, System.Windows.Rect>>(group, (item => {
           double angle = System.Collections.Generic.CollectionExtensions.GetValueOrDefault<ShadowBoardDesigner.ViewModels.ObjectViewModel, double>(angles, item, item.Rotation);
           Rect bounds = item.BoundsAtRotation(angle);
           // Stores the offset from the rotated shape's own bounds origin to its trial top-left, so
@@ -243,7 +243,7 @@ public partial class MainWindow
       // Third array is the conflict gap (same formula as GapOf). Fourth is a per-item value of the
       // larger of 10 mm and 5 mm plus the frame width, scaled. For example, a 2 mm frame gives
       // max(10, 7) = 10 mm.
-      return new IntelligentChoice(poses, System.Linq.Enumerable.ToArray<System.Windows.Media.Geometry>(System.Linq.Enumerable.Select<ShadowBoardDesigner.ViewModels.ObjectViewModel, System.Windows.Media.Geometry>((System.Collections.Generic.IEnumerable<ShadowBoardDesigner.ViewModels.ObjectViewModel>)group, new System.Func<ShadowBoardDesigner.ViewModels.ObjectViewModel, System.Windows.Media.Geometry>(this.PlacedGeometry))), System.Linq.Enumerable.ToArray<double>(System.Linq.Enumerable.Select<ShadowBoardDesigner.ViewModels.ObjectViewModel, double>((System.Collections.Generic.IEnumerable<ShadowBoardDesigner.ViewModels.ObjectViewModel>)group, (Func<ViewModels.ObjectViewModel, double>)(item => item.IgnoreObjectConflicts ? 0.0 : Math.Max(0.0, ShadowBoardDesigner.Services.BoardClearanceCheck.ObjectFrameMm(item) - 0.15) * (double)scale))), System.Linq.Enumerable.ToArray<double>(System.Linq.Enumerable.Select<ShadowBoardDesigner.ViewModels.ObjectViewModel, double>((System.Collections.Generic.IEnumerable<ShadowBoardDesigner.ViewModels.ObjectViewModel>)group, (Func<ViewModels.ObjectViewModel, double>)(item => Math.Max(10, 5 + ShadowBoardDesigner.Services.BoardClearanceCheck.ObjectFrameMm(item)) * (double)scale))), touchGroups);
+      return new IntelligentChoice(poses, System.Linq.Enumerable.ToArray<System.Windows.Media.Geometry>(System.Linq.Enumerable.Select<ShadowBoardDesigner.ViewModels.ObjectViewModel, System.Windows.Media.Geometry>(group, new System.Func<ShadowBoardDesigner.ViewModels.ObjectViewModel, System.Windows.Media.Geometry>(this.PlacedGeometry))), System.Linq.Enumerable.ToArray<double>(System.Linq.Enumerable.Select<ShadowBoardDesigner.ViewModels.ObjectViewModel, double>(group, item => item.IgnoreObjectConflicts ? 0.0 : Math.Max(0.0, ShadowBoardDesigner.Services.BoardClearanceCheck.ObjectFrameMm(item) - 0.15) * scale)), System.Linq.Enumerable.ToArray<double>(System.Linq.Enumerable.Select<ShadowBoardDesigner.ViewModels.ObjectViewModel, double>(group, item => Math.Max(10, 5 + ShadowBoardDesigner.Services.BoardClearanceCheck.ObjectFrameMm(item)) * scale)), touchGroups);
     }
 
     internal void ApplyTrial(MainWindow.IntelligentChoice choice, MainWindow.PreparedChoice model, System.Windows.Point point)
@@ -290,7 +290,7 @@ public partial class MainWindow
     /// Counts as another lower item if it is not this item, not on the upper layer and not a finger
     /// recess.
     /// </summary>
-    internal bool IsOtherLowerItem(ShadowBoardDesigner.ViewModels.ObjectViewModel other) => (object)other != (object)item && !this.scope.upperItems.Contains(other) && !other.IsFingerRecess;
+    internal bool IsOtherLowerItem(ShadowBoardDesigner.ViewModels.ObjectViewModel other) => other != item && !this.scope.upperItems.Contains(other) && !other.IsFingerRecess;
   }
 
   private sealed class LowerLabelCheck
@@ -338,7 +338,7 @@ public partial class MainWindow
     /// </summary>
     internal async void OnAcceptClick(object a, System.Windows.RoutedEventArgs b)
     {
-      if (!int.TryParse(columns.Text, out int c) || !double.TryParse(gapX.Text, out double d) || !double.TryParse(gapY.Text, out double e))
+      if (!int.TryParse(columns.Text, out int columnCount) || !double.TryParse(gapX.Text, out double gapXMm) || !double.TryParse(gapY.Text, out double gapYMm))
       {
         error.Text = "Gib eine ganze Spaltenzahl und gültige Abstände in Millimetern ein.";
         return;
@@ -350,7 +350,7 @@ public partial class MainWindow
       error.Text = "Auswahl mit der gewählten Spaltenzahl an ihrer bisherigen Lage anordnen …";
       try
       {
-        IReadOnlyList<ObjectViewModel> placed = await model.ArrangeExistingLayout(groups, c, d, e);
+        IReadOnlyList<ObjectViewModel> placed = await model.ArrangeExistingLayout(groups, columnCount, gapXMm, gapYMm);
         owner.ClearanceOverlay.ShowPlacement(board, placed, true);
         // Cleared before DialogResult, because setting it closes the window and OnClosing would
         // otherwise cancel the close.
@@ -370,8 +370,8 @@ public partial class MainWindow
 
     internal void OnLoaded(object a, System.Windows.RoutedEventArgs b)
     {
-      ((System.Windows.UIElement)columns).Focus();
-      ((System.Windows.Controls.Primitives.TextBoxBase)columns).SelectAll();
+      columns.Focus();
+      columns.SelectAll();
     }
 
     internal System.Windows.Controls.TextBox AddField(string label, string value)
@@ -381,12 +381,12 @@ public partial class MainWindow
         Text = value,
         Margin = new System.Windows.Thickness(0, 0, 0, 5)
       };
-      ((System.Windows.Controls.Panel)panel).Children.Add((System.Windows.UIElement)new System.Windows.Controls.Label
+      panel.Children.Add(new System.Windows.Controls.Label
       {
-        Content = (object)label,
-        Target = (System.Windows.UIElement)box
+        Content = label,
+        Target = box
       });
-      ((System.Windows.Controls.Panel)panel).Children.Add((System.Windows.UIElement)box);
+      panel.Children.Add(box);
       return box;
     }
   }
@@ -403,12 +403,12 @@ public partial class MainWindow
       // Clones and freezes the outline so the planner works on a snapshot that later edits to
       // Kontur cannot change.
       System.Windows.Media.Geometry geometry = item.Kontur.CloneCurrentValue();
-      ((System.Windows.Freezable)geometry).Freeze();
+      geometry.Freeze();
       // The spine array is copied so the planner's figure does not share it with the live object.
       ShadowBoardDesigner.Services.ParametricFigureDefinition figure = item.Figure is null ? null : item.Figure with { Spine = item.Figure.Spine?.ToArray() };
       // Positions are converted from display units to millimetres by dividing by scale. Polygons
       // are copied with their effective depth already applied.
-      return new AutomaticRecessPlanner.Source(item.Name, geometry, item.X / (double)scale, item.Y / (double)scale, item.BreiteMm, item.HoeheMm, item.Rotation, System.Linq.Enumerable.ToArray<ShadowBoardDesigner.Services.ObjectPolygon>(System.Linq.Enumerable.Select<ShadowBoardDesigner.Services.ObjectPolygon, ShadowBoardDesigner.Services.ObjectPolygon>((System.Collections.Generic.IEnumerable<ShadowBoardDesigner.Services.ObjectPolygon>)item.Polygone, new System.Func<ShadowBoardDesigner.Services.ObjectPolygon, ShadowBoardDesigner.Services.ObjectPolygon>(polygon => item.WithEffectiveDepth(polygon).Copy()))), figure, item.IsFingerRecess);
+      return new AutomaticRecessPlanner.Source(item.Name, geometry, item.X / scale, item.Y / scale, item.BreiteMm, item.HoeheMm, item.Rotation, System.Linq.Enumerable.ToArray<ShadowBoardDesigner.Services.ObjectPolygon>(System.Linq.Enumerable.Select<ShadowBoardDesigner.Services.ObjectPolygon, ShadowBoardDesigner.Services.ObjectPolygon>(item.Polygone, new System.Func<ShadowBoardDesigner.Services.ObjectPolygon, ShadowBoardDesigner.Services.ObjectPolygon>(polygon => item.WithEffectiveDepth(polygon).Copy()))), figure, item.IsFingerRecess);
     }
 
     internal ShadowBoardDesigner.Services.AutomaticRecessPlanner.Result Plan() => ShadowBoardDesigner.Services.AutomaticRecessPlanner.Plan(input);

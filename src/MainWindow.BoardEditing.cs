@@ -102,7 +102,7 @@ public partial class MainWindow
     /// snapped the way the tool snaps it, unless the pointer is taken for the object given as
     /// unsnapped.
     /// </summary>
-    private Vector ToCanvasPoint(Point logical, ObjectViewModel? unsnapped)
+    private Vector ObjectLineSpan(Point logical, ObjectViewModel? unsnapped)
     {
         if (_geometryTool is not { First: { } start } session) return new Vector();
         var scale = session.Board.VorschauSkalierung;

@@ -612,10 +612,10 @@ public partial class MainWindow : Window
         SetArrowRotationMode(false);
 
         var translation = new TranslateTransform();
-        var plainText = MeasureBadgeEditing && !label.IsPlainText;
+        var editable = MeasureBadgeEditing && !label.IsPlainText;
         // Resizing starts only when editing applies to this badge and the press lands on its
         // resize grip; otherwise the drag moves it.
-        var resizing = plainText && badge.ResizeGrip.Contains(e.GetPosition(badge));
+        var resizing = editable && badge.ResizeGrip.Contains(e.GetPosition(badge));
         var scale = new ScaleTransform(
             1, 1, label.Bounds.Width / 2, label.Bounds.Height / 2);
         presenter.RenderTransform = new TransformGroup
@@ -625,7 +625,7 @@ public partial class MainWindow : Window
         _pendingIncrementalUp = null;
         _measureLabelDrag = new MeasureLabelDrag(board, label, badge, presenter,
             canvas, e.GetPosition(canvas), e.GetPosition(BoardSurface), translation,
-            plainText, resizing, scale)
+            editable, resizing, scale)
         {
             FontPoints = label.FontSize / label.UnitsPerMillimeter * 72.0 / 25.4
         };

@@ -515,7 +515,7 @@ public partial class MainWindow
 
         // Bounds and frames of the objects at the current drag offset.
         Rect bounds(ObjectViewModel item) => snapshot.Bounds(item, current);
-        double settling(ObjectViewModel item) => snapshot.Frame(item) + tolerance;
+        double frameMargin(ObjectViewModel item) => snapshot.Frame(item) + tolerance;
         // Overlap of the moving geometry, shifted by the given offset from where the snapshot
         // placed it, with a standing geometry.
         double overlapArea(Geometry moving, Geometry standing, Vector offset) =>
@@ -529,7 +529,7 @@ public partial class MainWindow
             // rectangle covers the whole sweep and cheaply rejects far-away objects before any
             // geometry is compared.
             var expanded = bounds(item);
-            expanded.Inflate(settling(item), settling(item));
+            expanded.Inflate(frameMargin(item), frameMargin(item));
             var sweep = expanded;
             sweep.Offset(travel);
             expanded.Union(sweep);
@@ -540,7 +540,7 @@ public partial class MainWindow
                     || item.TouchGroup is { } itemGroup && other.TouchGroup == itemGroup
                     || item.CutGroup is { } itemCutGroup && other.CutGroup == itemCutGroup) continue;
                 var otherBounds = bounds(other);
-                otherBounds.Inflate(settling(other), settling(other));
+                otherBounds.Inflate(frameMargin(other), frameMargin(other));
                 if (!expanded.IntersectsWith(otherBounds)) continue;
                 var movingFrame = snapshot.Frames.GeometryOf(item);
                 var otherFrame = snapshot.Frames.GeometryOf(other);

@@ -305,9 +305,9 @@ public partial class MainWindow : Window
             bool onBoard = selection.Item1.BoardPreviewClip?.FillContains(current) ?? false;
             // The hit pen is 12 screen pixels wide whatever the zoom; at Zoom 4 it is 3 board
             // units.
-            Pen hitWidth = new(Brushes.Black, 12d / BoardSurface.Zoom);
+            Pen hitPen = new(Brushes.Black, 12d / BoardSurface.Zoom);
             StoredBoardLine? line = onBoard
-                ? selection.Item1.DrawingLines.LastOrDefault(item => selection.Item1.DrawingPath(item).StrokeContains(hitWidth, current))
+                ? selection.Item1.DrawingLines.LastOrDefault(item => selection.Item1.DrawingPath(item).StrokeContains(hitPen, current))
                 : null;
             selection.Item1.SelectedDrawingLine = line;
             vm.IsBoardSurfaceSelected = onBoard && line is null;

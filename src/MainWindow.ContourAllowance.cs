@@ -68,7 +68,7 @@ public partial class MainWindow : Window
                             {
                                 throw new ArgumentException("Die Verkleinerung würde einen Kreis vollständig entfernen.");
                             }
-                            Rect circle = ((PathGeometry)contour.Geometry()).Bounds;
+                            Rect circle = contour.Geometry().Bounds;
                             contour = ClosedPolyline.CreateCircle(
                                 circle.TopLeft + new Vector(circle.Width / 2, circle.Height / 2),
                                 enlarged);
@@ -126,7 +126,7 @@ public partial class MainWindow : Window
                 {
                     // Every interior contour must stay inside the union of the new outer contours;
                     // otherwise a shrink would cut into it.
-                    if (!closedShapes.FillContains((Geometry)inner.Contour.Geometry(), 0.025, ToleranceType.Absolute))
+                    if (!closedShapes.FillContains(inner.Contour.Geometry(), 0.025, ToleranceType.Absolute))
                     {
                         throw new ArgumentException("Die verkleinerte Außenkontur würde eine Innenkontur abschneiden.");
                     }

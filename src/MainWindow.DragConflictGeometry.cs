@@ -157,19 +157,19 @@ public partial class MainWindow : Window
     /// <summary>Handles PropertyChanged events.</summary>
     /// <param name="sender">The event source.</param>
     /// <param name="e">The event arguments.</param>
-    private void PrintViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    private void ViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
     {
         // Only changes to the selection or the selected board can change the group count, so other
         // property changes are ignored.
         if (e.PropertyName is nameof(MainWindowViewModel.SelectedBoardObjects)
             or nameof(MainWindowViewModel.SelectedBoard))
         {
-            RefreshCascadingSelection();
+            RefreshArrangementButtons();
         }
     }
 
     /// <summary>Enables the arrangement buttons according to the number of selected placement groups.</summary>
-    private void RefreshCascadingSelection()
+    private void RefreshArrangementButtons()
     {
         // The count is of placement groups, not of single objects. Without a view model or a
         // selected board it is 0, which disables every button that needs at least one group.

@@ -247,33 +247,33 @@ public partial class MainWindow
                     ? slotWidth : null)
             : null;
 
-        var objSel = model.SelectedBoardObjects.Count == 1 ? model.SelectedBoardObject : null;
+        var selectedObject = model.SelectedBoardObjects.Count == 1 ? model.SelectedBoardObject : null;
         WaveStretchSelection? waveStretch = null;
         if (tool == GeometryTool.WaveStretch)
         {
-            if (objSel is not { IsWave: true, Figure: { } figure })
+            if (selectedObject is not { IsWave: true, Figure: { } figure })
             {
                 model.Status = "Wähle eine Wellenlinie für die Abschnittsverformung aus.";
                 return;
             }
-            waveStretch = new WaveStretchSelection(figure, BoardRecessProfile.InBoardMm(objSel, board.VorschauSkalierung),
-                objSel.Rotation);
+            waveStretch = new WaveStretchSelection(figure, BoardRecessProfile.InBoardMm(selectedObject, board.VorschauSkalierung),
+                selectedObject.Rotation);
         }
         // With an object selected, punching runs at once and no tool session is started.
-        if (tool == GeometryTool.PunchBoard && objSel is not null)
+        if (tool == GeometryTool.PunchBoard && selectedObject is not null)
         {
-            PunchBoard(model, board, objSel);
+            PunchBoard(model, board, selectedObject);
             return;
         }
         // Finger recesses are never preselected as the cutting or island shape for Subtract and
         // Island.
-        if (tool is GeometryTool.Subtract or GeometryTool.Island && objSel?.IsFingerRecess == true)
-            objSel = null;
+        if (tool is GeometryTool.Subtract or GeometryTool.Island && selectedObject?.IsFingerRecess == true)
+            selectedObject = null;
         _boardCutTargets = null;
         // Only WaveStretch, Subtract and Island keep the selected object in the session; the other
         // tools start without one.
         _geometryTool = new GeometrySession(board, tool, button,
-            tool is GeometryTool.WaveStretch or GeometryTool.Subtract or GeometryTool.Island ? objSel : null,
+            tool is GeometryTool.WaveStretch or GeometryTool.Subtract or GeometryTool.Island ? selectedObject : null,
             Figure: currentPreset, Stretch: waveStretch);
         SetValue(IsGuideToolActiveProperty, tool == GeometryTool.Guide);
 
@@ -304,8 +304,8 @@ public partial class MainWindow
             GeometryTool.ObjectLine => "Spanbrechlinie im Objekt ziehen · je Ende 3,5 mm kürzer · Tiefe automatisch 1 mm geringer.",
             GeometryTool.Spline => "Kontrollpunkte des B-Splines anklicken · Enter, Linksklick auf den letzten Punkt oder linker Doppelklick schließt ab.",
             GeometryTool.Split => "Ersten Punkt der Schnittlinie setzen, auch im freien Bereich.",
-            GeometryTool.Subtract => objSel is null ? "Schneidform anklicken." : "Überlapptes Zielobjekt anklicken.",
-            GeometryTool.Island => objSel is null ? "Inselform anklicken." : "Umgebendes Zielobjekt anklicken.",
+            GeometryTool.Subtract => selectedObject is null ? "Schneidform anklicken." : "Überlapptes Zielobjekt anklicken.",
+            GeometryTool.Island => selectedObject is null ? "Inselform anklicken." : "Umgebendes Zielobjekt anklicken.",
             GeometryTool.PunchBoard => "Stanzform auf der Einlage anklicken.",
             GeometryTool.Circle => "Ersten Punkt des Kreisdurchmessers anklicken.",
             GeometryTool.Triangle => "Erste Ecke des Dreiecks anklicken.",

@@ -206,7 +206,7 @@ public partial class MainWindow : Window
         if(align&&AlignFloatingButtons.IsChecked==true)
         {
             if(ShowFloatingCommandGrid.IsChecked==true)
-                point=new(Math.Round(point.X/10)*10,Math.Round(point.Y/10)*10);
+                point=new(Math.Round(point.X/FloatingCommandGridStep)*FloatingCommandGridStep,Math.Round(point.Y/FloatingCommandGridStep)*FloatingCommandGridStep);
             point=FloatingPanelAlignment.Snap(FloatingBoardCommands,frame,point);
         }
         var size=frame.RenderSize.Width>0?frame.RenderSize:frame.DesiredSize;

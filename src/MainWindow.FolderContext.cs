@@ -44,8 +44,8 @@ public partial class MainWindow : Window
         // this cached value for arrangement commands instead of recounting.
         if (updateGroups)
         {
-            _folderSelectionGroups = DataContext is MainWindowViewModel ws && ws.SelectedBoard is { } groupBoard
-                ? PlacementGroups(groupBoard, ws.SelectedBoardObjects, false).Count()
+            _folderSelectionGroups = DataContext is MainWindowViewModel groupWorkspace && groupWorkspace.SelectedBoard is { } groupBoard
+                ? PlacementGroups(groupBoard, groupWorkspace.SelectedBoardObjects, false).Count()
                 : 0;
         }
         // Runs last so availability sees the updated button state and group count.

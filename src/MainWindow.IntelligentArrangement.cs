@@ -283,12 +283,12 @@ public partial class MainWindow : Window
         Rect bounds = frames.Select(frame => frame.Bounds).Aggregate(Rect.Union);
         // The pose moves the group so its combined bounds start at (0, 0). The arrangement works
         // in that normalized frame.
-        Vector pose = -(WpfVector)bounds.TopLeft;
-        scope.pose = new Matrix(1, 0, 0, 1, pose.X, pose.Y);
+        Vector shift = -(WpfVector)bounds.TopLeft;
+        scope.pose = new Matrix(1, 0, 0, 1, shift.X, shift.Y);
         scope.frames = frames;
         var shapes = choice.Bodies.Select(scope.ShapeOf).ToArray();
         double margin = choice.Margins.Select(scope.LabelMargin).Max();
-        return new(new(bounds.Size, margin, shapes, bounds.TopLeft), pose);
+        return new(new(bounds.Size, margin, shapes, bounds.TopLeft), shift);
     }
 
     private async void SaveBoardInterimClick(object sender, RoutedEventArgs args)

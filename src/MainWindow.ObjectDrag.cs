@@ -26,7 +26,7 @@ public partial class MainWindow
             || BoardSurface.IsMeasuring || _geometryTool is not null || _recessBoard is not null || _labelBoard is not null)
             return;
         ClearLayoutDepth();
-        _recessSelectionClick = item.IsSelected ? e.GetPosition(BoardSurface) : null;
+        _selectedObjectClick = item.IsSelected ? e.GetPosition(BoardSurface) : null;
         if (!item.IsSelected) model.SelectedBoardObject = item; else model.ActivateSelectedBoardObject(item);
         // Focus goes to the board so the arrow keys and shortcuts act on the new selection.
         BoardSurface.Focusable = true; BoardSurface.Focus();
@@ -40,7 +40,7 @@ public partial class MainWindow
         _startMouse = e.GetPosition((IInputElement?)_dragCanvas ?? BoardSurface);
         _dragStartInViewport = e.GetPosition(BoardSurface);
         _dragStarted = false;
-        _recessDragLock = null;
+        _dragAxisLock = null;
         e.Handled = true;
     }
 
@@ -71,7 +71,7 @@ public partial class MainWindow
                 && Math.Abs(screenTravel.Y) < SystemParameters.MinimumVerticalDragDistance)
                 return;
             // A real drag is no selection click any more, so the release does not toggle.
-            _recessSelectionClick = null;
+            _selectedObjectClick = null;
             _dragStarted = true;
             _layoutBeforeDrag = model.CaptureLayout();
             var members = PlacementGroups(board, model.SelectedBoardObjects.Append(item), requireMember: true)
@@ -90,10 +90,10 @@ public partial class MainWindow
         {
             // The axis is chosen once, from the travel when the lock began, so it does not flip
             // while the pointer wanders.
-            _recessDragLock ??= (OrthogonalInput.IsHorizontal(desired), desired);
-            desired = _recessDragLock.Value.Item1 ? new Vector(desired.X, 0) : new Vector(0, desired.Y);
+            _dragAxisLock ??= (OrthogonalInput.IsHorizontal(desired), desired);
+            desired = _dragAxisLock.Value.Item1 ? new Vector(desired.X, 0) : new Vector(0, desired.Y);
         }
-        else _recessDragLock = null;
+        else _dragAxisLock = null;
         var offset = StopTranslationAtConflict(board, desired);
         foreach (var (member, start) in _dragGroup)
         {

@@ -13,7 +13,7 @@ namespace ShadowBoardDesigner;
 public partial class MainWindow
 {
     /// <summary>Starts a distance measurement on the board from the object menu.</summary>
-    private void StartDepthLabeling()
+    private void StartBoardMeasurement()
     {
         PrepareExclusiveBoardTool(BoardMeasureButton);
         ProtectionOverlay.IsDrawing = false;
@@ -32,7 +32,7 @@ public partial class MainWindow
     /// Asks for an absolute angle for the selected object and turns it, with its bound group, the
     /// same way as the ±45° commands.
     /// </summary>
-    private void ShowRotationBar()
+    private void ShowRotationDialog()
     {
         if (DataContext is not MainWindowViewModel model || model.SelectedBoardObject is not { } item) return;
         var panel = new StackPanel { Margin = new Thickness(16) };

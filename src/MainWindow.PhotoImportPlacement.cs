@@ -114,21 +114,21 @@ public partial class MainWindow : Window
             {
                 return;
             }
-            if (action.Source is ToggleButton personalCheckBox)
+            if (action.Source is ToggleButton sourceToggle)
             {
                 // Toggles the source and raises its Click so its handlers run as if it were
                 // clicked directly.
-                personalCheckBox.SetCurrentValue(ToggleButton.IsCheckedProperty, !personalCheckBox.IsChecked.GetValueOrDefault());
-                personalCheckBox.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent, personalCheckBox));
+                sourceToggle.SetCurrentValue(ToggleButton.IsCheckedProperty, !sourceToggle.IsChecked.GetValueOrDefault());
+                sourceToggle.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent, sourceToggle));
                 return;
             }
             // Command buttons execute their command directly, honouring CanExecute, because
             // raising Click on a copy does not invoke the command.
-            if (action.Source is Button charged && charged.Command is { } command)
+            if (action.Source is Button commandButton && commandButton.Command is { } command)
             {
-                if (command.CanExecute(charged.CommandParameter))
+                if (command.CanExecute(commandButton.CommandParameter))
                 {
-                    command.Execute(charged.CommandParameter);
+                    command.Execute(commandButton.CommandParameter);
                 }
                 return;
             }

@@ -27,9 +27,8 @@ public partial class MainWindow : Window
                 // direction of the move and the pointer is locked to it.
                 if (OrthogonalInput.IsHeld)
                 {
-                    var movedVertex = position - curveDrag.Pointer;
                     position = OrthogonalInput.Constrain(position, curveDrag.Pointer,
-                        OrthogonalInput.IsHorizontal(movedVertex));
+                        OrthogonalInput.IsHorizontal(position - curveDrag.Pointer));
                 }
                 // The original spine stays untouched. Each move builds a fresh copy offset by the
                 // total pointer travel, so Esc or a tiny release can drop the preview without
@@ -55,16 +54,16 @@ public partial class MainWindow : Window
         };
         BoardSurface.PreviewMouseLeftButtonUp += (_, e) =>
         {
-            if (_recessCurveDrag is { } dragued)
+            if (_recessCurveDrag is { } finishedDrag)
             {
                 _recessCurveDrag = null;
                 BoardSurface.ReleaseMouseCapture();
                 RecessResizePreview.Children.Clear();
                 // A release that moved the grabbed vertex by 0.02 mm or less is treated as a click
                 // and commits nothing.
-                if (dragued.Preview is { } path &&
-                    (path[dragued.Index] - dragued.Points[dragued.Index]).Length > 0.02)
-                    CommitRecessCurve(dragued, path);
+                if (finishedDrag.Preview is { } path &&
+                    (path[finishedDrag.Index] - finishedDrag.Points[finishedDrag.Index]).Length > 0.02)
+                    CommitRecessCurve(finishedDrag, path);
                 e.Handled = true;
             }
             else if (_recessFreehand)

@@ -70,8 +70,8 @@ namespace ShadowBoardDesigner
             if (_recessPoints.Count > 0 && RecessCurveMode.SelectedIndex != (_recessSpline ? 1 : 0))
             {
                 RecessCurveMode.SelectedIndex = _recessSpline ? 1 : 0;
-                if (DataContext is ViewModels.MainWindowViewModel message)
-                    message.Status = "Die begonnene Kurve zuerst mit Enter übernehmen oder mit Esc beenden.";
+                if (DataContext is ViewModels.MainWindowViewModel viewModel)
+                    viewModel.Status = "Die begonnene Kurve zuerst mit Enter übernehmen oder mit Esc beenden.";
                 return;
             }
             _recessSpline = RecessCurveMode.SelectedIndex == 1;
@@ -309,12 +309,12 @@ namespace ShadowBoardDesigner
                     if (e.IsRepeat) break;
                     if (_recessPoints.Count > 0)
                         ResetStartedRecess();
-                    else if (DataContext is ViewModels.MainWindowViewModel space &&
-                        space.SelectedBoard is { } board && board == _recessBoard)
+                    else if (DataContext is ViewModels.MainWindowViewModel viewModel &&
+                        viewModel.SelectedBoard is { } board && board == _recessBoard)
                     {
-                        var holes = space.SelectedBoardObjects.Where(item => item.IsFingerRecess).ToArray();
+                        var holes = viewModel.SelectedBoardObjects.Where(item => item.IsFingerRecess).ToArray();
                         if (holes.Length == 0) return;
-                        RemoveBoardObjects(space, board, holes);
+                        RemoveBoardObjects(viewModel, board, holes);
                         DrawRecessPoints();
                     }
                     break;

@@ -268,14 +268,14 @@ namespace ShadowBoardDesigner
             // The Length and OppositeLength handles resize along the length axis, and all other
             // handles along the width axis. The Opposite handles flip the outward direction, so
             // dragging away from the shape always makes it larger.
-            var axis = resizeEdge is "Length" or "OppositeLength";
-            var outwardAxis = item.RecessAxis(axis);
+            var lengthAxis = resizeEdge is "Length" or "OppositeLength";
+            var outwardAxis = item.RecessAxis(lengthAxis);
             if (resizeEdge is "OppositeLength" or "OppositeWidth") outwardAxis = -outwardAxis;
             // This stores the state for the whole drag: the item, the start point, the outward
             // axis, whether the length is being changed, the definition before the drag, whether
             // the baseline is kept (OppositeLength on a wave) and whether the end contours are
             // kept (StretchWidth).
-            _recessResize = (item, Mouse.GetPosition(RecessResizePreview), outwardAxis, axis,
+            _recessResize = (item, Mouse.GetPosition(RecessResizePreview), outwardAxis, lengthAxis,
                              original, item.IsWave && resizeEdge == "OppositeLength",
                              resizeEdge == "StretchWidth");
             _recessResizeCandidate = null;
@@ -303,12 +303,12 @@ namespace ShadowBoardDesigner
             if (Math.Abs(delta) < .01) { _recessResizeCandidate = null; RecessResizePreview.Children.Clear(); return; }
             // The delta is always measured against the definition captured when the drag started,
             // never against the last preview, so repeated move events do not add up.
-            var oldSpine = original;
+            var startDefinition = original;
             // Only the axis being dragged changes; the other dimension keeps the value captured
             // when the drag started.
-            var length = lengthAxis ? oldSpine.LengthMm + delta : oldSpine.LengthMm;
-            var width = lengthAxis ? oldSpine.WidthMm : oldSpine.WidthMm + delta;
-            var radius = oldSpine.CornerRadiusMm ?? oldSpine.WidthMm / 2;
+            var length = lengthAxis ? startDefinition.LengthMm + delta : startDefinition.LengthMm;
+            var width = lengthAxis ? startDefinition.WidthMm : startDefinition.WidthMm + delta;
+            var radius = startDefinition.CornerRadiusMm ?? startDefinition.WidthMm / 2;
             // Dragging the width of a finger recess also sets the corner radius to half the width,
             // which keeps the ends fully rounded. A width of 30 mm gives a radius of 15 mm.
             if (item.IsFingerRecess && !lengthAxis)
@@ -334,7 +334,7 @@ namespace ShadowBoardDesigner
             }
             else if (item.IsWave)
                 length = Math.Clamp(length, 16.25, 2000);
-            else if (oldSpine.Spine is not { Length: >= 2 })
+            else if (startDefinition.Spine is not { Length: >= 2 })
                 length = Math.Max(length, width);
             else
                 length = Math.Max(length, 2 * radius + .1);
@@ -365,8 +365,8 @@ namespace ShadowBoardDesigner
                 // If the geometry rejects a size, the candidate is dropped, so releasing the drag
                 // at that size commits nothing.
                 _recessResizeCandidate = null; RecessResizePreview.Children.Clear();
-                if (DataContext is MainWindowViewModel status)
-                    status.Status = "Griffmulde kann auf dieses Maß nicht geändert werden: " + caught.Message;
+                if (DataContext is MainWindowViewModel viewModel)
+                    viewModel.Status = "Griffmulde kann auf dieses Maß nicht geändert werden: " + caught.Message;
             }
             catch (COMException caught) when (caught.HResult == unchecked((int)0x88980004))
             { Trace.TraceWarning("Form beim Ziehen: {0}", caught.Message); }

@@ -273,7 +273,7 @@ public partial class MainWindow : Window
             {
                 var pose = BoardGeometryEdit.PolygonTransform(item, board.VorschauSkalierung);
                 pose.Append(reflect);
-                var placements = item.Polygone.Select(polygon => polygon with
+                var polygons = item.Polygone.Select(polygon => polygon with
                 {
                     Contour = BoardGeometryEdit.TransformPolygon(polygon.Contour, pose),
                     MachiningLines = polygon.MachiningLines.Select(line =>
@@ -284,7 +284,7 @@ public partial class MainWindow : Window
                     }).ToArray()
                 }).ToArray();
                 return (original: item, replacement: BoardGeometryEdit.Placement(board, item.Name,
-                    placements, item, null, 0, true, true, default));
+                    polygons, item, null, 0, true, true, default));
             }).ToArray();
             var start = model.CaptureLayout();
             // Depth label updates are paused while each object is swapped in its own slot, which

@@ -47,7 +47,7 @@ public partial class MainWindow
                 return RotatedPlacements(group.Select(CaptureRotation), center, delta);
             })
             .ToArray();
-        var arrangedInterior = ApplyArrangedPlacements(
+        var arranged = ApplyArrangedPlacements(
             model,
             board,
             placements,
@@ -61,7 +61,7 @@ public partial class MainWindow
             independentArrangementItems);
         // The retry runs only on a top-level call, because the recursive call passes non-null
         // independent items. This stops the fallback from recursing more than once.
-        if (!arrangedInterior &&
+        if (!arranged &&
             spaceObjects &&
             independentArrangementItems == null &&
             UpperAlignmentFallback(board, groups, placements, out var blockingItems) is { } fallbackGroups)

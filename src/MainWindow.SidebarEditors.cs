@@ -23,7 +23,7 @@ public partial class MainWindow
         PreviewMouseDown += ObjectLineRightDown;
         PreviewMouseUp += ObjectLineRightUp;
         BoardSurface.LostMouseCapture += (_, _) => ResetObjectLine();
-        BoardSurface.MouseMove += (_, _) => { if (ObjectLinePoints.Count > 0) CanvasHover.Text = ToMm(DateCollector.Resolve(ToCanvasPoint(ToLogical(Mouse.GetPosition(BoardSurface)), (ObjectViewModel?)null))).ToString("0.0"); };
+        BoardSurface.MouseMove += (_, _) => { if (ObjectLinePoints.Count > 0) CanvasHover.Text = ToMm(DateCollector.Resolve(ObjectLineSpan(ToLogical(Mouse.GetPosition(BoardSurface)), null))).ToString("0.0"); };
         BoardSurface.MouseLeave += (_, _) => { if (ObjectLinePoints.Count > 0) CanvasHover.Text = "—"; };
         PreviewKeyDown += (_, e) => { if (e.Key == Key.Escape) ResetObjectLine(); };
     }
@@ -82,8 +82,8 @@ public partial class MainWindow
             var choice = prepared[index];
             // Each group is lifted so its lowest body edge lands on the baseline, 10 mm above the
             // board edge at preview scale.
-            var top = choice.Model.Shapes.Max(shape => shape.Body.Bounds.Bottom);
-            var origin = new Point(centered, baseline - top);
+            var bodyBottom = choice.Model.Shapes.Max(shape => shape.Body.Bounds.Bottom);
+            var origin = new Point(centered, baseline - bodyBottom);
             var move = new Matrix(1, 0, 0, 1, origin.X, origin.Y);
             // Every moved clearance must lie inside the board area and outline, within 0.005
             // absolute tolerance; for a shaped board this can fail even when the width check passed.
@@ -137,12 +137,12 @@ public partial class MainWindow
         foreach (var row in ExistingSelectionGrid.Detect(upperBounds, scale).Rows)
         {
             var rowBounds = row.Select(scope.UpperBoundsAt).Aggregate(Rect.Union);
-            var direction = area.Left + (area.Width - rowBounds.Width) / 2 - rowBounds.Left;
+            var shift = area.Left + (area.Width - rowBounds.Width) / 2 - rowBounds.Left;
             foreach (var index in row)
                 foreach (var item in upper[index])
                 {
                     var shifted = scope.TrialBounds(item);
-                    shifted.Offset(direction, 0);
+                    shifted.Offset(shift, 0);
                     trial[item] = shifted;
                 }
         }

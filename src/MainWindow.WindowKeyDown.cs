@@ -69,17 +69,17 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
                         }
                         else if (e.Key == Key.Back)
                         {
-                            Point[] splinePoints2 = splineTool.SplinePoints;
-                            if (splinePoints2 != null && splinePoints2.Length > 0)
+                            Point[] points = splineTool.SplinePoints;
+                            if (points != null && points.Length > 0)
                             {
                                 // This drops only the last point. First becomes the new last
                                 // point, or null when the array is empty, so the preview line
                                 // restarts from the right anchor.
-                                Point[] subArray = splinePoints2[..^1];
+                                Point[] remaining = points[..^1];
                                 _geometryTool = splineTool with
                                 {
-                                    SplinePoints = subArray,
-                                    First = (subArray.Length != 0) ? subArray[subArray.Length - 1] : (Point?)null
+                                    SplinePoints = remaining,
+                                    First = (remaining.Length != 0) ? remaining[remaining.Length - 1] : (Point?)null
                                 };
                                 UpdateLinePreview(_geometryTool, Mouse.GetPosition(BoardSelectionCanvas));
                             }
@@ -97,10 +97,10 @@ public partial class MainWindow : Window, IComponentConnector, IStyleConnector
             double? measuredDistanceMm = BoardSurface.MeasuredDistanceMm;
             if (measuredDistanceMm.HasValue)
             {
-                double valueOrDefault = measuredDistanceMm.GetValueOrDefault();
+                double distanceMm = measuredDistanceMm.GetValueOrDefault();
                 if (!e.IsRepeat)
                 {
-                    ConfirmBoardSlotWidth(valueOrDefault);
+                    ConfirmBoardSlotWidth(distanceMm);
                 }
                 e.Handled = true;
                 return;

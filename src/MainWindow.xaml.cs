@@ -80,9 +80,9 @@ public partial class MainWindow : Window
     private Point _dragStartInViewport;
     private bool _dragStarted;
     private BoardViewModel? _depthLabelDragBoard;
-    private Point? _recessSelectionClick;
+    private Point? _selectedObjectClick;
     private BoardViewModel? _pendingIncrementalUp;
-    private (bool, Vector)? _recessDragLock;
+    private (bool, Vector)? _dragAxisLock;
     private RotationDrag _rotationDrag;
     private BoardViewModel? _recessBoard;
     private bool _recessSpline;

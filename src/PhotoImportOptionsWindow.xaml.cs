@@ -39,8 +39,8 @@ public partial class PhotoImportOptionsWindow : Window
         _profileLoaded = true;
         // The user may change the reference type while the store is awaited. The fields are filled
         // only if the light table is still selected.
-        var selectedType = (ReferenceType.SelectedItem as ComboBoxItem)?.Tag as string == "Leuchttisch";
-        if (!selectedType)
+        var lightTableSelected = (ReferenceType.SelectedItem as ComboBoxItem)?.Tag as string == "Leuchttisch";
+        if (!lightTableSelected)
             return;
         PaperWidth.Text = profile is null ? "600" : profile.LengthMm.ToString(CultureInfo.InvariantCulture);
         PaperHeight.Text = profile is null ? "400" : profile.DepthMm.ToString(CultureInfo.InvariantCulture);

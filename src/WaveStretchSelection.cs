@@ -89,13 +89,13 @@ internal sealed class WaveStretchSelection
             var enter = 0.0;
             var leave = 1.0;
             // Liang-Barsky style clipping of the edge parameter to the frame: side is the signed
-            // step across one frame side, mm the distance to it. A zero step keeps the edge only
+            // step across one frame side, distance the gap to it. A zero step keeps the edge only
             // if it starts inside.
-            bool Clip(double side, double mm)
+            bool Clip(double side, double distance)
             {
                 if (Math.Abs(side) < 1e-12)
-                    return mm >= 0;
-                var crossing = mm / side;
+                    return distance >= 0;
+                var crossing = distance / side;
                 if (side < 0)
                     enter = Math.Max(enter, crossing);
                 else
