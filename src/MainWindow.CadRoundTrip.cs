@@ -81,7 +81,7 @@ public partial class MainWindow
         // from the working copy.
         try
         {
-            session.UseDrawing(picker.FileName, keepSpaceAssignment: false);
+            session.UseDrawing(picker.FileName, copyAsTemplate: false);
         }
         catch (IOException exc)
         {
