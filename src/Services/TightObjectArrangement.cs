@@ -250,6 +250,9 @@ internal static class TightObjectArrangement
             var repairs = new HashSet<int>();
             foreach (var (item, bounds) in trial)
             {
+                bool Collides(ObjectViewModel other) => collision.Overlaps(item, other)
+                    || (!item.IgnoreObjectConflicts && !other.IgnoreObjectConflicts
+                        && (frameCollision?.Overlaps(item, other) ?? false));
                 // With frames respected, each object needs at least 10 mm, or 5 mm plus its own
                 // frame, to the board edge and clip.
                 var frame = respectObjectFrames
@@ -271,19 +274,14 @@ internal static class TightObjectArrangement
                 // Tools left in place because they are linked to a finger recess belong to no
                 // unit, so an overlap with one cannot be repaired by a later pass.
                 if (board.Objekte.Any(other => !other.IsFingerRecess && !other.IsThroughCut && !Linked(item, other)
-                        && !units.Any(unit => unit.Contains(other))
-                        && (collision.Overlaps(item, other)
-                            || (!item.IgnoreObjectConflicts && !other.IgnoreObjectConflicts
-                                && (frameCollision?.Overlaps(item, other) ?? false)))))
+                        && !units.Any(unit => unit.Contains(other)) && Collides(other)))
                     return false;
 
                 for (var i = 0; i < units.Count; i++)
                 {
                     if (units[i].Contains(item))
                         continue;
-                    var overlap = units[i].Any(other => collision.Overlaps(item, other)
-                                  || (!item.IgnoreObjectConflicts && !other.IgnoreObjectConflicts
-                                      && (frameCollision?.Overlaps(item, other) ?? false)));
+                    var overlap = units[i].Any(Collides);
                     if (!overlap)
                         continue;
                     // A collision with a unit that is already being arranged cannot be repaired by
