@@ -796,7 +796,13 @@ internal sealed partial class PhotoRectificationWindow
             else DeleteSelectedObject();
             return;
         }
-        if (e.Key == Key.Back && _tracePoints.Count > 0) { e.Handled = true; ForgetLastTraceSegment(); }
+        if (e.Key == Key.Back && _tracePoints.Count > 0)
+        {
+            e.Handled = true;
+            if (_buildShape.IsChecked == true) RemoveShapePoint();
+            else { ForgetLastTraceSegment(); _tracePoints.RemoveAt(_tracePoints.Count - 1); DrawTracePreview(); }
+            UpdateButtons();
+        }
     }
 
     private void PhotoPreviewKeyUp(object sender, KeyEventArgs e)
