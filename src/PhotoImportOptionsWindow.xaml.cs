@@ -107,6 +107,11 @@ public partial class PhotoImportOptionsWindow : Window
                 _rulerWidth = PaperWidth.Text;
                 _rulerHeight = PaperHeight.Text;
             }
+            if (_previousType == PhotoReferenceType.VierEcken)
+            {
+                _manualWidth = PaperWidth.Text;
+                _manualHeight = PaperHeight.Text;
+            }
             if (type == PhotoReferenceType.Leuchttisch)
             {
                 PaperWidth.Text = _lightWidth;
@@ -121,11 +126,6 @@ public partial class PhotoImportOptionsWindow : Window
             {
                 PaperWidth.Text = _rulerWidth;
                 PaperHeight.Text = _rulerHeight;
-            }
-            if (_previousType == PhotoReferenceType.VierEcken)
-            {
-                _manualWidth = PaperWidth.Text;
-                _manualHeight = PaperHeight.Text;
             }
             if (type == PhotoReferenceType.VierEcken)
             {

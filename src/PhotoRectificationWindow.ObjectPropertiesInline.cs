@@ -392,7 +392,7 @@ internal sealed partial class PhotoRectificationWindow : Window
 
             var interiorOffset = new TextBox
             {
-                Text = $"{item.InteriorOffsets.GetValueOrDefault(interiorIndex):+0.###;-0.###;0}",
+                Text = $"{item.InteriorOffsets.GetValueOrDefault(interiorIndex) * _objectScales[index] * _corrected.MmPerPixel:+0.###;-0.###;0}",
                 ToolTip = "Plus erweitert die Kontur, Minus zieht sie nach innen."
             };
             interiorList.Children.Add(new Label
@@ -438,7 +438,7 @@ internal sealed partial class PhotoRectificationWindow : Window
                             ? offset
                             : 0;
                     interiorOffset.Text =
-                        $"{originalOffset:+0.###;-0.###;0}";
+                        $"{originalOffset * scale * _corrected.MmPerPixel:+0.###;-0.###;0}";
                     return item.InteriorOffsets.Remove(interiorIndex);
                 }
                 if (double.TryParse(interiorOffset.Text, out offsetText))
@@ -482,7 +482,7 @@ internal sealed partial class PhotoRectificationWindow : Window
                             ? current
                             : 0;
                         interiorOffset.Text =
-                            $"{originalOffset / (scale * _corrected!.MmPerPixel):+0.###;-0.###;0}";
+                            $"{originalOffset * scale * _corrected!.MmPerPixel:+0.###;-0.###;0}";
                     }, changeDefinition);
                 }
                 return false;
@@ -567,11 +567,13 @@ internal sealed partial class PhotoRectificationWindow : Window
                     derivedWidth);
                 ReplaceRecognizedObjectWithTemplate(waveIndex, definition);
                 // item is reassigned because the template was replaced. Closures created earlier,
-                // including the interior handlers, now see the new object.
-                item = _recognizedObjects[waveIndex];
+                // including the interior handlers, now see the new object at this dialog's index;
+                // a generated wave keeps its own index and reads its template separately.
+                var template = _recognizedObjects[waveIndex];
+                item = _recognizedObjects[index];
                 BeginWaveRegeneration(
                     waveIndex,
-                    item,
+                    template,
                     (_objectOffsets[waveIndex].X, _objectOffsets[waveIndex].Y),
                     1,
                     null,
@@ -580,11 +582,11 @@ internal sealed partial class PhotoRectificationWindow : Window
                     "parametrische Welle aktualisieren",
                     true);
                 remembered = true;
-                double templateLength = item.Wave!.LengthMm;
+                double templateLength = template.Wave!.LengthMm;
                 // The fields show the regenerated template's values, which may differ from what
                 // was typed.
                 width.Text = templateLength.ToString("0.###");
-                height.Text = item.Wave.WidthMm.ToString("0.###");
+                height.Text = template.Wave.WidthMm.ToString("0.###");
                 DrawRecognizedObjects();
                 PlaceObjectOnFrame(waveIndex);
                 UpdateCorrectedPreview();
@@ -769,6 +771,10 @@ internal sealed partial class PhotoRectificationWindow : Window
         if (removedInterior is int removedIndex)
         {
             RemovePhotoInterior(index, removedIndex);
+        }
+        if (removedExterior)
+        {
+            RemovePhotoExterior(index);
         }
         if (detachCutPart)
         {

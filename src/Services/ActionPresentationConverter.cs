@@ -605,6 +605,10 @@ public sealed class ActionPresentationConverter : IValueConverter
         // Any caption containing "abbrechen" ends here, whatever else it says.
         if (normalized.Contains("abbrechen")) return ("\uE711", "Diesen Vorgang abbrechen und zum vorherigen Arbeitsstand zurückkehren.");
         if (normalized == "scan rückgängig") return ("undo-action", "Letzten Vorlagen-, Teilbereichs- oder Fotobereichsscan zurücknehmen.");
+        if (normalized == "bemaßung ausblenden")
+            return ("dimension", "Maß- und Tiefenangaben ausblenden; Werte bleiben erhalten.");
+        if (normalized == "ohne übernahme zurück") return ("\uE72B", "Board IT ohne Änderung weiterverwenden; die CAD-Datei bleibt erhalten.");
+        if (normalized == "anordnung zurücksetzen" || normalized == "anordnungen zurücksetzen") return ("\uE777", "Nur persönliche Ordner- und Schaltflächenpositionen dieses Benutzers zurücksetzen.");
         // This broad rule catches every later caption containing "zurück" or "rückgängig". The
         // tooltip then branches: "punkt" is checked first, then "rückgängig", then a generic back
         // text.
@@ -625,8 +629,6 @@ public sealed class ActionPresentationConverter : IValueConverter
             return ("\uE8E5", "Eine gespeicherte Fotobearbeitung öffnen.");
         if (normalized == "bemaßung anzeigen" || normalized == "bemaßungen anzeigen")
             return ("dimension", "Maßlinien, Maßpfeile und Maßzahlen ein- oder ausblenden.");
-        if (normalized == "bemaßung ausblenden")
-            return ("dimension", "Maß- und Tiefenangaben ausblenden; Werte bleiben erhalten.");
         if (normalized == "tiefenangaben anzeigen")
             return ("depth-label", "Bearbeitungstiefen der Objekte ein- oder ausblenden.");
         if (normalized == "als linie ersetzen") return ("replace-line", "Eine Objektkontur durch eine maßhaltige Kurve ersetzen.");
@@ -655,6 +657,7 @@ public sealed class ActionPresentationConverter : IValueConverter
         if (normalized.Contains("löschen") || normalized.Contains("entfernen")) return ("\uE74D", null);
         if (normalized == "linien schließen") return ("close-gap", null);
         if (normalized == "radierer") return ("eraser", "Teile der Schwarzweißmaske mit der Maus entfernen.");
+        if (normalized == "schmale stellen nachzeichnen") return ("repair-stroke", "2,7 mm breit mit runden Enden ergänzen. Ansatz fängt die lokale Mittellinie; Strg sperrt die Achse.");
         if (normalized == "kontur nachzeichnen") return ("trace-contour", "Eine Kontur mit einer frei geführten Linie nachzeichnen.");
         if (normalized.Contains("nachzeichnen") || normalized.Contains("punkte-kurve")) return ("curve", null);
         if (normalized.Contains("konturkorrektur")) return ("contour-correction", null);
@@ -663,16 +666,13 @@ public sealed class ActionPresentationConverter : IValueConverter
         if (normalized.Contains("beschriftung")) return ("text", "Eine Laserbeschriftung auf der Einlage platzieren.");
         if (normalized.Contains("geometrische formen") || normalized == "form erzeugen") return ("shapes", null);
         if (normalized == "linien") return ("lines", "Gerade Linien, B-Splines und Wellenlinien zeichnen und bearbeiten.");
-        if (normalized == "schmale stellen nachzeichnen") return ("repair-stroke", "2,7 mm breit mit runden Enden ergänzen. Ansatz fängt die lokale Mittellinie; Strg sperrt die Achse.");
         if (normalized.StartsWith("cad-modus") || normalized.StartsWith("cad aktiv"))
             return ("cad-draft", "Vollständiges LibreCAD öffnen oder gespeicherte CAD-Änderungen zurückübernehmen. F8 schaltet in Board IT um.");
         if (normalized == "cad-fenster anzeigen") return ("\uE737", "Zum geöffneten LibreCAD wechseln.");
         if (normalized == "cad-änderungen übernehmen") return ("\uE8B5", "Die gespeicherte DXF-Arbeitsdatei ins Board zurückübernehmen.");
         if (normalized == "andere cad-dxf wählen") return ("cad-dxf", "Eine unter anderem Namen gespeicherte CAD-Zeichnung auswählen.");
-        if (normalized == "ohne übernahme zurück") return ("\uE72B", "Board IT ohne Änderung weiterverwenden; die CAD-Datei bleibt erhalten.");
         if (normalized == "eigene leiste" || normalized == "leiste speichern") return ("toolbar", "Persönliche Befehlsleiste für den Ansprechpartner auswählen und sortieren.");
         if (normalized == "positionen speichern") return ("\uE74E", "Schaltflächen- und Ordnerpositionen für diesen Benutzer speichern.");
-        if (normalized == "anordnung zurücksetzen" || normalized == "anordnungen zurücksetzen") return ("\uE777", "Nur persönliche Ordner- und Schaltflächenpositionen dieses Benutzers zurücksetzen.");
         if (normalized == "konturstempel" || normalized == "stempel") return ("\uE932", "Roten Kreis oder rotes Rechteck ohne Maßanzeige platzieren und links ziehen · Enter oder Rechtsklick verschmilzt mit R2, bei Platzmangel kleiner.");
         if (normalized == "aus objektbearbeitung wiederherstellen") return ("\uE72C", "Dieses Objekt durch seinen Quellstand aus der Objektbearbeitung ersetzen.");
         if (normalized.StartsWith("bemaßen")) return ("dimension", "Zwei Konturpunkte bemaßen; Maßlinie und Endpunkte anschließend ziehen.");

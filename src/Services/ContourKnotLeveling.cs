@@ -89,8 +89,8 @@ internal static class ContourKnotLeveling
             var candidate = Shifted();
             var candidatePath = PhotoLayoutContours.Read(candidate, tolerance);
             var outside = Geometry.Combine(
-                outline,
                 candidate,
+                outline,
                 GeometryCombineMode.Exclude,
                 null,
                 tolerance,

@@ -94,7 +94,10 @@ internal sealed class PersonalToolbarStore
             if (loaded.Any(pair => pair.Value is null || !pair.Value.SequenceEqual(cleaned[pair.Key]))) await Write(cleaned);
             else _profiles = cleaned;
         }
-        catch { _profiles = new(); }
+        // A file that cannot be opened now (locked, brief I/O error) is left alone and the error
+        // reaches the caller, so the next save cannot overwrite the other customers' layouts;
+        // content that cannot be decrypted or parsed starts an empty cache.
+        catch (Exception error) when (error is not (IOException or UnauthorizedAccessException)) { _profiles = new(); }
     }
     private async Task Change(string key, string[]? actions)
     {

@@ -172,21 +172,21 @@ public sealed partial class MainWindowViewModel
                 var upright = union.Height >= union.Width;
                 var series = remaining.Where(index =>
                 {
-                    // In modes 1 and 2, a series whose entries are all individually placed upper
-                    // items is joined only when its mirror entry's upright state matches; any
-                    // other entry is joined in mode 0, or in modes 1 and 2 only while the anchor
-                    // union is upright.
-                    return mode > 0 && entries[index].Items.All(individualUpperItems!.Contains)
-                        ? individualUpperItems!.Contains(entries[entries[index].Items.Length - 1 - mode].Items[0])
+                    // In modes 1 and 2, an entry whose items are all individually placed upper
+                    // items is joined only while the anchor union is not upright; any other entry
+                    // is joined in mode 0, or in modes 1 and 2 only while the anchor union is
+                    // upright.
+                    return mode > 0 && individualUpperItems != null && entries[index].Items.All(individualUpperItems.Contains)
+                        ? individualUpperItems.Contains(entries[index].Items[mode == 1 ? ^1 : 0])
                             == !upright
                         : mode == 0 || upright;
                 }).ToArray();
-                // Every index tested in this pass leaves the pool, even when the series is
+                // The series and the anchor entry leave the pool, even when the series is
                 // dropped, so the while loop always shrinks and ends.
-                remaining.RemoveAll(series.ToHashSet().Contains);
+                remaining.RemoveAll(series.Append(remaining[0]).ToHashSet().Contains);
                 if (series.Length < 2) continue;
-                if (centerOnBoard && mode > 0 && series.Any(index => entries[index].Items.Any(
-                        individualUpperItems!.Contains))) continue;
+                if (centerOnBoard && mode > 0 && individualUpperItems != null && series.Any(index => entries[index].Items.Any(
+                        individualUpperItems.Contains))) continue;
                 var seriesBounds = series.Select(index => proposed[entries[index].Items[0]]).Aggregate(Rect.Union);
                 // Mode 1 keeps only series centred left of the board middle, and mode 2 only those
                 // centred right of it, so one column is not taken from both sides.
@@ -232,11 +232,10 @@ public sealed partial class MainWindowViewModel
             var start = horizontal ? group.Min(e => e.Bounds.Left) : group.Min(e => e.Bounds.Top);
             var end = horizontal ? group.Max(e => e.Bounds.Right) : group.Max(e => e.Bounds.Bottom);
             var sum = group.Sum(e => horizontal ? e.Bounds.Width : e.Bounds.Height);
-            // The gap is at least the configured gap and at least the widest gap already present,
-            // converted to preview units. For example, gaps of 3 and 5 with gapX 4 at scale 2 give
-            // 10.
-            var gap = Math.Max(horizontal ? gapX : gapY, group.Zip(group.Skip(1), (a, b) =>
-                Math.Max(b.Bounds.Left - a.Bounds.Right, b.Bounds.Top - a.Bounds.Bottom)).Max()) * scale;
+            // The gap is at least the configured gap, converted to preview units, and at least the
+            // widest gap already present. For example, gaps of 3 and 5 with gapX 4 at scale 2 give 8.
+            var gap = Math.Max((horizontal ? gapX : gapY) * scale, group.Zip(group.Skip(1), (a, b) =>
+                Math.Max(b.Bounds.Left - a.Bounds.Right, b.Bounds.Top - a.Bounds.Bottom)).Max());
             // The even share of the free span, for example (100 - 70) / 3 = 10 for four entries,
             // never goes below the gap.
             var maximum = Math.Max(gap, (end - start - sum) / (group.Length - 1));
